@@ -1,0 +1,219 @@
+
+using System;
+using System.Windows.Forms;
+using System.Drawing;
+using System.IO;
+using Durian.Interop.TouchScreen;
+using BlackBox.Core.Services;
+
+namespace BlackBox.Core
+{
+    public class TaskCommon
+    {
+        private static string fileOutputPath = null;
+
+
+        public static string CreateErrorCode(DurianParam[] errorBuffer, uint errorBufferSize)
+        {
+            string errorCode = "";
+
+            if (errorBufferSize != 0 && errorBuffer != null)
+            {
+                errorCode += " (";
+
+                // Look at each individual value and add the information
+                // to the error code.
+                for (uint index = 0; index < errorBufferSize; index++)
+                {
+                    // If this is not the first value, then separate from
+                    // the previous value with a comma.
+                    if (index > 0)
+                        errorCode += ", ";
+
+                    // Determine the type of the value so it can be converted correctly.
+                    switch (errorBuffer[index].eType)
+                    {
+                        case DurianParamType.BOOL:
+                            errorCode += Convert.ToString(BitConverter.ToBoolean(errorBuffer[index].aParam, 0));
+                            break;
+                        case DurianParamType.BYTE:
+                            errorCode += Convert.ToString(errorBuffer[index].aParam[0]);
+                            break;
+                        case DurianParamType.UINT16:
+                            errorCode += Convert.ToString(BitConverter.ToUInt16(errorBuffer[index].aParam, 0));
+                            break;
+                        case DurianParamType.UINT32:
+                            errorCode += Convert.ToString(BitConverter.ToUInt32(errorBuffer[index].aParam, 0));
+                            break;
+                        case DurianParamType.SBYTE:
+                            errorCode += Convert.ToString(errorBuffer[index].aParam[0]);
+                            break;
+                        case DurianParamType.INT16:
+                            errorCode += Convert.ToString(BitConverter.ToInt16(errorBuffer[index].aParam, 0));
+                            break;
+                        case DurianParamType.INT32:
+                            errorCode += Convert.ToString(BitConverter.ToInt32(errorBuffer[index].aParam, 0));
+                            break;
+                        case DurianParamType.FLOAT32:
+                            errorCode += Convert.ToString(BitConverter.ToSingle(errorBuffer[index].aParam, 0));
+                            break;
+                    }
+                }
+
+                errorCode += ")";
+            }
+
+            return errorCode;
+        }
+
+        public static String GetAppDisplayName()
+        {
+            string path = System.Windows.Forms.Application.ExecutablePath;
+            string appName = Path.GetFileNameWithoutExtension(path);
+            if (appName.ToUpper() == "BLACKBOX")
+            {
+                string folderPath = Path.GetDirectoryName(path);
+                var directory = new DirectoryInfo(folderPath);
+                appName = directory.Name;
+            }
+            
+            return appName;
+        }
+
+        public static String GetAppName()
+        {            
+            string path = System.Windows.Forms.Application.ExecutablePath;
+            string appName = Path.GetFileNameWithoutExtension(path);
+            if (appName.ToUpper() == "BLACKBOX")
+            {
+                string folderPath = Path.GetDirectoryName(path);
+                var directory = new DirectoryInfo(folderPath);
+                appName = directory.Name;
+            }
+
+            if (appName == "设备检测与puck标定")
+            {
+                appName = "ENDUSER_SETUP"; // Backwards-compatibility
+            }
+
+            return appName;
+        }
+
+        public static String GetAppDir()
+        {
+            string appDir = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+            return appDir;
+        }
+
+        public static String FileOutputPath
+        {
+            get
+            {
+                if (String.IsNullOrEmpty(fileOutputPath))
+                {
+                    fileOutputPath = FindStandardFileOutputPath();
+                }
+
+                return fileOutputPath;
+            }
+            set
+            {
+                fileOutputPath = value;
+            }
+        }
+
+        /// <summary>
+        /// Find the standard file output path based on the application's drive.  
+        /// If the application is being run from a removable drive (for example a USB Thumb Drive), the standard file output path
+        /// is relative to the root of this removable drive.  Otherwise the standard file output path is relative to the default user's My Documents folder.
+        /// </summary>
+        private static String FindStandardFileOutputPath()
+        {
+            String appPath = System.Windows.Forms.Application.ExecutablePath;
+
+            String appDriveLetter = System.IO.Path.GetPathRoot(appPath);
+
+            DriveInfo appDrive = null;
+            foreach (var drive in DriveInfo.GetDrives())
+            {
+                if (String.Equals(appDriveLetter, drive.RootDirectory.FullName, StringComparison.OrdinalIgnoreCase))
+                {
+                    appDrive = drive;
+                    break;
+                }
+            }
+
+
+            String appName = TaskCommon.GetAppName();
+
+            if (appDrive != null && appDrive.DriveType == DriveType.Removable)
+            {
+                String pxiPath = Path.Combine(appDrive.RootDirectory.FullName, "PXI");
+                String outputPath = Path.Combine(pxiPath, appName);
+                return outputPath;
+            }
+            else 
+            {
+                String myDocPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                String pxiPath = Path.Combine(myDocPath, "PXI");
+                String outputPath = Path.Combine(pxiPath, appName);
+                return outputPath;
+                
+            }
+        }
+
+        private static string GetInfo(IDevice device, Model.Info modelInfo)
+        {
+            string appName = GetAppName();
+            String extraInfo = "";
+            if (modelInfo.Size != null)
+            {
+                extraInfo += "Size:                  : " + modelInfo.Size + Environment.NewLine;
+            }
+            if (modelInfo.Customer != null)
+            {
+                extraInfo += "Customer           : " + modelInfo.Customer;
+            }
+
+            return Environment.NewLine + appName + " v" + System.Windows.Forms.Application.ProductVersion + Environment.NewLine +
+                                          "Model                : " + device.ModelNumber.ToString() + Environment.NewLine +
+                                          "SerialNumber     : " + device.SerialNumber.ToString() + Environment.NewLine +
+                                          "FirmwareVersion: " + device.GetFirmwareVersion() + Environment.NewLine +
+                                          "DriverVersion     : " + device.GetDriverVersion() + Environment.NewLine +
+                                          extraInfo;
+        }
+
+        public static Bitmap AddInfoToImage(Bitmap bitmap, Tasks.ExecutionContext context)
+        {
+            Bitmap output = bitmap;
+            Graphics g = Graphics.FromImage(output);
+         
+            if (context["device"] != null && context["model"] != null)
+            {
+                BlackBox.Core.IDevice device = context["device"] as Core.IDevice;
+                var model = context["model"] as Model;
+                string info = TaskCommon.GetInfo(device, model.InfoSettings);
+
+                Font font = new Font("Arial", 10);
+               
+                float x = output.Size.Width / 2 - g.MeasureString(info, font).Width / 2;
+                g.DrawString(info, font, new SolidBrush(Color.Black), x, output.Size.Height / 2 + 51);
+            }
+            return output;
+        }
+
+        public static bool IsWhiteBox()
+        {
+            return String.Compare(Application.ProductName, "WhiteBox", true) == 0;
+        }
+
+        public static String GetCurrentDateTimeInISO8601Format()
+        {
+            // Return the date time format in ISO8601 format
+            // yyyy-MM-ddTHH:mm:ss.fffzzz
+            // See http://www.w3.org/TR/NOTE-datetime for details
+            return DateTimeOffset.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fffzzz");
+        }
+   } // end of class TaskCommon
+
+}
