@@ -7,6 +7,7 @@ using Durian.Interop.Driver;
 using Durian.Interop.DoubleArcLinearise;
 using Durian.Interop.TouchScreen;
 using Durian.Interop.Linearise;
+using PuckSetup = Durian.Interop.Driver.PuckSetup;
 
 namespace BlackBox.Core
 {

@@ -3,7 +3,11 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 using System.IO;
+using System.Globalization;
+using System.Reflection;
 using Durian.Interop.TouchScreen;
+using BlackBox.Core.AppSettings;
+using BlackBox.Core.Geometry;
 using BlackBox.Core.Services;
 
 namespace BlackBox.Core
@@ -213,6 +217,96 @@ namespace BlackBox.Core
             // yyyy-MM-ddTHH:mm:ss.fffzzz
             // See http://www.w3.org/TR/NOTE-datetime for details
             return DateTimeOffset.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fffzzz");
+        }
+
+        private static readonly Type[] SettingScalarTypes =
+        {
+            typeof(bool), typeof(byte), typeof(ushort), typeof(int), typeof(uint), typeof(long), typeof(float), typeof(double)
+        };
+
+        /// <summary>
+        /// Fills the public fields of a task's settings (a boxed struct) from the model's app settings: where the
+        /// model gives "sectionName.fieldName", its text replaces the field's value; other fields keep theirs.
+        /// Numbers use the invariant culture and bools are true/false. An array is a comma-separated list
+        /// ("1,2,3"), a PointF[] is "x,y;x,y;..." and a Line[] is "startX,startY,endX,endY;...". An array that
+        /// already has elements keeps its length (the device library's settings have fixed-length arrays): the
+        /// values given fill it from the front.
+        /// </summary>
+        /// <returns>The settings, with the model's values applied.</returns>
+        /// <exception cref="UnknownFieldTypeException">The model gives a value for a field of a type not listed here.</exception>
+        public static object UpdateSettingsFromFile(object settings, ApplicationSetting appSettings, ILogService logger, string sectionName)
+        {
+            foreach (FieldInfo field in settings.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+            {
+                string settingName = sectionName + "." + field.Name;
+                if (appSettings.Contains(settingName))
+                {
+                    string text = (string)appSettings[settingName];
+                    field.SetValue(settings, ParseSetting(field.FieldType, text, field.GetValue(settings) as Array));
+                    logger.Log("UpdateSettingsFromFile - {0} = {1}", settingName, text);
+                }
+            }
+
+            return settings;
+        }
+
+        private static object ParseSetting(Type type, string text, Array current)
+        {
+            if (!type.IsArray)
+            {
+                return ParseSettingValue(type, text);
+            }
+
+            Type elementType = type.GetElementType();
+            char separator = (elementType == typeof(PointF) || elementType == typeof(Line)) ? ';' : ',';
+            string[] items = text.Split(new char[] { separator }, StringSplitOptions.RemoveEmptyEntries);
+
+            Array values;
+            if (current != null && current.Length > 0)
+            {
+                values = (Array)current.Clone();
+            }
+            else
+            {
+                values = Array.CreateInstance(elementType, items.Length);
+            }
+
+            for (int i = 0; i < items.Length && i < values.Length; i++)
+            {
+                values.SetValue(ParseSettingValue(elementType, items[i]), i);
+            }
+
+            return values;
+        }
+
+        private static object ParseSettingValue(Type type, string text)
+        {
+            text = text.Trim();
+            if (type == typeof(string))
+            {
+                return text;
+            }
+            if (Array.IndexOf(SettingScalarTypes, type) >= 0)
+            {
+                return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+            }
+            if (type == typeof(PointF))
+            {
+                float[] xy = ParseSettingFloats(text);
+                return new PointF(xy[0], xy[1]);
+            }
+            if (type == typeof(Line))
+            {
+                float[] ends = ParseSettingFloats(text);
+                return new Line(new PointF(ends[0], ends[1]), new PointF(ends[2], ends[3]));
+            }
+
+            throw new UnknownFieldTypeException(String.Format("Unknown field type {0} found.", type.Name));
+        }
+
+        private static float[] ParseSettingFloats(string text)
+        {
+            return Array.ConvertAll(text.Split(','), item => float.Parse(item, CultureInfo.InvariantCulture));
         }
    } // end of class TaskCommon
 

@@ -100,11 +100,11 @@ namespace BlackBox.Gui
         {
             Action action = new Action(() =>
             {
-                if (type == TaskUpdateType.ProgressUpdate)
+                if (type == TaskUpdateType.Progress)
                 {
                     ProgressUpdateArgs progressUpdateArgs = args as ProgressUpdateArgs;
 
-                    if (progressUpdateArgs.State == ProgressState.Warning)
+                    if (progressUpdateArgs.State == "ResetBarcode")
                     {
                         labelErr.Text = "Invalid barcode value";
                         tbBarcode.Text = "";

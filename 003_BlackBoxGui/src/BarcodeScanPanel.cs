@@ -3,10 +3,6 @@ using System.Windows.Forms;
 using System.Drawing;
 
 using BlackBox.Core;
-using BlackBox.Core.Optimisation;
-using BlackBox.Core.Processes;
-using BlackBox.Core.Reports;
-using BlackBox.Core.Analysis;
 using BlackBox.Core.Tasks;
 
 using Durian;

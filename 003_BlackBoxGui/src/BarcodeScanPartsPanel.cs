@@ -94,7 +94,7 @@ namespace BlackBox.Gui
     {
       this.InvokeIfRequired(() =>
       {
-        if (type == Core.Tasks.TaskUpdateType.PROGRESS_UPDATE)
+        if (type == Core.Tasks.TaskUpdateType.Progress)
         {
           var progressArgs = args as Core.Tasks.ProgressUpdateArgs;
           if (progressArgs.State == "ResetPartBarcode")

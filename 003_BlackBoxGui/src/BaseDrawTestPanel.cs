@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Windows.Forms;
 using BlackBox.Core.Tasks;
 using Durian.Interop;
+using TouchScreen = Durian.Interop.TouchScreen;
 
 namespace BlackBox.Gui
 {

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Drawing;
 
 using BlackBox.Core.Tasks;
-using BlackBox.Core.Common;
 
 namespace BlackBox.Gui
 {

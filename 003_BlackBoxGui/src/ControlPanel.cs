@@ -138,14 +138,14 @@ namespace BlackBox.Gui
                 {
                     switch (args.Result)
                     {
-                        case TaskResult.Completed:
+                        case TaskResult.PASSED:
+                        case TaskResult.PASSED_BIN2:
                             keys[i].BackColor = Color.Green;
                             break;
-                        case TaskResult.Aborted:
+                        case TaskResult.ABORTED:
                             keys[i].BackColor = Color.Orange;
                             break;
-                        case TaskResult.Faulted:
-                        case TaskResult.Indeterminate:
+                        case TaskResult.FAILED:
                             keys[i].BackColor = Color.Red;
                             break;
                     }

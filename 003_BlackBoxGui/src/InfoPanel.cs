@@ -114,7 +114,7 @@ namespace BlackBox.Gui
             string strBarcode = string.Empty;
             if (executionEnvironment.DisplaySerialNoAsBarcode)
             {
-                IBarcode barcode = new BlackBox.Core.SBRBarcode();                
+                BlackBox.Core.SBRBarcode barcode = new BlackBox.Core.SBRBarcode();                
                 barcode.ConvertToBarcode(device.SerialNumber, out strBarcode);
             }
             else if (executionEnvironment.DisplayScannedBarcode && (context["partSerialNumber"] != null))
@@ -125,7 +125,7 @@ namespace BlackBox.Gui
             if (!string.IsNullOrEmpty(strBarcode))
             {
                 string barcode = LanguageManager.Instance.GetText("BarcodeNumber");
-                strBarcode = string.Format("{0}: {1}", "Barcode".PadRight(paddingCount), strBarcode) + Environment.NewLine;
+                strBarcode = string.Format("{0}: {1}", barcode.PadRight(paddingCount), strBarcode) + Environment.NewLine;
             }
 
             return strBarcode;

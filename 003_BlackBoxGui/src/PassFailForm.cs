@@ -44,17 +44,17 @@ namespace BlackBox.Gui
         {
             switch (result)
             {
-                case TaskResult.PassMinorYield:
+                case TaskResult.PASSED_BIN2:
                     btnContinue.BackColor = Color.Orange;
                     btnContinue.Text = LanguageManager.Instance.GetText("ResultPassBin2");
                     lblMessage.Visible = false;
                     break;
 
-                case TaskResult.Pass:
+                case TaskResult.PASSED:
                     SetPassState(true);
                     break;
 
-                case TaskResult.Fail:
+                case TaskResult.FAILED:
                     SetPassState(false);
                     break;
 

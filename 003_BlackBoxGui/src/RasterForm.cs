@@ -354,7 +354,6 @@ namespace BlackBox.Gui
         /// </summary>
         private void InitializeComponent()
         {
-            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(RasterForm));
             this.rasterCheckbox = new System.Windows.Forms.CheckBox();
             this.SuspendLayout();
             // 
@@ -377,7 +376,6 @@ namespace BlackBox.Gui
             this.BackColor = System.Drawing.SystemColors.ActiveBorder;
             this.ClientSize = new System.Drawing.Size(292, 273);
             this.Controls.Add(this.rasterCheckbox);
-            this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Location = new System.Drawing.Point(50, 50);
             this.Name = "RasterForm";
             this.Text = "RasterForm";

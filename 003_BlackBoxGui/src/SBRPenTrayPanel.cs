@@ -460,39 +460,39 @@ namespace BlackBox.Gui
 
 			// Bits 0 to 8 map in order to pointer, black, red, green, blue, eraser, click,
 			// keyboard and orient. The pen ovals reuse their LED colours, and the rest use Gold.
-			if (status.getBit(0))
+			if (BitData.getBit(status, 0))
 				btnPointer.BackColor = Color.Gold;
 			else
 				btnPointer.BackColor = defaultColor;
-			if (status.getBit(1))
+			if (BitData.getBit(status, 1))
 				btnBlack.BackColor = Color.Gray;
 			else
 				btnBlack.BackColor = defaultColor;
-			if (status.getBit(2))
+			if (BitData.getBit(status, 2))
 				btnRed.BackColor = Color.Red;
 			else
 				btnRed.BackColor = defaultColor;
-			if (status.getBit(3))
+			if (BitData.getBit(status, 3))
 				btnGreen.BackColor = Color.LawnGreen;
 			else
 				btnGreen.BackColor = defaultColor;
-			if (status.getBit(4))
+			if (BitData.getBit(status, 4))
 				btnBlue.BackColor = Color.Blue;
 			else
 				btnBlue.BackColor = defaultColor;
-			if (status.getBit(5))
+			if (BitData.getBit(status, 5))
 				btnEraser.BackColor = highlight;
 			else
 				btnEraser.BackColor = defaultColor;
-			if (status.getBit(6))
+			if (BitData.getBit(status, 6))
 				btnClick.BackColor = highlight;
 			else
 				btnClick.BackColor = defaultColor;
-			if (status.getBit(7))
+			if (BitData.getBit(status, 7))
 				btnKeyBoard.BackColor = highlight;
 			else
 				btnKeyBoard.BackColor = defaultColor;
-			if (status.getBit(8))
+			if (BitData.getBit(status, 8))
 				btnOrient.BackColor = highlight;
 			else
 				btnOrient.BackColor = defaultColor;
@@ -510,13 +510,13 @@ namespace BlackBox.Gui
 		{
 			switch (messageType)
 			{
-				// TimeOut replaces the countdown text; other types append to the log, and any
+				// Time replaces the countdown text; other types append to the log, and any
 				// unlisted type is ignored.
-				case MessageStatus.TimeOut:
+				case MessageStatus.Time:
 					lblTimeOut.Text = message;
 					lblTimeOut.Update();
 					break;
-				case MessageStatus.LED:
+				case MessageStatus.I2CWrite:
 					// Each line is numbered Count + 1, so with three entries the next reads "4
 					// ...". Selecting it keeps the newest line in view, and Update repaints at
 					// once.
@@ -524,12 +524,12 @@ namespace BlackBox.Gui
 					msgBox.SetSelected(msgBox.Items.Count - 1, true);
 					msgBox.Update();
 					break;
-				case MessageStatus.Pass:
+				case MessageStatus.I2CRead:
 					msgBox.Items.Add((msgBox.Items.Count + 1).ToString() + " " + message);
 					msgBox.SetSelected(msgBox.Items.Count - 1, true);
 					msgBox.Update();
 					break;
-				case MessageStatus.Fail:
+				case MessageStatus.I2CError:
 					msgBox.Items.Add((msgBox.Items.Count + 1).ToString() + " " + message);
 					msgBox.SetSelected(msgBox.Items.Count - 1, true);
 					msgBox.Update();

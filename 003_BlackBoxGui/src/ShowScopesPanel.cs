@@ -1,7 +1,7 @@
 /*
  * Shows a ShowScopesTask's name in large text with a Continue button, and hides itself once that
  * task raises Completing. Assigning Task hooks the Completing handler, fills in and reveals the
- * controls, and shows the panel. The button calls the task's Contiune, and Close unhooks the
+ * controls, and shows the panel. The button calls the task's Continue, and Close unhooks the
  * handler and drops the task.
  */
 namespace BlackBox.Gui {
@@ -69,7 +69,7 @@ namespace BlackBox.Gui {
 
 		private void btnContinue_Click(object sender, EventArgs arg) {
 			ShowScopesTask showScopesTask = task as ShowScopesTask;
-			showScopesTask.Contiune();
+			showScopesTask.Continue();
 		}
 
 		public void Close() {

@@ -8,7 +8,6 @@ namespace BlackBox.Gui {
 	using System;
 	using System.Windows.Forms;
 	using System.Drawing;
-	using BlackBox.Core.Devices;
 	using BlackBox.Core.Tasks;
 
 	public class WaitForContinuePanel : AbstractPanel, Ui {

@@ -4,7 +4,6 @@ namespace BlackBox.Gui {
     using System.Windows.Forms;
     using BlackBox.Core;
     using BlackBox.Core.Tasks;
-    using BlackBox.Gui.Panels;
 
     using Durian.Interop.TouchScreen;
     using System.Linq;

@@ -6,7 +6,7 @@ using BlackBox.Core.Services;
 using System.IO;
 using System.Linq;
 
-namespace BlackBox.Core.Durian
+namespace BlackBox.Core.DurianConnection
 {
     public class DurianConnectionService : IConnectionService, IDisposable
     {

@@ -90,11 +90,11 @@ namespace BlackBox.Core.Services
             }
             Uri uri = PackUriHelper.CreatePartUri(new Uri(name, UriKind.Relative));
             // Any exception from GetPart, including the one for a missing part, becomes a null
-            // result.
+            // result, and so does a null part (Mono returns null for a missing part).
             try
             {
                 PackagePart part = this.package.GetPart(uri);
-                return new PackageServicePart(part);
+                return part == null ? null : new PackageServicePart(part);
             }
             catch
             {
@@ -183,7 +183,7 @@ namespace BlackBox.Core.Services
             {
                 get
                 {
-                    return this.part.Uri.AbsolutePath;
+                    return this.part.Uri.OriginalString;
                 }
             }
             public string Type

@@ -1,4 +1,3 @@
-using BlackBox.Core.Application;
 using System;
 using System.Collections.Generic;
 
@@ -17,6 +16,8 @@ namespace BlackBox.Core.SigmaSure
         {
             get { return report; }
         }
+
+        public string FQNPath { get; set; }
 
         public SigmaSureReport(string reportName, string category, string sStation, string sGUID, string machineName, string operatorName,
             string applicationName, string version, string exePath)
@@ -286,6 +287,38 @@ namespace BlackBox.Core.SigmaSure
 			testResult.Items.Add(val);
 		}
         
+        public void AddSubTestResultString(string name, string value, string lsl, string usl, bool pass)
+        {
+            ValueString val = new ValueString();
+            val.name = name;
+            val.lsl = lsl;
+            val.usl = usl;
+            val.grade = pass ? "PASS" : "FAIL";
+            val.Value = value;
+            testResult.Items.Add(val);
+        }
+
+        public void AddSubTestResultDouble(string name, string value, string lsl, string usl, bool pass)
+        {
+            AddSubTestResultString(name, value, lsl, usl, pass);
+        }
+
+        public void AddSubTestResultInteger(string name, string value, string lsl, string usl, bool pass)
+        {
+            ValueInteger val = new ValueInteger();
+            val.name = name;
+            val.lsl = lsl;
+            val.usl = usl;
+            val.grade = pass ? "PASS" : "FAIL";
+            val.Value = value;
+            testResult.Items.Add(val);
+        }
+
+        public void AddSubTestResultBoolean(string name, bool pass)
+        {
+            AddResultBoolean(name, pass);
+        }
+
         public void AddAttachement(ValueAttachment attachment)
         {
 			rootRunProperties.Items.Add(attachment);

@@ -8,8 +8,6 @@
  */
 using System;
 using Durian.Interop.TouchScreen;
-using BlackBox.Core.ViewModel;
-using BarcodeRepresentation = BlackBox.Core.Hardware.BarcodeRepresentation;
 using BlackBox.Core.Services;
 using System.Text.RegularExpressions;
 

@@ -74,7 +74,7 @@ namespace BlackBox.Core.Tasks
                             }
                         }
 
-                        this.RaiseCompletedEvent(BlackBox.Core.TaskResult.FAILED,
+                        this.RaiseCompletedEvent(TaskResult.FAILED,
                             string.Format("CheckDefaultSettingsTask failed because {0}: {1} != {2}",
                                             defsetting.Name, setting.Value, defsetting.Value));
                         return;
@@ -83,13 +83,13 @@ namespace BlackBox.Core.Tasks
                 }
             }
 
-            this.RaiseCompletedEvent(BlackBox.Core.TaskResult.PASSED);
+            this.RaiseCompletedEvent(TaskResult.PASSED);
 
         }
 
         public override void Abort()
         {
-            this.RaiseCompletedEvent(BlackBox.Core.TaskResult.ABORTED);
+            this.RaiseCompletedEvent(TaskResult.ABORTED);
         }
     }
 }

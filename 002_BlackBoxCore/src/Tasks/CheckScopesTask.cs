@@ -8,6 +8,7 @@ using BlackBox.Core.AppSettings;
 using System.IO;
 using BlackBox.Core.Services;
 using Durian.Interop;
+using TouchScreen = Durian.Interop.TouchScreen;
 
 namespace BlackBox.Core.Tasks
 {

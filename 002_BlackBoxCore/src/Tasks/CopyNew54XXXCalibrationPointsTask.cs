@@ -4,12 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BlackBox.Core.Settings;
-using BlackBox.Core.Session;
-using BlackBox.Core.Logging;
 using System.Xml.Linq;
 using System.Windows.Forms;
 using System.Drawing.Imaging;
-using BlackBox.Core.Processes;
 using Durian.Interop.TouchScreen;
 using System.Timers;
 

@@ -196,8 +196,8 @@ namespace BlackBox.Core.Tasks
 
         protected override void Execute()
         {
-            pattern = new CyclopsPattern(settings.nPixelPitch);
             UpdateSettings();
+            pattern = new CyclopsPattern(settings.nPixelPitch);
 
             TouchScreenInterop.NW_GetTouchPositionFilters(Device.Id, ref originalPosFilter);
             originalYPacketMode = TouchScreenInterop.NW_IsReportModeOn(Device.Id, ReportMode.NW_REPORT_Y_PACKETS);

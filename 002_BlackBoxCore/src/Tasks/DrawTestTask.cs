@@ -19,7 +19,6 @@ using Durian.Interop.TouchScreen;
 using Durian.Interop.DrawTest;
 using System.Drawing;
 using System.Drawing.Imaging;
-using BlackBox.Core.AppSettings.Xml;
 
 namespace BlackBox.Core.Tasks
 {

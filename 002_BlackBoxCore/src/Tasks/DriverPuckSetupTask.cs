@@ -1,10 +1,8 @@
 using BlackBox;
 using BlackBox.Core;
 using BlackBox.Core.AppSettings;
-using BlackBox.Core.Registry;
 using BlackBox.Core.Services;
 using BlackBox.Core.Settings;
-using BlackBox.Core.Utils;
 using Durian.Interop.Driver;
 using Durian.Interop.Driver.PuckSetup;
 using Durian.Interop.TouchScreen;

@@ -36,7 +36,7 @@ namespace BlackBox.Core.Tasks
             }
             else
             {
-                this.RaiseCompletedEvent(BlackBox.Core.TaskResult.FAILED);
+                this.RaiseCompletedEvent(TaskResult.FAILED);
                 return;
             }
 
@@ -50,7 +50,7 @@ namespace BlackBox.Core.Tasks
             }
             else
             {
-                this.RaiseCompletedEvent(BlackBox.Core.TaskResult.PASSED);
+                this.RaiseCompletedEvent(TaskResult.PASSED);
             }
         }
 
@@ -65,11 +65,11 @@ namespace BlackBox.Core.Tasks
                 // carries the reported error code.
                 if (p_eError == 0 && p_pData[0] == 0)
                 {
-                    this.RaiseCompletedEvent(BlackBox.Core.TaskResult.PASSED);
+                    this.RaiseCompletedEvent(TaskResult.PASSED);
                 }
                 else
                 {
-                    this.RaiseCompletedEvent(BlackBox.Core.TaskResult.FAILED, string.Format("Error {0}", p_eError));
+                    this.RaiseCompletedEvent(TaskResult.FAILED, string.Format("Error {0}", p_eError));
                 }
             }
         }
@@ -78,7 +78,7 @@ namespace BlackBox.Core.Tasks
         {
             TouchScreenInterop.NW_RemoveParameterDataCallback(Device.Id, this.OnParameterDataCallback);
             this.OnParameterDataCallback -= OnParameterData;
-            this.RaiseCompletedEvent(BlackBox.Core.TaskResult.ABORTED);
+            this.RaiseCompletedEvent(TaskResult.ABORTED);
         }
     }
 }

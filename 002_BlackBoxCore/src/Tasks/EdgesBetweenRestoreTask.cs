@@ -37,20 +37,20 @@ namespace BlackBox.Core.Tasks
             bOriginalUseEdgesBetweenOn = this.Context["originalUseEdgesBetween"] as bool?;
             if (!bOriginalUseEdgesBetweenOn.HasValue)
             {
-                this.RaiseCompletedEvent(BlackBox.Core.TaskResult.FAILED, "No originalUseEdgesBetween in context to restore");
+                this.RaiseCompletedEvent(TaskResult.FAILED, "No originalUseEdgesBetween in context to restore");
                 return;
             }
 
             bool bUseEdgesBetween = false;
             if (!TouchScreenInterop.NW_GetUseEdgesBetween(Device.Id, ref bUseEdgesBetween))
             {
-                this.RaiseCompletedEvent(BlackBox.Core.TaskResult.FAILED);
+                this.RaiseCompletedEvent(TaskResult.FAILED);
                 return;
             }
 
             if (bUseEdgesBetween == bOriginalUseEdgesBetweenOn)
             {
-                this.RaiseCompletedEvent(BlackBox.Core.TaskResult.PASSED);
+                this.RaiseCompletedEvent(TaskResult.PASSED);
                 return;
             }
 
@@ -81,11 +81,11 @@ namespace BlackBox.Core.Tasks
                     }
                     if (bUseEdgesBetween == bOriginalUseEdgesBetweenOn)
                     {
-                        this.RaiseCompletedEvent(BlackBox.Core.TaskResult.PASSED);
+                        this.RaiseCompletedEvent(TaskResult.PASSED);
                         return;
                     }
                 }
-                this.RaiseCompletedEvent(BlackBox.Core.TaskResult.FAILED);
+                this.RaiseCompletedEvent(TaskResult.FAILED);
             }
         }
 
@@ -93,7 +93,7 @@ namespace BlackBox.Core.Tasks
         {
             TouchScreenInterop.NW_RemoveParameterDataCallback(Device.Id, this.OnParameterDataCallback);
             this.OnParameterDataCallback -= OnParameterData;
-            this.RaiseCompletedEvent(BlackBox.Core.TaskResult.ABORTED);
+            this.RaiseCompletedEvent(TaskResult.ABORTED);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Durian.Interop;
+using TouchScreen = Durian.Interop.TouchScreen;
 
 namespace BlackBox.Core.Tasks
 {

@@ -4,8 +4,6 @@
  * settings go first, then each camera's two edge values in turn, so a failure on a later camera
  * leaves earlier settings already applied. PASSED is raised only after every call succeeds.
  */
-using BlackBox.Core.Psi.Device;
-using BlackBox.Core.Util;
 
 using Durian.Interop.TouchScreen;
 

@@ -9,10 +9,9 @@
  * form behaviour.
  */
 using BlackBox.Core.AppSettings;
-using BlackBox.Core.Durian;
+using BlackBox.Core.DurianConnection;
 using BlackBox.Core.Services;
 using BlackBox.Core.SigmaSure;
-using ExceptionHandler;
 using System;
 using System.IO;
 using System.Security.Principal;

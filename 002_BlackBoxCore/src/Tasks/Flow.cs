@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
-using BlackBox.Core.Epicentral;
 using BlackBox.Core.Modules;
 using Durian.Interop.TouchScreen;
 using System.Windows.Forms;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using BlackBox.Core.AppSettings;
 using BlackBox.Core.Settings;
 using Durian.Interop.TouchScreen;
-using BlackBox.Core.Events;
 
 namespace BlackBox.Core.Tasks
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using BlackBox.Core.TaskUtilities;
 
 namespace BlackBox.Core.Tasks
 {
@@ -97,7 +96,7 @@ namespace BlackBox.Core.Tasks
 
             if (stationNames.Count == 0)
             {
-                IBarcode deviceDecoder = new BarcodeDecoder();
+                BarcodeDecoder deviceDecoder = new BarcodeDecoder();
                 deviceDecoder.OnLogging += (x) => { Logger.Log(x); };
 
                 if (deviceDecoder.ConvertNWSerialToSmartBarcode(Device.SerialNumber, out smartBarcode))

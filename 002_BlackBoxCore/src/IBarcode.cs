@@ -1,0 +1,10 @@
+namespace BlackBox.Core
+{
+    /// <summary>
+    /// Converts between device serial numbers and printed barcodes.
+    /// </summary>
+    public interface IBarcode
+    {
+        event EventOnLogging OnLogging;
+    }
+}

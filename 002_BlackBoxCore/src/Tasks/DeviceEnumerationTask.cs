@@ -1,0 +1,53 @@
+/*
+ * The first stage of a unit's cycle: passes as soon as a device is present. With none present it
+ * raises DeviceNotFound and waits (it does not fail) until the connection service adds one.
+ */
+namespace BlackBox.Core.Tasks
+{
+    #region public class DeviceEnumerationTask : AbstractTask
+    public class DeviceEnumerationTask : AbstractTask
+    {
+        private readonly IConnectionService connectionService;
+
+        public event DeviceChangeHandler DeviceNotFound;
+
+        public DeviceEnumerationTask(string name, IConnectionService connectionService)
+            : base(name, 1)
+        {
+            this.connectionService = connectionService;
+        }
+
+        protected override void Execute()
+        {
+            RaiseStartEvent(-1);
+            // Subscribed before listening, so that a device added meanwhile is not missed.
+            connectionService.DeviceAdded += OnDeviceAdded;
+            if (connectionService.Listen())
+            {
+                connectionService.DeviceAdded -= OnDeviceAdded;
+                RaiseCompletedEvent(TaskResult.PASSED, null);
+            }
+            else
+            {
+                DeviceChangeHandler handler = DeviceNotFound;
+                if (handler != null)
+                {
+                    handler(null);
+                }
+            }
+        }
+
+        public override void Abort()
+        {
+            connectionService.DeviceAdded -= OnDeviceAdded;
+            RaiseCompletedEvent(TaskResult.ABORTED, null);
+        }
+
+        private void OnDeviceAdded(IDevice device)
+        {
+            connectionService.DeviceAdded -= OnDeviceAdded;
+            RaiseCompletedEvent(TaskResult.PASSED, null);
+        }
+    }
+    #endregion
+}
