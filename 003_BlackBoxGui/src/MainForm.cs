@@ -122,18 +122,13 @@ namespace BlackBox.Gui
 				if (controlPanel != null)
 				{
 					this.InvokeIfRequired(() => controlPanel.TaskCollection = env.Task);
+					// The device is connected, and its settings readable, once the start tasks run.
+					env.StartTask.Starting += (s, e) => this.InvokeIfRequired(() => settingsPanel.Device = Device);
 				}
 			}
 			if (model != null)
 			{
-				this.InvokeIfRequired(() =>
-				{
-					infoPanel.ExecutionEnvironment = env;
-					if (settingsPanel != null)
-					{
-						settingsPanel.Device = device;
-					}
-				});
+				this.InvokeIfRequired(() => infoPanel.ExecutionEnvironment = env);
 			}
 		}
 
