@@ -79,7 +79,12 @@ namespace Durian.Simulation
         public static void PostEach<T>(CallbackList<T> list, Action<T> invoke) where T : class
         {
             T[] targets = list.Snapshot();
-            Post(() => { foreach (T cb in targets) invoke(cb); });
+            // One item each, so that a callback that throws does not keep the others from being called.
+            foreach (T cb in targets)
+            {
+                T target = cb;
+                Post(() => invoke(target));
+            }
         }
 
         private static void Run()

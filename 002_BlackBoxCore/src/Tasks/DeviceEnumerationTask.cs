@@ -20,9 +20,10 @@ namespace BlackBox.Core.Tasks
         protected override void Execute()
         {
             RaiseStartEvent(-1);
-            // Subscribed before listening, so that a device added meanwhile is not missed.
+            // Subscribed before listening, so that a device added meanwhile is not missed. Listen
+            // counts the devices before their added callbacks have filled AvailableDevices.
             connectionService.DeviceAdded += OnDeviceAdded;
-            if (connectionService.Listen())
+            if (connectionService.Listen() && connectionService.AvailableDevices.Count > 0)
             {
                 connectionService.DeviceAdded -= OnDeviceAdded;
                 RaiseCompletedEvent(TaskResult.PASSED, null);
