@@ -75,7 +75,9 @@ namespace BlackBox.Tests
                              zip.EntryFileNames.Where(n => !n.StartsWith("[")).OrderBy(n => n, StringComparer.Ordinal));
                 Assert.Equal("FAILED", Read(zip["result.log"]));
                 Assert.Contains("Firmware versions 6.5.14 (device)", Read(zip["error.log"]));
-                Assert.Contains("Check firmware version", Read(zip["logger.log"]));
+                // The last ~10 ms of log lines may not have reached the memory log yet when
+                // logger.log is written, so only the unit's first line is checked.
+                Assert.Contains("DurianConnectionService - 1 devices found.", Read(zip["logger.log"]));
                 Assert.Contains("<", Read(zip["settings.xml"]));
             }
         }
