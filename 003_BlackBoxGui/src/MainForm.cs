@@ -281,6 +281,9 @@ namespace BlackBox.Gui
 			Form tools = new Form { Text = "Tools", Size = new Size(480, 720), StartPosition = FormStartPosition.Manual };
 			tools.Controls.AddRange(new Control[] { tabs, raster, capture });
 			tools.Show(this);
+			// The terminal drops what is written while it has no handle, and a tab that was never
+			// shown has none.
+			_ = terminalPanel.Handle;
 		}
 	}
 }

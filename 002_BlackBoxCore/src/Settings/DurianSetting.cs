@@ -282,8 +282,8 @@ namespace BlackBox.Core.Settings
             }
             else
             {
-                // RAM setting have no ROM values.
-                romValue = null;
+                // RAM setting have no history.
+                history = new List<object>();
             }
         }
 
