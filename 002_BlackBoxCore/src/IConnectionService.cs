@@ -12,8 +12,6 @@ namespace BlackBox.Core
 
         void AddConnection(ConnectionInfo connection);
         bool Listen();
-        IDevice GetFirstDevice();
-        IDevice this[uint deviceId] { get; }
         List<IDevice> AvailableDevices { get; }
     }
 }

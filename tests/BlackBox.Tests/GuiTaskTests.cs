@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Xml.Linq;
 using BlackBox.Core;
-using BlackBox.Core.Services;
 using BlackBox.Core.Tasks;
 using Xunit;
 
@@ -16,21 +13,14 @@ namespace BlackBox.Tests
     public class GuiTaskTests
     {
         /// <summary>
-        /// Loads a model whose app section holds the settings and a flow with the one task, and
-        /// returns the task as the flow made it, with a context that holds the model and a logger.
+        /// Loads the task as TaskSettingsTests does, with a context that holds the model and a logger.
         /// </summary>
         private static T LoadTask<T>(string settings, string task, out ExecutionContext context) where T : ITask
         {
-            string app = TaskCommon.GetAppName().ToUpper();
-            Model model = Model.Load(XElement.Parse(
-                "<model name=\"GuiTasks\"><app><" + app + ">" +
-                "<settings>" + settings + "</settings>" +
-                "<flow><start/><main>" + task + "</main><complete/></flow>" +
-                "</" + app + "></app></model>"));
-            context = new ExecutionContext();
-            context["model"] = model;
-            context["logger"] = new LogService(new StringWriter());
-            return (T)Flow.Load(model.FlowXML).MainTasks.Single();
+            Model model;
+            T loaded = TaskSettingsTests.LoadTask<T>(settings, task, out model);
+            context = TaskSettingsTests.Context(model, new StringWriter());
+            return loaded;
         }
 
         /// <summary>

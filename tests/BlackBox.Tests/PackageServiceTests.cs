@@ -38,8 +38,9 @@ namespace BlackBox.Tests
         {
             using (var file = new FileStream(path, FileMode.Create, FileAccess.ReadWrite))
             {
-                IPackageService package = new PackageService(file);
-                // Under Mono a missing part used to loop forever here, so the calls run with a time limit.
+                var package = new PackageService(file);
+                // A missing part (null from GetPart under Mono) must count as free, or CreateAndIncrement
+                // never returns; the calls run with a time limit.
                 var creating = Task.Run(() => new[]
                 {
                     package.CreateAndIncrement("scope", "csv", "text/csv"),

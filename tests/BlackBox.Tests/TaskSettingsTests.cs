@@ -16,7 +16,7 @@ namespace BlackBox.Tests
         /// Loads a model whose app section (for the running app's name) holds the settings and a flow with the
         /// one task, and returns the task as the flow made it.
         /// </summary>
-        private static T LoadTask<T>(string settings, string task, out Model model) where T : ITask
+        internal static T LoadTask<T>(string settings, string task, out Model model) where T : ITask
         {
             string app = TaskCommon.GetAppName().ToUpper();
             model = Model.Load(XElement.Parse(
@@ -27,7 +27,7 @@ namespace BlackBox.Tests
             return (T)Flow.Load(model.FlowXML).MainTasks.Single();
         }
 
-        private static ExecutionContext Context(Model model, StringWriter log)
+        internal static ExecutionContext Context(Model model, StringWriter log)
         {
             ExecutionContext context = new ExecutionContext();
             context["model"] = model;

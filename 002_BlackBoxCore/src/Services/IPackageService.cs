@@ -6,14 +6,10 @@ namespace BlackBox.Core.Services
     public interface IPackageService
     {
         IPackagePart Create(string name, string type);
-        IPackagePart Create(string name, string type, bool replace);
         /// <summary>
         /// Creates name.extension, or name_01.extension, name_02.extension ... if it already exists.
         /// </summary>
         IPackagePart CreateAndIncrement(string name, string extension, string type);
-        IPackagePart Get(string name);
-        void Delete(string name);
         void Close();
-        bool IsClosed { get; }
     }
 }

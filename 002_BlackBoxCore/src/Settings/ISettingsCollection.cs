@@ -5,20 +5,6 @@ namespace BlackBox.Core.Settings
     /// </summary>
     public interface ISettingsCollection
     {
-        event SettingHandler SettingsLoaded;
-
         ISetting this[string name] { get; }
-
-        void RefreshAll();
-        void CommitAll();
-        void ForceAllSettings();
-        void UndoAll();
-        void UndoROMOnlySettings();
-        void CommitAllDefaults();
-        void RestoreAllDefaults();
-        void CheckFlashChecksum();
-        void Restart();
-        void LoadFile(string file);
-        void SaveFile(string file);
     }
 }
