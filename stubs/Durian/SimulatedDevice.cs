@@ -117,7 +117,7 @@ namespace Durian.Simulation
     /// <summary>
     /// The simulated device: identity, connection state, per-device callbacks, settings and parameters.
     /// </summary>
-    internal class SimulatedDevice
+    internal partial class SimulatedDevice
     {
         public const string EnvironmentVariable = "BLACKBOX_SIM_DEVICE";
         public const string DefaultFileName = "SimulatedDevice.ini";
