@@ -114,8 +114,8 @@ namespace BlackBox.Gui
             string strBarcode = string.Empty;
             if (executionEnvironment.DisplaySerialNoAsBarcode)
             {
-                BlackBox.Core.SBRBarcode barcode = new BlackBox.Core.SBRBarcode();                
-                barcode.ConvertToBarcode(device.SerialNumber, out strBarcode);
+                BlackBox.Core.BarcodeDecoder barcode = new BlackBox.Core.BarcodeDecoder();                
+                barcode.ConvertNWSerialToSmartBarcode(device.SerialNumber, out strBarcode);
             }
             else if (executionEnvironment.DisplayScannedBarcode && (context["partSerialNumber"] != null))
             {                

@@ -33,7 +33,7 @@ namespace BlackBox.Core.Tasks
             }
 
             byte ambientSubtraction = 0; 
-            TouchScreenInterop.NW_GetSetting8(Device.Id, false, ParentNode.SettingAcqItg, ChildNode.AmbientCorrectionMode, out ambientSubtraction);
+            TouchScreenInterop.NW_GetSetting8(Device.Id, true, ParentNode.SettingAcqItg, ChildNode.AmbientCorrectionMode, out ambientSubtraction);
             // An unchanged value needs no write and no wait for its event; for example, saved 3
             // and current 3 passes here directly.
             if (ambientSubtraction == nOriginalAmbientSubtraction)
@@ -45,7 +45,7 @@ namespace BlackBox.Core.Tasks
             // The handler is attached before the write, so a reply raised during the write is
             // still handled.
             Device.SettingsReceived += OnSettingsReceived;
-            if (!TouchScreenInterop.NW_SetSetting8(Device.Id, false, ParentNode.SettingAcqItg, ChildNode.AmbientCorrectionMode, nOriginalAmbientSubtraction.Value))
+            if (!TouchScreenInterop.NW_SetSetting8(Device.Id, true, ParentNode.SettingAcqItg, ChildNode.AmbientCorrectionMode, nOriginalAmbientSubtraction.Value))
             {
                 Device.SettingsReceived -= OnSettingsReceived;
                 RaiseCompletedEvent(TaskResult.FAILED, "Unable to restore ambient subtraction");

@@ -26,6 +26,8 @@ namespace BlackBox.Core.Tasks
             this.responseList.Clear();
 
             String sFirmware = this.Device.GetFirmwareVersion();
+            // GetFirmwareVersion gives major.minor.patch.build: the build number plays no part.
+            sFirmware = sFirmware.Substring(0, sFirmware.LastIndexOf('.'));
             int point = sFirmware.LastIndexOf('.');
             string sFirmwarePart1 = sFirmware.Substring(0, point);
             uint nPatchNum = UInt32.Parse(sFirmware.Substring(point + 1));
