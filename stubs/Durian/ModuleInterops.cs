@@ -1,4 +1,4 @@
-// Stands in for the controller board's native driver library (Durian.Interop.Driver, DrawTest, PuckSetup and the on-board algorithm modules): a managed simulation, see Durian/SimulatedDevice.cs.
+// Stands in for the controller board's native driver library (Durian.Interop.Driver, DrawTest, PuckSetup and the on-board algorithm modules): a managed simulation, see Durian/SimulatedDevice.cs (raster images: Durian/SimulatedScopes.cs).
 // The algorithm modules are not simulated yet: their functions return true and do nothing else.
 using System;
 using System.Text;
@@ -20,8 +20,8 @@ namespace Durian.Interop.Driver
         public static bool NWDriver_SetFwReloadOnConnect(bool on) { return true; }
         public static bool NWDriver_SetInputDevicesEnabled(bool on) { return true; }
         public static bool NWDriver_SetRasterSave(uint deviceId, string path) { return true; }
-        public static bool NWDriver_SetRasterCount(int count) { return true; }
-        public static bool NWDriver_SetRasterImageCallback(RasterImageCallback cb, IntPtr param) { return true; }
+        public static bool NWDriver_SetRasterCount(int count) { Simulation.SimulatedDevice.RasterCount = count; if (count != 0) Simulation.SimulatedDevice.Instance.StartFrames(); return true; }
+        public static bool NWDriver_SetRasterImageCallback(RasterImageCallback cb, IntPtr param) { Simulation.SimulatedDevice.RasterParam = param; Simulation.SimulatedDevice.RasterCallback = cb; return true; }
         public static bool NWDriver_SetPuckSetupNotifyCB(DPS.PuckSetupNotifyCallback cb) { return true; }
         public static bool NWDriver_SetPuckSetupLogCallback(DPS.PuckSetupLogCallback cb) { return true; }
         public static bool NWDriver_SetPuckSetupExportCallback(DPS.PuckSetupExportCallback cb) { return true; }

@@ -3,6 +3,11 @@
 // One command a line, words separated by blanks, numbers in the invariant culture (decimal or 0x hex);
 // blank lines and text after '#' are skipped.
 //   module <Name> <code>          the on-board module <Name> (Linearise, Hedgehog, ...) completes with <code> (default 0)
+//   scope <level> [camera] [type] every pixel of the scope frames of that camera and scope type (name such as SCOPE_NORMAL,
+//                                 or number; every camera / type when left out) is <level> (default 20); "off" instead of
+//                                 a level: that scope sends no frames. The last matching line counts.
+//   raster <level> [camera]       the driver's raster images of that camera (all when left out) are at <level> (default
+//                                 600), their first and last rows at a tenth of it
 using System;
 using System.Collections.Generic;
 using System.Globalization;

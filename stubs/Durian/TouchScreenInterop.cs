@@ -1,6 +1,6 @@
 // Stands in for the controller board's native driver library (Durian.Interop.TouchScreen.TouchScreenInterop):
 // every function answers from the simulated device of SimulatedDevice.cs. Discovery, connection, restart,
-// settings and parameter requests are simulated; scopes, touch streams and calibration are not simulated yet
+// settings, parameter requests and scopes (SimulatedScopes.cs) are simulated; touch streams and calibration are not simulated yet
 // (those functions return true and do nothing else; the geometry getters are consistent with the settings file).
 using System;
 using System.IO;
@@ -63,7 +63,7 @@ namespace Durian.Interop.TouchScreen
         public static bool NW_SetOffscreenMode(uint deviceId, uint mode) { return true; }
         public static bool NW_SetTouchPositionFilters(uint deviceId, bool on) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.SetFlag("TouchPositionFilters", on); return true; }
         public static bool NW_GetTouchPositionFilters(uint deviceId, ref bool on) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; on = d.GetFlag("TouchPositionFilters"); return true; }
-        public static bool NW_UpdateCameras(uint deviceId) { return true; }
+        public static bool NW_UpdateCameras(uint deviceId) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; uint id = d.Id; Dispatcher.PostEach(d.CameraUpdate, cb => cb(id, 0)); return true; }
         public static bool NW_AddCameraUpdateCallback(uint deviceId, CameraUpdateCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.CameraUpdate.Add(cb); return true; }
         public static bool NW_RemoveCameraUpdateCallback(uint deviceId, CameraUpdateCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.CameraUpdate.Remove(cb); return true; }
 
@@ -83,26 +83,26 @@ namespace Durian.Interop.TouchScreen
         public static bool NW_SetI2CPort(uint deviceId, byte address, byte data) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.WriteI2C(address, data); return true; }
 
         // ---- scopes ----
-        public static bool NW_AddScopeDataCallback(uint deviceId, ScopeDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.ScopeData.Add(cb); return true; }
+        public static bool NW_AddScopeDataCallback(uint deviceId, ScopeDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.ScopeData.Add(cb); d.StartFrames(); return true; }
         public static bool NW_RemoveScopeDataCallback(uint deviceId, ScopeDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.ScopeData.Remove(cb); return true; }
         public static bool NW_AddScopeChangeCallback(uint deviceId, ScopeChangeCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.ScopeChange.Add(cb); return true; }
         public static bool NW_RemoveScopeChangeCallback(uint deviceId, ScopeChangeCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.ScopeChange.Remove(cb); return true; }
-        public static bool NW_GetCamera(uint deviceId, uint camera, uint led, ScopeType scopeType) { return true; }
-        public static bool NW_SetCamera(uint deviceId, uint camera, uint led, ScopeType scopeType, bool on) { return true; }
-        public static bool NW_SetAllCameras(uint deviceId, ScopeType scopeType, bool on) { return true; }
-        public static bool NW_CaptureScope(uint deviceId, uint camera, uint led, ScopeType scopeType) { return true; }
-        public static bool NW_GetScopeData(uint deviceId, uint camera, uint led, ScopeType scopeType, ref uint sizeBytes, uint[] data) { return true; }
-        public static bool NW_GetScopeDataFiltered(uint deviceId, uint camera, uint led, ref uint sizeBytes, double[] data) { return true; }
-        public static bool NW_GetScopeDataNormalised(uint deviceId, uint camera, uint led, ref uint sizeBytes, int[] data) { return true; }
-        public static bool NW_GetScopeDataReference(uint deviceId, uint camera, uint led, ref uint sizeBytes, uint[] data) { return true; }
-        public static bool NW_ScopeCalcStats(uint deviceId, uint camera, uint led, ScopeType scopeType, uint startAperture, uint stopAperture, bool b, ref ScopeStats stats) { return true; }
+        public static bool NW_GetCamera(uint deviceId, uint camera, uint led, ScopeType scopeType) { SimulatedDevice d = SimulatedDevice.Get(deviceId); return d != null && d.IsScopeOn(camera, scopeType); }
+        public static bool NW_SetCamera(uint deviceId, uint camera, uint led, ScopeType scopeType, bool on) { SimulatedDevice d = SimulatedDevice.Get(deviceId); return d != null && d.SetScope(camera, led, scopeType, on); }
+        public static bool NW_SetAllCameras(uint deviceId, ScopeType scopeType, bool on) { SimulatedDevice d = SimulatedDevice.Get(deviceId); return d != null && d.SetAllScopes(scopeType, on); }
+        public static bool NW_CaptureScope(uint deviceId, uint camera, uint led, ScopeType scopeType) { SimulatedDevice d = SimulatedDevice.Get(deviceId); return d != null && d.AskScope(camera, scopeType); }
+        public static bool NW_GetScopeData(uint deviceId, uint camera, uint led, ScopeType scopeType, ref uint sizeBytes, uint[] data) { SimulatedDevice d = SimulatedDevice.Get(deviceId); uint[] frame = d == null ? null : d.Scope(camera, led, scopeType); return Fill(frame, ref sizeBytes, data, sizeof(uint), v => v); }
+        public static bool NW_GetScopeDataFiltered(uint deviceId, uint camera, uint led, ref uint sizeBytes, double[] data) { SimulatedDevice d = SimulatedDevice.Get(deviceId); uint[] frame = d == null ? null : d.Scope(camera, led, ScopeType.SCOPE_NORMAL); return Fill(frame, ref sizeBytes, data, sizeof(double), v => (double)v); }
+        public static bool NW_GetScopeDataNormalised(uint deviceId, uint camera, uint led, ref uint sizeBytes, int[] data) { SimulatedDevice d = SimulatedDevice.Get(deviceId); uint[] frame = d == null ? null : d.Scope(camera, led, ScopeType.SCOPE_NORMAL); uint[] reference = d == null ? null : d.ReferenceScope(camera, led); int i = 0; return Fill(frame, ref sizeBytes, data, sizeof(int), v => (int)v - (int)reference[i++]); }
+        public static bool NW_GetScopeDataReference(uint deviceId, uint camera, uint led, ref uint sizeBytes, uint[] data) { SimulatedDevice d = SimulatedDevice.Get(deviceId); return Fill(d == null ? null : d.ReferenceScope(camera, led), ref sizeBytes, data, sizeof(uint), v => v); }
+        public static bool NW_ScopeCalcStats(uint deviceId, uint camera, uint led, ScopeType scopeType, uint startAperture, uint stopAperture, bool b, ref ScopeStats stats) { SimulatedDevice d = SimulatedDevice.Get(deviceId); uint[] frame = d == null ? null : d.Scope(camera, led, scopeType); if (frame == null || startAperture > stopAperture || stopAperture >= frame.Length) return false; ulong sum = 0; for (uint i = startAperture; i <= stopAperture; i++) sum += frame[i]; stats.Average = (uint)(sum / (stopAperture - startAperture + 1)); return true; }
         public static bool NW_ResetFilteredScope(uint deviceId) { return true; }
-        public static bool NW_SaveReferenceScopes(uint deviceId) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.SetFlag("ReferenceScopesSaved", true); return true; }
+        public static bool NW_SaveReferenceScopes(uint deviceId) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.SaveReferenceScopes(); d.SetFlag("ReferenceScopesSaved", true); return true; }
         public static bool NW_AreReferenceScopesSaved(uint deviceId) { SimulatedDevice d = SimulatedDevice.Get(deviceId); return d != null && d.GetFlag("ReferenceScopesSaved"); }
         public static bool NW_SwitchFastScopes(uint deviceId, bool on) { return true; }
-        public static bool NW_StartScopeCapture(uint deviceId, string file, bool a, bool b) { return true; }
-        public static bool NW_StartScopeCaptureCount(uint deviceId, string file, int count, bool a, bool b) { return true; }
-        public static bool NW_StopScopeCapture(uint deviceId) { return true; }
+        public static bool NW_StartScopeCapture(uint deviceId, string file, bool a, bool b) { SimulatedDevice d = SimulatedDevice.Get(deviceId); return d != null && d.StartCapture(file, 0); }
+        public static bool NW_StartScopeCaptureCount(uint deviceId, string file, int count, bool a, bool b) { SimulatedDevice d = SimulatedDevice.Get(deviceId); return d != null && count > 0 && d.StartCapture(file, count); }
+        public static bool NW_StopScopeCapture(uint deviceId) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.StopCapture(); return true; }
 
         // ---- touch packet streams ----
         public static bool NW_AddYPacketDataCallback(uint deviceId, YPacketDataCallback cb) { return true; }
@@ -267,6 +267,19 @@ namespace Durian.Interop.TouchScreen
             if (ok)
                 d.PostSettingsData(driver, 0, 0);
             return ok;
+        }
+
+        /// <summary>
+        /// Copies a scope into the caller's array (as many values as fit) and gives its size in bytes; false without one.
+        /// </summary>
+        private static bool Fill<T>(uint[] frame, ref uint sizeBytes, T[] data, int valueSize, Func<uint, T> convert)
+        {
+            if (frame == null)
+                return false;
+            for (int i = 0; i < frame.Length && i < data.Length; i++)
+                data[i] = convert(frame[i]);
+            sizeBytes = (uint)(frame.Length * valueSize);
+            return data.Length >= frame.Length;
         }
 
         private static void Name(StringBuilder sb, uint capacity, string name)
