@@ -91,10 +91,10 @@ namespace Durian.Interop.TouchScreen
         public static bool NW_SetCamera(uint deviceId, uint camera, uint led, ScopeType scopeType, bool on) { SimulatedDevice d = SimulatedDevice.Get(deviceId); return d != null && d.SetScope(camera, led, scopeType, on); }
         public static bool NW_SetAllCameras(uint deviceId, ScopeType scopeType, bool on) { SimulatedDevice d = SimulatedDevice.Get(deviceId); return d != null && d.SetAllScopes(scopeType, on); }
         public static bool NW_CaptureScope(uint deviceId, uint camera, uint led, ScopeType scopeType) { SimulatedDevice d = SimulatedDevice.Get(deviceId); return d != null && d.AskScope(camera, scopeType); }
-        public static bool NW_GetScopeData(uint deviceId, uint camera, uint led, ScopeType scopeType, ref uint sizeBytes, uint[] data) { SimulatedDevice d = SimulatedDevice.Get(deviceId); uint[] frame = d == null ? null : d.Scope(camera, led, scopeType); return Fill(frame, ref sizeBytes, data, sizeof(uint), v => v); }
-        public static bool NW_GetScopeDataFiltered(uint deviceId, uint camera, uint led, ref uint sizeBytes, double[] data) { SimulatedDevice d = SimulatedDevice.Get(deviceId); uint[] frame = d == null ? null : d.Scope(camera, led, ScopeType.SCOPE_NORMAL); return Fill(frame, ref sizeBytes, data, sizeof(double), v => (double)v); }
-        public static bool NW_GetScopeDataNormalised(uint deviceId, uint camera, uint led, ref uint sizeBytes, int[] data) { SimulatedDevice d = SimulatedDevice.Get(deviceId); uint[] frame = d == null ? null : d.Scope(camera, led, ScopeType.SCOPE_NORMAL); uint[] reference = d == null ? null : d.ReferenceScope(camera, led); int i = 0; return Fill(frame, ref sizeBytes, data, sizeof(int), v => (int)v - (int)reference[i++]); }
-        public static bool NW_GetScopeDataReference(uint deviceId, uint camera, uint led, ref uint sizeBytes, uint[] data) { SimulatedDevice d = SimulatedDevice.Get(deviceId); return Fill(d == null ? null : d.ReferenceScope(camera, led), ref sizeBytes, data, sizeof(uint), v => v); }
+        public static bool NW_GetScopeData(uint deviceId, uint camera, uint led, ScopeType scopeType, ref uint sizeBytes, uint[] data) { SimulatedDevice d = SimulatedDevice.Get(deviceId); uint[] frame = d == null ? null : d.Scope(camera, led, scopeType); return Fill(frame, ref sizeBytes, data, sizeof(uint), i => frame[i]); }
+        public static bool NW_GetScopeDataFiltered(uint deviceId, uint camera, uint led, ref uint sizeBytes, double[] data) { SimulatedDevice d = SimulatedDevice.Get(deviceId); uint[] frame = d == null ? null : d.Scope(camera, led, ScopeType.SCOPE_NORMAL); return Fill(frame, ref sizeBytes, data, sizeof(double), i => (double)frame[i]); }
+        public static bool NW_GetScopeDataNormalised(uint deviceId, uint camera, uint led, ref uint sizeBytes, int[] data) { SimulatedDevice d = SimulatedDevice.Get(deviceId); uint[] frame = d == null ? null : d.Scope(camera, led, ScopeType.SCOPE_NORMAL); uint[] reference = d == null ? null : d.ReferenceScope(camera, led); return Fill(frame, ref sizeBytes, data, sizeof(int), i => (int)frame[i] - (int)reference[i]); }
+        public static bool NW_GetScopeDataReference(uint deviceId, uint camera, uint led, ref uint sizeBytes, uint[] data) { SimulatedDevice d = SimulatedDevice.Get(deviceId); uint[] frame = d == null ? null : d.ReferenceScope(camera, led); return Fill(frame, ref sizeBytes, data, sizeof(uint), i => frame[i]); }
         public static bool NW_ScopeCalcStats(uint deviceId, uint camera, uint led, ScopeType scopeType, uint startAperture, uint stopAperture, bool b, ref ScopeStats stats) { SimulatedDevice d = SimulatedDevice.Get(deviceId); uint[] frame = d == null ? null : d.Scope(camera, led, scopeType); if (frame == null || startAperture > stopAperture || stopAperture >= frame.Length) return false; ulong sum = 0; for (uint i = startAperture; i <= stopAperture; i++) sum += frame[i]; stats.Average = (uint)(sum / (stopAperture - startAperture + 1)); return true; }
         public static bool NW_ResetFilteredScope(uint deviceId) { return true; }
         public static bool NW_SaveReferenceScopes(uint deviceId) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.SaveReferenceScopes(); d.SetFlag("ReferenceScopesSaved", true); return true; }
@@ -272,12 +272,12 @@ namespace Durian.Interop.TouchScreen
         /// <summary>
         /// Copies a scope into the caller's array (as many values as fit) and gives its size in bytes; false without one.
         /// </summary>
-        private static bool Fill<T>(uint[] frame, ref uint sizeBytes, T[] data, int valueSize, Func<uint, T> convert)
+        private static bool Fill<T>(uint[] frame, ref uint sizeBytes, T[] data, int valueSize, Func<int, T> value)
         {
             if (frame == null)
                 return false;
             for (int i = 0; i < frame.Length && i < data.Length; i++)
-                data[i] = convert(frame[i]);
+                data[i] = value(i);
             sizeBytes = (uint)(frame.Length * valueSize);
             return data.Length >= frame.Length;
         }
