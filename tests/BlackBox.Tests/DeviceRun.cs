@@ -14,6 +14,8 @@ namespace BlackBox.Tests
     /// Runs one unit against the simulated device as the program does: ExecutionEnvironment finds and selects
     /// the device with the shipped SIM4000 model, whose section for this test host's app holds the given task
     /// settings, and runs a flow whose main stage holds the given tasks. The stand-in reads the given input.
+    /// Default-setting elements given (defaultsettings, factorydefaultsettings, customerdefaultsettings)
+    /// replace the model's own.
     /// </summary>
     internal sealed class DeviceRun : IDisposable
     {
@@ -23,7 +25,7 @@ namespace BlackBox.Tests
         public readonly ExecutionEnvironment Environment;
         public TaskEventArgs Result;
 
-        public DeviceRun(string main, string settings = "", string input = null)
+        public DeviceRun(string main, string settings = "", string input = null, string defaults = "")
         {
             TaskCommon.FileOutputPath = output;
             if (input != null)
@@ -38,6 +40,11 @@ namespace BlackBox.Tests
             using (Stream stream = typeof(Model).Assembly.GetManifestResourceStream("BlackBox.Core.models.SIM4000.xml"))
             {
                 model = XElement.Load(stream);
+            }
+            foreach (XElement element in XElement.Parse("<model>" + defaults + "</model>").Elements())
+            {
+                model.Elements(element.Name).Remove();
+                model.Add(element);
             }
             model.Element("app").Add(XElement.Parse("<" + TaskCommon.GetAppName().ToUpper() + "><settings>" + settings + "</settings></" + TaskCommon.GetAppName().ToUpper() + ">"));
             Model.Models["SIM4000"] = Model.Load(model);
