@@ -61,10 +61,12 @@ namespace BlackBox.Tests
         public void C1_TheUnitsIdentityIsChecked()
         {
             // Each load breaks one more USB value, from the last one checked to the first, so every check
-            // reports the next message.
+            // reports the next message; the first load also gives the unit serial 0 and firmware 6.5.13.
             string defaults =
                 "<customerdefaultsettings>" +
                 Setting("INTERFACE", 23, "SETTING_USB_RNDIS_DRIVER_MODE", 479, "UINT8", "1", variable: true) +
+                Setting("FIRMWARE_INFO", 11, "SERIAL_NUMBER", 469, "UINT32", "0", variable: true) +
+                Setting("FIRMWARE_INFO", 11, "FIRMWARE_INFO_PATCHVERSION", 393, "UINT32", "13", variable: true) +
                 Setting("INTERFACE", 23, "SETTING_USB_REV", 478, "UINT16", "512") +
                 "</customerdefaultsettings>" +
                 "<factorydefaultsettings>" + Setting("INTERFACE", 23, "SETTING_USB_PRODUCT_ID", 477, "UINT16", "2") + "</factorydefaultsettings>" +
@@ -75,6 +77,8 @@ namespace BlackBox.Tests
                 "<task type='CheckFirmwareVersionMatchTask' name='Firmware' />" +
                 string.Format(check, "USB") +
                 Load("Break mode") + string.Format(check, "USB mode") +
+                "<task type='CheckSerialModelNumberTask' name='Serial 0' ignoreFail='true' />" +
+                "<task type='CheckFirmwareVersionMatchTask' name='Firmware 6.5.13' ignoreFail='true' />" +
                 Load("Break rev") + string.Format(check, "USB rev") +
                 Load("Break pid") + string.Format(check, "USB pid") +
                 Load("Break vid") + string.Format(check, "USB vid") +
@@ -88,6 +92,8 @@ namespace BlackBox.Tests
                 Assert.Equal(new[]
                 {
                     "Driver mode doesn't match initial settings.",
+                    "SerialNumber is invalid.",
+                    "Firmware versions 6.5.13 (device) and 6.5.14 (expected) do not match",
                     "USB Rev doesn't match initial settings.",
                     "USB PID doesn't match initial settings.",
                     "USB VID doesn't match initial settings.",
