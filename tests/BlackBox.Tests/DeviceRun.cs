@@ -14,8 +14,8 @@ namespace BlackBox.Tests
     /// Runs one unit against the simulated device as the program does: ExecutionEnvironment finds and selects
     /// the device with the shipped SIM4000 model, whose section for this test host's app holds the given task
     /// settings, and runs a flow whose main stage holds the given tasks. The stand-in reads the given input.
-    /// Default-setting elements given (defaultsettings, factorydefaultsettings, customerdefaultsettings)
-    /// replace the model's own.
+    /// Model elements given (e.g. defaultsettings, customerdefaultsettings) replace the model's own; the
+    /// attributes of a model element given (e.g. sigmasure) are set on the model.
     /// </summary>
     internal sealed class DeviceRun : IDisposable
     {
@@ -43,6 +43,11 @@ namespace BlackBox.Tests
             }
             foreach (XElement element in XElement.Parse("<model>" + defaults + "</model>").Elements())
             {
+                if (element.Name == "model")
+                {
+                    model.Add(element.Attributes());
+                    continue;
+                }
                 model.Elements(element.Name).Remove();
                 model.Add(element);
             }

@@ -24,7 +24,7 @@ namespace BlackBox.Tests
         /// <summary>
         /// The value of a device setting in a saved settings entry of the archive, by parent and child number.
         /// </summary>
-        private static string Saved(DeviceRun run, string entry, int parent, int child)
+        internal static string Saved(DeviceRun run, string entry, int parent, int child)
         {
             using (ZipFile zip = run.Archive())
             {
@@ -35,7 +35,7 @@ namespace BlackBox.Tests
             }
         }
 
-        private static string Save(string filename)
+        internal static string Save(string filename)
         {
             return string.Format("<saveSettingsTask name='Save {0}' filename='{0}' format='XML' />", filename);
         }
@@ -44,7 +44,7 @@ namespace BlackBox.Tests
         /// Acts as the task's panel does once the named task of the main stage has started: a little later,
         /// on a thread of its own.
         /// </summary>
-        private static void Operate<T>(DeviceRun run, string name, Action<T> operate) where T : ITask
+        internal static void Operate<T>(DeviceRun run, string name, Action<T> operate) where T : ITask
         {
             T task = (T)run.Environment.Task.Single(t => t.Name == name);
             task.Starting += (sender, args) => ThreadPool.QueueUserWorkItem(state =>
@@ -57,7 +57,7 @@ namespace BlackBox.Tests
         /// <summary>
         /// The progress states a task of the main stage reports.
         /// </summary>
-        private static List<string> Progress(DeviceRun run, string name)
+        internal static List<string> Progress(DeviceRun run, string name)
         {
             var states = new List<string>();
             run.Environment.Task.Single(t => t.Name == name).Update += (sender, type, args) =>
