@@ -99,6 +99,14 @@ namespace BlackBox.Tests
                     "USB VID doesn't match initial settings.",
                 }, Errors(run));
             }
+            // An expected firmware of 0.0.0 takes any version.
+            using (var run = new DeviceRun(
+                Load("Break mode") + "<task type='CheckFirmwareVersionMatchTask' name='Any firmware' />" + Undo,
+                "<firmwareVersion><strFirmware>0.0.0</strFirmware></firmwareVersion>" + LoadSettings("Break mode", false, false, true, true),
+                defaults: defaults))
+            {
+                Assert.Equal(TaskResult.PASSED, run.Run().Result);
+            }
         }
 
         [Fact]

@@ -380,5 +380,17 @@ namespace BlackBox.Tests
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
             }
         }
+
+        [Fact]
+        public void D13_APauseWaitsTwoSeconds()
+        {
+            using (var run = new DeviceRun("<task type='PauseTask' name='Remove the unit' />"))
+            {
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                run.Run();
+                Assert.Equal(TaskResult.PASSED, run.Result.Result);
+                Assert.InRange(clock.ElapsedMilliseconds, 2000, 4000);
+            }
+        }
     }
 }
