@@ -37,8 +37,12 @@ namespace BlackBox.Core.Tasks
                 DurianSetting setting1 = this.Device.Settings[false, ParentNode.BOOTM_W_TIMEOUT, ChildNode.BMRD_DCPD_RX1RF_CUTOFF];
                 DurianSetting setting2 = this.Device.Settings[false, ParentNode.BOOTM_W_TIMEOUT, ChildNode.BOOTM_W_TIMEOUT_T];
 
-                setting1.SettingUpdate += new SettingUpdate(OnSettingUpdate);
-                responseList.Add(setting1);
+                // Only models 4309 and 4308 get a cut-off written below, so only they wait for its update.
+                if (this.Device.ModelNumber == 4309 || this.Device.ModelNumber == 4308)
+                {
+                    setting1.SettingUpdate += new SettingUpdate(OnSettingUpdate);
+                    responseList.Add(setting1);
+                }
                 setting2.SettingUpdate += new SettingUpdate(OnSettingUpdate);
                 responseList.Add(setting2);
 
