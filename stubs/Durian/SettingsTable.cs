@@ -269,6 +269,8 @@ namespace Durian.Simulation
         {
             lock (sync)
             {
+                if (rom)
+                    FlashChecksum = null;
                 SetRaw(Find(false, ParentNode.INTERFACE, ChildNode.SETTING_USB_VENDOR_ID), BitConverter.GetBytes(vid), rom);
                 SetRaw(Find(false, ParentNode.INTERFACE, ChildNode.SETTING_USB_PRODUCT_ID), BitConverter.GetBytes(pid), rom);
                 SetRaw(Find(false, ParentNode.INTERFACE, ChildNode.SETTING_USB_REV), BitConverter.GetBytes(rev), rom);
@@ -445,6 +447,8 @@ namespace Durian.Simulation
         {
             lock (sync)
             {
+                if (!isDriver)
+                    FlashChecksum = null;
                 foreach (SimSetting s in All(isDriver).Where(HasRom))
                 {
                     if (!s.Ram.SequenceEqual(s.Rom))
@@ -492,24 +496,29 @@ namespace Durian.Simulation
             }
         }
 
-        public Checksum Checksum(out bool requiresUpdate)
+        /// <summary>
+        /// The ROM checksum that the flash holds when the identity file gives one (FlashChecksum); null when it is
+        /// the checksum of the ROM values, as after a commit has written the flash.
+        /// </summary>
+        public uint? FlashChecksum;
+
+        /// <summary>
+        /// The checksums held (nRAM/nROM) and calculated from the values (nCalc...); true when they match.
+        /// </summary>
+        public bool Checksum(out Checksum cs)
         {
             lock (sync)
             {
-                Checksum cs = new Checksum();
-                requiresUpdate = false;
+                cs = new Checksum();
                 foreach (SimSetting s in All(false))
                 {
-                    cs.nRAMChecksum += (uint)s.Ram.Sum(b => b);
+                    cs.nCalcRAMChecksum += (uint)s.Ram.Sum(b => b);
                     if (HasRom(s))
-                    {
-                        cs.nROMChecksum += (uint)s.Rom.Sum(b => b);
-                        requiresUpdate |= !s.Ram.SequenceEqual(s.Rom);
-                    }
+                        cs.nCalcROMChecksum += (uint)s.Rom.Sum(b => b);
                 }
-                cs.nCalcRAMChecksum = cs.nRAMChecksum;
-                cs.nCalcROMChecksum = cs.nROMChecksum;
-                return cs;
+                cs.nRAMChecksum = cs.nCalcRAMChecksum;
+                cs.nROMChecksum = FlashChecksum ?? cs.nCalcROMChecksum;
+                return cs.nROMChecksum == cs.nCalcROMChecksum;
             }
         }
 

@@ -1,6 +1,7 @@
-// Stands in for the controller board and its native driver library: one simulated device behind the
-// TouchScreenInterop functions. Its identity and first setting values come from SimulatedDevice.ini beside
-// Stubs.dll, or from the file named by the environment variable BLACKBOX_SIM_DEVICE.
+// Stands in for the controller boards and their native driver library: simulated devices behind the
+// TouchScreenInterop functions, one per identity file. The identity and first setting values come from
+// SimulatedDevice.ini beside Stubs.dll, or from the files named by the environment variable BLACKBOX_SIM_DEVICE
+// (several separated by the path separator, ':' on Linux and ';' on Windows, give several units).
 // Callbacks are delivered in order on a thread of the stand-in's own, after the triggering call has returned.
 using System;
 using System.Collections.Generic;
@@ -115,7 +116,7 @@ namespace Durian.Simulation
     }
 
     /// <summary>
-    /// The simulated device: identity, connection state, per-device callbacks, settings and parameters.
+    /// A simulated device: identity, connection state, per-device callbacks, settings and parameters.
     /// </summary>
     internal partial class SimulatedDevice
     {
@@ -126,7 +127,9 @@ namespace Durian.Simulation
         #region Process-wide state
 
         private static readonly object sync = new object();
-        private static SimulatedDevice instance;
+        private static string loadedFiles;
+        private static List<SimulatedDevice> devices = new List<SimulatedDevice>();
+        private static uint nextId = 1;
 
         public static readonly List<DeviceModel> Models = new List<DeviceModel>();
         public static readonly CallbackList<DeviceAddedCallback> Added = new CallbackList<DeviceAddedCallback>();
@@ -135,19 +138,45 @@ namespace Durian.Simulation
         public static readonly CallbackList<DeviceDisconnectedCallback> Disconnected = new CallbackList<DeviceDisconnectedCallback>();
 
         /// <summary>
-        /// The one simulated device, read from its settings file on first use.
+        /// The simulated devices in the order of their identity files, each with an id of its own. They are read
+        /// on first use and again when the environment variable names other files: the earlier devices are then
+        /// unplugged (removed) and the new ones appear as soon as their models are added.
         /// </summary>
-        public static SimulatedDevice Instance
+        public static List<SimulatedDevice> Devices
         {
             get
             {
                 lock (sync)
                 {
-                    if (instance == null)
-                        instance = new SimulatedDevice(SettingsFilePath());
-                    return instance;
+                    string files = Environment.GetEnvironmentVariable(EnvironmentVariable) ?? "";
+                    if (files != loadedFiles)
+                    {
+                        List<SimulatedDevice> old = devices;
+                        loadedFiles = files;
+                        devices = new List<SimulatedDevice>();
+                        foreach (string file in SettingsFilePaths(files))
+                            devices.Add(new SimulatedDevice(nextId++, file));
+                        foreach (SimulatedDevice d in old)
+                            if (d.present)
+                            {
+                                d.present = false;
+                                uint id = d.Id;
+                                Dispatcher.PostEach(Removed, cb => cb(id));
+                            }
+                        foreach (SimulatedDevice d in devices)
+                            d.Appear();
+                    }
+                    return devices;
                 }
             }
+        }
+
+        /// <summary>
+        /// The first device, for the driver functions that name none.
+        /// </summary>
+        public static SimulatedDevice Instance
+        {
+            get { return Devices[0]; }
         }
 
         /// <summary>
@@ -155,20 +184,27 @@ namespace Durian.Simulation
         /// </summary>
         public static SimulatedDevice Get(uint deviceId)
         {
-            SimulatedDevice d = Instance;
-            return d.Id == deviceId ? d : null;
-        }
-
-        private static string SettingsFilePath()
-        {
-            string path = Environment.GetEnvironmentVariable(EnvironmentVariable);
-            if (!String.IsNullOrEmpty(path))
-                return Path.GetFullPath(path);
-            return Path.Combine(Path.GetDirectoryName(typeof(SimulatedDevice).Assembly.Location), DefaultFileName);
+            return Devices.Find(d => d.Id == deviceId);
         }
 
         /// <summary>
-        /// Stores a model (a model with the same name is replaced); the device appears when its own model is added.
+        /// The present devices of a registered model, in file order.
+        /// </summary>
+        public static List<SimulatedDevice> PresentOfModel(int modelIndex)
+        {
+            return Devices.FindAll(d => d.IsPresent && d.ModelIndex == modelIndex);
+        }
+
+        private static string[] SettingsFilePaths(string files)
+        {
+            string[] paths = files.Split(new[] { Path.PathSeparator }, StringSplitOptions.RemoveEmptyEntries);
+            if (paths.Length == 0)
+                return new[] { Path.Combine(Path.GetDirectoryName(typeof(SimulatedDevice).Assembly.Location), DefaultFileName) };
+            return Array.ConvertAll(paths, Path.GetFullPath);
+        }
+
+        /// <summary>
+        /// Stores a model (a model with the same name is replaced); a device appears when its own model is added.
         /// </summary>
         public static void AddModel(DeviceModel model)
         {
@@ -180,11 +216,16 @@ namespace Durian.Simulation
                 else
                     Models.Add(model);
             }
-            SimulatedDevice d = Instance;
-            if (!d.present && !d.restarting && d.ModelIndex >= 0)
+            foreach (SimulatedDevice d in Devices)
+                d.Appear();
+        }
+
+        private void Appear()
+        {
+            if (!present && !restarting && ModelIndex >= 0)
             {
-                d.present = true;
-                d.PostAdded(Added);
+                present = true;
+                PostAdded(Added);
             }
         }
 
@@ -192,7 +233,7 @@ namespace Durian.Simulation
 
         #region Identity
 
-        public readonly uint Id = 1;
+        public readonly uint Id;
         public readonly string ModelName;
         public readonly uint NumCameras;
         public readonly uint NumLEDs;
@@ -241,7 +282,7 @@ namespace Durian.Simulation
         /// <summary>
         /// Record-only switches kept for their getters (bulk, mouse, report modes, ...), keyed by name.
         /// </summary>
-        private readonly Dictionary<string, bool> flags = new Dictionary<string, bool>();
+        private readonly Dictionary<string, bool> flags = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// I2C port contents by address (a read of an address never written returns 0xFF bytes).
         /// </summary>
@@ -250,8 +291,9 @@ namespace Durian.Simulation
 
         #endregion
 
-        private SimulatedDevice(string file)
+        private SimulatedDevice(uint id, string file)
         {
+            Id = id;
             IniFile ini = new IniFile(file);
             ModelName = ini.GetValue("Device", "Model", "SIM4000");
             NumCameras = (uint)ini.GetValue("Device", "Cameras", 4);
@@ -274,6 +316,11 @@ namespace Durian.Simulation
             Settings.ApplyOverrides(ini.GetSection("Settings"), false);
             Settings.ApplyOverrides(ini.GetSection("DriverSettings"), true);
             Settings.MakeCurrentDefault();
+            string flash = ini.GetValue("Device", "FlashChecksum", (string)null);
+            if (flash != null)
+                Settings.FlashChecksum = Number(flash);
+            foreach (KeyValuePair<string, string> flag in ini.GetSection("Flags"))
+                flags[flag.Key] = ini.GetValue("Flags", flag.Key, false);
         }
 
         /// <summary>

@@ -3,6 +3,7 @@
 // settings and parameter requests are simulated; scopes, touch streams and calibration are not simulated yet
 // (those functions return true and do nothing else; the geometry getters are consistent with the settings file).
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Durian.Simulation;
@@ -17,12 +18,12 @@ namespace Durian.Interop.TouchScreen
 
         // ---- device discovery / models ----
         public static bool NW_AddDeviceModel(ref DeviceModel model) { SimulatedDevice.AddModel(model); return true; }
-        public static uint NW_GetNumberOfDevices() { return SimulatedDevice.Instance.IsPresent ? 1u : 0u; }
+        public static uint NW_GetNumberOfDevices() { return (uint)SimulatedDevice.Devices.FindAll(d => d.IsPresent).Count; }
         public static uint NW_GetNumberOfDeviceModels() { lock (SimulatedDevice.Models) return (uint)SimulatedDevice.Models.Count; }
-        public static bool NW_GetNumberOfEachDeviceModel(uint numberOfModels, uint[] numberOfDevicesPerModel) { SimulatedDevice d = SimulatedDevice.Instance; int m = d.IsPresent ? d.ModelIndex : -1; for (int i = 0; i < numberOfModels && i < numberOfDevicesPerModel.Length; i++) numberOfDevicesPerModel[i] = i == m ? 1u : 0u; return true; }
+        public static bool NW_GetNumberOfEachDeviceModel(uint numberOfModels, uint[] numberOfDevicesPerModel) { for (int i = 0; i < numberOfModels && i < numberOfDevicesPerModel.Length; i++) numberOfDevicesPerModel[i] = (uint)SimulatedDevice.PresentOfModel(i).Count; return true; }
         public static bool NW_GetDeviceModel(uint modelIndex, ref DeviceModel model) { lock (SimulatedDevice.Models) { if (modelIndex >= SimulatedDevice.Models.Count) return false; model = SimulatedDevice.Models[(int)modelIndex]; return true; } }
-        public static bool NW_GetDeviceModelByIndex(uint modelIndex, uint deviceIndex, ref uint deviceId, ref UsbDevice usbDevice) { SimulatedDevice d = SimulatedDevice.Instance; if (!d.IsPresent || modelIndex != d.ModelIndex || deviceIndex != 0) return false; deviceId = d.Id; return true; }
-        public static bool NW_AddOnDeviceAddedCallback(DeviceAddedCallback cb) { SimulatedDevice d = SimulatedDevice.Instance; if (SimulatedDevice.Added.Add(cb) && d.IsPresent) { uint id = d.Id; Dispatcher.Post(() => cb(id)); } return true; }
+        public static bool NW_GetDeviceModelByIndex(uint modelIndex, uint deviceIndex, ref uint deviceId, ref UsbDevice usbDevice) { List<SimulatedDevice> present = SimulatedDevice.PresentOfModel((int)modelIndex); if (deviceIndex >= present.Count) return false; deviceId = present[(int)deviceIndex].Id; return true; }
+        public static bool NW_AddOnDeviceAddedCallback(DeviceAddedCallback cb) { if (SimulatedDevice.Added.Add(cb)) foreach (SimulatedDevice d in SimulatedDevice.Devices.FindAll(x => x.IsPresent)) { uint id = d.Id; Dispatcher.Post(() => cb(id)); } return true; }
         public static bool NW_RemoveOnDeviceAddedCallback(DeviceAddedCallback cb) { SimulatedDevice.Added.Remove(cb); return true; }
         public static bool NW_AddOnDeviceRemovedCallback(DeviceRemovedCallback cb) { SimulatedDevice.Removed.Add(cb); return true; }
         public static bool NW_RemoveOnDeviceRemovedCallback(DeviceRemovedCallback cb) { SimulatedDevice.Removed.Remove(cb); return true; }
@@ -31,7 +32,7 @@ namespace Durian.Interop.TouchScreen
         public static bool NW_AddOnDeviceDisconnectedCallback(DeviceDisconnectedCallback cb) { SimulatedDevice.Disconnected.Add(cb); return true; }
         public static bool NW_RemoveOnDeviceDisconnectedCallback(DeviceDisconnectedCallback cb) { SimulatedDevice.Disconnected.Remove(cb); return true; }
         public static bool NW_ConnectToDeviceInstance(uint deviceId) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; if (!d.IsPresent) return false; d.Connect(); return true; }
-        public static bool NW_InitiateCheckForDeviceChanges() { SimulatedDevice d = SimulatedDevice.Instance; if (d.IsPresent) d.PostAdded(SimulatedDevice.Added); return true; }
+        public static bool NW_InitiateCheckForDeviceChanges() { foreach (SimulatedDevice d in SimulatedDevice.Devices.FindAll(x => x.IsPresent)) d.PostAdded(SimulatedDevice.Added); return true; }
         public static bool NW_ControlWin7TouchScreenService(bool on) { return true; }
         public static bool NW_Win7TouchScreenService(bool a, bool b) { return true; }
         public static bool NW_SetOnConsoleCallback(MessageCallback cb) { return true; }
@@ -202,8 +203,8 @@ namespace Durian.Interop.TouchScreen
         public static bool NW_CommitDefaultSettings(uint deviceId, bool driver) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.Settings.RestoreDefaults(driver); d.Settings.Commit(driver); d.PostSettingsData(driver, 0, 0); return true; }
         public static bool NW_RestoreDefaultSettings(uint deviceId, bool driver) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.Settings.RestoreDefaults(driver); d.PostSettingsData(driver, 0, 0); return true; }
         public static bool NW_ForceAllSettings(uint deviceId) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; uint id = d.Id; Dispatcher.PostEach(d.ForceAll, cb => cb(id, false, 0)); return true; }
-        public static bool NW_CheckFlashChecksum(uint deviceId, ref bool requiresUpdate, ref Checksum result) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; result = d.Settings.Checksum(out requiresUpdate); return true; }
-        public static bool NW_CheckFlashChecksumCallback(uint deviceId, ChecksumCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; bool requiresUpdate; Checksum cs = d.Settings.Checksum(out requiresUpdate); uint id = d.Id; if (cb != null) Dispatcher.Post(() => cb(id, true, ref cs)); return true; }
+        public static bool NW_CheckFlashChecksum(uint deviceId, ref bool match, ref Checksum result) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; match = d.Settings.Checksum(out result); return true; }
+        public static bool NW_CheckFlashChecksumCallback(uint deviceId, ChecksumCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; Checksum cs; bool match = d.Settings.Checksum(out cs); uint id = d.Id; if (cb != null) Dispatcher.Post(() => cb(id, match, ref cs)); return true; }
         public static bool NW_LoadSettings(uint deviceId, string file) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; if (!File.Exists(file)) return false; byte[] data = File.ReadAllBytes(file); return Loaded(d, false, d.Settings.LoadBinary(data, data.Length)); }
         public static bool NW_LoadSettingsXML(uint deviceId, string file) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; return File.Exists(file) && Loaded(d, false, d.Settings.LoadXml(File.ReadAllText(file))); }
         public static bool NW_LoadSettingsEasyTreeXML(uint deviceId, string file) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; return File.Exists(file) && Loaded(d, false, d.Settings.LoadXml(File.ReadAllText(file))); }
