@@ -81,6 +81,7 @@ namespace Durian.Simulation
             "PARENT_NODE_DRAW_TEST: DRAW_TEST_X1 f 0, DRAW_TEST_X2 f 0, DRAW_TEST_X3 f 0, DRAW_TEST_X4 f 0, DRAW_TEST_Y1 f 0, DRAW_TEST_Y2 f 0, DRAW_TEST_Y3 f 0, DRAW_TEST_Y4 f 0",
             "PARENT_NODE_FUNNEL_CALIBRATION: FUNNEL_CALIBRATION_MODEL_NUMBER u32 0",
             "PEN_WAVEFORM: PEN_0KEY u8 0, PEN_1KEY u8 0",
+            "QA_DURIAN_PARAM: 1 u16 0, 2 u16 0, 3 u16 0, 4 u16 0, 5 u16 0, 6 u16 0, 7 u16 0, 8 u16 0",
             "QA_TEST_BMARK: CAMERA_COUNT u8 0",
             "RESN_OperationModeSet: ON_OperationMode u8 0",
             "RESN_ScreenSettings: SS_ScreenWidthInMM u16 1000, SS_ScreenHeightInMM u16 600",

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Durian.Interop.TouchScreen;
 using Ini.IO;
@@ -284,9 +285,18 @@ namespace Durian.Simulation
         /// </summary>
         private readonly Dictionary<string, bool> flags = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
-        /// I2C port contents by address (a read of an address never written returns 0xFF bytes).
+        /// I2C port contents by address (a read of an address never written returns 0xFF bytes, see ReadI2C).
         /// </summary>
         private readonly Dictionary<byte, byte> i2c = new Dictionary<byte, byte>();
+        /// <summary>
+        /// The pen-tray connector's button register (read) and LED register (written and read back).
+        /// </summary>
+        public const byte ButtonRegister = 0x20, LedRegister = 0x21;
+        /// <summary>
+        /// Reads of the button register counted since the input file was read.
+        /// </summary>
+        private int buttonReads;
+        private List<string[]> buttonInput;
         public bool DriverMode;
 
         #endregion
@@ -383,10 +393,10 @@ namespace Durian.Simulation
             Dispatcher.PostEach(SettingsData, cb => cb(id, driver, parent, child, 0));
         }
 
-        public void PostParameter(Parameter parameter, byte[] data)
+        public void PostParameter(Parameter parameter, byte[] data, uint error = 0)
         {
             uint id = Id;
-            Dispatcher.PostEach(ParameterData, cb => cb(id, parameter, (byte[])data.Clone(), (uint)data.Length, 0));
+            Dispatcher.PostEach(ParameterData, cb => cb(id, parameter, (byte[])data.Clone(), (uint)data.Length, error));
         }
 
         public void PostDeviceInfo()
@@ -431,17 +441,73 @@ namespace Durian.Simulation
         {
             byte[] data = new byte[1 + length];
             data[0] = address;
-            lock (i2c)
-            {
+            uint error = 0;
+            string[] answer = I2CAnswer(address);
+            if (answer != null && answer.Length > 1 && String.Equals(answer[0], "error", StringComparison.OrdinalIgnoreCase))
+                error = Number(answer[1]);
+            else if (answer != null)
                 for (int i = 0; i < length; i++)
+                    data[1 + i] = i < answer.Length ? (byte)Number(answer[i]) : (byte)0xFF;
+            else if (address == ButtonRegister)
+                Array.Copy(BitConverter.GetBytes(ButtonLines()), 0, data, 1, Math.Min(2, (int)length));
+            else
+            {
+                lock (i2c)
                 {
-                    byte value;
-                    data[1 + i] = i2c.TryGetValue((byte)(address + i), out value) ? value : (byte)0xFF;
+                    for (int i = 0; i < length; i++)
+                    {
+                        byte value;
+                        data[1 + i] = i2c.TryGetValue((byte)(address + i), out value) ? value : (byte)0xFF;
+                    }
                 }
             }
             // Both readers listen for a read reply, one as I2C_PORT and one as READ_I2CPORT.
-            PostParameter(Parameter.I2C_PORT, data);
-            PostParameter(Parameter.READ_I2CPORT, data);
+            PostParameter(Parameter.I2C_PORT, data, error);
+            PostParameter(Parameter.READ_I2CPORT, data, error);
+        }
+
+        /// <summary>
+        /// The words after "i2c &lt;address&gt;" on the input's last such line for this address, or null.
+        /// </summary>
+        private static string[] I2CAnswer(byte address)
+        {
+            string[] found = null;
+            foreach (string[] words in SimulatedInput.Lines)
+                if (words.Length > 2 && String.Equals(words[0], "i2c", StringComparison.OrdinalIgnoreCase) && Char.IsDigit(words[1][0]) && Number(words[1]) == address)
+                    found = words.Skip(2).ToArray();
+            return found;
+        }
+
+        /// <summary>
+        /// The button lines of the pen-tray connector, pulled up and active low. With a pen tray on it (input
+        /// "i2c buttons") every read takes the next mask of pressed buttons; else its test plug ties button line 11
+        /// to LED line 1 of the LED register, unless the input breaks the connector (line left high).
+        /// </summary>
+        private ushort ButtonLines()
+        {
+            string[] presses = SimulatedInput.Find("i2c", "buttons");
+            if (presses != null && presses.Length > 0)
+            {
+                int n;
+                lock (i2c)
+                {
+                    if (buttonInput != SimulatedInput.Lines)
+                    {
+                        buttonInput = SimulatedInput.Lines;
+                        buttonReads = 0;
+                    }
+                    n = Math.Min(buttonReads++, presses.Length - 1);
+                }
+                return (ushort)~Number(presses[n]);
+            }
+            byte led;
+            lock (i2c)
+            {
+                i2c.TryGetValue(LedRegister, out led);
+            }
+            if (SimulatedInput.Find("i2c", "connector", "open") == null && (led & 0x02) == 0)
+                return 0xF7FF;
+            return 0xFFFF;
         }
 
         public void WriteI2C(byte address, byte value)

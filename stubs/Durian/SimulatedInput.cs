@@ -3,6 +3,15 @@
 // One command a line, words separated by blanks, numbers in the invariant culture (decimal or 0x hex);
 // blank lines and text after '#' are skipped.
 //   module <Name> <code>          the on-board module <Name> (Linearise, Hedgehog, ...) completes with <code> (default 0)
+//   i2c <address> <byte>...       a read of that I2C address answers these bytes (else what was written there, 0xFF
+//                                 where nothing was; the pen-tray button register 0x20 as below)
+//   i2c <address> error <code>    a read of that I2C address answers with this error code
+//   i2c connector open            the pen-tray connector is broken. Its test plug ties button line 11 (register 0x20,
+//                                 active low) to LED line 1 (register 0x21): LED 0x30 reads 0xff 0xf7, LED 0x32 reads
+//                                 0xff 0xff; broken, the line stays high
+//   i2c buttons <mask>...         a pen tray is on the connector instead: each read of the button register 0x20 takes
+//                                 the next mask of pressed buttons (bit n = button line n; the last is held) and answers
+//                                 its complement, low byte first
 using System;
 using System.Collections.Generic;
 using System.Globalization;
