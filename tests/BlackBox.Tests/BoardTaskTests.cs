@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using BlackBox.Core;
 using BlackBox.Core.Tasks;
 using Ionic.Zip;
@@ -53,6 +54,45 @@ namespace BlackBox.Tests
                 TaskEventArgs result = run.Run();
                 Assert.Equal(TaskResult.FAILED, result.Result);
                 Assert.Equal("Task has timed out with the last received message: Parameter: READ_I2CPORT, Data: 0x20, 0xff, 0xff, ErrorCode: 0", result.Message);
+            }
+        }
+
+        /// <summary>
+        /// As its panel drives it: the operator is shown every LED state the board reads back and confirms it.
+        /// The task writes its results into the unit report, so the model runs in report mode.
+        /// </summary>
+        private static DeviceRun PenTrayRun(string input)
+        {
+            const string settings = "<PenTraySettings><nTimeout>1000</nTimeout><sPartName>Tray</sPartName><sPartNumber>P-1</sPartNumber></PenTraySettings>";
+            var run = new DeviceRun("<task type='SBRPenTrayTestTask' name='Pen tray' />", settings, input);
+            XElement model;
+            using (Stream stream = typeof(Model).Assembly.GetManifestResourceStream("BlackBox.Core.models.SIM4000.xml"))
+            {
+                model = XElement.Load(stream);
+            }
+            string app = TaskCommon.GetAppName().ToUpper();
+            model.SetAttributeValue("sigmasure", "true");
+            model.Element("app").Add(XElement.Parse("<" + app + "><settings>" + settings + "</settings></" + app + ">"));
+            Model.Models["SIM4000"] = Model.Load(model);
+            SBRPenTrayTestTask task = run.Environment.Task.OfType<SBRPenTrayTestTask>().Single();
+            task.SetLEDStatus = leds => System.Threading.Tasks.Task.Delay(50).ContinueWith(t => task.ConfirmLEDResult(leds, true));
+            task.SetButtonStatus = (buttons, press) => { };
+            return run;
+        }
+
+        [Fact]
+        public void SBRPenTrayStepsThroughItsLedsAndButtons()
+        {
+            using (var run = PenTrayRun("i2c buttons 0 0x1 0 0x2 0 0x4 0 0x8 0 0x10 0 0x20 0 0x40 0 0x80 0 0x100 0"))
+            {
+                Assert.Equal(TaskResult.PASSED, run.Run().Result);
+            }
+            // A button held from the start: the tray never reads all released.
+            using (var run = PenTrayRun("i2c buttons 0x1"))
+            {
+                TaskEventArgs result = run.Run();
+                Assert.Equal(TaskResult.FAILED, result.Result);
+                Assert.Equal("Task has timed out", result.Message);
             }
         }
 
