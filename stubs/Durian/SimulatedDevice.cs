@@ -505,8 +505,9 @@ namespace Durian.Simulation
             {
                 i2c.TryGetValue(LedRegister, out led);
             }
+            // LED line 1 off pulls button line 11 low.
             if (SimulatedInput.Find("i2c", "connector", "open") == null && (led & 0x02) == 0)
-                return 0xF7FF;
+                return unchecked((ushort)~(1 << 11));
             return 0xFFFF;
         }
 

@@ -1,5 +1,6 @@
 // Stands in for the controller board's native driver library (Durian.Interop.TouchScreen.TouchScreenInterop):
-// every function answers from the simulated device of SimulatedDevice.cs. Discovery, connection, restart,
+// every function answers from the simulated devices of SimulatedDevice.cs (discovery lists them all, the other
+// functions answer for the device id they are given). Discovery, connection, restart,
 // settings and parameter requests are simulated; scopes, touch streams and calibration are not simulated yet
 // (those functions return true and do nothing else; the geometry getters are consistent with the settings file).
 using System;
