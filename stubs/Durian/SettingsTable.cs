@@ -81,6 +81,7 @@ namespace Durian.Simulation
             "PARENT_NODE_DRAW_TEST: DRAW_TEST_X1 f 0, DRAW_TEST_X2 f 0, DRAW_TEST_X3 f 0, DRAW_TEST_X4 f 0, DRAW_TEST_Y1 f 0, DRAW_TEST_Y2 f 0, DRAW_TEST_Y3 f 0, DRAW_TEST_Y4 f 0",
             "PARENT_NODE_FUNNEL_CALIBRATION: FUNNEL_CALIBRATION_MODEL_NUMBER u32 0",
             "PEN_WAVEFORM: PEN_0KEY u8 0, PEN_1KEY u8 0",
+            "QA_DURIAN_PARAM: 1 u16 0, 2 u16 0, 3 u16 0, 4 u16 0, 5 u16 0, 6 u16 0, 7 u16 0, 8 u16 0",
             "QA_TEST_BMARK: CAMERA_COUNT u8 0",
             "RESN_OperationModeSet: ON_OperationMode u8 0",
             "RESN_ScreenSettings: SS_ScreenWidthInMM u16 1000, SS_ScreenHeightInMM u16 600",
@@ -269,6 +270,8 @@ namespace Durian.Simulation
         {
             lock (sync)
             {
+                if (rom)
+                    FlashChecksum = null;
                 SetRaw(Find(false, ParentNode.INTERFACE, ChildNode.SETTING_USB_VENDOR_ID), BitConverter.GetBytes(vid), rom);
                 SetRaw(Find(false, ParentNode.INTERFACE, ChildNode.SETTING_USB_PRODUCT_ID), BitConverter.GetBytes(pid), rom);
                 SetRaw(Find(false, ParentNode.INTERFACE, ChildNode.SETTING_USB_REV), BitConverter.GetBytes(rev), rom);
@@ -445,6 +448,8 @@ namespace Durian.Simulation
         {
             lock (sync)
             {
+                if (!isDriver)
+                    FlashChecksum = null;
                 foreach (SimSetting s in All(isDriver).Where(HasRom))
                 {
                     if (!s.Ram.SequenceEqual(s.Rom))
@@ -492,24 +497,29 @@ namespace Durian.Simulation
             }
         }
 
-        public Checksum Checksum(out bool requiresUpdate)
+        /// <summary>
+        /// The ROM checksum that the flash holds when the identity file gives one (FlashChecksum); null when it is
+        /// the checksum of the ROM values, as after a commit has written the flash.
+        /// </summary>
+        public uint? FlashChecksum;
+
+        /// <summary>
+        /// The checksums held (nRAM/nROM) and calculated from the values (nCalc...); true when they match.
+        /// </summary>
+        public bool Checksum(out Checksum cs)
         {
             lock (sync)
             {
-                Checksum cs = new Checksum();
-                requiresUpdate = false;
+                cs = new Checksum();
                 foreach (SimSetting s in All(false))
                 {
-                    cs.nRAMChecksum += (uint)s.Ram.Sum(b => b);
+                    cs.nCalcRAMChecksum += (uint)s.Ram.Sum(b => b);
                     if (HasRom(s))
-                    {
-                        cs.nROMChecksum += (uint)s.Rom.Sum(b => b);
-                        requiresUpdate |= !s.Ram.SequenceEqual(s.Rom);
-                    }
+                        cs.nCalcROMChecksum += (uint)s.Rom.Sum(b => b);
                 }
-                cs.nCalcRAMChecksum = cs.nRAMChecksum;
-                cs.nCalcROMChecksum = cs.nROMChecksum;
-                return cs;
+                cs.nRAMChecksum = cs.nCalcRAMChecksum;
+                cs.nROMChecksum = FlashChecksum ?? cs.nCalcROMChecksum;
+                return cs.nROMChecksum == cs.nCalcROMChecksum;
             }
         }
 

@@ -1,11 +1,13 @@
-// Stands in for the controller board and its native driver library: one simulated device behind the
-// TouchScreenInterop functions. Its identity and first setting values come from SimulatedDevice.ini beside
-// Stubs.dll, or from the file named by the environment variable BLACKBOX_SIM_DEVICE.
+// Stands in for the controller boards and their native driver library: simulated devices behind the
+// TouchScreenInterop functions, one per identity file. The identity and first setting values come from
+// SimulatedDevice.ini beside Stubs.dll, or from the files named by the environment variable BLACKBOX_SIM_DEVICE
+// (several separated by the path separator, ':' on Linux and ';' on Windows, give several units).
 // Callbacks are delivered in order on a thread of the stand-in's own, after the triggering call has returned.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Durian.Interop.TouchScreen;
 using Ini.IO;
@@ -115,7 +117,7 @@ namespace Durian.Simulation
     }
 
     /// <summary>
-    /// The simulated device: identity, connection state, per-device callbacks, settings and parameters.
+    /// A simulated device: identity, connection state, per-device callbacks, settings and parameters.
     /// </summary>
     internal partial class SimulatedDevice
     {
@@ -126,7 +128,9 @@ namespace Durian.Simulation
         #region Process-wide state
 
         private static readonly object sync = new object();
-        private static SimulatedDevice instance;
+        private static string loadedFiles;
+        private static List<SimulatedDevice> devices = new List<SimulatedDevice>();
+        private static uint nextId = 1;
 
         public static readonly List<DeviceModel> Models = new List<DeviceModel>();
         public static readonly CallbackList<DeviceAddedCallback> Added = new CallbackList<DeviceAddedCallback>();
@@ -135,19 +139,45 @@ namespace Durian.Simulation
         public static readonly CallbackList<DeviceDisconnectedCallback> Disconnected = new CallbackList<DeviceDisconnectedCallback>();
 
         /// <summary>
-        /// The one simulated device, read from its settings file on first use.
+        /// The simulated devices in the order of their identity files, each with an id of its own. They are read
+        /// on first use and again when the environment variable names other files: the earlier devices are then
+        /// unplugged (removed) and the new ones appear as soon as their models are added.
         /// </summary>
-        public static SimulatedDevice Instance
+        public static List<SimulatedDevice> Devices
         {
             get
             {
                 lock (sync)
                 {
-                    if (instance == null)
-                        instance = new SimulatedDevice(SettingsFilePath());
-                    return instance;
+                    string files = Environment.GetEnvironmentVariable(EnvironmentVariable) ?? "";
+                    if (files != loadedFiles)
+                    {
+                        List<SimulatedDevice> old = devices;
+                        loadedFiles = files;
+                        devices = new List<SimulatedDevice>();
+                        foreach (string file in SettingsFilePaths(files))
+                            devices.Add(new SimulatedDevice(nextId++, file));
+                        foreach (SimulatedDevice d in old)
+                            if (d.present)
+                            {
+                                d.present = false;
+                                uint id = d.Id;
+                                Dispatcher.PostEach(Removed, cb => cb(id));
+                            }
+                        foreach (SimulatedDevice d in devices)
+                            d.Appear();
+                    }
+                    return devices;
                 }
             }
+        }
+
+        /// <summary>
+        /// The first device, for the driver functions that name none.
+        /// </summary>
+        public static SimulatedDevice Instance
+        {
+            get { return Devices[0]; }
         }
 
         /// <summary>
@@ -155,20 +185,27 @@ namespace Durian.Simulation
         /// </summary>
         public static SimulatedDevice Get(uint deviceId)
         {
-            SimulatedDevice d = Instance;
-            return d.Id == deviceId ? d : null;
-        }
-
-        private static string SettingsFilePath()
-        {
-            string path = Environment.GetEnvironmentVariable(EnvironmentVariable);
-            if (!String.IsNullOrEmpty(path))
-                return Path.GetFullPath(path);
-            return Path.Combine(Path.GetDirectoryName(typeof(SimulatedDevice).Assembly.Location), DefaultFileName);
+            return Devices.Find(d => d.Id == deviceId);
         }
 
         /// <summary>
-        /// Stores a model (a model with the same name is replaced); the device appears when its own model is added.
+        /// The present devices of a registered model, in file order.
+        /// </summary>
+        public static List<SimulatedDevice> PresentOfModel(int modelIndex)
+        {
+            return Devices.FindAll(d => d.IsPresent && d.ModelIndex == modelIndex);
+        }
+
+        private static string[] SettingsFilePaths(string files)
+        {
+            string[] paths = files.Split(new[] { Path.PathSeparator }, StringSplitOptions.RemoveEmptyEntries);
+            if (paths.Length == 0)
+                return new[] { Path.Combine(Path.GetDirectoryName(typeof(SimulatedDevice).Assembly.Location), DefaultFileName) };
+            return Array.ConvertAll(paths, Path.GetFullPath);
+        }
+
+        /// <summary>
+        /// Stores a model (a model with the same name is replaced); a device appears when its own model is added.
         /// </summary>
         public static void AddModel(DeviceModel model)
         {
@@ -180,11 +217,16 @@ namespace Durian.Simulation
                 else
                     Models.Add(model);
             }
-            SimulatedDevice d = Instance;
-            if (!d.present && !d.restarting && d.ModelIndex >= 0)
+            foreach (SimulatedDevice d in Devices)
+                d.Appear();
+        }
+
+        private void Appear()
+        {
+            if (!present && !restarting && ModelIndex >= 0)
             {
-                d.present = true;
-                d.PostAdded(Added);
+                present = true;
+                PostAdded(Added);
             }
         }
 
@@ -192,7 +234,7 @@ namespace Durian.Simulation
 
         #region Identity
 
-        public readonly uint Id = 1;
+        public readonly uint Id;
         public readonly string ModelName;
         public readonly uint NumCameras;
         public readonly uint NumLEDs;
@@ -241,17 +283,27 @@ namespace Durian.Simulation
         /// <summary>
         /// Record-only switches kept for their getters (bulk, mouse, report modes, ...), keyed by name.
         /// </summary>
-        private readonly Dictionary<string, bool> flags = new Dictionary<string, bool>();
+        private readonly Dictionary<string, bool> flags = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
-        /// I2C port contents by address (a read of an address never written returns 0xFF bytes).
+        /// I2C port contents by address (a read of an address never written returns 0xFF bytes, see ReadI2C).
         /// </summary>
         private readonly Dictionary<byte, byte> i2c = new Dictionary<byte, byte>();
+        /// <summary>
+        /// The pen-tray connector's button register (read) and LED register (written and read back).
+        /// </summary>
+        public const byte ButtonRegister = 0x20, LedRegister = 0x21;
+        /// <summary>
+        /// Reads of the button register counted since the input file was read.
+        /// </summary>
+        private int buttonReads;
+        private List<string[]> buttonInput;
         public bool DriverMode;
 
         #endregion
 
-        private SimulatedDevice(string file)
+        private SimulatedDevice(uint id, string file)
         {
+            Id = id;
             IniFile ini = new IniFile(file);
             ModelName = ini.GetValue("Device", "Model", "SIM4000");
             NumCameras = (uint)ini.GetValue("Device", "Cameras", 4);
@@ -274,6 +326,11 @@ namespace Durian.Simulation
             Settings.ApplyOverrides(ini.GetSection("Settings"), false);
             Settings.ApplyOverrides(ini.GetSection("DriverSettings"), true);
             Settings.MakeCurrentDefault();
+            string flash = ini.GetValue("Device", "FlashChecksum", (string)null);
+            if (flash != null)
+                Settings.FlashChecksum = Number(flash);
+            foreach (KeyValuePair<string, string> flag in ini.GetSection("Flags"))
+                flags[flag.Key] = ini.GetValue("Flags", flag.Key, false);
         }
 
         /// <summary>
@@ -336,10 +393,10 @@ namespace Durian.Simulation
             Dispatcher.PostEach(SettingsData, cb => cb(id, driver, parent, child, 0));
         }
 
-        public void PostParameter(Parameter parameter, byte[] data)
+        public void PostParameter(Parameter parameter, byte[] data, uint error = 0)
         {
             uint id = Id;
-            Dispatcher.PostEach(ParameterData, cb => cb(id, parameter, (byte[])data.Clone(), (uint)data.Length, 0));
+            Dispatcher.PostEach(ParameterData, cb => cb(id, parameter, (byte[])data.Clone(), (uint)data.Length, error));
         }
 
         public void PostDeviceInfo()
@@ -384,17 +441,74 @@ namespace Durian.Simulation
         {
             byte[] data = new byte[1 + length];
             data[0] = address;
-            lock (i2c)
-            {
+            uint error = 0;
+            string[] answer = I2CAnswer(address);
+            if (answer != null && answer.Length > 1 && String.Equals(answer[0], "error", StringComparison.OrdinalIgnoreCase))
+                error = Number(answer[1]);
+            else if (answer != null)
                 for (int i = 0; i < length; i++)
+                    data[1 + i] = i < answer.Length ? (byte)Number(answer[i]) : (byte)0xFF;
+            else if (address == ButtonRegister)
+                Array.Copy(BitConverter.GetBytes(ButtonLines()), 0, data, 1, Math.Min(2, (int)length));
+            else
+            {
+                lock (i2c)
                 {
-                    byte value;
-                    data[1 + i] = i2c.TryGetValue((byte)(address + i), out value) ? value : (byte)0xFF;
+                    for (int i = 0; i < length; i++)
+                    {
+                        byte value;
+                        data[1 + i] = i2c.TryGetValue((byte)(address + i), out value) ? value : (byte)0xFF;
+                    }
                 }
             }
             // Both readers listen for a read reply, one as I2C_PORT and one as READ_I2CPORT.
-            PostParameter(Parameter.I2C_PORT, data);
-            PostParameter(Parameter.READ_I2CPORT, data);
+            PostParameter(Parameter.I2C_PORT, data, error);
+            PostParameter(Parameter.READ_I2CPORT, data, error);
+        }
+
+        /// <summary>
+        /// The words after "i2c &lt;address&gt;" on the input's last such line for this address, or null.
+        /// </summary>
+        private static string[] I2CAnswer(byte address)
+        {
+            string[] found = null;
+            foreach (string[] words in SimulatedInput.Lines)
+                if (words.Length > 2 && String.Equals(words[0], "i2c", StringComparison.OrdinalIgnoreCase) && Char.IsDigit(words[1][0]) && Number(words[1]) == address)
+                    found = words.Skip(2).ToArray();
+            return found;
+        }
+
+        /// <summary>
+        /// The button lines of the pen-tray connector, pulled up and active low. With a pen tray on it (input
+        /// "i2c buttons") every read takes the next mask of pressed buttons; else its test plug ties button line 11
+        /// to LED line 1 of the LED register, unless the input breaks the connector (line left high).
+        /// </summary>
+        private ushort ButtonLines()
+        {
+            string[] presses = SimulatedInput.Find("i2c", "buttons");
+            if (presses != null && presses.Length > 0)
+            {
+                int n;
+                lock (i2c)
+                {
+                    if (buttonInput != SimulatedInput.Lines)
+                    {
+                        buttonInput = SimulatedInput.Lines;
+                        buttonReads = 0;
+                    }
+                    n = Math.Min(buttonReads++, presses.Length - 1);
+                }
+                return (ushort)~Number(presses[n]);
+            }
+            byte led;
+            lock (i2c)
+            {
+                i2c.TryGetValue(LedRegister, out led);
+            }
+            // LED line 1 off pulls button line 11 low.
+            if (SimulatedInput.Find("i2c", "connector", "open") == null && (led & 0x02) == 0)
+                return unchecked((ushort)~(1 << 11));
+            return 0xFFFF;
         }
 
         public void WriteI2C(byte address, byte value)
