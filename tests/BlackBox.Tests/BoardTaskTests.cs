@@ -170,12 +170,10 @@ namespace BlackBox.Tests
             {
                 // Each unit gets an archive of its own (nothing in a flow sets this switch of the main collection).
                 run.Environment.Task.SaveSigmaReportOnCompletion = true;
-                // The first cycle starts when the first unit is announced, before the second: it runs that unit alone.
-                Assert.Equal(TaskResult.PASSED, run.Run().Result);
-                // The next cycle lists both units: the first one's archive is closed as passed, the last one ends it.
+                // The cycle lists both units: the first one's archive is closed as passed, the last one ends it.
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
                 string[] archives = Directory.GetFiles(TaskCommon.FileOutputPath, "*.nwz").Select(Path.GetFileName).OrderBy(n => n).ToArray();
-                Assert.Equal(new[] { "4000-1111111.nwz", "4000-1111111_failed.nwz", "4000-2222222_failed.nwz" }, archives);
+                Assert.Equal(new[] { "4000-1111111.nwz", "4000-2222222_failed.nwz" }, archives);
             }
         }
     }

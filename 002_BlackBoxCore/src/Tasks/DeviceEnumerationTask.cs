@@ -1,7 +1,9 @@
 /*
- * The first stage of a unit's cycle: passes as soon as a device is present. With none present it
+ * The first stage of a unit's cycle: passes as soon as every device present is listed. With none present it
  * raises DeviceNotFound and waits (it does not fail) until the connection service adds one.
  */
+using Durian.Interop.TouchScreen;
+
 namespace BlackBox.Core.Tasks
 {
     #region public class DeviceEnumerationTask : AbstractTask
@@ -23,7 +25,7 @@ namespace BlackBox.Core.Tasks
             // Subscribed before listening, so that a device added meanwhile is not missed. Listen
             // counts the devices before their added callbacks have filled AvailableDevices.
             connectionService.DeviceAdded += OnDeviceAdded;
-            if (connectionService.Listen() && connectionService.AvailableDevices.Count > 0)
+            if (connectionService.Listen() && AllListed())
             {
                 connectionService.DeviceAdded -= OnDeviceAdded;
                 RaiseCompletedEvent(TaskResult.PASSED, null);
@@ -46,8 +48,21 @@ namespace BlackBox.Core.Tasks
 
         private void OnDeviceAdded(IDevice device)
         {
+            if (!AllListed())
+            {
+                return;
+            }
             connectionService.DeviceAdded -= OnDeviceAdded;
             RaiseCompletedEvent(TaskResult.PASSED, null);
+        }
+
+        /// <summary>
+        /// True once every device the driver counts is in AvailableDevices, so that several units run in one cycle.
+        /// </summary>
+        private bool AllListed()
+        {
+            uint count = TouchScreenInterop.NW_GetNumberOfDevices();
+            return count > 0 && connectionService.AvailableDevices.Count >= count;
         }
     }
     #endregion
