@@ -1,11 +1,12 @@
 // Stands in for the controller board's native driver library (Durian.Interop.Driver, DrawTest, PuckSetup and the on-board algorithm modules): a managed simulation, see Durian/SimulatedDevice.cs.
-// The algorithm modules are not simulated yet: their functions return true and do nothing else.
+// The algorithm modules run as SimulatedModules.cs says; the non-driver puck setup is not simulated yet: its functions return true and do nothing else.
 using System;
 using System.Text;
 using System.Runtime.InteropServices;
 using TS = Durian.Interop.TouchScreen;
 using DPS = Durian.Interop.Driver.PuckSetup;
 using Cal = Durian.Interop.Calibration;
+using Durian.Simulation;
 
 namespace Durian.Interop.Driver
 {
@@ -74,15 +75,16 @@ namespace Durian.Interop.DrawTest
 {
     public static class DrawTestInterop
     {
-        public static bool NWDrawTest_SetOnConsoleCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWDrawTest_SetOnDebugCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWDrawTest_SetOnFileCallback(TS.FileCallback cb) { return true; }
-        public static bool NWDrawTest_SetOnExceptionCallback(ExceptionCallback cb) { return true; }
+        private static readonly SimulatedModule module = new SimulatedModule("DrawTest");
+        public static bool NWDrawTest_SetOnConsoleCallback(TS.MessageCallback cb) { return module.SetConsole(cb); }
+        public static bool NWDrawTest_SetOnDebugCallback(TS.MessageCallback cb) { return module.SetDebug(cb); }
+        public static bool NWDrawTest_SetOnFileCallback(TS.FileCallback cb) { return module.SetFile(cb); }
+        public static bool NWDrawTest_SetOnExceptionCallback(ExceptionCallback cb) { return module.SetException(cb); }
         public static bool NWDrawTest_GetSettings(ref DrawTestSettings s, ref uint size) { return true; }
-        public static bool NWDrawTest_SetSettings(ref DrawTestSettings s, uint size) { return true; }
+        public static bool NWDrawTest_SetSettings(ref DrawTestSettings s, uint size) { return module.SetSettings(s); }
         public static bool NWDrawTest_Start(uint deviceId, DrawTestFunnelStatusCallback a, DrawTestCornerStatusCallback b, DrawTestModeCallback c,
             DrawTestAngleOffsetCallback d, DrawTestDeltaCallback e, DrawTestMsgCallback f, DrawTestLineCallback g, DrawTestClearCallback h, DrawTestCompleteCallback i) { return true; }
-        public static bool NWDrawTest_End(uint deviceId) { return true; }
+        public static bool NWDrawTest_End(uint deviceId) { return module.End(deviceId, (uint)TouchScreenError.TS_ABORTED); }
         public static bool NWDrawTest_ChangeMode(uint deviceId, DrawTestMode mode) { return true; }
         public static DrawTestMode NWDrawTest_GetMode(uint deviceId) { return DrawTestMode.ADJUST_MODE; }
         public static bool NWDrawTest_CheckIfPass(uint deviceId) { return true; }
@@ -171,14 +173,15 @@ namespace Durian.Interop.Linearise
 {
     public static class LineariseInterop
     {
-        public static bool NWLinearise_SetOnConsoleCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWLinearise_SetOnDebugCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWLinearise_SetOnFileCallback(TS.FileCallback cb) { return true; }
-        public static bool NWLinearise_SetOnExceptionCallback(ExceptionCallback cb) { return true; }
-        public static bool NWLinearise_GetSettings(ref LineariseSettings s, ref uint size) { return true; }
-        public static bool NWLinearise_SetSettings(ref LineariseSettings s, uint size) { return true; }
-        public static bool NWLinearise_Start(uint deviceId, CompleteCallback cb) { return true; }
-        public static bool NWLinearise_End(uint deviceId) { return true; }
+        private static readonly SimulatedModule module = new SimulatedModule("Linearise");
+        public static bool NWLinearise_SetOnConsoleCallback(TS.MessageCallback cb) { return module.SetConsole(cb); }
+        public static bool NWLinearise_SetOnDebugCallback(TS.MessageCallback cb) { return module.SetDebug(cb); }
+        public static bool NWLinearise_SetOnFileCallback(TS.FileCallback cb) { return module.SetFile(cb); }
+        public static bool NWLinearise_SetOnExceptionCallback(ExceptionCallback cb) { return module.SetException(cb); }
+        public static bool NWLinearise_GetSettings(ref LineariseSettings s, ref uint size) { return module.GetSettings(ref s, ref size, () => new LineariseSettings { lmTrim = new TS.ShortCoordinate[2], aPeakLimit = new PeakLimit[2] }); }
+        public static bool NWLinearise_SetSettings(ref LineariseSettings s, uint size) { return module.SetSettings(s); }
+        public static bool NWLinearise_Start(uint deviceId, CompleteCallback cb) { return module.Start(deviceId, cb); }
+        public static bool NWLinearise_End(uint deviceId) { return module.End(deviceId, (uint)TouchScreenError.TS_ABORTED); }
         public static bool NWLinearise_GetPeaks(uint deviceId, uint[] data, uint length, uint[] peaks, uint[] troughs, uint[] sliceStart, uint[] sliceEnd, uint[] sliceLevel, ref uint nMax) { return true; }
     }
     [StructLayout(LayoutKind.Sequential)]
@@ -194,14 +197,15 @@ namespace Durian.Interop.DoubleArcLinearise
 {
     public static class DoubleArcLineariseInterop
     {
-        public static bool NWDoubleArcLinearise_SetOnConsoleCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWDoubleArcLinearise_SetOnDebugCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWDoubleArcLinearise_SetOnFileCallback(TS.FileCallback cb) { return true; }
-        public static bool NWDoubleArcLinearise_SetOnExceptionCallback(ExceptionCallback cb) { return true; }
-        public static bool NWDoubleArcLinearise_GetSettings(ref DoubleArcLineariseSettings s, ref uint size) { return true; }
-        public static bool NWDoubleArcLinearise_SetSettings(ref DoubleArcLineariseSettings s, uint size) { return true; }
-        public static bool NWDoubleArcLinearise_Start(uint deviceId, CompleteCallback cb) { return true; }
-        public static bool NWDoubleArcLinearise_End(uint deviceId) { return true; }
+        private static readonly SimulatedModule module = new SimulatedModule("DoubleArcLinearise");
+        public static bool NWDoubleArcLinearise_SetOnConsoleCallback(TS.MessageCallback cb) { return module.SetConsole(cb); }
+        public static bool NWDoubleArcLinearise_SetOnDebugCallback(TS.MessageCallback cb) { return module.SetDebug(cb); }
+        public static bool NWDoubleArcLinearise_SetOnFileCallback(TS.FileCallback cb) { return module.SetFile(cb); }
+        public static bool NWDoubleArcLinearise_SetOnExceptionCallback(ExceptionCallback cb) { return module.SetException(cb); }
+        public static bool NWDoubleArcLinearise_GetSettings(ref DoubleArcLineariseSettings s, ref uint size) { return module.GetSettings(ref s, ref size, () => new DoubleArcLineariseSettings()); }
+        public static bool NWDoubleArcLinearise_SetSettings(ref DoubleArcLineariseSettings s, uint size) { return module.SetSettings(s); }
+        public static bool NWDoubleArcLinearise_Start(uint deviceId, CompleteCallback cb) { return module.Start(deviceId, cb); }
+        public static bool NWDoubleArcLinearise_End(uint deviceId) { return module.End(deviceId, (uint)TouchScreenError.TS_ABORTED); }
         public static bool NWDoubleArcLinearise_GetPeaks(uint deviceId, float[] data, float[] peaks, ref uint nMax) { return true; }
     }
     public struct DoubleArcLineariseSettings { }
@@ -218,14 +222,15 @@ namespace Durian.Interop.SecondarySpecular
 {
     public static class SecondarySpecularInterop
     {
-        public static bool NWSecondarySpecular_SetOnConsoleCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWSecondarySpecular_SetOnDebugCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWSecondarySpecular_SetOnFileCallback(TS.FileCallback cb) { return true; }
-        public static bool NWSecondarySpecular_SetOnExceptionCallback(ExceptionCallback cb) { return true; }
-        public static bool NWSecondarySpecular_GetSettings(ref SecondarySpecularSettings s, ref uint size) { return true; }
-        public static bool NWSecondarySpecular_SetSettings(ref SecondarySpecularSettings s, uint size) { return true; }
-        public static bool NWSecondarySpecular_Start(uint deviceId, CompleteCallback cb) { return true; }
-        public static bool NWSecondarySpecular_End(uint deviceId, uint reason) { return true; }
+        private static readonly SimulatedModule module = new SimulatedModule("SecondarySpecular");
+        public static bool NWSecondarySpecular_SetOnConsoleCallback(TS.MessageCallback cb) { return module.SetConsole(cb); }
+        public static bool NWSecondarySpecular_SetOnDebugCallback(TS.MessageCallback cb) { return module.SetDebug(cb); }
+        public static bool NWSecondarySpecular_SetOnFileCallback(TS.FileCallback cb) { return module.SetFile(cb); }
+        public static bool NWSecondarySpecular_SetOnExceptionCallback(ExceptionCallback cb) { return module.SetException(cb); }
+        public static bool NWSecondarySpecular_GetSettings(ref SecondarySpecularSettings s, ref uint size) { return module.GetSettings(ref s, ref size, () => new SecondarySpecularSettings()); }
+        public static bool NWSecondarySpecular_SetSettings(ref SecondarySpecularSettings s, uint size) { return module.SetSettings(s); }
+        public static bool NWSecondarySpecular_Start(uint deviceId, CompleteCallback cb) { return module.Start(deviceId, cb); }
+        public static bool NWSecondarySpecular_End(uint deviceId, uint reason) { return module.End(deviceId, reason); }
     }
     public struct SecondarySpecularSettings { }
 }
@@ -234,14 +239,15 @@ namespace Durian.Interop.ReticuleId
 {
     public static class ReticuleIdKFInterop
     {
-        public static bool NWReticuleIDKF_SetOnConsoleCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWReticuleIDKF_SetOnDebugCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWReticuleIDKF_SetOnFileCallback(TS.FileCallback cb) { return true; }
-        public static bool NWReticuleIDKF_SetOnExceptionCallback(ExceptionCallback cb) { return true; }
-        public static bool NWReticuleIDKF_GetSettings(ref ReticuleIdKFSettings s, ref uint size) { return true; }
-        public static bool NWReticuleIDKF_SetSettings(ref ReticuleIdKFSettings s, uint size) { return true; }
-        public static bool NWReticuleIDKF_Start(uint deviceId, CompleteCallback cb) { return true; }
-        public static bool NWReticuleIDKF_End(uint deviceId) { return true; }
+        private static readonly SimulatedModule module = new SimulatedModule("ReticuleIDKF");
+        public static bool NWReticuleIDKF_SetOnConsoleCallback(TS.MessageCallback cb) { return module.SetConsole(cb); }
+        public static bool NWReticuleIDKF_SetOnDebugCallback(TS.MessageCallback cb) { return module.SetDebug(cb); }
+        public static bool NWReticuleIDKF_SetOnFileCallback(TS.FileCallback cb) { return module.SetFile(cb); }
+        public static bool NWReticuleIDKF_SetOnExceptionCallback(ExceptionCallback cb) { return module.SetException(cb); }
+        public static bool NWReticuleIDKF_GetSettings(ref ReticuleIdKFSettings s, ref uint size) { return module.GetSettings(ref s, ref size, () => new ReticuleIdKFSettings()); }
+        public static bool NWReticuleIDKF_SetSettings(ref ReticuleIdKFSettings s, uint size) { return module.SetSettings(s); }
+        public static bool NWReticuleIDKF_Start(uint deviceId, CompleteCallback cb) { return module.Start(deviceId, cb); }
+        public static bool NWReticuleIDKF_End(uint deviceId) { return module.End(deviceId, (uint)TouchScreenError.TS_ABORTED); }
     }
     public struct ReticuleIdKFSettings { }
 }
@@ -256,15 +262,30 @@ namespace Durian.Interop.Hedgehog
 {
     public static class HedgehogInterop
     {
-        public static bool NWHedgehog_SetOnConsoleCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWHedgehog_SetOnDebugCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWHedgehog_SetOnFileCallback(TS.FileCallback cb) { return true; }
-        public static bool NWHedgehog_SetOnExceptionCallback(ExceptionCallback cb) { return true; }
-        public static bool NWHedgehog_GetSettings(ref HedgehogSettings s, ref uint size) { return true; }
-        public static bool NWHedgehog_SetSettings(ref HedgehogSettings s, uint size) { return true; }
-        public static bool NWHedgehog_Start(uint deviceId, HedgehogProgressCallback progress, CompleteCallback complete) { return true; }
-        public static bool NWHedgehog_End(uint deviceId) { return true; }
-        public static bool NWHedgehog_ChangeState(uint deviceId, HedgehogState state) { return true; }
+        private static readonly SimulatedModule module = new SimulatedModule("Hedgehog");
+        public static bool NWHedgehog_SetOnConsoleCallback(TS.MessageCallback cb) { return module.SetConsole(cb); }
+        public static bool NWHedgehog_SetOnDebugCallback(TS.MessageCallback cb) { return module.SetDebug(cb); }
+        public static bool NWHedgehog_SetOnFileCallback(TS.FileCallback cb) { return module.SetFile(cb); }
+        public static bool NWHedgehog_SetOnExceptionCallback(ExceptionCallback cb) { return module.SetException(cb); }
+        public static bool NWHedgehog_GetSettings(ref HedgehogSettings s, ref uint size) { return module.GetSettings(ref s, ref size, () => new HedgehogSettings { afPinCoords = new TS.FloatCoordinate[30], bRemoveMessage = true }); }
+        public static bool NWHedgehog_SetSettings(ref HedgehogSettings s, uint size) { return module.SetSettings(s); }
+        /// <summary>
+        /// Saves the trigger scope and waits for the jig (ChangeState to Processing), then processes as the plain run.
+        /// </summary>
+        public static bool NWHedgehog_Start(uint deviceId, HedgehogProgressCallback progress, CompleteCallback complete)
+        {
+            return module.Start(deviceId, complete, run =>
+            {
+                run.Console("Hedgehog saved the trigger scope, waiting for the jig");
+                ModuleRun.Call(() => progress(deviceId, HedgehogState.SavedTriggerScope));
+                run.WaitFor(() => run.State == (int)HedgehogState.Processing);
+                ModuleRun.Call(() => progress(deviceId, HedgehogState.Processing));
+                run.Plain();
+                return module.Code;
+            });
+        }
+        public static bool NWHedgehog_End(uint deviceId) { return module.End(deviceId, (uint)TouchScreenError.TS_ABORTED); }
+        public static bool NWHedgehog_ChangeState(uint deviceId, HedgehogState state) { ModuleRun run = module.Running(deviceId); if (run != null) run.State = (int)state; return run != null; }
     }
     [StructLayout(LayoutKind.Sequential)]
     public struct HedgehogSettings
@@ -272,7 +293,7 @@ namespace Durian.Interop.Hedgehog
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 30)] public TS.FloatCoordinate[] afPinCoords; // caller allocates new FloatCoordinate[30]
         public bool bRemoveMessage;   // read into a bool
     }
-    public enum HedgehogState { Processing }
+    public enum HedgehogState { SavedTriggerScope = 1, Processing = 2 }   // SavedTriggerScope: waiting for the jig (HedgehogPanel shows the place-jig text)
     public delegate void HedgehogProgressCallback(uint deviceId, HedgehogState state);
 }
 
@@ -280,14 +301,15 @@ namespace Durian.Interop.Deadzone
 {
     public static class LedDeadzoneInterop
     {
-        public static bool NWLedDeadzone_SetOnConsoleCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWLedDeadzone_SetOnDebugCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWLedDeadzone_SetOnFileCallback(TS.FileCallback cb) { return true; }
-        public static bool NWLedDeadzone_SetOnExceptionCallback(ExceptionCallback cb) { return true; }
-        public static bool NWLedDeadzone_GetSettings(ref LedDeadzoneSettings s, ref uint size) { return true; }
-        public static bool NWLedDeadzone_SetSettings(ref LedDeadzoneSettings s, uint size) { return true; }
-        public static bool NWLedDeadzone_Start(uint deviceId, CompleteCallback cb) { return true; }
-        public static bool NWLedDeadzone_End(uint deviceId, uint reason) { return true; }
+        private static readonly SimulatedModule module = new SimulatedModule("LedDeadzone");
+        public static bool NWLedDeadzone_SetOnConsoleCallback(TS.MessageCallback cb) { return module.SetConsole(cb); }
+        public static bool NWLedDeadzone_SetOnDebugCallback(TS.MessageCallback cb) { return module.SetDebug(cb); }
+        public static bool NWLedDeadzone_SetOnFileCallback(TS.FileCallback cb) { return module.SetFile(cb); }
+        public static bool NWLedDeadzone_SetOnExceptionCallback(ExceptionCallback cb) { return module.SetException(cb); }
+        public static bool NWLedDeadzone_GetSettings(ref LedDeadzoneSettings s, ref uint size) { return module.GetSettings(ref s, ref size, () => new LedDeadzoneSettings { nCamMask = 0xFF, nTimeOut = 60000 }); }
+        public static bool NWLedDeadzone_SetSettings(ref LedDeadzoneSettings s, uint size) { return module.SetSettings(s); }
+        public static bool NWLedDeadzone_Start(uint deviceId, CompleteCallback cb) { return module.Start(deviceId, cb); }
+        public static bool NWLedDeadzone_End(uint deviceId, uint reason) { return module.End(deviceId, reason); }
     }
     public struct LedDeadzoneSettings { public byte nCamMask; public int nTimeOut; }
 }
@@ -296,14 +318,15 @@ namespace Durian.Interop.CheckScopes
 {
     public static class CheckScopesInterop
     {
-        public static bool NWCheckScopes_SetOnConsoleCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWCheckScopes_SetOnDebugCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWCheckScopes_SetOnFileCallback(TS.FileCallback cb) { return true; }
-        public static bool NWCheckScopes_SetOnExceptionCallback(ExceptionCallback cb) { return true; }
-        public static bool NWCheckScopes_GetSettings(ref CheckScopesSettings s, ref uint size) { return true; }
-        public static bool NWCheckScopes_SetSettings(ref CheckScopesSettings s, uint size) { return true; }
-        public static bool NWCheckScopes_Start(uint deviceId, CompleteCallback cb) { return true; }
-        public static bool NWCheckScopes_End(uint deviceId, uint reason) { return true; }
+        private static readonly SimulatedModule module = new SimulatedModule("CheckScopes");
+        public static bool NWCheckScopes_SetOnConsoleCallback(TS.MessageCallback cb) { return module.SetConsole(cb); }
+        public static bool NWCheckScopes_SetOnDebugCallback(TS.MessageCallback cb) { return module.SetDebug(cb); }
+        public static bool NWCheckScopes_SetOnFileCallback(TS.FileCallback cb) { return module.SetFile(cb); }
+        public static bool NWCheckScopes_SetOnExceptionCallback(ExceptionCallback cb) { return module.SetException(cb); }
+        public static bool NWCheckScopes_GetSettings(ref CheckScopesSettings s, ref uint size) { return module.GetSettings(ref s, ref size, () => new CheckScopesSettings { nTimeOut = 60000 }); }
+        public static bool NWCheckScopes_SetSettings(ref CheckScopesSettings s, uint size) { return module.SetSettings(s); }
+        public static bool NWCheckScopes_Start(uint deviceId, CompleteCallback cb) { return module.Start(deviceId, cb); }
+        public static bool NWCheckScopes_End(uint deviceId, uint reason) { return module.End(deviceId, reason); }
     }
     public struct CheckScopesSettings { public int nTimeOut; }
 }
@@ -312,14 +335,15 @@ namespace Durian.Interop.AutoGainKF
 {
     public static class AutoGainKFInterop
     {
-        public static bool NWAutoGainKF_SetOnConsoleCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWAutoGainKF_SetOnDebugCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWAutoGainKF_SetOnFileCallback(TS.FileCallback cb) { return true; }
-        public static bool NWAutoGainKF_SetOnExceptionCallback(ExceptionCallback cb) { return true; }
-        public static bool NWAutoGainKF_GetSettings(ref AutoGainKFSettings s, ref uint size) { return true; }
-        public static bool NWAutoGainKF_SetSettings(ref AutoGainKFSettings s, uint size) { return true; }
-        public static bool NWAutoGainKF_Start(uint deviceId, CompleteCallback cb) { return true; }
-        public static bool NWAutoGainKF_End(uint deviceId) { return true; }
+        private static readonly SimulatedModule module = new SimulatedModule("AutoGainKF");
+        public static bool NWAutoGainKF_SetOnConsoleCallback(TS.MessageCallback cb) { return module.SetConsole(cb); }
+        public static bool NWAutoGainKF_SetOnDebugCallback(TS.MessageCallback cb) { return module.SetDebug(cb); }
+        public static bool NWAutoGainKF_SetOnFileCallback(TS.FileCallback cb) { return module.SetFile(cb); }
+        public static bool NWAutoGainKF_SetOnExceptionCallback(ExceptionCallback cb) { return module.SetException(cb); }
+        public static bool NWAutoGainKF_GetSettings(ref AutoGainKFSettings s, ref uint size) { return module.GetSettings(ref s, ref size, () => new AutoGainKFSettings { nCamMask = 0xFF }); }
+        public static bool NWAutoGainKF_SetSettings(ref AutoGainKFSettings s, uint size) { return module.SetSettings(s); }
+        public static bool NWAutoGainKF_Start(uint deviceId, CompleteCallback cb) { return module.Start(deviceId, cb); }
+        public static bool NWAutoGainKF_End(uint deviceId) { return module.End(deviceId, (uint)TouchScreenError.TS_ABORTED); }
     }
     public struct AutoGainKFSettings { public byte nCamMask; }
 }
@@ -328,14 +352,15 @@ namespace Durian.Interop.AutoCam
 {
     public static class SimpleAutoCamInterop
     {
-        public static bool NWSimpleAutoCam_SetOnConsoleCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWSimpleAutoCam_SetOnDebugCallback(TS.MessageCallback cb) { return true; }
-        public static bool NWSimpleAutoCam_SetOnFileCallback(TS.FileCallback cb) { return true; }
-        public static bool NWSimpleAutoCam_SetOnExceptionCallback(ExceptionCallback cb) { return true; }
-        public static bool NWSimpleAutoCam_GetSettings(ref SimpleAutoCamSettings s, ref uint size) { return true; }
-        public static bool NWSimpleAutoCam_SetSettings(ref SimpleAutoCamSettings s, uint size) { return true; }
-        public static bool NWSimpleAutoCam_Start(uint deviceId, CompleteCallback cb) { return true; }
-        public static bool NWSimpleAutoCam_End(uint deviceId) { return true; }
+        private static readonly SimulatedModule module = new SimulatedModule("SimpleAutoCam");
+        public static bool NWSimpleAutoCam_SetOnConsoleCallback(TS.MessageCallback cb) { return module.SetConsole(cb); }
+        public static bool NWSimpleAutoCam_SetOnDebugCallback(TS.MessageCallback cb) { return module.SetDebug(cb); }
+        public static bool NWSimpleAutoCam_SetOnFileCallback(TS.FileCallback cb) { return module.SetFile(cb); }
+        public static bool NWSimpleAutoCam_SetOnExceptionCallback(ExceptionCallback cb) { return module.SetException(cb); }
+        public static bool NWSimpleAutoCam_GetSettings(ref SimpleAutoCamSettings s, ref uint size) { return module.GetSettings(ref s, ref size, () => new SimpleAutoCamSettings()); }
+        public static bool NWSimpleAutoCam_SetSettings(ref SimpleAutoCamSettings s, uint size) { return module.SetSettings(s); }
+        public static bool NWSimpleAutoCam_Start(uint deviceId, CompleteCallback cb) { return module.Start(deviceId, cb); }
+        public static bool NWSimpleAutoCam_End(uint deviceId) { return module.End(deviceId, (uint)TouchScreenError.TS_ABORTED); }
     }
     public struct SimpleAutoCamSettings { }
 }
@@ -348,7 +373,34 @@ namespace Durian.Interop.Aperture
     public delegate void ApertureSlidingDirectionCallback(uint deviceId, ApertureState state, bool moveLeft, bool moveRight);
     public static class ApertureInterop
     {
-        public static bool NWAperture_Start(uint deviceId, ApertureProgressCallback progress, ApertureSlidingDirectionCallback direction, CompleteCallback cb) { return true; }
-        public static bool NWAperture_End(uint deviceId) { return true; }
+        private static readonly SimulatedModule module = new SimulatedModule("Aperture");
+
+        /// <summary>
+        /// Goes through every calibration state in order, collecting its samples in steps over the module's time; in
+        /// the second passes it asks the operator to slide the target left until the samples are in.
+        /// </summary>
+        public static bool NWAperture_Start(uint deviceId, ApertureProgressCallback progress, ApertureSlidingDirectionCallback direction, CompleteCallback cb)
+        {
+            return module.Start(deviceId, cb, run =>
+            {
+                const uint limit = 20, step = 10;
+                ApertureState[] states = (ApertureState[])Enum.GetValues(typeof(ApertureState));
+                int wait = (int)SimulatedInput.Number(SimulatedModule.DefaultTimeMs, "moduletime", module.Name) / (states.Length * 3);
+                foreach (ApertureState state in states)
+                {
+                    bool sliding = state == ApertureState.CALIBRATION_SECOND_PASS_CENTER_DONE || state == ApertureState.CALIBRATION_SECOND_PASS_ANGLES_DONE;
+                    for (uint count = 0; count <= limit; count += step)
+                    {
+                        ModuleRun.Call(() => progress(deviceId, state, limit, count));
+                        if (sliding)
+                            ModuleRun.Call(() => direction(deviceId, state, count < limit, false));
+                        run.Sleep(wait);
+                    }
+                }
+                return module.Code;
+            });
+        }
+
+        public static bool NWAperture_End(uint deviceId) { return module.End(deviceId, (uint)TouchScreenError.TS_ABORTED); }
     }
 }

@@ -3,6 +3,7 @@
 // One command a line, words separated by blanks, numbers in the invariant culture (decimal or 0x hex);
 // blank lines and text after '#' are skipped.
 //   module <Name> <code>          the on-board module <Name> (Linearise, Hedgehog, ...) completes with <code> (default 0)
+//   moduletime <Name> <ms>        the on-board module <Name> runs <ms> milliseconds before it completes (default 200)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
