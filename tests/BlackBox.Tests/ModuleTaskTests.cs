@@ -26,15 +26,15 @@ namespace BlackBox.Tests
         }
 
         /// <summary>
-        /// Passes with the module's file in the archive, fails with the input's code in the task's message.
+        /// Passes with the module's file (or the given entry) in the archive, fails with the input's code in the task's message.
         /// </summary>
-        private static void PassesAndFails(string task, string module, string message, string settings = "")
+        private static void PassesAndFails(string task, string module, string message, string file = null)
         {
-            using (var run = new DeviceRun(task, settings))
+            using (var run = new DeviceRun(task))
             {
-                Assert.Equal(TaskResult.PASSED, Run(run, module + ".log").Result);
+                Assert.Equal(TaskResult.PASSED, Run(run, file ?? module + ".log").Result);
             }
-            using (var run = new DeviceRun(task, settings, "module " + module + " 7"))
+            using (var run = new DeviceRun(task, "", "module " + module + " 7"))
             {
                 TaskEventArgs result = Run(run);
                 Assert.Equal(TaskResult.FAILED, result.Result);
@@ -118,6 +118,41 @@ namespace BlackBox.Tests
             PassesAndFails("<moduleTask name='Simple autocam' module='SimpleAutocamModule'/>", "SimpleAutoCam", "Simple Autocam Error");
             PassesAndFails("<task type='TwoCamAutoCamTask' name='Two cam autocam'/>", "SimpleAutoCam", "AutoCamTask Error");
             Aborts("<task type='TwoCamAutoCamTask' name='Two cam autocam'/>", "SimpleAutoCam");
+        }
+
+        /// <summary>
+        /// The operator's first Continue (on the place-jig text) lets the module process, the second (on the
+        /// remove-jig text) lets it complete.
+        /// </summary>
+        [Fact]
+        public void Hedgehog()
+        {
+            foreach (string input in new[] { "", "module Hedgehog 7" })
+            {
+                using (var run = new DeviceRun("<moduleTask name='Hedgehog' module='HedgehogModule'/>", "", input))
+                {
+                    var task = (ContinueModuleTask)run.Environment.Task.Single();
+                    task.Update += (sender, type, args) =>
+                    {
+                        var progress = args as ProgressUpdateArgs;
+                        if (progress != null && (progress.State == "SavedTriggerScope" || progress.State == "ShowRemoveMessage"))
+                        {
+                            task.Continue();
+                        }
+                    };
+                    TaskEventArgs result = Run(run);
+                    Assert.Equal(input == "" ? TaskResult.PASSED : TaskResult.FAILED, result.Result);
+                    Assert.Equal(input == "" ? null : "Hedgehog Error 7", result.Message);
+                }
+            }
+            Aborts("<moduleTask name='Hedgehog' module='HedgehogModule'/>", "Hedgehog");
+        }
+
+        [Fact]
+        public void Aperture()
+        {
+            PassesAndFails("<task type='ApertureTask' name='Aperture'/>", "Aperture", "Aperture calibration Error", "result.log");
+            Aborts("<task type='ApertureTask' name='Aperture'/>", "Aperture");
         }
     }
 }
