@@ -23,17 +23,17 @@ namespace Durian.Interop.Driver
         public static bool NWDriver_SetRasterSave(uint deviceId, string path) { return true; }
         public static bool NWDriver_SetRasterCount(int count) { return true; }
         public static bool NWDriver_SetRasterImageCallback(RasterImageCallback cb, IntPtr param) { return true; }
-        public static bool NWDriver_SetPuckSetupNotifyCB(DPS.PuckSetupNotifyCallback cb) { return true; }
-        public static bool NWDriver_SetPuckSetupLogCallback(DPS.PuckSetupLogCallback cb) { return true; }
-        public static bool NWDriver_SetPuckSetupExportCallback(DPS.PuckSetupExportCallback cb) { return true; }
-        public static bool NWDriver_PuckSetupGetSettings(ref DPS.PuckSetupSettings s, ref uint size) { return true; }
-        public static bool NWDriver_PuckSetupSetSettings(uint deviceId, ref DPS.PuckSetupSettings s, uint size) { return true; }
-        public static bool NWDriver_StartPuckSetup() { return true; }
-        public static bool NWDriver_PuckSetupMsgFeedback(bool ok) { return true; }
-        public static bool NWDriver_GetCameraParameters(byte camera, float[] values) { return true; }
-        public static bool NWDriver_GetPSFParameters(byte camera, float[] values) { return true; }
-        public static bool NWDriver_GetBlackLevelParameters(byte camera, float[] values) { return true; }
-        public static bool NWDriver_GetDeadzones(byte camera, short[] bounds) { return true; }
+        public static bool NWDriver_SetPuckSetupNotifyCB(DPS.PuckSetupNotifyCallback cb) { return SimulatedDriverPuckSetup.SetNotify(cb); }
+        public static bool NWDriver_SetPuckSetupLogCallback(DPS.PuckSetupLogCallback cb) { return SimulatedDriverPuckSetup.SetLog(cb); }
+        public static bool NWDriver_SetPuckSetupExportCallback(DPS.PuckSetupExportCallback cb) { return SimulatedDriverPuckSetup.SetExport(cb); }
+        public static bool NWDriver_PuckSetupGetSettings(ref DPS.PuckSetupSettings s, ref uint size) { return SimulatedDriverPuckSetup.GetSettings(ref s, ref size); }
+        public static bool NWDriver_PuckSetupSetSettings(uint deviceId, ref DPS.PuckSetupSettings s, uint size) { return SimulatedDriverPuckSetup.SetSettings(deviceId, s); }
+        public static bool NWDriver_StartPuckSetup() { return SimulatedDriverPuckSetup.Start(); }
+        public static bool NWDriver_PuckSetupMsgFeedback(bool ok) { return SimulatedDriverPuckSetup.Feedback(); }
+        public static bool NWDriver_GetCameraParameters(byte camera, float[] values) { return SimulatedDriverPuckSetup.CameraParameters(camera, values); }
+        public static bool NWDriver_GetPSFParameters(byte camera, float[] values) { return SimulatedDriverPuckSetup.PSFParameters(camera, values); }
+        public static bool NWDriver_GetBlackLevelParameters(byte camera, float[] values) { return SimulatedDriverPuckSetup.BlackLevelParameters(camera, values); }
+        public static bool NWDriver_GetDeadzones(byte camera, short[] bounds) { return SimulatedDriverPuckSetup.Deadzones(camera, bounds); }
         public static bool NWDriver_GetCameraCoverage(byte camera, float[] angle, float[] mask, short[] measType, ref byte numMeas) { return true; }
         public static bool NWDriver_GetScreenCoverage(float[] mask, short[] measType, ref byte rows, ref byte cols) { return true; }
     }
@@ -46,8 +46,8 @@ namespace Durian.Interop.Driver.PuckSetup
     public delegate void PuckSetupLogCallback(string msg);
     public delegate void PuckSetupExportCallback(byte create, byte close, string fileName, string msg);
     public enum puckSetupState_t { NOT_INITED, RAW_1, RAW_2, RAW_3, STEP2, STEP6, STEP7, PUCK_REPORT_ZAXIS, PUCK_REPORT_DEADZONE, PUCK_STATE_IDLE, PUCK_STATE_CALIB, PUCK_STATE_CONT_CALIB, PUCK_SETUP_GO, RUNNING, PUCK_SETUP_COMPLETED, PUCK_SETUP_ABORT }   // only distinctness matters
-    public enum puckSetupNotificationCode_t { NOTE_CAMERA_SATURATION, NOTE_KEYBOARD, NOTE_PUCK_FAST }
-    public enum puckMessages_t { PUCK_CSV_MSG }
+    public enum puckSetupNotificationCode_t { NOTE_NONE, NOTE_CAMERA_SATURATION, NOTE_KEYBOARD, NOTE_PUCK_FAST }   // NOTE_NONE (name free): a plain state change
+    public enum puckMessages_t { PUCK_NOTIFY_MSG, PUCK_CSV_MSG }   // PUCK_NOTIFY_MSG (name free): a notification, which the host answers with feedback
     public class PuckSetupNotify
     {
         public PuckSetupNotify(puckSetupNotificationCode_t code, puckSetupState_t state, int progress, float param1, int param2) { Code = code; IntParam = param2; }
