@@ -1,5 +1,6 @@
 // Stands in for the controller board's native driver library (Durian.Interop.Driver, DrawTest, PuckSetup and the on-board algorithm modules): a managed simulation, see Durian/SimulatedDevice.cs.
-// The algorithm modules run as SimulatedModules.cs says; the non-driver puck setup is not simulated yet: its functions return true and do nothing else.
+// The algorithm modules run as SimulatedModules.cs says (the draw test: SimulatedDrawTest.cs; the driver's puck setup:
+// SimulatedDriverPuckSetup.cs); the non-driver puck setup is not simulated yet: its functions return true and do nothing else.
 using System;
 using System.Text;
 using System.Runtime.InteropServices;
@@ -27,7 +28,7 @@ namespace Durian.Interop.Driver
         public static bool NWDriver_SetPuckSetupLogCallback(DPS.PuckSetupLogCallback cb) { return SimulatedDriverPuckSetup.SetLog(cb); }
         public static bool NWDriver_SetPuckSetupExportCallback(DPS.PuckSetupExportCallback cb) { return SimulatedDriverPuckSetup.SetExport(cb); }
         public static bool NWDriver_PuckSetupGetSettings(ref DPS.PuckSetupSettings s, ref uint size) { return SimulatedDriverPuckSetup.GetSettings(ref s, ref size); }
-        public static bool NWDriver_PuckSetupSetSettings(uint deviceId, ref DPS.PuckSetupSettings s, uint size) { return SimulatedDriverPuckSetup.SetSettings(deviceId, s); }
+        public static bool NWDriver_PuckSetupSetSettings(uint deviceId, ref DPS.PuckSetupSettings s, uint size) { return SimulatedDriverPuckSetup.SetSettings(deviceId); }
         public static bool NWDriver_StartPuckSetup() { return SimulatedDriverPuckSetup.Start(); }
         public static bool NWDriver_PuckSetupMsgFeedback(bool ok) { return SimulatedDriverPuckSetup.Feedback(); }
         public static bool NWDriver_GetCameraParameters(byte camera, float[] values) { return SimulatedDriverPuckSetup.CameraParameters(camera, values); }
@@ -80,20 +81,47 @@ namespace Durian.Interop.DrawTest
         public static bool NWDrawTest_SetOnDebugCallback(TS.MessageCallback cb) { return module.SetDebug(cb); }
         public static bool NWDrawTest_SetOnFileCallback(TS.FileCallback cb) { return module.SetFile(cb); }
         public static bool NWDrawTest_SetOnExceptionCallback(ExceptionCallback cb) { return module.SetException(cb); }
-        public static bool NWDrawTest_GetSettings(ref DrawTestSettings s, ref uint size) { return true; }
+        public static bool NWDrawTest_GetSettings(ref DrawTestSettings s, ref uint size) { return module.GetSettings(ref s, ref size, SimulatedDrawTest.Defaults); }
         public static bool NWDrawTest_SetSettings(ref DrawTestSettings s, uint size) { return module.SetSettings(s); }
+        private static DrawTestModeCallback modeCallback;
         public static bool NWDrawTest_Start(uint deviceId, DrawTestFunnelStatusCallback a, DrawTestCornerStatusCallback b, DrawTestModeCallback c,
-            DrawTestAngleOffsetCallback d, DrawTestDeltaCallback e, DrawTestMsgCallback f, DrawTestLineCallback g, DrawTestClearCallback h, DrawTestCompleteCallback i) { return true; }
+            DrawTestAngleOffsetCallback d, DrawTestDeltaCallback e, DrawTestMsgCallback f, DrawTestLineCallback g, DrawTestClearCallback h, DrawTestCompleteCallback i)
+        {
+            SimulatedDevice device = SimulatedDevice.Get(deviceId);
+            if (device == null)
+                return false;
+            modeCallback = c;
+            SimulatedDrawTest test = new SimulatedDrawTest(device, module.Settings(SimulatedDrawTest.Defaults), a, h);
+            device.DrawTest = test;
+            return module.Start(deviceId, (id, error, buffer, size) => i(id, error, buffer, size), run => test.Run(run, f));
+        }
         public static bool NWDrawTest_End(uint deviceId) { return module.End(deviceId, (uint)TouchScreenError.TS_ABORTED); }
-        public static bool NWDrawTest_ChangeMode(uint deviceId, DrawTestMode mode) { return true; }
-        public static DrawTestMode NWDrawTest_GetMode(uint deviceId) { return DrawTestMode.ADJUST_MODE; }
-        public static bool NWDrawTest_CheckIfPass(uint deviceId) { return true; }
-        public static bool NWDrawTest_Clear(uint deviceId) { return true; }
-        public static bool NWDrawTest_Reset(uint deviceId) { return true; }
-        public static float NWDrawTest_GetRotation(uint deviceId, int corner) { return 0; }
-        public static bool NWDrawTest_Rotate(uint deviceId, int corner, bool clockwise) { return true; }
-        public static bool NWDrawTest_SetBypass(uint deviceId, bool on) { return true; }
+        public static bool NWDrawTest_ChangeMode(uint deviceId, DrawTestMode mode)
+        {
+            ModuleRun run = module.Running(deviceId);
+            if (run == null)
+                return false;
+            run.State = (int)mode;
+            DrawTestModeCallback cb = modeCallback;
+            Dispatcher.Post(() => cb(deviceId, mode));
+            return true;
+        }
+        public static DrawTestMode NWDrawTest_GetMode(uint deviceId) { ModuleRun run = module.Running(deviceId); return run == null ? DrawTestMode.ADJUST_MODE : (DrawTestMode)run.State; }
+        public static bool NWDrawTest_CheckIfPass(uint deviceId) { SimulatedDrawTest test = Test(deviceId); return test != null && test.Passes; }
+        public static bool NWDrawTest_Clear(uint deviceId) { SimulatedDrawTest test = Test(deviceId); if (test != null) test.Clear(false); return test != null; }
+        public static bool NWDrawTest_Reset(uint deviceId) { SimulatedDrawTest test = Test(deviceId); if (test != null) test.Clear(true); return test != null; }
+        public static float NWDrawTest_GetRotation(uint deviceId, int corner) { SimulatedDrawTest test = Test(deviceId); return test == null ? 0 : test.Rotation(corner); }
+        public static bool NWDrawTest_Rotate(uint deviceId, int corner, bool clockwise) { SimulatedDrawTest test = Test(deviceId); if (test != null) test.Rotate(corner, clockwise); return test != null; }
+        public static bool NWDrawTest_SetBypass(uint deviceId, bool on) { SimulatedDrawTest test = Test(deviceId); if (test != null) test.Bypass = on; return test != null; }
         public static bool NWDrawTest_StartCalibration(uint deviceId) { return true; }
+
+        /// <summary>
+        /// The running draw test of the device, or null.
+        /// </summary>
+        private static SimulatedDrawTest Test(uint deviceId)
+        {
+            return module.Running(deviceId) == null ? null : SimulatedDevice.Get(deviceId).DrawTest;
+        }
     }
     public struct DrawTestSettings { public bool bConfirm, bToTop, bTopCornerCheck; public double dBottomCornerSizeMultiplier; public float fBottomSpec, fFunnelExtensible, fFunnelHeight1, fFunnelWidth1, fFunnelWidth2, fFunnelWidth3, fFunnelWidthLower, fSideSpec; public ushort nActiveAreaX, nActiveAreaY; public uint nBottomCornerSizeX, nBottomCornerSizeY, nCentreFilter, nMask, nMaxRegressionY, nMinRegressionY, nTopCornerCheckSize, nTopOffset; }
     public enum DrawTestState { DRAW_TEST_STATE_CORRECT, DRAW_TEST_STATE_FINISH, DRAW_TEST_STATE_INCORRECT }

@@ -20,7 +20,6 @@ namespace Durian.Simulation
         private static PuckSetupNotifyCallback notify;
         private static PuckSetupLogCallback log;
         private static PuckSetupExportCallback export;
-        private static PuckSetupSettings? settings;
         private static uint deviceId;
         private static bool feedback;
 
@@ -29,40 +28,32 @@ namespace Durian.Simulation
         public static bool SetExport(PuckSetupExportCallback cb) { export = cb; return true; }
 
         /// <summary>
-        /// The settings last set, or defaults for six cameras at the corners and the middle of the long sides of the
-        /// device's panel (the task sets the real positions), with 8 angle, 6 column and 4 row bins.
+        /// Defaults for six cameras at the corners and the middle of the long sides of a 1920 x 1080 panel (the task
+        /// sets the device's own), with 8 angle, 6 column and 4 row bins.
         /// </summary>
         public static bool GetSettings(ref PuckSetupSettings s, ref uint size)
         {
-            lock (sync)
+            s = new PuckSetupSettings
             {
-                if (settings != null)
-                {
-                    s = settings.Value;
-                }
-                else
-                {
-                    s = new PuckSetupSettings
-                    {
-                        bCommitPuckCalib = 1, bCommitZaxis = 1, bCommitDeadzones = 1, bZaxisOn = 1, bDeadzonesOn = 1,
-                        uCamMask = 0, nNumOfCameras = 6, uNumOfAngleBin = 8, uNumOfColBin = 6, uNumOfRowBin = 4,
-                        uPanelWidth = 1920, uPanelHeight = 1080, uActiveAreaWidth = 1920, uActiveAreaHeight = 1080,
-                        fCamX = new float[] { 0, 1920, 1920, 0, 960, 960 },
-                        fCamY = new float[] { 0, 0, 1080, 1080, 0, 1080 },
-                        fCamR = new float[] { 45, 135, 225, 315, 90, 270 },
-                        fCamCoeffs = new float[42]
-                    };
-                }
-            }
+                bCommitPuckCalib = 1, bCommitZaxis = 1, bCommitDeadzones = 1, bZaxisOn = 1, bDeadzonesOn = 1,
+                uCamMask = 0, nNumOfCameras = 6, uNumOfAngleBin = 8, uNumOfColBin = 6, uNumOfRowBin = 4,
+                uPanelWidth = 1920, uPanelHeight = 1080, uActiveAreaWidth = 1920, uActiveAreaHeight = 1080,
+                fCamX = new float[] { 0, 1920, 1920, 0, 960, 960 },
+                fCamY = new float[] { 0, 0, 1080, 1080, 0, 1080 },
+                fCamR = new float[] { 45, 135, 225, 315, 90, 270 },
+                fCamCoeffs = new float[42]
+            };
             size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(PuckSetupSettings));
             return true;
         }
 
-        public static bool SetSettings(uint device, PuckSetupSettings s)
+        /// <summary>
+        /// The setup runs on the device its settings were set for (the settings themselves change nothing here).
+        /// </summary>
+        public static bool SetSettings(uint device)
         {
             lock (sync)
             {
-                settings = s;
                 deviceId = device;
             }
             return true;

@@ -3,8 +3,9 @@
 // its own, one run per device: it sends a few console lines and one file (<Name>.log) through the callbacks the host
 // set, and completes with the code that the input file gives it (`module <Name> <code>`, default 0) after the time
 // the input gives it (`moduletime <Name> <ms>`, default 200 ms). End completes a running module at once with its
-// reason (2 when the call gives none). A module's own thread lets the host wait inside a completion callback (as
-// HedgehogModule does for the operator) without holding up the device's other callbacks.
+// reason (2 when the call gives none). GetSettings gives the module's defaults; a run uses the settings last set.
+// A module's own thread lets the host wait inside a completion callback (as HedgehogModule does for the operator)
+// without holding up the device's other callbacks.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -30,6 +31,9 @@ namespace Durian.Simulation
         /// Kept only (a simulated module raises no exceptions); the draw test has its own delegate type.
         /// </summary>
         public volatile Delegate Exception;
+        /// <summary>
+        /// The settings last set, for the next run.
+        /// </summary>
         private object settings;
 
         public SimulatedModule(string name)
@@ -43,14 +47,11 @@ namespace Durian.Simulation
         public bool SetException(Delegate cb) { Exception = cb; return true; }
 
         /// <summary>
-        /// The settings last set, or the module's defaults.
+        /// The module's defaults (what a host sets is for the runs, and does not change them).
         /// </summary>
         public bool GetSettings<T>(ref T s, ref uint size, Func<T> defaults) where T : struct
         {
-            lock (this)
-            {
-                s = settings == null ? defaults() : (T)settings;
-            }
+            s = defaults();
             size = (uint)Marshal.SizeOf(typeof(T));
             return true;
         }
@@ -64,12 +65,15 @@ namespace Durian.Simulation
             return true;
         }
 
+        /// <summary>
+        /// The settings for a run: those last set, or the defaults.
+        /// </summary>
         public T Settings<T>(Func<T> defaults) where T : struct
         {
-            T s = default(T);
-            uint size = 0;
-            GetSettings(ref s, ref size, defaults);
-            return s;
+            lock (this)
+            {
+                return settings == null ? defaults() : (T)settings;
+            }
         }
 
         /// <summary>
@@ -184,11 +188,6 @@ namespace Durian.Simulation
             get { lock (sync) { return state; } }
             set { lock (sync) { state = value; Monitor.PulseAll(sync); } }
         }
-
-        /// <summary>
-        /// The module's own state of the run (the draw test's strokes), if it keeps one.
-        /// </summary>
-        public object Tag;
 
         /// <summary>
         /// Waits the time; End leaves the body.
