@@ -55,7 +55,16 @@ namespace Durian.Interop.Driver.PuckSetup
         public puckSetupNotificationCode_t Code { get; set; }
         public int IntParam { get; set; }
         public puckMessages_t MsgType { get; set; }
-        public static string GetPuckSetupNotificationMsg(puckSetupNotificationCode_t code, float param1, int param2) { return code.ToString(); }
+        public static string GetPuckSetupNotificationMsg(puckSetupNotificationCode_t code, float param1, int param2)
+        {
+            switch (code)
+            {
+                case puckSetupNotificationCode_t.NOTE_CAMERA_SATURATION: return String.Format("Cameras saturated (mask 0x{0:X})", param2);
+                case puckSetupNotificationCode_t.NOTE_KEYBOARD: return "Key pressed";
+                case puckSetupNotificationCode_t.NOTE_PUCK_FAST: return "The puck moved too fast";
+                default: return "Move the puck over the screen";
+            }
+        }
     }
     [StructLayout(LayoutKind.Sequential)]
     public struct PuckSetupSettings      // driver flavour; distinct from Durian.Interop.PuckSetup.PuckSetupSettings
