@@ -1,0 +1,254 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using BlackBox.Core;
+using BlackBox.Core.Tasks;
+using Durian.Interop.DrawTest;
+using Xunit;
+
+namespace BlackBox.Tests
+{
+    /// <summary>
+    /// The jobs that run one of the board's on-board modules, each run in one unit against the simulated device; the
+    /// input gives the module's result code and its run time.
+    /// </summary>
+    public class ModuleTaskTests
+    {
+        /// <summary>
+        /// Runs the unit and returns its main result; the archive must be written whatever the result.
+        /// </summary>
+        private static TaskEventArgs Run(DeviceRun run, string entry = "result.log")
+        {
+            TaskEventArgs result = run.Run();
+            using (var archive = run.Archive())
+            {
+                Assert.Contains(archive.Entries, e => e.FileName == entry);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Passes with the module's file (or the given entry) in the archive, fails with the input's code in the task's message.
+        /// </summary>
+        private static void PassesAndFails(string task, string module, string message, string file = null)
+        {
+            using (var run = new DeviceRun(task))
+            {
+                Assert.Equal(TaskResult.PASSED, Run(run, file ?? module + ".log").Result);
+            }
+            using (var run = new DeviceRun(task, "", "module " + module + " 7"))
+            {
+                TaskEventArgs result = Run(run);
+                Assert.Equal(TaskResult.FAILED, result.Result);
+                Assert.Equal(message + " 7", result.Message);
+            }
+        }
+
+        /// <summary>
+        /// A module that runs long ends ABORTED when the unit is aborted while it runs.
+        /// </summary>
+        private static void Aborts(string task, string module)
+        {
+            using (var run = new DeviceRun(task, "", "moduletime " + module + " 60000"))
+            {
+                foreach (ITask t in run.Environment.Task)
+                {
+                    t.Starting += (sender, args) => ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(300); run.Environment.Abort(); });
+                }
+                Assert.Equal(TaskResult.ABORTED, Run(run).Result);
+            }
+        }
+
+        /// <summary>
+        /// A module that runs longer than the task's timeout is ended by it, and the task fails with code 50.
+        /// </summary>
+        private static void TimesOut(string task, string module, string section, string message)
+        {
+            using (var run = new DeviceRun(task, "<" + section + "><nTimeOut>300</nTimeOut></" + section + ">", "moduletime " + module + " 60000"))
+            {
+                TaskEventArgs result = Run(run);
+                Assert.Equal(TaskResult.FAILED, result.Result);
+                Assert.Equal(message + " 50", result.Message);
+            }
+        }
+
+        [Fact]
+        public void AutoGainKF()
+        {
+            PassesAndFails("<task type='AutoGainKFTask' name='Auto gain'/>", "AutoGainKF", "AutoGainKF Error");
+            Aborts("<task type='AutoGainKFTask' name='Auto gain'/>", "AutoGainKF");
+        }
+
+        [Fact]
+        public void CheckScopes()
+        {
+            PassesAndFails("<task type='CheckScopesTask' name='Check Scopes'/>", "CheckScopes", "CheckScopesTask Error");
+            TimesOut("<task type='CheckScopesTask' name='Check Scopes'/>", "CheckScopes", "CheckScopes", "CheckScopesTask Error");
+        }
+
+        [Fact]
+        public void LedDeadzone()
+        {
+            PassesAndFails("<task type='LedDeadzoneTask' name='LED deadzone'/>", "LedDeadzone", "LedDeadzone Error");
+            TimesOut("<task type='LedDeadzoneTask' name='LED deadzone'/>", "LedDeadzone", "LedDeadzone", "LedDeadzone Error");
+        }
+
+        [Fact]
+        public void ReticuleIDKF()
+        {
+            PassesAndFails("<task type='ReticuleIDKFTask' name='Reticule ID'/>", "ReticuleIDKF", "Reticule ID Error");
+        }
+
+        [Fact]
+        public void SecondarySpecular()
+        {
+            PassesAndFails("<task type='SecondarySpecularTask' name='Secondary specular'/>", "SecondarySpecular", "SecondarySpecularTask Error");
+            Aborts("<task type='SecondarySpecularTask' name='Secondary specular'/>", "SecondarySpecular");
+        }
+
+        [Fact]
+        public void Linearise()
+        {
+            PassesAndFails("<moduleTask name='Linearise' module='LineariseModule'/>", "Linearise", "Linearise Error");
+            PassesAndFails("<moduleTask name='Double arc linearise' module='DoubleArcLineariseModule'/>", "DoubleArcLinearise", "Double Arc Linearise Error");
+            Aborts("<moduleTask name='Linearise' module='LineariseModule'/>", "Linearise");
+        }
+
+        [Fact]
+        public void AutoCam()
+        {
+            PassesAndFails("<moduleTask name='Simple autocam' module='SimpleAutocamModule'/>", "SimpleAutoCam", "Simple Autocam Error");
+            PassesAndFails("<task type='TwoCamAutoCamTask' name='Two cam autocam'/>", "SimpleAutoCam", "AutoCamTask Error");
+            Aborts("<task type='TwoCamAutoCamTask' name='Two cam autocam'/>", "SimpleAutoCam");
+        }
+
+        /// <summary>
+        /// The operator's first Continue (on the place-jig text) lets the module process, the second (on the
+        /// remove-jig text) lets it complete.
+        /// </summary>
+        [Fact]
+        public void Hedgehog()
+        {
+            foreach (string input in new[] { "", "module Hedgehog 7" })
+            {
+                using (var run = new DeviceRun("<moduleTask name='Hedgehog' module='HedgehogModule'/>", "", input))
+                {
+                    var task = (ContinueModuleTask)run.Environment.Task.Single();
+                    task.Update += (sender, type, args) =>
+                    {
+                        var progress = args as ProgressUpdateArgs;
+                        if (progress != null && (progress.State == "SavedTriggerScope" || progress.State == "ShowRemoveMessage"))
+                        {
+                            task.Continue();
+                        }
+                    };
+                    TaskEventArgs result = Run(run);
+                    Assert.Equal(input == "" ? TaskResult.PASSED : TaskResult.FAILED, result.Result);
+                    Assert.Equal(input == "" ? null : "Hedgehog Error 7", result.Message);
+                }
+            }
+            Aborts("<moduleTask name='Hedgehog' module='HedgehogModule'/>", "Hedgehog");
+        }
+
+        [Fact]
+        public void Aperture()
+        {
+            PassesAndFails("<task type='ApertureTask' name='Aperture'/>", "Aperture", "Aperture calibration Error", "result.log");
+            Aborts("<task type='ApertureTask' name='Aperture'/>", "Aperture");
+        }
+
+        /// <summary>
+        /// The model's panel and camera defaults (the puck setup draws them): a 1920 x 1080 panel with its cameras
+        /// at the corners.
+        /// </summary>
+        private static void AddPanelDefaults()
+        {
+            XElement model;
+            using (Stream stream = typeof(Model).Assembly.GetManifestResourceStream("BlackBox.Core.models.SIM4000.xml"))
+            {
+                model = XElement.Load(stream);
+            }
+            model.Element("app").Add(new XElement(TaskCommon.GetAppName().ToUpper(), new XElement("settings")));
+            XElement device = model.Element("defaultsettings").Element("Device");
+            device.Add(XElement.Parse("<PANEL Parent='37'><X Type='UINT16' Child='429'><Value>1920</Value></X><Y Type='UINT16' Child='428'><Value>1080</Value></Y>" +
+                "<ACTIVEAREAX Type='UINT16' Child='303'><Value>1920</Value></ACTIVEAREAX><ACTIVEAREAY Type='UINT16' Child='300'><Value>1080</Value></ACTIVEAREAY>" +
+                "<ACTIVEOFFSETX Type='UINT16' Child='301'><Value>0</Value></ACTIVEOFFSETX><ACTIVEOFFSETY Type='UINT16' Child='302'><Value>0</Value></ACTIVEOFFSETY></PANEL>"));
+            int[,] corners = { { 0, 0 }, { 1920, 0 }, { 1920, 1080 }, { 0, 1080 } };
+            for (int cam = 0; cam < 4; cam++)
+            {
+                device.Add(XElement.Parse(string.Format("<CAM{0} Parent='{1}'><X Type='FLOAT' Child='343'><Value>{2}</Value></X>" +
+                    "<Y Type='FLOAT' Child='344'><Value>{3}</Value></Y><R Type='FLOAT' Child='347'><Value>{4}</Value></R></CAM{0}>",
+                    cam, 200 + cam, corners[cam, 0], corners[cam, 1], 45 + 90 * cam)));
+            }
+            Model.Models["SIM4000"] = Model.Load(model);
+        }
+
+        /// <summary>
+        /// The driver's puck setup goes through its states to completed; a code from the input ends it with those
+        /// cameras saturated.
+        /// </summary>
+        [Fact]
+        public void DriverPuckSetup()
+        {
+            using (var run = new DeviceRun("<task type='DriverPuckSetupTask' name='Puck setup'/>"))
+            {
+                AddPanelDefaults();
+                Assert.Equal(TaskResult.PASSED, Run(run).Result);
+            }
+            using (var run = new DeviceRun("<task type='DriverPuckSetupTask' name='Puck setup'/>", "", "module PuckSetup 5"))
+            {
+                AddPanelDefaults();
+                TaskEventArgs result = Run(run, "PuckSetup.csv");
+                Assert.Equal(TaskResult.FAILED, result.Result);
+                Assert.Equal("PuckSetup Error 3(0101)", result.Message);
+            }
+        }
+
+        /// <summary>
+        /// Runs the draw test, with the operator's keys (the panel's calls) given a little after the task starts.
+        /// </summary>
+        private static TaskEventArgs RunDrawTest(string settings, string input, Action<uint> keys)
+        {
+            using (var run = new DeviceRun("<task type='DrawTestTask' name='Draw test'/>", settings, input))
+            {
+                ITask task = run.Environment.Task.Single();
+                task.Starting += (sender, args) => ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    Thread.Sleep(300);
+                    keys(((DrawTestTask)task).Device.Id);
+                });
+                return Run(run, "DrawTest.log");
+            }
+        }
+
+        /// <summary>
+        /// The draw test finishes on Save: it passes when every funnel was drawn, or the operator passes it anyway
+        /// (bypass); without funnels (a funnel width of 0 clears the mask) there is nothing to draw.
+        /// </summary>
+        [Fact]
+        public void DrawTest()
+        {
+            Action<uint> save = id =>
+            {
+                DrawTestInterop.NWDrawTest_ChangeMode(id, DrawTestMode.TEST_MODE);
+                DrawTestInterop.NWDrawTest_ChangeMode(id, DrawTestMode.FINISH_MODE);
+            };
+            TaskEventArgs result = RunDrawTest("", "", save);
+            Assert.Equal(TaskResult.FAILED, result.Result);
+            Assert.Equal("DrawTestTask Error 1", result.Message);
+            Assert.Equal(TaskResult.PASSED, RunDrawTest("<DrawTest><fFunnelWidth1>0</fFunnelWidth1></DrawTest>", "", save).Result);
+            bool drawn = true;
+            result = RunDrawTest("", "module DrawTest 7", id =>
+            {
+                drawn = DrawTestInterop.NWDrawTest_CheckIfPass(id);
+                DrawTestInterop.NWDrawTest_SetBypass(id, true);
+                DrawTestInterop.NWDrawTest_ChangeMode(id, DrawTestMode.FINISH_MODE);
+            });
+            Assert.False(drawn);
+            Assert.Equal("DrawTestTask Error 7", result.Message);
+            Aborts("<task type='DrawTestTask' name='Draw test'/>", "DrawTest");
+        }
+    }
+}
