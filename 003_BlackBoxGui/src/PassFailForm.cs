@@ -99,7 +99,8 @@ namespace BlackBox.Gui
         private void TimerEventProcessor(Object sender, EventArgs args)
         {
             timer.Stop();
-            this.Close();
+            // Closing by itself answers the verdict as the button does.
+            btnContinue_Click(sender, args);
         }
             
         private void PassFailForm_KeyDown(object sender, KeyEventArgs e)

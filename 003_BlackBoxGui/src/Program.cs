@@ -24,7 +24,8 @@ namespace BlackBox.Gui
 			Directory.SetCurrentDirectory(TaskCommon.GetAppDir());
 
 			// Null source and folder: the handler logs to the "JalreFen" event source and to
-			// Documents\JalreFen\<app name>.
+			// Documents\JalreFen\BlackBox.Utilities (the file logger names the folder after the
+			// assembly it is in).
 			TopLevelExceptionHandler.RunWithExceptionHandling(() =>
 			{
 				bool run = true;

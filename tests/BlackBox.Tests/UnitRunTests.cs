@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -75,11 +76,44 @@ namespace BlackBox.Tests
                              zip.EntryFileNames.Where(n => !n.StartsWith("[")).OrderBy(n => n, StringComparer.Ordinal));
                 Assert.Equal("FAILED", Read(zip["result.log"]));
                 Assert.Contains("Firmware versions 6.5.14 (device)", Read(zip["error.log"]));
-                // The last ~10 ms of log lines may not have reached the memory log yet when
-                // logger.log is written, so only the unit's first line is checked.
-                Assert.Contains("DurianConnectionService - 1 devices found.", Read(zip["logger.log"]));
+                // The unit's lines, from its first to its complete stage, are all in its own log.
+                string log = Read(zip["logger.log"]);
+                Assert.StartsWith("DurianConnectionService - 1 devices found.", log.Substring(log.IndexOf("] ") + 2));
+                Assert.EndsWith("Task - completeTasks: PASSED", log.TrimEnd());
                 Assert.Contains("<", Read(zip["settings.xml"]));
             }
+        }
+
+        /// <summary>
+        /// A failed start is the unit's verdict, with the failing task's message; the next unit
+        /// starts only once the verdict is answered.
+        /// </summary>
+        [Fact]
+        public void AStartFailureIsTheVerdictAndTheNextUnitWaitsForItsAnswer()
+        {
+            Flow flow = Flow.Load(XElement.Parse(
+                @"<flow>
+                    <start><task type='CheckFirmwareVersionMatchTask' name='Check firmware version' /></start>
+                    <main />
+                    <complete />
+                  </flow>"));
+            var environment = new ExecutionEnvironment(flow);
+            var verdicts = new BlockingCollection<TaskEventArgs>();
+            environment.MainTaskComplete += (sender, args) => verdicts.Add(args);
+
+            Task run = Task.Run(() => environment.Execute());
+            TaskEventArgs verdict;
+            Assert.True(verdicts.TryTake(out verdict, TimeSpan.FromSeconds(60)), "no verdict");
+            Assert.Equal(TaskResult.FAILED, verdict.Result);
+            Assert.Contains("Firmware versions 6.5.14 (device)", verdict.Message);
+
+            Assert.False(verdicts.TryTake(out verdict, TimeSpan.FromSeconds(2)), "the next unit did not wait");
+            Assert.Single(Directory.GetFiles(output, "*.nwz"));
+            environment.Continue(null, EventArgs.Empty);
+            Assert.True(verdicts.TryTake(out verdict, TimeSpan.FromSeconds(60)), "the next unit did not start");
+
+            environment.Terminate();
+            Assert.True(run.Wait(TimeSpan.FromSeconds(60)), "the run did not end");
         }
     }
 }

@@ -71,8 +71,11 @@ namespace BlackBox.Core.Services
 
         private void CopyBufferToWriters()
         {
+            bool last;
             do
             {
+                // Read before the copy, so that the pass after Close copies the last lines too.
+                last = this.closed;
                 lock (Writers)
                 {
                     this.BaseStream.Seek(this.lastFlushPosition, SeekOrigin.Begin);
@@ -99,7 +102,7 @@ namespace BlackBox.Core.Services
 
                 Thread.Sleep(10);
             }
-            while (!closed);
+            while (!last);
         }
 
         private bool ValidateWriter(TextWriter writer)

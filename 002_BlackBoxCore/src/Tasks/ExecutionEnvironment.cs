@@ -362,6 +362,11 @@ namespace BlackBox.Core.Tasks
 		/// again.
 		/// </summary>
 		private bool bIsNWZOpen;
+		/// <summary>
+		/// Reset when a unit's verdict is raised to a listener, set again by PassFailFormClicked
+		/// (or Terminate); Execute waits on it before the next cycle.
+		/// </summary>
+		private readonly ManualResetEvent verdictGiven = new ManualResetEvent(true);
 		public bool Completed
 		{
 			get
@@ -507,6 +512,7 @@ namespace BlackBox.Core.Tasks
 			this.deviceSelector = new DeviceSelectorTask("deviceSelection", this.connectionService);
 			this.deviceSelector.Complete += new TaskEventHandler(this.OnDeviceSelectionComplete);
 			this.deviceSelector.DeviceSelected += new DeviceChangeHandler(this.OnDeviceSelected);
+			this.PassFailFormClicked += (sender, args) => this.verdictGiven.Set();
 			this.IsPassed = false;
 		}
 
@@ -573,15 +579,19 @@ namespace BlackBox.Core.Tasks
 		}
 
 		/// <summary>
-		/// Blocks the caller. With autoReset set, it runs cycles back to back until Terminate is
-		/// called; without it, it runs exactly one cycle. Terminated is raised only when the loop
-		/// ended through Terminate.
+		/// Blocks the caller. With autoReset set, it runs cycles until Terminate is called, each
+		/// after the operator has answered the last unit's verdict; without it, it runs exactly
+		/// one cycle. Terminated is raised only when the loop ended through Terminate.
 		/// </summary>
 		public void Execute(bool autoReset = true)
 		{
 			do
 			{
 				this.WaitForDeviceToConnect();
+				if (autoReset)
+				{
+					this.verdictGiven.WaitOne();
+				}
 			}
 			while (!this.terminating && autoReset);
 			if (this.terminating)
@@ -691,6 +701,15 @@ namespace BlackBox.Core.Tasks
 		{
 			if (this.bIsNWZOpen)
 			{
+				// The shared writer copies its last lines into memLog and is closed (memLog with it)
+				// before logger.log is written, and memLog is detached, so the next OpenNWZ starts
+				// from a new memory log.
+				MemoryStream memoryStream = this.memLog.BaseStream as MemoryStream;
+				if (this.logWriter != null)
+				{
+					this.logWriter.Close();
+					this.logWriter.Remove(this.memLog);
+				}
 				try
 				{
 					if (this.package != null)
@@ -716,7 +735,6 @@ namespace BlackBox.Core.Tasks
 							// GetBuffer returns the whole underlying array, including unused
 							// capacity filled with zero bytes. Trim(new char[1]) strips those '\0'
 							// characters from the decoded text.
-							MemoryStream memoryStream = this.memLog.BaseStream as MemoryStream;
 							byte[] buffer = memoryStream.GetBuffer();
 							loggerWriter.Write(System.Text.Encoding.UTF8.GetString(buffer).Trim(new char[1]));
 						}
@@ -724,13 +742,6 @@ namespace BlackBox.Core.Tasks
 				}
 				catch (ObjectDisposedException)
 				{
-				}
-				// The shared writer is closed before memLog is detached, so the next OpenNWZ
-				// starts from a new memory log.
-				if (this.logWriter != null)
-				{
-					this.logWriter.Close();
-					this.logWriter.Remove(this.memLog);
 				}
 				if (this.package != null)
 				{
@@ -867,6 +878,7 @@ namespace BlackBox.Core.Tasks
 		public void Terminate()
 		{
 			this.terminating = true;
+			this.verdictGiven.Set();
 			if (!this.completed)
 			{
 				if (this.mainTasks != null)
@@ -945,8 +957,8 @@ namespace BlackBox.Core.Tasks
 		}
 
 		/// <summary>
-		/// currentTasks points to the start tasks even when selection failed; in that case
-		/// completed ends the cycle.
+		/// currentTasks points to the start tasks even when selection failed; in that case the
+		/// failure is the unit's verdict and completed ends the cycle.
 		/// </summary>
 		private void OnDeviceSelectionComplete(ITask sender, TaskEventArgs args)
 		{
@@ -961,6 +973,7 @@ namespace BlackBox.Core.Tasks
 			}
 			else
 			{
+				this.OnMainTaskComplete(sender, args);
 				this.completed = true;
 			}
 		}
@@ -994,8 +1007,8 @@ namespace BlackBox.Core.Tasks
 		}
 
 		/// <summary>
-		/// Main tasks run only if the start tasks passed; any other result ends the cycle without
-		/// running complete tasks.
+		/// Main tasks run only if the start tasks passed; any other result is the unit's verdict
+		/// and ends the cycle without running complete tasks.
 		/// </summary>
 		private void OnStartTasksComplete(ITask sender, TaskEventArgs args)
 		{
@@ -1005,6 +1018,7 @@ namespace BlackBox.Core.Tasks
 				this.mainTasks.Execute(this.context);
 				return;
 			}
+			this.OnMainTaskComplete(sender, args);
 			this.completed = true;
 		}
 
@@ -1051,9 +1065,19 @@ namespace BlackBox.Core.Tasks
 			}
 			this.context.DeviceList.Clear();
 			this.completeTasks.Execute(this.context);
+			this.OnMainTaskComplete(sender, args);
+		}
+
+		/// <summary>
+		/// Raises MainTaskComplete; a cycle whose verdict was shown is followed by the next only
+		/// once it is answered.
+		/// </summary>
+		private void OnMainTaskComplete(ITask sender, TaskEventArgs args)
+		{
 			TaskEventHandler taskEventHandler = this.mainTaskCompleteHandler;
 			if (taskEventHandler != null)
 			{
+				this.verdictGiven.Reset();
 				taskEventHandler(sender, args);
 			}
 		}
