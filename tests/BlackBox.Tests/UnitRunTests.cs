@@ -115,5 +115,30 @@ namespace BlackBox.Tests
             environment.Terminate();
             Assert.True(run.Wait(TimeSpan.FromSeconds(60)), "the run did not end");
         }
+
+        /// <summary>
+        /// In report mode the report attaches the archive in the folder the report's FQNPath names
+        /// (SetSigmaSureInfoTask sets it for the factory), not in the model's sFqnPath (empty here).
+        /// </summary>
+        [Fact]
+        public void TheReportAttachesTheArchiveInTheReportsFolder()
+        {
+            var environment = new ExecutionEnvironment(Flow.Load(XElement.Parse("<flow><start /><main /><complete /></flow>")));
+            XElement model;
+            using (Stream stream = typeof(Model).Assembly.GetManifestResourceStream("BlackBox.Core.models.SIM4000.xml"))
+            {
+                model = XElement.Load(stream);
+            }
+            model.SetAttributeValue("sigmasure", "true");
+            Model.Models["SIM4000"] = Model.Load(model);
+            environment.MainTaskComplete += (sender, args) => environment.Context.SigmaReport.FQNPath = @"C:\factory\attachments\";
+
+            Assert.True(Task.Run(() => environment.Execute(false)).Wait(TimeSpan.FromSeconds(60)), "the unit did not finish");
+
+            string archive = Assert.Single(Directory.GetFiles(output, "*.nwz"));
+            XElement report = XElement.Load(Assert.Single(Directory.GetFiles(output, "*.xml")));
+            Assert.Equal(@"C:\factory\attachments\" + Path.GetFileName(archive),
+                         (string)report.Element("TestRun").Element("Property").Element("ValueAttachment").Attribute("fqn"));
+        }
     }
 }

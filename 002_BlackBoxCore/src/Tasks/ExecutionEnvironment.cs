@@ -1262,10 +1262,10 @@ namespace BlackBox.Core.Tasks
 		}
 
 		/// <summary>
-		/// Sets the end time, then attaches the archive as sFqnPath plus the file name after the
-		/// last backslash plus ".nwz". For example, prefix P and the path out\812-0000042 give
-		/// P812-0000042.nwz. Clearing nwzFullPath makes a second call add no attachment and return
-		/// a null name.
+		/// Sets the end time, then attaches the archive as the report's FQNPath (set by
+		/// SetSigmaSureInfoTask), or else sFqnPath, plus the file name after the last backslash
+		/// plus ".nwz". For example, prefix P and the path out\812-0000042 give P812-0000042.nwz.
+		/// Clearing nwzFullPath makes a second call add no attachment and return a null name.
 		/// </summary>
 		private void CompleteUnitReport(out string reportName)
 		{
@@ -1276,7 +1276,7 @@ namespace BlackBox.Core.Tasks
 				reportName = this.nwzFullPath;
 				ValueAttachment valueAttachment = new ValueAttachment();
 				valueAttachment.name = "NWZ file";
-				valueAttachment.fqn = this.SigmaSettings.sFqnPath + this.nwzFullPath.Substring(this.nwzFullPath.LastIndexOf("\\") + 1) + ".nwz";
+				valueAttachment.fqn = (string.IsNullOrEmpty(this.sigmaReport.FQNPath) ? this.SigmaSettings.sFqnPath : this.sigmaReport.FQNPath) + this.nwzFullPath.Substring(this.nwzFullPath.LastIndexOf("\\") + 1) + ".nwz";
 				valueAttachment.type = "application/nwz";
 				this.sigmaReport.AddAttachement(valueAttachment);
 				this.nwzFullPath = null;
