@@ -116,14 +116,17 @@ namespace BlackBox.Gui
         {
             sender.Starting -= ControlPanel_Starting;
 
-            List<Button> keys = new List<Button>(this.tasks.Keys);
-            for (int i = 0; i < keys.Count; i++)
+            this.InvokeIfRequired(() =>
             {
-                if (this.tasks[keys[i]] == sender)
+                List<Button> keys = new List<Button>(this.tasks.Keys);
+                for (int i = 0; i < keys.Count; i++)
                 {
-                    keys[i].BackColor = Color.Yellow;
+                    if (this.tasks[keys[i]] == sender)
+                    {
+                        keys[i].BackColor = Color.Yellow;
+                    }
                 }
-            }
+            });
         }
 
         private void ControlPanel_Complete(ITask sender, TaskEventArgs args)
@@ -131,26 +134,29 @@ namespace BlackBox.Gui
             sender.Update -= OnUpdate;
             sender.Complete -= ControlPanel_Complete;
 
-            List<Button> keys = new List<Button>(this.tasks.Keys);
-            for (int i = 0; i < keys.Count; i++)
+            this.InvokeIfRequired(() =>
             {
-                if (this.tasks[keys[i]] == sender)
+                List<Button> keys = new List<Button>(this.tasks.Keys);
+                for (int i = 0; i < keys.Count; i++)
                 {
-                    switch (args.Result)
+                    if (this.tasks[keys[i]] == sender)
                     {
-                        case TaskResult.PASSED:
-                        case TaskResult.PASSED_BIN2:
-                            keys[i].BackColor = Color.Green;
-                            break;
-                        case TaskResult.ABORTED:
-                            keys[i].BackColor = Color.Orange;
-                            break;
-                        case TaskResult.FAILED:
-                            keys[i].BackColor = Color.Red;
-                            break;
+                        switch (args.Result)
+                        {
+                            case TaskResult.PASSED:
+                            case TaskResult.PASSED_BIN2:
+                                keys[i].BackColor = Color.Green;
+                                break;
+                            case TaskResult.ABORTED:
+                                keys[i].BackColor = Color.Orange;
+                                break;
+                            case TaskResult.FAILED:
+                                keys[i].BackColor = Color.Red;
+                                break;
+                        }
                     }
                 }
-            }
+            });
         }
 
         private void OnUpdate(ITask sender, TaskUpdateType type, TaskUpdateEventArgs args)
@@ -165,7 +171,6 @@ namespace BlackBox.Gui
                         if (this.tasks[keys[i]] == sender)
                         {
                             keys[i].BackColor = SystemColors.ButtonFace;
-                            keys[i].FlatStyle = FlatStyle.System;
                         }
                     }
                 });

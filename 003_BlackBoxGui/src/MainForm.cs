@@ -41,8 +41,9 @@ namespace BlackBox.Gui
 			Bounds = Screen.PrimaryScreen.Bounds;
 			KeyPreview = true;
 
-			// An overlay in the corner, not docked, so the panels under it keep their full size.
-			infoPanel.Size = new Size(360, 160);
+			// An overlay in the lower left corner, not docked, so the panels under it keep their
+			// full size; the panels lay their controls out in the upper half and the centre.
+			infoPanel.Bounds = new Rectangle(0, ClientSize.Height - 160, 360, 160);
 			Controls.Add(infoPanel);
 			foreach (Type type in typeof(MainForm).Assembly.GetTypes())
 			{
@@ -278,7 +279,8 @@ namespace BlackBox.Gui
 			raster.Click += (s, e) => { if (Device != null) new RasterForm { Device = Device }.Show(this); };
 			Button capture = new Button { Text = "Scope capture", Dock = DockStyle.Bottom };
 			capture.Click += (s, e) => { if (Device != null) new ScopeCaptureForm(Device.Id).Show(this); };
-			Form tools = new Form { Text = "Tools", Size = new Size(480, 720), StartPosition = FormStartPosition.Manual };
+			// The lower right quarter, beside the info corner and below the panels' controls.
+			Form tools = new Form { Text = "Tools", Bounds = new Rectangle(Right - 480, Bottom - Height / 2, 480, Height / 2), StartPosition = FormStartPosition.Manual };
 			tools.Controls.AddRange(new Control[] { tabs, raster, capture });
 			tools.Show(this);
 			// The terminal drops what is written while it has no handle, and a tab that was never
