@@ -65,6 +65,8 @@ namespace BlackBox.Gui
 
         private void btnContinue_Click(object sender, EventArgs e)
         {
+            // A click before the timer ends it, so the verdict is answered once.
+            timer.Stop();
             this.Close();
             if (PassFailFormButtonClicked != null)
             {
@@ -98,7 +100,6 @@ namespace BlackBox.Gui
 
         private void TimerEventProcessor(Object sender, EventArgs args)
         {
-            timer.Stop();
             // Closing by itself answers the verdict as the button does.
             btnContinue_Click(sender, args);
         }
