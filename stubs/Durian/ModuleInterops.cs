@@ -116,13 +116,13 @@ namespace Durian.Interop.PuckSetup
         public static bool NWPuckSetup_SetOnConsoleCallback(TS.MessageCallback cb) { return true; }
         public static bool NWPuckSetup_SetOnDebugCallback(TS.MessageCallback cb) { return true; }
         public static bool NWPuckSetup_SetOnFileCallback(TS.FileCallback cb) { return true; }
-        public static bool NWPuckSetup_SetNotificationCallback(NWPuckSetupNotification cb) { return true; }
-        public static bool NWPuckSetup_GetSettings(ref PuckSetupSettings s, ref uint size) { return true; }
-        public static bool NWPuckSetup_SetSettings(uint deviceId, ref PuckSetupSettings s, uint size) { return true; }
-        public static PUCK_MSG_CODE NWPuckSetup_Restart(uint deviceId) { return PUCK_MSG_CODE.PUCK_MSG_NONE; }
-        public static PUCK_MSG_CODE NWPuckSetup_Process(uint deviceId, uint camera, uint timestamp, uint touchCount, float leadingEdge, float trailingEdge, out PUCK_ERR_CODE err) { err = PUCK_ERR_CODE.LinearisationFailed; return PUCK_MSG_CODE.PUCK_MSG_NONE; }
-        public static ushort NWPuckSetup_GetCameraSampleCount(byte camera, byte bin) { return 0; }
-        public static ushort NWPuckSetup_GetScreenSampleCount(byte row, byte col) { return 0; }
+        public static bool NWPuckSetup_SetNotificationCallback(NWPuckSetupNotification cb) { Simulation.SimulatedDevice.Instance.PuckNotification = cb; return true; }
+        public static bool NWPuckSetup_GetSettings(ref PuckSetupSettings s, ref uint size) { s = Simulation.SimulatedDevice.Instance.PuckSettings; s.fCamX = (float[])s.fCamX.Clone(); s.fCamY = (float[])s.fCamY.Clone(); s.fCamR = (float[])s.fCamR.Clone(); s.fCamCoeffs = (float[])s.fCamCoeffs.Clone(); return true; }
+        public static bool NWPuckSetup_SetSettings(uint deviceId, ref PuckSetupSettings s, uint size) { Simulation.SimulatedDevice d = Simulation.SimulatedDevice.Get(deviceId); if (d == null) return false; d.PuckSettings = s; return true; }
+        public static PUCK_MSG_CODE NWPuckSetup_Restart(uint deviceId) { Simulation.SimulatedDevice d = Simulation.SimulatedDevice.Get(deviceId); return d == null ? PUCK_MSG_CODE.PUCK_MSG_NONE : d.RestartPuckSetup(); }
+        public static PUCK_MSG_CODE NWPuckSetup_Process(uint deviceId, uint camera, uint timestamp, uint touchCount, float leadingEdge, float trailingEdge, out PUCK_ERR_CODE err) { Simulation.SimulatedDevice d = Simulation.SimulatedDevice.Get(deviceId); err = PUCK_ERR_CODE.LinearisationFailed; return d == null ? PUCK_MSG_CODE.PUCK_MSG_NONE : d.ProcessPuck(camera, timestamp, touchCount, leadingEdge, trailingEdge, out err); }
+        public static ushort NWPuckSetup_GetCameraSampleCount(byte camera, byte bin) { return Simulation.SimulatedDevice.Instance.PuckCameraSamples(camera, bin); }
+        public static ushort NWPuckSetup_GetScreenSampleCount(byte row, byte col) { return Simulation.SimulatedDevice.Instance.PuckScreenSamples(row, col); }
     }
     [StructLayout(LayoutKind.Sequential)]
     public struct PuckSetupSettings      // non-driver flavour
@@ -152,12 +152,15 @@ namespace Durian.Interop.PuckSetup
     public delegate void NWPuckSetupNotification(string msg, int progress);
     public class PuckSetupHandler
     {
-        public PuckSetupHandler(PuckSetupSettings s, uint numCameras, float[,] camPos, float[,] camCoeffs, ushort[,] apert, ushort[,,] deadzones) { }
+        public PuckSetupHandler(PuckSetupSettings s, uint numCameras, float[,] camPos, float[,] camCoeffs, ushort[,] apert, ushort[,,] deadzones) { NumberOfEdges = new uint[numCameras]; RawEdges = new float[numCameras, 6, 2]; }
         public double ConvertRawMeasToAngles(uint camera, double raw) { return 0; }
-        public bool ProcessEdge(int camera, int touchCount, float[] leading, float[] trailing) { return true; }
+        /// <summary>
+        /// Keeps a camera's edges for the panel to draw.
+        /// </summary>
+        public bool ProcessEdge(int camera, int touchCount, float[] leading, float[] trailing) { if (camera >= NumberOfEdges.Length) return false; NumberOfEdges[camera] = (uint)Math.Min(touchCount, 6); for (int i = 0; i < NumberOfEdges[camera]; i++) { RawEdges[camera, i, 0] = leading[i]; RawEdges[camera, i, 1] = trailing[i]; } return true; }
         public uint[] NumberOfEdges;
         public float[,,] RawEdges;
-        public void ResetEdge() { }
+        public void ResetEdge() { Array.Clear(NumberOfEdges, 0, NumberOfEdges.Length); }
         public PuckTouch Touch;
     }
     public class PuckTouch

@@ -49,7 +49,7 @@ namespace Durian.Simulation
         private static readonly string[] DeviceNodes =
         {
             "ACCESSORY_TYPE: PEN_WAVEFORM u8 0, KNIFE_WAVEFORM u8 0",
-            "ADC_Dynamic: 306 f 0.1, 307 f 0.1, 308 f 0.9, 309 f 0.1, 310 f 0.1, 311 f 0.9, 312 f 0.9, 313 f 0.9",
+            "ADC_Dynamic: 306 f 3277, 307 f 3277, 308 f 29490, 309 f 3277, 310 f 29490, 311 f 29490, 312 f 3277, 313 f 29490",
             "ADC_Filter: ADC_ActiveXVal u16 32767, ADC_ActiveYVal u16 32767",
             "AUTOCORRECT: MODE u8 0, PSI_CORRECTION f 0, PSI_RATE u32 0",
             "BOOTM_W_TIMEOUT: BMRD_DCPD_RX1RF_CUTOFF f 1.4E+08, BOOTM_W_TIMEOUT_T u32 0",

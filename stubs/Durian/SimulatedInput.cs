@@ -3,6 +3,26 @@
 // One command a line, words separated by blanks, numbers in the invariant culture (decimal or 0x hex);
 // blank lines and text after '#' are skipped.
 //   module <Name> <code>          the on-board module <Name> (Linearise, Hedgehog, ...) completes with <code> (default 0)
+// What the board senses, played in file order (SimulatedTouches.cs); positions in device coordinates 0..32767:
+//   wait <ms>                     the playback sleeps; the waits passed so far are the packets' time stamp in ms
+//   y <x> <y> [status]            a Y packet of one touch (status 1 down, 2 still down (default), 3 up); several
+//   y <x> <y> <status> <x> <y> <status> ...   touches of one packet are given as triples (contact ids 0, 1, ...)
+//   z <x> <y> [status] ...        a Z packet, likewise (status 1 NEW (default), 2 EXCLUDE, 3 UNTOUCH)
+//   offscreen <x> <y> [status]    an offscreen touch (status 1 down, 2 move (default), 3 up)
+//   angle <camera> <leading> <trailing> ...   a time-stamped angles packet, one edge pair per touch (radians)
+//   r <camera> <leading> <trailing> ...       an R packet of one camera, one edge pair per touch (0..32767 across
+//                                 the camera's quarter view); the puck setup triangulates two cameras' edges
+//                                 of the same time stamp
+//   mode <ReportMode>|any         the lines after it play only while that report mode is on (any: as before)
+// Each kind plays while its callback is registered: the first registration of a kind starts a playback from the
+// top of the file, which waits until one of the kind's report modes is on (y: RM_YPACKET_mode, NW_REPORT_Y_PACKETS,
+// STA_SEND_Y_PACKET, X_PACKET or HAPTRIBO_DATA_PACKETS; offscreen: OFFSCREEN_TOUCHES or RM_OFFSCREEN_mode;
+// angle: RM_ANGLES_mode; r: CALIBRATION, rptModeR or RSTACK; z: none), then sends its lines while the mode is on,
+// sleeping at every wait, and stops when the last callback of the kind is removed. So each task of a flow gets the
+// file from its top, and a mode line keeps a section for the task that switches that mode on.
+// Calibration (NW_StartCalibration) plays the z lines from the top: each touch down (status 1) must land within
+// 3277 of the next target (the four ADC_Dynamic points; a 5 x 5 grid across them with option 0x4); when all are
+// touched calibration stops with error 0, a touch down elsewhere stops it with error 1.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

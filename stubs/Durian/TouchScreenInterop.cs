@@ -1,7 +1,7 @@
 // Stands in for the controller board's native driver library (Durian.Interop.TouchScreen.TouchScreenInterop):
 // every function answers from the simulated device of SimulatedDevice.cs. Discovery, connection, restart,
-// settings and parameter requests are simulated; scopes, touch streams and calibration are not simulated yet
-// (those functions return true and do nothing else; the geometry getters are consistent with the settings file).
+// settings, parameter requests, touch streams and calibration (SimulatedTouches.cs) are simulated; scopes are not
+// simulated yet (those functions return true and do nothing else; the geometry getters are consistent with the settings file).
 using System;
 using System.IO;
 using System.Text;
@@ -105,16 +105,16 @@ namespace Durian.Interop.TouchScreen
         public static bool NW_StopScopeCapture(uint deviceId) { return true; }
 
         // ---- touch packet streams ----
-        public static bool NW_AddYPacketDataCallback(uint deviceId, YPacketDataCallback cb) { return true; }
-        public static bool NW_RemoveYPacketDataCallback(uint deviceId, YPacketDataCallback cb) { return true; }
-        public static bool NW_AddZPacketDataCallback(uint deviceId, ZPacketDataCallback cb) { return true; }
-        public static bool NW_RemoveZPacketDataCallback(uint deviceId, ZPacketDataCallback cb) { return true; }
-        public static bool NW_AddRPacketDataCallback(uint deviceId, RPacketDataCallback cb) { return true; }
-        public static bool NW_RemoveRPacketDataCallback(uint deviceId, RPacketDataCallback cb) { return true; }
-        public static bool NW_AddOffscreenDataCallback(uint deviceId, OffscreenTouchCallback cb) { return true; }
-        public static bool NW_RemoveOffscreenDataCallback(uint deviceId, OffscreenTouchCallback cb) { return true; }
-        public static bool NW_AddTimestampedAnglesDataCallback(uint deviceId, TimestampedAnglesDataCallback cb) { return true; }
-        public static bool NW_RemoveTimestampedAnglesDataCallback(uint deviceId, TimestampedAnglesDataCallback cb) { return true; }
+        public static bool NW_AddYPacketDataCallback(uint deviceId, YPacketDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.AddPacketCallback(d.YPacketData, cb, "y", d.SendY, d.SenseY); return true; }
+        public static bool NW_RemoveYPacketDataCallback(uint deviceId, YPacketDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.YPacketData.Remove(cb); return true; }
+        public static bool NW_AddZPacketDataCallback(uint deviceId, ZPacketDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.AddPacketCallback(d.ZPacketData, cb, "z", d.SendZ); return true; }
+        public static bool NW_RemoveZPacketDataCallback(uint deviceId, ZPacketDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.ZPacketData.Remove(cb); return true; }
+        public static bool NW_AddRPacketDataCallback(uint deviceId, RPacketDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.AddPacketCallback(d.RPacketData, cb, "r", d.SendR); return true; }
+        public static bool NW_RemoveRPacketDataCallback(uint deviceId, RPacketDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.RPacketData.Remove(cb); return true; }
+        public static bool NW_AddOffscreenDataCallback(uint deviceId, OffscreenTouchCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.AddPacketCallback(d.OffscreenData, cb, "offscreen", d.SendOffscreen); return true; }
+        public static bool NW_RemoveOffscreenDataCallback(uint deviceId, OffscreenTouchCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.OffscreenData.Remove(cb); return true; }
+        public static bool NW_AddTimestampedAnglesDataCallback(uint deviceId, TimestampedAnglesDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.AddPacketCallback(d.AnglesData, cb, "angle", d.SendAngles); return true; }
+        public static bool NW_RemoveTimestampedAnglesDataCallback(uint deviceId, TimestampedAnglesDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.AnglesData.Remove(cb); return true; }
         public static bool NW_StartYPacketDataCapture(uint deviceId, string file) { return true; }
         public static bool NW_StopYPacketDataCapture(uint deviceId) { return true; }
         public static bool NW_StartZPacketDataCapture(uint deviceId, string file) { return true; }
@@ -125,9 +125,9 @@ namespace Durian.Interop.TouchScreen
         public static bool NW_StopOffscreenDataCapture(uint deviceId) { return true; }
 
         // ---- calibration ----
-        public static bool NW_StartCalibration(uint deviceId, Cal.CalibrationCallback cb, byte v) { return true; }
-        public static bool NW_StopCalibration(uint deviceId, Cal.CalibrationCallback cb) { return true; }
-        public static bool NW_RemoveCalibrationCallback(uint deviceId, Cal.CalibrationCallback cb) { return true; }
+        public static bool NW_StartCalibration(uint deviceId, Cal.CalibrationCallback cb, byte v) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.StartCalibration(cb, v); return true; }
+        public static bool NW_StopCalibration(uint deviceId, Cal.CalibrationCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.StopCalibration(); return true; }
+        public static bool NW_RemoveCalibrationCallback(uint deviceId, Cal.CalibrationCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.StopCalibration(); return true; }
 
         // ---- settings ----
         public static bool NW_AddSettingsDataCallback(uint deviceId, SettingsDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.SettingsData.Add(cb); return true; }
