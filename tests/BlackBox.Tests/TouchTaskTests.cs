@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using BlackBox.Core;
 using BlackBox.Core.Tasks;
@@ -18,9 +19,10 @@ namespace BlackBox.Tests
     public class TouchTaskTests
     {
         /// <summary>
-        /// Joins the named panel of the program to each main task as it starts, as MainForm does.
+        /// Joins the named panel of the program to each main task as it starts, as MainForm does; the operator may
+        /// press a key on it a while later.
         /// </summary>
-        private static void Join(DeviceRun run, string panel)
+        private static void Join(DeviceRun run, string panel, Keys key = Keys.None, int afterMs = 4000)
         {
             foreach (ITask task in run.Environment.Task)
             {
@@ -31,6 +33,14 @@ namespace BlackBox.Tests
                         var ui = (Ui)Activator.CreateInstance(Type.GetType("BlackBox.Gui." + panel + ", BlackBox", true), true);
                         ((Control)ui).Bounds = new Rectangle(0, 0, 1024, 768);
                         ui.Task = sender;
+                        if (key != Keys.None)
+                        {
+                            new Thread(() =>
+                            {
+                                Thread.Sleep(afterMs);
+                                ui.HandleOnKeyUp(new KeyEventArgs(key));
+                            }) { IsBackground = true }.Start();
+                        }
                     }
                 };
             }
@@ -82,9 +92,39 @@ namespace BlackBox.Tests
             const string settings = "<ZAxisTest><uNumOfColBin>2</uNumOfColBin><uNumOfRowBin>2</uNumOfRowBin><uMinSamplesPerGrid>3</uMinSamplesPerGrid></ZAxisTest>";
             using (var run = new DeviceRun("<task type='ZAxisTestTask' name='Z Axis Test'/>", settings, "wait 500\n" + cells))
             {
-                Join(run, "ZAxisTestPanel");
+                Join(run, "ZAxisTestPanel", Keys.Escape);
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
                 Assert.Contains(run.Archive().Entries, e => e.FileName.StartsWith("ZAxisTest"));
+            }
+            // A fourth finger on the last cell marks it failed; the operator gives up.
+            using (var run = new DeviceRun("<task type='ZAxisTestTask' name='Z Axis Test'/>", settings, "wait 500\n" + cells.ToString().Replace("z 24000 24000 1 24500 24000 1 24000 24500 1", "z 24000 24000 1 24500 24000 1 24000 24500 1 24500 24500 1")))
+            {
+                Join(run, "ZAxisTestPanel", Keys.Escape);
+                TaskEventArgs result = run.Run();
+                Assert.Equal(TaskResult.FAILED, result.Result);
+                Assert.Equal("Z axis test ended with CancelledError", result.Message);
+            }
+        }
+
+        [Fact]
+        public void DrawTestPassesWhenEachLineIsDrawnInsideItsFunnel()
+        {
+            // A 300 x 200 mm screen with one line 20 mm below its top edge.
+            const string settings = "<lineRefDrawLines>20,20,280,20</lineRefDrawLines><fFunnelSpec>5</fFunnelSpec><fEdgeOffset>5</fEdgeOffset>" +
+                "<nActiveAreaX>300</nActiveAreaX><nActiveAreaY>200</nActiveAreaY><anglePacketSeq>0,1,2,3</anglePacketSeq>";
+            using (var run = new DeviceRun("<task type='TouchDrawTestTask' name='Touch Draw Test'/>", "<TouchDrawTest>" + settings + "</TouchDrawTest>",
+                "wait 2500\n" + Stroke("y", 2184, 3277, 30582, 3277)))
+            {
+                Join(run, "TouchDrawTestPanel", Keys.Escape, 6000);
+                Assert.Equal(TaskResult.PASSED, run.Run().Result);
+                Assert.Contains(run.Archive().Entries, e => e.FileName.StartsWith("TouchDrawTest"));
+            }
+            // The pen leaves the funnel on its way; the operator fails the unit.
+            using (var run = new DeviceRun("<task type='PenDrawTestTask' name='Pen Draw Test'/>", "<PenDrawTest>" + settings + "</PenDrawTest>",
+                "wait 2500\n" + Stroke("y", 2184, 3277, 30582, 9830)))
+            {
+                Join(run, "PenDrawTestPanel", Keys.Escape, 6000);
+                Assert.Equal(TaskResult.FAILED, run.Run().Result);
             }
         }
     }
