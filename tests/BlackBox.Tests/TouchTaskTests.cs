@@ -19,28 +19,46 @@ namespace BlackBox.Tests
     public class TouchTaskTests
     {
         /// <summary>
-        /// Joins the named panel of the program to each main task as it starts, as MainForm does; the operator may
-        /// press a key on it a while later.
+        /// Joins the named panel of the program to each main task as it starts, as MainForm does: in a window with
+        /// a message loop of its own, before the task goes on. The operator may press a key on it a while later.
         /// </summary>
         private static void Join(DeviceRun run, string panel, Keys key = Keys.None, int afterMs = 4000)
         {
+            Form window = null;
+            var ready = new ManualResetEvent(false);
+            var thread = new Thread(() =>
+            {
+                window = new Form { Bounds = new Rectangle(0, 0, 1024, 768), ShowInTaskbar = false };
+                window.Load += (sender, args) => ready.Set();
+                Application.Run(window);
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.WaitOne();
             foreach (ITask task in run.Environment.Task)
             {
                 task.Update += (sender, type, args) =>
                 {
-                    if (type == TaskUpdateType.ShowTaskUiForm)
+                    if (type != TaskUpdateType.ShowTaskUiForm)
                     {
-                        var ui = (Ui)Activator.CreateInstance(Type.GetType("BlackBox.Gui." + panel + ", BlackBox", true), true);
-                        ((Control)ui).Bounds = new Rectangle(0, 0, 1024, 768);
+                        return;
+                    }
+                    Ui ui = null;
+                    window.Invoke((Action)(() =>
+                    {
+                        ui = (Ui)Activator.CreateInstance(Type.GetType("BlackBox.Gui." + panel + ", BlackBox", true), true);
+                        ((Control)ui).Bounds = window.ClientRectangle;
+                        window.Controls.Add((Control)ui);
+                        ui.Show();
                         ui.Task = sender;
-                        if (key != Keys.None)
+                    }));
+                    if (key != Keys.None)
+                    {
+                        new Thread(() =>
                         {
-                            new Thread(() =>
-                            {
-                                Thread.Sleep(afterMs);
-                                ui.HandleOnKeyUp(new KeyEventArgs(key));
-                            }) { IsBackground = true }.Start();
-                        }
+                            Thread.Sleep(afterMs);
+                            window.BeginInvoke((Action)(() => ui.HandleOnKeyUp(new KeyEventArgs(key))));
+                        }) { IsBackground = true }.Start();
                     }
                 };
             }
@@ -124,6 +142,28 @@ namespace BlackBox.Tests
                 "wait 2500\n" + Stroke("y", 2184, 3277, 30582, 9830)))
             {
                 Join(run, "PenDrawTestPanel", Keys.Escape, 6000);
+                Assert.Equal(TaskResult.FAILED, run.Run().Result);
+            }
+        }
+
+        [Fact]
+        public void FreeHandDrawTestPassesWhenTheFourEdgesAreDrawnCornerToCorner()
+        {
+            const string settings = "<FreeHandDrawTest><nActiveAreaX>300</nActiveAreaX><nActiveAreaY>200</nActiveAreaY><bCornerLines>false</bCornerLines>" +
+                "<bBoundCentreCross>false</bBoundCentreCross></FreeHandDrawTest>";
+            string edges = "wait 1500\n" + Stroke("y", 500, 1000, 32267, 1000) + Stroke("y", 1000, 500, 1000, 32267) +
+                Stroke("y", 31767, 500, 31767, 32267) + Stroke("y", 500, 31767, 32267, 31767);
+            using (var run = new DeviceRun("<task type='FreeHandDrawTestTask' name='Free Hand Draw Test'/>", settings, edges))
+            {
+                Join(run, "FreeHandDrawTestPanel", Keys.Escape);
+                Assert.Equal(TaskResult.PASSED, run.Run().Result);
+                Assert.Contains(run.Archive().Entries, e => e.FileName.StartsWith("FreeHandDrawTest"));
+            }
+            // The top edge bows into the screen; the operator fails the unit.
+            using (var run = new DeviceRun("<task type='FreeHandDrawTestTask' name='Free Hand Draw Test'/>", settings,
+                edges.Replace(Stroke("y", 500, 1000, 32267, 1000), Stroke("y", 500, 1000, 16000, 16000, 20).Replace(" 3\n", " 2\n") + Stroke("y", 16000, 16000, 32267, 1000, 20).Replace(" 1\n", " 2\n"))))
+            {
+                Join(run, "FreeHandDrawTestPanel", Keys.Escape);
                 Assert.Equal(TaskResult.FAILED, run.Run().Result);
             }
         }
