@@ -299,6 +299,7 @@ namespace Durian.Simulation
             if (touchCount == 0 || camera >= 6 || s.uNumOfAngleBin == 0 || s.uNumOfColBin == 0 || s.uNumOfRowBin == 0)
                 return PUCK_MSG_CODE.PUCK_MSG_NONE;
             float edge = (leading + trailing) / 2;
+            int needed, covered = 0;
             lock (puckCameraSamples)
             {
                 int bin = Math.Min(s.uNumOfAngleBin - 1, Math.Max(0, (int)(edge / (DeviceRange + 1) * s.uNumOfAngleBin)));
@@ -332,23 +333,23 @@ namespace Durian.Simulation
                 lastPuckTime = timestamp;
                 lastPuckEdge = edge;
 
-                int needed = s.uNumOfColBin * s.uNumOfRowBin - 4, covered = 0;
+                needed = s.uNumOfColBin * s.uNumOfRowBin - 4;
                 for (int row = 0; row < s.uNumOfRowBin; row++)
                     for (int col = 0; col < s.uNumOfColBin; col++)
                         if ((row == 0 || row == s.uNumOfRowBin - 1) && (col == 0 || col == s.uNumOfColBin - 1))
                             continue;
                         else if (puckScreenSamples[row, col] >= s.uMinSamplesPerGrid)
                             covered++;
-                NWPuckSetupNotification notify = PuckNotification;
-                if (notify != null)
-                    notify(covered + " of " + needed + " cells", needed > 0 ? covered * 10000 / needed : 10000);
                 if (puckOutliers >= Math.Max(1, (int)s.uMinSamplesPerGrid))
-                {
                     err = PUCK_ERR_CODE.TooManyOutliers;
-                    return PUCK_MSG_CODE.Error;
-                }
-                return covered == needed ? PUCK_MSG_CODE.Complete : PUCK_MSG_CODE.PUCK_MSG_NONE;
             }
+            // Outside the lock: the panel draws the counts on its own thread while it hears this.
+            NWPuckSetupNotification notify = PuckNotification;
+            if (notify != null)
+                notify(covered + " of " + needed + " cells", needed > 0 ? covered * 10000 / needed : 10000);
+            if (err == PUCK_ERR_CODE.TooManyOutliers)
+                return PUCK_MSG_CODE.Error;
+            return covered == needed ? PUCK_MSG_CODE.Complete : PUCK_MSG_CODE.PUCK_MSG_NONE;
         }
 
         /// <summary>
