@@ -22,9 +22,10 @@ namespace BlackBox.Tests
     {
         /// <summary>
         /// Joins the named panel of the program to each main task as it starts, as MainForm does: in a window with
-        /// a message loop of its own, before the task goes on. The operator may press a key on it a while later.
+        /// a message loop of its own, before the task goes on. The operator presses the given keys on it, each so many
+        /// ms after the panel is shown.
         /// </summary>
-        private static void Join(DeviceRun run, string panel, Keys key = Keys.None, int afterMs = 4000)
+        private static void Join(DeviceRun run, string panel, params (int Ms, Keys Key)[] presses)
         {
             Form window = null;
             var ready = new ManualResetEvent(false);
@@ -54,14 +55,15 @@ namespace BlackBox.Tests
                         ui.Show();
                         ui.Task = sender;
                     }));
-                    if (key != Keys.None)
+                    new Thread(() =>
                     {
-                        new Thread(() =>
+                        int shown = Environment.TickCount;
+                        foreach (var press in presses)
                         {
-                            Thread.Sleep(afterMs);
-                            window.BeginInvoke((Action)(() => ui.HandleOnKeyUp(new KeyEventArgs(key))));
-                        }) { IsBackground = true }.Start();
-                    }
+                            Thread.Sleep(Math.Max(0, press.Ms - (Environment.TickCount - shown)));
+                            window.BeginInvoke((Action)(() => ui.HandleOnKeyUp(new KeyEventArgs(press.Key))));
+                        }
+                    }) { IsBackground = true }.Start();
                 };
             }
         }
@@ -112,14 +114,14 @@ namespace BlackBox.Tests
             const string settings = "<ZAxisTest><uNumOfColBin>2</uNumOfColBin><uNumOfRowBin>2</uNumOfRowBin><uMinSamplesPerGrid>3</uMinSamplesPerGrid></ZAxisTest>";
             using (var run = new DeviceRun("<task type='ZAxisTestTask' name='Z Axis Test'/>", settings, "wait 500\n" + cells))
             {
-                Join(run, "ZAxisTestPanel", Keys.Escape);
+                Join(run, "ZAxisTestPanel", (4000, Keys.Escape));
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
                 Assert.Contains(run.Archive().Entries, e => e.FileName.StartsWith("ZAxisTest"));
             }
             // A fourth finger on the last cell marks it failed; the operator gives up.
             using (var run = new DeviceRun("<task type='ZAxisTestTask' name='Z Axis Test'/>", settings, "wait 500\n" + cells.ToString().Replace("z 24000 24000 1 24500 24000 1 24000 24500 1", "z 24000 24000 1 24500 24000 1 24000 24500 1 24500 24500 1")))
             {
-                Join(run, "ZAxisTestPanel", Keys.Escape);
+                Join(run, "ZAxisTestPanel", (4000, Keys.Escape));
                 TaskEventArgs result = run.Run();
                 Assert.Equal(TaskResult.FAILED, result.Result);
                 Assert.Equal("Z axis test ended with CancelledError", result.Message);
@@ -133,17 +135,17 @@ namespace BlackBox.Tests
             const string settings = "<lineRefDrawLines>20,20,280,20</lineRefDrawLines><fFunnelSpec>5</fFunnelSpec><fEdgeOffset>5</fEdgeOffset>" +
                 "<nActiveAreaX>300</nActiveAreaX><nActiveAreaY>200</nActiveAreaY><anglePacketSeq>0,1,2,3</anglePacketSeq>";
             using (var run = new DeviceRun("<task type='TouchDrawTestTask' name='Touch Draw Test'/>", "<TouchDrawTest>" + settings + "</TouchDrawTest>",
-                "wait 2500\n" + Stroke("y", 2184, 3277, 30582, 3277)))
+                "wait 300\n" + Stroke("y", 2184, 3277, 30582, 3277)))
             {
-                Join(run, "TouchDrawTestPanel", Keys.Escape, 6000);
+                Join(run, "TouchDrawTestPanel", (4000, Keys.Escape));
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
                 Assert.Contains(run.Archive().Entries, e => e.FileName.StartsWith("TouchDrawTest"));
             }
             // The pen leaves the funnel on its way; the operator fails the unit.
             using (var run = new DeviceRun("<task type='PenDrawTestTask' name='Pen Draw Test'/>", "<PenDrawTest>" + settings + "</PenDrawTest>",
-                "wait 2500\n" + Stroke("y", 2184, 3277, 30582, 9830)))
+                "wait 300\n" + Stroke("y", 2184, 3277, 30582, 9830)))
             {
-                Join(run, "PenDrawTestPanel", Keys.Escape, 6000);
+                Join(run, "PenDrawTestPanel", (4000, Keys.Escape));
                 Assert.Equal(TaskResult.FAILED, run.Run().Result);
             }
         }
@@ -153,11 +155,11 @@ namespace BlackBox.Tests
         {
             const string settings = "<FreeHandDrawTest><nActiveAreaX>300</nActiveAreaX><nActiveAreaY>200</nActiveAreaY><bCornerLines>false</bCornerLines>" +
                 "<bBoundCentreCross>false</bBoundCentreCross></FreeHandDrawTest>";
-            string edges = "wait 1500\n" + Stroke("y", 500, 1000, 32267, 1000) + Stroke("y", 1000, 500, 1000, 32267) +
+            string edges = "wait 300\n" + Stroke("y", 500, 1000, 32267, 1000) + Stroke("y", 1000, 500, 1000, 32267) +
                 Stroke("y", 31767, 500, 31767, 32267) + Stroke("y", 500, 31767, 32267, 31767);
             using (var run = new DeviceRun("<task type='FreeHandDrawTestTask' name='Free Hand Draw Test'/>", settings, edges))
             {
-                Join(run, "FreeHandDrawTestPanel", Keys.Escape);
+                Join(run, "FreeHandDrawTestPanel", (4000, Keys.Escape));
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
                 Assert.Contains(run.Archive().Entries, e => e.FileName.StartsWith("FreeHandDrawTest"));
             }
@@ -165,7 +167,7 @@ namespace BlackBox.Tests
             using (var run = new DeviceRun("<task type='FreeHandDrawTestTask' name='Free Hand Draw Test'/>", settings,
                 edges.Replace(Stroke("y", 500, 1000, 32267, 1000), Stroke("y", 500, 1000, 16000, 16000, 20).Replace(" 3\n", " 2\n") + Stroke("y", 16000, 16000, 32267, 1000, 20).Replace(" 1\n", " 2\n"))))
             {
-                Join(run, "FreeHandDrawTestPanel", Keys.Escape);
+                Join(run, "FreeHandDrawTestPanel", (4000, Keys.Escape));
                 Assert.Equal(TaskResult.FAILED, run.Run().Result);
             }
         }
@@ -235,6 +237,39 @@ namespace BlackBox.Tests
                 TaskEventArgs result = run.Run();
                 Assert.Equal(TaskResult.FAILED, result.Result);
                 Assert.Equal("Too many outliers found.", result.Message);
+            }
+        }
+
+        [Fact]
+        public void PointCalibrationPassesWhenEachPinIsTouchedWhereItIs()
+        {
+            // The five pins of the pentagon layout on the 1920 x 1080 mm screen; each touch is held for a second,
+            // and the operator presses N in the middle of it, then Enter.
+            var pins = new StringBuilder("wait 500\n");
+            var presses = new (int, Keys)[6];
+            for (int i = 0; i < 5; i++)
+            {
+                double angle = Math.PI / 2 + i * 2 * Math.PI / 5;
+                int x = (int)((960 + 378 * Math.Cos(angle)) / 1920 * 32767), y = (int)((540 + 378 * Math.Sin(angle)) / 1080 * 32767);
+                pins.AppendFormat("y {0} {1} 1\nwait 1000\ny {0} {1} 3\nwait 200\n", x, y);
+                presses[i] = (1000 + 1200 * i, Keys.N);
+            }
+            presses[5] = (6700, Keys.Return);
+            using (var run = new DeviceRun("<task type='PointCalibrationTask' name='Point Calibration'/>", "", pins.ToString()))
+            {
+                Join(run, "PointCalibrationPanel", presses);
+                Assert.Equal(TaskResult.PASSED, run.Run().Result);
+            }
+            // The fourth touch lands 10 mm to the right of its pin (1 mm is 17 device units across).
+            string[] lines = pins.ToString().Split('\n');
+            string[] fourth = lines[13].Split(' ');
+            string moved = string.Join("\n", lines).Replace(lines[13], "y " + (int.Parse(fourth[1]) + 171) + " " + fourth[2] + " 1");
+            using (var run = new DeviceRun("<task type='PointCalibrationTask' name='Point Calibration'/>", "", moved))
+            {
+                Join(run, "PointCalibrationPanel", presses);
+                TaskEventArgs result = run.Run();
+                Assert.Equal(TaskResult.FAILED, result.Result);
+                Assert.StartsWith("Point calibration error 10.0", result.Message);
             }
         }
     }
