@@ -272,5 +272,46 @@ namespace BlackBox.Tests
                 Assert.StartsWith("Point calibration error 10.0", result.Message);
             }
         }
+
+        /// <summary>
+        /// One touch along the given points (x, y in mm of a screen of the given size), 20 steps a segment.
+        /// </summary>
+        private static string Path(double width, double height, params double[] points)
+        {
+            var text = new StringBuilder();
+            int segments = points.Length / 2 - 1;
+            for (int i = 0; i <= segments * 20; i++)
+            {
+                int segment = Math.Min(i / 20, segments - 1);
+                double f = (i - segment * 20) / 20.0;
+                double x = points[2 * segment] + (points[2 * segment + 2] - points[2 * segment]) * f;
+                double y = points[2 * segment + 1] + (points[2 * segment + 3] - points[2 * segment + 1]) * f;
+                text.AppendFormat("y {0} {1} {2}\nwait 2\n", (int)(x / width * 32767), (int)(y / height * 32767), i == 0 ? 1 : i == segments * 20 ? 3 : 2);
+            }
+            return text.ToString();
+        }
+
+        [Fact]
+        public void CornerTestPassesWhenEachCornerIsSlidAround()
+        {
+            // The panel takes the screen as 1080 x 1920 mm (the LCD height, then its width); corners of 108 mm, 10 mm
+            // thick. Each slide starts beside its corner, runs along the edge into the corner and out along the other edge.
+            const string settings = "<CornerTest><dCornerThickness>10</dCornerThickness><dCornerSizeMultiplier>0.1</dCornerSizeMultiplier></CornerTest>";
+            string topLeft = Path(1080, 1920, 5, 120, 5, 5, 120, 5);
+            string slides = "wait 300\n" + topLeft + Path(1080, 1920, 960, 5, 1075, 5, 1075, 120) +
+                Path(1080, 1920, 120, 1915, 5, 1915, 5, 1800) + Path(1080, 1920, 1075, 1800, 1075, 1915, 960, 1915);
+            using (var run = new DeviceRun("<task type='CornerTestTask' name='Corner Test'/>", settings, slides))
+            {
+                Join(run, "CornerTestPanel", (4000, Keys.Escape));
+                Assert.Equal(TaskResult.PASSED, run.Run().Result);
+                Assert.Contains(run.Archive().Entries, e => e.FileName.StartsWith("CornerTest"));
+            }
+            // The top left slide cuts across its corner; the operator fails the unit.
+            using (var run = new DeviceRun("<task type='CornerTestTask' name='Corner Test'/>", settings, slides.Replace(topLeft, Path(1080, 1920, 5, 120, 120, 5))))
+            {
+                Join(run, "CornerTestPanel", (4000, Keys.Escape));
+                Assert.Equal(TaskResult.FAILED, run.Run().Result);
+            }
+        }
     }
 }
