@@ -313,5 +313,19 @@ namespace BlackBox.Tests
                 Assert.Equal(TaskResult.FAILED, run.Run().Result);
             }
         }
+
+        [Fact(Skip = "needs the scope frames of the scopes branch (wt-scopes); passes on a merge with it")]
+        public void RecordPenScopesRecordsTheScopesWhileThePenIsHeld()
+        {
+            // The pen is put down in the middle of the screen and held there.
+            string held = "wait 300\ny 16384 16384 1\n" + string.Concat(Enumerable.Repeat("wait 50\ny 16384 16384 2\n", 100)) + "y 16384 16384 3\n";
+            using (var run = new DeviceRun("<task type='RecordPenScopesTask' name='Record Pen Scopes'/>", "", held))
+            {
+                Join(run, "RecordPenScopesPanel");
+                Assert.Equal(TaskResult.PASSED, run.Run().Result);
+                string scopes = DeviceRun.Read(run.Archive().Entries.Single(e => e.FileName.StartsWith("RecordPenScopes.penscopes")));
+                Assert.Equal(4 * 5, scopes.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length);
+            }
+        }
     }
 }
