@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -327,5 +328,60 @@ namespace BlackBox.Tests
                 Assert.Equal(4 * 5, scopes.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length);
             }
         }
+
+        [Fact(Skip = "needs the TLFindFPCPoints stand-in of the misc branch (wt-misc); passes on a merge with it")]
+        public void CyclopsCalibrationPassesWhenTheCameraSeesWhereTheTouchesAre()
+        {
+            // The four calibration points, then the four test points: the camera is held on each for 1.5 s and
+            // touches the screen there (repeated touch-down packets) in the middle of that time.
+            PointF[] points =
+            {
+                new PointF(3300, 6100), new PointF(29467, 6100), new PointF(29467, 26667), new PointF(3300, 26667),
+                new PointF(9000, 12000), new PointF(23767, 12000), new PointF(23767, 20767), new PointF(9000, 20767),
+            };
+            Rectangle screen = Screen.PrimaryScreen.Bounds;
+            var camera = new StringBuilder();
+            var touches = new StringBuilder();
+            foreach (PointF point in points.Concat(new[] { points[7] }))
+            {
+                for (int frame = 0; frame < 45; frame++)
+                {
+                    camera.AppendFormat(CultureInfo.InvariantCulture, "{0},{1}\n", point.X * screen.Width / (2 * 32767.0), point.Y * screen.Height / (2 * 32767.0));
+                }
+                touches.Append("wait 400\n");
+                for (int sample = 0; sample < 18; sample++)
+                {
+                    touches.AppendFormat("y {0} {1} 1\nwait 40\n", (int)point.X, (int)point.Y);
+                }
+                touches.Append("y 0 0 3\nwait 380\n");
+            }
+            const string settings = "<CyclopsCalibration><nIngoredSamples>0</nIngoredSamples><nTouchSamples>10</nTouchSamples><bWaitForCamera>false</bWaitForCamera></CyclopsCalibration>";
+            string cameraFile = System.IO.Path.GetTempFileName();
+            File.WriteAllText(cameraFile, camera.ToString());
+            System.Environment.SetEnvironmentVariable("BLACKBOX_CYCLOPS_INPUT", cameraFile);
+            try
+            {
+                using (var run = new DeviceRun("<task type='CyclopsCalibrationTask' name='Cyclops Calibration'/>", settings, touches.ToString()))
+                {
+                    Join(run, "CyclopsCalibrationPanel");
+                    Assert.Equal(TaskResult.PASSED, run.Run().Result);
+                    Assert.Contains(run.Archive().Entries, e => e.FileName.StartsWith("CyclopsCalibration.topoints"));
+                }
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("BLACKBOX_CYCLOPS_INPUT", null);
+                File.Delete(cameraFile);
+            }
+            // Without the camera.
+            using (var run = new DeviceRun("<task type='CyclopsCalibrationTask' name='Cyclops Calibration'/>", settings, touches.ToString()))
+            {
+                Join(run, "CyclopsCalibrationPanel");
+                TaskEventArgs result = run.Run();
+                Assert.Equal(TaskResult.FAILED, result.Result);
+                Assert.Equal("Cyclops camera not found!", result.Message);
+            }
+        }
     }
 }
+
