@@ -35,13 +35,26 @@ namespace Durian.Simulation
         #region Packet playback
 
         /// <summary>
+        /// The number of the current playback of each kind.
+        /// </summary>
+        private readonly Dictionary<string, int> playbacks = new Dictionary<string, int>();
+
+        /// <summary>
         /// Registers a packet callback; the first one of its kind starts a playback of the input file from its top.
         /// </summary>
         public void AddPacketCallback<T>(CallbackList<T> list, T cb, string kind, Action<T, string[], uint> send, Action<string[]> sensed = null) where T : class
         {
             bool first = list.Snapshot().Length == 0;
-            if (list.Add(cb) && first)
-                Play(kind, () => list.Snapshot().Length > 0, (words, time) =>
+            if (!list.Add(cb) || !first)
+                return;
+            // A playback that is still sleeping when its kind is registered again ends; the new one replaces it.
+            int run;
+            lock (playbacks)
+            {
+                playbacks.TryGetValue(kind, out run);
+                playbacks[kind] = ++run;
+            }
+            Play(kind, () => { lock (playbacks) return playbacks[kind] == run && list.Snapshot().Length > 0; }, (words, time) =>
                 {
                     Dispatcher.Post(() =>
                     {
@@ -117,12 +130,18 @@ namespace Durian.Simulation
             return touches;
         }
 
-        public void SendY(YPacketDataCallback cb, string[] words, uint time)
+        private static YPacket[] YPackets(string[] words)
         {
             List<uint[]> touches = Touches(words, YPacketStatus.YP_STATUS_SINGLETOUCH_STILLDOWN);
             YPacket[] packets = new YPacket[touches.Count];
             for (int i = 0; i < packets.Length; i++)
                 packets[i] = new YPacket { nX = (ushort)touches[i][0], nY = (ushort)touches[i][1], nStatus = (byte)touches[i][2], nContactId = (byte)i };
+            return packets;
+        }
+
+        public void SendY(YPacketDataCallback cb, string[] words, uint time)
+        {
+            YPacket[] packets = YPackets(words);
             // Every camera saw the touch, with no triangulation error.
             TriangulationError error = new TriangulationError { nUsedCameras = 15 };
             cb(Id, packets, (uint)packets.Length, ref error);
@@ -133,11 +152,7 @@ namespace Durian.Simulation
         /// </summary>
         public void SenseY(string[] words)
         {
-            List<uint[]> touches = Touches(words, YPacketStatus.YP_STATUS_SINGLETOUCH_STILLDOWN);
-            YPacket[] packets = new YPacket[touches.Count];
-            for (int i = 0; i < packets.Length; i++)
-                packets[i] = new YPacket { nX = (ushort)touches[i][0], nY = (ushort)touches[i][1], nStatus = (byte)touches[i][2], nContactId = (byte)i };
-            OnYPacketsSensed(packets);
+            OnYPacketsSensed(YPackets(words));
         }
 
         public void SendZ(ZPacketDataCallback cb, string[] words, uint time)
