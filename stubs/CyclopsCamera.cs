@@ -2,8 +2,9 @@
 // panel paints and reports which pattern dot it sits on, frame by frame. No such camera can be had here: the
 // camera is "connected" when the environment variable BLACKBOX_CYCLOPS_INPUT names an existing file, and what it
 // sees comes from that file: one position per line, "column,row" in pattern dots (invariant culture; blank lines
-// and lines starting with '#' are skipped). The lines are played one per frame at 30 frames a second; after the
-// last one the camera keeps seeing that position, as a camera left in place does.
+// and lines starting with '#' are skipped). The lines are played at 30 a second from Start: each frame shows the
+// line of the time passed, however long the frames before it took to be handled; after the last one the camera
+// keeps seeing that position, as a camera left in place does.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -68,13 +69,14 @@ namespace PositionCamera
 
         private void Run()
         {
-            for (int i = 0; running && positions.Count > 0; i = Math.Min(i + 1, positions.Count - 1))
+            int start = Environment.TickCount;
+            while (running && positions.Count > 0)
             {
                 Thread.Sleep(FrameInterval);
                 Action<PointF> handler = Frame;
                 if (running && handler != null)
                 {
-                    handler(positions[i]);
+                    handler(positions[Math.Min((Environment.TickCount - start) / FrameInterval, positions.Count - 1)]);
                 }
             }
         }
