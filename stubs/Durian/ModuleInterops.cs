@@ -1,6 +1,6 @@
 // Stands in for the controller board's native driver library (Durian.Interop.Driver, DrawTest, PuckSetup and the on-board algorithm modules): a managed simulation, see Durian/SimulatedDevice.cs (raster images: Durian/SimulatedScopes.cs).
 // The algorithm modules run as SimulatedModules.cs says (the draw test: SimulatedDrawTest.cs; the driver's puck setup:
-// SimulatedDriverPuckSetup.cs); the non-driver puck setup is not simulated yet: its functions return true and do nothing else.
+// SimulatedDriverPuckSetup.cs; the other puck setup: SimulatedTouches.cs).
 using System;
 using System.Text;
 using System.Runtime.InteropServices;
