@@ -29,16 +29,6 @@ namespace BlackBox.Tests
             }
         }
 
-        private static string Read(ZipEntry entry)
-        {
-            using (var stream = new MemoryStream())
-            {
-                // The password is the literal the archive is written with.
-                entry.ExtractWithPassword(stream, "<ZIP_PASSWORD>");
-                return System.Text.Encoding.UTF8.GetString(stream.ToArray());
-            }
-        }
-
         /// <summary>
         /// The simulated device is found and selected with the shipped SIM4000 model; the flow saves
         /// the device settings into the archive and then fails the firmware check, because this test
@@ -74,13 +64,13 @@ namespace BlackBox.Tests
             {
                 Assert.Equal(new[] { "error.log", "logger.log", "result.log", "settings.xml" },
                              zip.EntryFileNames.Where(n => !n.StartsWith("[")).OrderBy(n => n, StringComparer.Ordinal));
-                Assert.Equal("FAILED", Read(zip["result.log"]));
-                Assert.Contains("Firmware versions 6.5.14 (device)", Read(zip["error.log"]));
+                Assert.Equal("FAILED", DeviceRun.Read(zip["result.log"]));
+                Assert.Contains("Firmware versions 6.5.14 (device)", DeviceRun.Read(zip["error.log"]));
                 // The unit's lines, from its first to its complete stage, are all in its own log.
-                string log = Read(zip["logger.log"]);
+                string log = DeviceRun.Read(zip["logger.log"]);
                 Assert.StartsWith("DurianConnectionService - 1 devices found.", log.Substring(log.IndexOf("] ") + 2));
                 Assert.EndsWith("Task - completeTasks: PASSED", log.TrimEnd());
-                Assert.Contains("<", Read(zip["settings.xml"]));
+                Assert.Contains("<", DeviceRun.Read(zip["settings.xml"]));
             }
         }
 
