@@ -36,6 +36,7 @@ namespace BlackBox.Gui
 
         public BaseDrawTestPanel()
         {
+            HideInfoPanel = true;
             Dock = DockStyle.Fill;
             DoubleBuffered = true;
 

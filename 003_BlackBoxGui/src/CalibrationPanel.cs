@@ -23,6 +23,7 @@ namespace BlackBox.Gui
 
     public CalibrationPanel()
     {
+      HideInfoPanel = true;
       Dock = DockStyle.Fill;
 
       // default to 4 target layout

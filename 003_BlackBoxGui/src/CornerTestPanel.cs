@@ -49,6 +49,7 @@ namespace BlackBox.Gui {
         PointF[] prevTouch = new PointF[2] { new PointF(0, 0), new PointF(0, 0) };
 
         public CornerTestPanel() {
+            HideInfoPanel = true;
             Dock = DockStyle.Fill;
             DoubleBuffered = true;
 

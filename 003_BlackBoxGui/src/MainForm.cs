@@ -186,6 +186,11 @@ namespace BlackBox.Gui
 				ui.Show();
 			}
 			ui.Task = task;
+			// The panel's own Ctrl+Shift (SendKeys) doesn't reach OnKeyDown under Mono.
+			if (ui is ShowScopesPanel)
+			{
+				ShowScopes();
+			}
 			infoPanel.Visible = !ui.HideInfoPanel;
 			infoPanel.BringToFront();
 			control.Focus();
@@ -220,8 +225,7 @@ namespace BlackBox.Gui
 		}
 
 		/// <summary>
-		/// Sets the verdict for the archive name before anything else: the cycle closes the archive
-		/// as soon as the complete tasks end.
+		/// Sets the verdict for the archive name, which the cycle closes once the verdict is answered.
 		/// </summary>
 		private void OnMainTaskComplete(ITask sender, TaskEventArgs args)
 		{

@@ -63,7 +63,7 @@ namespace BlackBox.Tests
         /// </summary>
         private static DeviceRun PenTrayRun(string input)
         {
-            const string settings = "<PenTraySettings><nTimeout>1000</nTimeout><sPartName>Tray</sPartName><sPartNumber>P-1</sPartNumber></PenTraySettings>";
+            const string settings = "<PenTraySettings><nTimeout>1000</nTimeout><sPartName>Tray,Cable</sPartName><sPartNumber>P-1,C-2</sPartNumber></PenTraySettings>";
             var run = new DeviceRun("<task type='SBRPenTrayTestTask' name='Pen tray' />", settings, input);
             XElement model;
             using (Stream stream = typeof(Model).Assembly.GetManifestResourceStream("BlackBox.Core.models.SIM4000.xml"))
@@ -86,6 +86,10 @@ namespace BlackBox.Tests
             using (var run = PenTrayRun("i2c buttons 0 0x1 0 0x2 0 0x4 0 0x8 0 0x10 0 0x20 0 0x40 0 0x80 0 0x100 0"))
             {
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
+                // Every part is in the report: the first as the product, the others in the test run.
+                XElement report = XElement.Load(Directory.GetFiles(TaskCommon.FileOutputPath, "*.xml").Single());
+                Assert.Equal("P-1", (string)report.Descendants("Product").Single().Attribute("partno"));
+                Assert.Equal("C-2", (string)report.Descendants().Single(e => (string)e.Attribute("name") == "Cable"));
             }
             // A button held from the start: the tray never reads all released.
             using (var run = PenTrayRun("i2c buttons 0x1"))

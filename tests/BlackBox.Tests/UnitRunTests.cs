@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using BlackBox.Core;
+using BlackBox.Core.Services;
 using BlackBox.Core.Tasks;
 using Ionic.Zip;
 using Xunit;
@@ -98,12 +99,34 @@ namespace BlackBox.Tests
             Assert.Contains("Firmware versions 6.5.14 (device)", verdict.Message);
 
             Assert.False(verdicts.TryTake(out verdict, TimeSpan.FromSeconds(2)), "the next unit did not wait");
-            Assert.Single(Directory.GetFiles(output, "*.nwz"));
+            // Until the answer the unit stays connected (the verdict form's scopes read it) and its
+            // archive open.
+            Assert.True(((DurianDevice)environment.Context["device"]).IsConnected);
+            Assert.Equal("temp.nwz", Path.GetFileName(Assert.Single(Directory.GetFiles(output, "*.nwz"))));
             environment.Continue(null, EventArgs.Empty);
             Assert.True(verdicts.TryTake(out verdict, TimeSpan.FromSeconds(60)), "the next unit did not start");
 
             environment.Terminate();
             Assert.True(run.Wait(TimeSpan.FromSeconds(60)), "the run did not end");
+        }
+
+        /// <summary>
+        /// Lines logged while the archive's copy thread reads the shared stream are all copied, whole.
+        /// </summary>
+        [Fact]
+        public void TheArchiveLogKeepsEveryLineLoggedWhileItIsCopied()
+        {
+            var writer = new MultiWriter();
+            var copy = new StringWriter();
+            writer.Add(copy);
+            writer.Start();
+            var logger = new LogService(writer);
+            Parallel.For(0, 4, thread => { for (int i = 0; i < 500; i++) logger.Log("line {0} {1}", thread, i); });
+            writer.Close();
+
+            string[] lines = copy.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(2000, lines.Select(line => line.Substring(line.IndexOf("] ") + 2)).Distinct().Count(line => line.StartsWith("line ")));
+            Assert.Equal(2000, lines.Length);
         }
 
         /// <summary>

@@ -21,6 +21,8 @@ namespace BlackBox.Core.Services
 
         public void Log(string msg)
         {
+            // The MultiWriter's copy thread reads the stream under the same lock.
+            lock (writer)
             if (!isClosed)
             {
                 // Only a trailing \n is tested, so a message ending in \r\n also counts as

@@ -76,6 +76,7 @@ namespace BlackBox.Core.Services
             {
                 // Read before the copy, so that the pass after Close copies the last lines too.
                 last = this.closed;
+                lock (this)
                 lock (Writers)
                 {
                     this.BaseStream.Seek(this.lastFlushPosition, SeekOrigin.Begin);

@@ -587,11 +587,7 @@ namespace BlackBox.Core.Tasks
 		{
 			do
 			{
-				this.WaitForDeviceToConnect();
-				if (autoReset)
-				{
-					this.verdictGiven.WaitOne();
-				}
+				this.WaitForDeviceToConnect(autoReset);
 			}
 			while (!this.terminating && autoReset);
 			if (this.terminating)
@@ -614,9 +610,10 @@ namespace BlackBox.Core.Tasks
 
 		/// <summary>
 		/// One unit cycle. The archive and the log capture are opened on this thread, and the whole
-		/// task chain runs from the worker thread and the event callbacks it triggers.
+		/// task chain runs from the worker thread and the event callbacks it triggers. With
+		/// waitForVerdict, the unit stays connected and its archive open until the verdict is answered.
 		/// </summary>
-		private void WaitForDeviceToConnect()
+		private void WaitForDeviceToConnect(bool waitForVerdict)
 		{
 			this.modelNumber = 0u;
 			this.serialNumber = 0u;
@@ -638,6 +635,10 @@ namespace BlackBox.Core.Tasks
 						Thread.Sleep(10);
 					}
 					thread.Join();
+					if (waitForVerdict)
+					{
+						this.verdictGiven.WaitOne();
+					}
 				}
 				catch (Exception ex)
 				{
@@ -1064,6 +1065,12 @@ namespace BlackBox.Core.Tasks
 				return;
 			}
 			this.context.DeviceList.Clear();
+			// Armed before the complete tasks start, as they may complete the cycle on another thread
+			// before MainTaskComplete is raised.
+			if (this.mainTaskCompleteHandler != null)
+			{
+				this.verdictGiven.Reset();
+			}
 			this.completeTasks.Execute(this.context);
 			this.OnMainTaskComplete(sender, args);
 		}

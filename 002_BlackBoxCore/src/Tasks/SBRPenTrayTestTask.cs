@@ -254,13 +254,14 @@ namespace BlackBox.Core.Tasks
             {
                 sSerialNumber = (string)Context["partSerialNumber"];
             }
+            // The test run holds the properties that parts after the first are added to.
+            report.StartTestRun("Pen Tray Test");
             report.AddProduct(sSerialNumber, penTraySettings.sPartName, penTraySettings.sPartNumber);
 
             I2CDevice = new I2CPort();
             TouchScreenInterop.NW_SetSetting8(Device.Id, false, (ParentNode)70, (ChildNode)108, (byte)0);
 
             RaiseStartEvent(-1);
-            report.StartTestRun("Pen Tray Test");
 
             // The callback must be registered before the request timer starts, so the first reply
             // has a handler.
