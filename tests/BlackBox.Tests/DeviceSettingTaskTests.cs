@@ -268,15 +268,33 @@ namespace BlackBox.Tests
         }
 
         /// <summary>
-        /// The simulated unit is not in driver mode, so the task passes at once and keeps the mode for the unit.
+        /// The shipped unit is not in driver mode, so the task passes at once and keeps the mode for the unit; a
+        /// unit in driver mode is switched off and passes once it has restarted and is connected again.
         /// </summary>
         [Fact]
-        public void D6_LeavingDriverModeWhenOffPassesAtOnce()
+        public void D6_DriverModeIsLeftOnceTheUnitIsBack()
         {
             using (var run = new DeviceRun("<task type='DriverModeOffTask' name='Driver mode off' />"))
             {
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
                 Assert.Equal(false, run.Environment.Context["originalDriverMode"]);
+            }
+            string identity = Path.Combine(Path.GetTempPath(), "driver-mode-" + Guid.NewGuid().ToString("N") + ".ini");
+            File.WriteAllText(identity, "[Device]\nDriverMode=true\n");
+            Environment.SetEnvironmentVariable("BLACKBOX_SIM_DEVICE", identity);
+            try
+            {
+                using (var run = new DeviceRun("<task type='DriverModeOffTask' name='Driver mode off' />"))
+                {
+                    Assert.Equal(TaskResult.PASSED, run.Run().Result);
+                    Assert.Equal(true, run.Environment.Context["originalDriverMode"]);
+                    Assert.False(((IDevice)run.Environment.Context["device"]).IsDriverMode);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BLACKBOX_SIM_DEVICE", null);
+                File.Delete(identity);
             }
         }
 

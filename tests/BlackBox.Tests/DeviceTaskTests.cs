@@ -15,6 +15,14 @@ namespace BlackBox.Tests
             {
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
             }
+            // The simulated pen pressure is 512.
+            using (var run = new DeviceRun("<task type='BoardPenPressureTestTask' name='Pen pressure' />",
+                                           "<BoardPenPressureTest><nMaxPressure>500</nMaxPressure></BoardPenPressureTest>"))
+            {
+                TaskEventArgs result = run.Run();
+                Assert.Equal(TaskResult.FAILED, result.Result);
+                Assert.Equal("BoardPenPressureTest failed with returned value: 512 (outside limits of 256 to 500)", result.Message);
+            }
         }
     }
 }
