@@ -1067,7 +1067,7 @@ namespace BlackBox.Core.Tasks
 			this.context.DeviceList.Clear();
 			// Armed before the complete tasks start, as they may complete the cycle on another thread
 			// before MainTaskComplete is raised.
-			if (this.mainTaskCompleteHandler != null)
+			if (this.mainTaskCompleteHandler != null && !this.terminating)
 			{
 				this.verdictGiven.Reset();
 			}
@@ -1084,7 +1084,11 @@ namespace BlackBox.Core.Tasks
 			TaskEventHandler taskEventHandler = this.mainTaskCompleteHandler;
 			if (taskEventHandler != null)
 			{
-				this.verdictGiven.Reset();
+				// Terminate has answered every verdict still to come.
+				if (!this.terminating)
+				{
+					this.verdictGiven.Reset();
+				}
 				taskEventHandler(sender, args);
 			}
 		}
