@@ -1,6 +1,7 @@
 // Part of the stand-in for the controller board's native driver library (see SimulatedDevice.cs and
-// SimulatedModules.cs): the draw test module. It hears the Y packets the board senses (SimulatedStrokes.cs) and
-// judges every stroke against the funnels of its settings, as plainly as the panel draws them:
+// SimulatedModules.cs): the draw test module. While it runs it hears the y lines of the input file itself, from the
+// top and whatever the report modes (SimulatedTouches.cs), and judges every stroke against the funnels of its
+// settings, as plainly as the panel draws them:
 // - Device coordinates 0..32767 span the active area, nActiveAreaX x nActiveAreaY mm (the device's
 //   VALID_RESOLUTION_X/Y when both are 0).
 // - Funnel i (0..18; judged when bit i of nMask is set) is centred at x = (i + 1) / 20 of the width and reaches from
@@ -75,7 +76,7 @@ namespace Durian.Simulation
         public uint Run(ModuleRun run, DrawTestMsgCallback msg)
         {
             this.run = run;
-            device.YPacketsSensed += OnPackets;
+            device.Play("y", () => this.run == run, (words, time) => Dispatcher.Post(() => OnPackets(SimulatedDevice.YPackets(words))), true);
             try
             {
                 run.Console(String.Format("DrawTest started: {0} funnels on an active area of {1} x {2} mm", Judged, activeArea.Width, activeArea.Height));
@@ -88,7 +89,7 @@ namespace Durian.Simulation
             }
             finally
             {
-                device.YPacketsSensed -= OnPackets;
+                this.run = null;
             }
         }
 

@@ -35,6 +35,8 @@
 // angle: RM_ANGLES_mode; r: CALIBRATION, rptModeR or RSTACK; z: none), then sends its lines while the mode is on,
 // sleeping at every wait, and stops when the last callback of the kind is removed. So each task of a flow gets the
 // file from its top, and a mode line keeps a section for the task that switches that mode on.
+// The draw test module (SimulatedDrawTest.cs) hears the y lines itself while it runs, from the top of the file and
+// whatever the report modes and mode lines.
 // Calibration (NW_StartCalibration) plays the z lines from the top: each touch down (status 1) must land within
 // 3277 of the next target (the four ADC_Dynamic points; a 5 x 5 grid across them with option 0x4); when all are
 // touched calibration stops with error 0, a touch down elsewhere stops it with error 1.

@@ -42,7 +42,7 @@ namespace Durian.Simulation
         /// <summary>
         /// Registers a packet callback; the first one of its kind starts a playback of the input file from its top.
         /// </summary>
-        public void AddPacketCallback<T>(CallbackList<T> list, T cb, string kind, Action<T, string[], uint> send, Action<string[]> sensed = null) where T : class
+        public void AddPacketCallback<T>(CallbackList<T> list, T cb, string kind, Action<T, string[], uint> send) where T : class
         {
             bool first = list.Snapshot().Length == 0;
             if (!list.Add(cb) || !first)
@@ -58,8 +58,6 @@ namespace Durian.Simulation
                 {
                     Dispatcher.Post(() =>
                     {
-                        if (sensed != null)
-                            sensed(words);
                         foreach (T target in list.Snapshot())
                             send(target, words, time);
                     });
@@ -82,14 +80,15 @@ namespace Durian.Simulation
         /// <summary>
         /// Walks the input file on a thread of its own while the listener listens: sleeps at each wait line and hands
         /// the lines of its kind, with the time of the waits passed so far, to play while the report mode is on.
-        /// It first waits for the kind's report mode, which the tasks switch on about when they register.
+        /// It first waits for the kind's report mode, which the tasks switch on about when they register; the board's
+        /// own listeners (anyMode) hear every line of the kind whatever the report modes.
         /// </summary>
-        public void Play(string kind, Func<bool> listening, Action<string[], uint> play)
+        public void Play(string kind, Func<bool> listening, Action<string[], uint> play, bool anyMode = false)
         {
             List<string[]> lines = SimulatedInput.Lines;
             new Thread(() =>
             {
-                while (listening() && !ModeOn(kind, null))
+                while (listening() && !anyMode && !ModeOn(kind, null))
                     Thread.Sleep(10);
                 uint time = 0;
                 string section = null;
@@ -108,7 +107,7 @@ namespace Durian.Simulation
                     {
                         section = String.Equals(words[1], "any", StringComparison.OrdinalIgnoreCase) ? null : ((ReportMode)Enum.Parse(typeof(ReportMode), words[1], true)).ToString();
                     }
-                    else if (command == kind && ModeOn(kind, section))
+                    else if (command == kind && (anyMode || ModeOn(kind, section)))
                     {
                         play(words, time);
                     }
@@ -130,7 +129,7 @@ namespace Durian.Simulation
             return touches;
         }
 
-        private static YPacket[] YPackets(string[] words)
+        public static YPacket[] YPackets(string[] words)
         {
             List<uint[]> touches = Touches(words, YPacketStatus.YP_STATUS_SINGLETOUCH_STILLDOWN);
             YPacket[] packets = new YPacket[touches.Count];
@@ -145,14 +144,6 @@ namespace Durian.Simulation
             // Every camera saw the touch, with no triangulation error.
             TriangulationError error = new TriangulationError { nUsedCameras = 15 };
             cb(Id, packets, (uint)packets.Length, ref error);
-        }
-
-        /// <summary>
-        /// The board's own consumers hear each y line once, however many callbacks are registered.
-        /// </summary>
-        public void SenseY(string[] words)
-        {
-            OnYPacketsSensed(YPackets(words));
         }
 
         public void SendZ(ZPacketDataCallback cb, string[] words, uint time)

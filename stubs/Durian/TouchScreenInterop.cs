@@ -107,7 +107,7 @@ namespace Durian.Interop.TouchScreen
         public static bool NW_StopScopeCapture(uint deviceId) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.StopCapture(); return true; }
 
         // ---- touch packet streams ----
-        public static bool NW_AddYPacketDataCallback(uint deviceId, YPacketDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.AddPacketCallback(d.YPacketData, cb, "y", d.SendY, d.SenseY); return true; }
+        public static bool NW_AddYPacketDataCallback(uint deviceId, YPacketDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.AddPacketCallback(d.YPacketData, cb, "y", d.SendY); return true; }
         public static bool NW_RemoveYPacketDataCallback(uint deviceId, YPacketDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.YPacketData.Remove(cb); return true; }
         public static bool NW_AddZPacketDataCallback(uint deviceId, ZPacketDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.AddPacketCallback(d.ZPacketData, cb, "z", d.SendZ); return true; }
         public static bool NW_RemoveZPacketDataCallback(uint deviceId, ZPacketDataCallback cb) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; d.ZPacketData.Remove(cb); return true; }
