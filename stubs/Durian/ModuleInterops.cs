@@ -191,8 +191,12 @@ namespace Durian.Interop.PuckSetup
     public delegate void NWPuckSetupNotification(string msg, int progress);
     public class PuckSetupHandler
     {
-        public PuckSetupHandler(PuckSetupSettings s, uint numCameras, float[,] camPos, float[,] camCoeffs, ushort[,] apert, ushort[,,] deadzones) { NumberOfEdges = new uint[numCameras]; RawEdges = new float[numCameras, 6, 2]; }
-        public double ConvertRawMeasToAngles(uint camera, double raw) { return 0; }
+        private readonly PuckSetupSettings settings;
+        public PuckSetupHandler(PuckSetupSettings s, uint numCameras, float[,] camPos, float[,] camCoeffs, ushort[,] apert, ushort[,,] deadzones) { settings = s; NumberOfEdges = new uint[numCameras]; RawEdges = new float[numCameras, 6, 2]; }
+        /// <summary>
+        /// The direction of the camera's ray to a raw edge, as the stand-in's puck setup triangulates it (SimulatedTouches.cs).
+        /// </summary>
+        public double ConvertRawMeasToAngles(uint camera, double raw) { return SimulatedDevice.PuckEdgeAngle(settings, (uint)NumberOfEdges.Length, camera, raw); }
         /// <summary>
         /// Keeps a camera's edges for the panel to draw.
         /// </summary>

@@ -3,6 +3,7 @@
 // calibration and puck setup, which end with what those packets give.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Threading;
 using Durian.Interop.PuckSetup;
 using Durian.Interop.TouchScreen;
@@ -312,22 +313,13 @@ namespace Durian.Simulation
                 puckCameraSamples[camera, bin]++;
                 if (timestamp == lastPuckTime && camera != lastPuckCamera)
                 {
-                    // The panel is the box of the camera positions.
-                    float minX = s.fCamX[0], maxX = minX, minY = s.fCamY[0], maxY = minY;
-                    for (int i = 1; i < NumCameras && i < s.fCamX.Length; i++)
-                    {
-                        minX = Math.Min(minX, s.fCamX[i]);
-                        maxX = Math.Max(maxX, s.fCamX[i]);
-                        minY = Math.Min(minY, s.fCamY[i]);
-                        maxY = Math.Max(maxY, s.fCamY[i]);
-                    }
-                    float width = maxX - minX, height = maxY - minY;
+                    RectangleF panel = PuckPanel(s, NumCameras);
                     double x, y;
-                    if (width > 0 && height > 0 && Intersect(s, minX + width / 2, minY + height / 2, lastPuckCamera, lastPuckEdge, camera, edge, out x, out y)
-                        && x >= minX && x <= maxX && y >= minY && y <= maxY)
+                    if (panel.Width > 0 && panel.Height > 0 && Intersect(s, NumCameras, lastPuckCamera, lastPuckEdge, camera, edge, out x, out y)
+                        && x >= panel.Left && x <= panel.Right && y >= panel.Top && y <= panel.Bottom)
                     {
-                        int col = Math.Min(s.uNumOfColBin - 1, (int)((x - minX) / width * s.uNumOfColBin));
-                        int row = Math.Min(s.uNumOfRowBin - 1, (int)((y - minY) / height * s.uNumOfRowBin));
+                        int col = Math.Min(s.uNumOfColBin - 1, (int)((x - panel.Left) / panel.Width * s.uNumOfColBin));
+                        int row = Math.Min(s.uNumOfRowBin - 1, (int)((y - panel.Top) / panel.Height * s.uNumOfRowBin));
                         puckScreenSamples[row, col]++;
                     }
                     else
@@ -359,14 +351,42 @@ namespace Durian.Simulation
         }
 
         /// <summary>
-        /// Where the rays of two cameras cross; each looks into the panel from its side of the centre.
+        /// The panel: the box of the camera positions.
         /// </summary>
-        private static bool Intersect(PuckSetupSettings s, float centreX, float centreY, uint cam1, float edge1, uint cam2, float edge2, out double x, out double y)
+        private static RectangleF PuckPanel(PuckSetupSettings s, uint cameras)
+        {
+            float minX = s.fCamX[0], maxX = minX, minY = s.fCamY[0], maxY = minY;
+            for (int i = 1; i < cameras && i < s.fCamX.Length; i++)
+            {
+                minX = Math.Min(minX, s.fCamX[i]);
+                maxX = Math.Max(maxX, s.fCamX[i]);
+                minY = Math.Min(minY, s.fCamY[i]);
+                maxY = Math.Max(maxY, s.fCamY[i]);
+            }
+            return RectangleF.FromLTRB(minX, minY, maxX, maxY);
+        }
+
+        /// <summary>
+        /// The direction of a camera's ray to an edge, in radians from the panel's x axis (y down): the camera looks
+        /// into the panel from its side of the centre, 0..32767 across its quarter view from the panel's horizontal
+        /// edge to its vertical one.
+        /// </summary>
+        public static double PuckEdgeAngle(PuckSetupSettings s, uint cameras, uint camera, double edge)
+        {
+            RectangleF panel = PuckPanel(s, cameras);
+            double a = edge / DeviceRange * Math.PI / 2;
+            return Math.Atan2((s.fCamY[camera] < panel.Top + panel.Height / 2 ? 1 : -1) * Math.Sin(a), (s.fCamX[camera] < panel.Left + panel.Width / 2 ? 1 : -1) * Math.Cos(a));
+        }
+
+        /// <summary>
+        /// Where the rays of two cameras cross.
+        /// </summary>
+        private static bool Intersect(PuckSetupSettings s, uint cameras, uint cam1, float edge1, uint cam2, float edge2, out double x, out double y)
         {
             double x1 = s.fCamX[cam1], y1 = s.fCamY[cam1], x2 = s.fCamX[cam2], y2 = s.fCamY[cam2];
-            double a1 = edge1 / DeviceRange * Math.PI / 2, a2 = edge2 / DeviceRange * Math.PI / 2;
-            double dx1 = (x1 < centreX ? 1 : -1) * Math.Cos(a1), dy1 = (y1 < centreY ? 1 : -1) * Math.Sin(a1);
-            double dx2 = (x2 < centreX ? 1 : -1) * Math.Cos(a2), dy2 = (y2 < centreY ? 1 : -1) * Math.Sin(a2);
+            double a1 = PuckEdgeAngle(s, cameras, cam1, edge1), a2 = PuckEdgeAngle(s, cameras, cam2, edge2);
+            double dx1 = Math.Cos(a1), dy1 = Math.Sin(a1);
+            double dx2 = Math.Cos(a2), dy2 = Math.Sin(a2);
             double det = dx1 * dy2 - dy1 * dx2;
             x = y = 0;
             if (Math.Abs(det) < 1e-9)
