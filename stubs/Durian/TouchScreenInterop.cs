@@ -2,7 +2,8 @@
 // every function answers from the simulated devices of SimulatedDevice.cs (discovery lists them all, the other
 // functions answer for the device id they are given). Discovery, connection, restart, settings, parameter
 // requests, scopes (SimulatedScopes.cs), touch streams and calibration (SimulatedTouches.cs) are simulated
-// (the geometry getters are consistent with the settings file).
+// (the geometry getters are consistent with the settings file), and the host's touch screen service is started
+// and stopped.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,7 +36,10 @@ namespace Durian.Interop.TouchScreen
         public static bool NW_ConnectToDeviceInstance(uint deviceId) { SimulatedDevice d = SimulatedDevice.Get(deviceId); if (d == null) return false; if (!d.IsPresent) return false; d.Connect(); return true; }
         public static bool NW_InitiateCheckForDeviceChanges() { foreach (SimulatedDevice d in SimulatedDevice.Devices.FindAll(x => x.IsPresent)) d.PostAdded(SimulatedDevice.Added); return true; }
         public static bool NW_ControlWin7TouchScreenService(bool on) { return true; }
-        public static bool NW_Win7TouchScreenService(bool a, bool b) { return true; }
+        public static bool NW_Win7TouchScreenService(bool start, bool b) { SimulatedDevice.Instance.SetFlag("Win7TouchScreenService", start); return true; }
+        // Not of the driver library: whether the host's touch screen service runs, as the last NW_Win7TouchScreenService
+        // left it (kept by the first simulated device; stopped until started).
+        public static bool Win7TouchScreenServiceRunning() { return SimulatedDevice.Instance.GetFlag("Win7TouchScreenService"); }
         public static bool NW_SetOnConsoleCallback(MessageCallback cb) { return true; }
         public static bool NW_SetOnDebugCallback(MessageCallback cb) { return true; }
         public static bool NW_SetOnFileCallback(FileCallback cb) { return true; }
