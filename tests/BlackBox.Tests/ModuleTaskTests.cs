@@ -1,9 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Xml.Linq;
-using BlackBox.Core;
 using BlackBox.Core.Tasks;
 using Durian.Interop.DrawTest;
 using Xunit;
@@ -160,32 +157,6 @@ namespace BlackBox.Tests
         }
 
         /// <summary>
-        /// The model's panel and camera defaults (the puck setup draws them): a 1920 x 1080 panel with its cameras
-        /// at the corners.
-        /// </summary>
-        private static void AddPanelDefaults()
-        {
-            XElement model;
-            using (Stream stream = typeof(Model).Assembly.GetManifestResourceStream("BlackBox.Core.models.SIM4000.xml"))
-            {
-                model = XElement.Load(stream);
-            }
-            model.Element("app").Add(new XElement(TaskCommon.GetAppName().ToUpper(), new XElement("settings")));
-            XElement device = model.Element("defaultsettings").Element("Device");
-            device.Add(XElement.Parse("<PANEL Parent='37'><X Type='UINT16' Child='429'><Value>1920</Value></X><Y Type='UINT16' Child='428'><Value>1080</Value></Y>" +
-                "<ACTIVEAREAX Type='UINT16' Child='303'><Value>1920</Value></ACTIVEAREAX><ACTIVEAREAY Type='UINT16' Child='300'><Value>1080</Value></ACTIVEAREAY>" +
-                "<ACTIVEOFFSETX Type='UINT16' Child='301'><Value>0</Value></ACTIVEOFFSETX><ACTIVEOFFSETY Type='UINT16' Child='302'><Value>0</Value></ACTIVEOFFSETY></PANEL>"));
-            int[,] corners = { { 0, 0 }, { 1920, 0 }, { 1920, 1080 }, { 0, 1080 } };
-            for (int cam = 0; cam < 4; cam++)
-            {
-                device.Add(XElement.Parse(string.Format("<CAM{0} Parent='{1}'><X Type='FLOAT' Child='343'><Value>{2}</Value></X>" +
-                    "<Y Type='FLOAT' Child='344'><Value>{3}</Value></Y><R Type='FLOAT' Child='347'><Value>{4}</Value></R></CAM{0}>",
-                    cam, 200 + cam, corners[cam, 0], corners[cam, 1], 45 + 90 * cam)));
-            }
-            Model.Models["SIM4000"] = Model.Load(model);
-        }
-
-        /// <summary>
         /// The driver's puck setup goes through its states to completed; a code from the input ends it with those
         /// cameras saturated.
         /// </summary>
@@ -194,12 +165,10 @@ namespace BlackBox.Tests
         {
             using (var run = new DeviceRun("<task type='DriverPuckSetupTask' name='Puck setup'/>"))
             {
-                AddPanelDefaults();
                 Assert.Equal(TaskResult.PASSED, Run(run).Result);
             }
             using (var run = new DeviceRun("<task type='DriverPuckSetupTask' name='Puck setup'/>", "", "module PuckSetup 5"))
             {
-                AddPanelDefaults();
                 TaskEventArgs result = Run(run, "PuckSetup.csv");
                 Assert.Equal(TaskResult.FAILED, result.Result);
                 Assert.Equal("PuckSetup Error 3(0101)", result.Message);

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using System.Xml.Linq;
-using BlackBox.Core;
 using BlackBox.Core.Tasks;
 using BlackBox.Gui;
 using Xunit;
@@ -174,37 +172,12 @@ namespace BlackBox.Tests
         }
 
         /// <summary>
-        /// The shipped model as DeviceRun makes it, with a 300 x 200 mm panel and its four corner cameras among the
-        /// default settings (what a custom model gives the puck setup).
-        /// </summary>
-        private static void PanelDefaults(string settings)
-        {
-            XElement model;
-            using (Stream stream = typeof(Model).Assembly.GetManifestResourceStream("BlackBox.Core.models.SIM4000.xml"))
-            {
-                model = XElement.Load(stream);
-            }
-            var device = model.Element("defaultsettings").Element("Device");
-            device.Add(XElement.Parse("<PANEL Parent='29'><X Type='UINT16' Child='495'><Value>300</Value></X><Y Type='UINT16' Child='496'><Value>200</Value></Y>" +
-                "<ACTIVEAREAX Type='UINT16' Child='491'><Value>300</Value></ACTIVEAREAX><ACTIVEAREAY Type='UINT16' Child='492'><Value>200</Value></ACTIVEAREAY>" +
-                "<ACTIVEOFFSETX Type='UINT16' Child='493'><Value>0</Value></ACTIVEOFFSETX><ACTIVEOFFSETY Type='UINT16' Child='494'><Value>0</Value></ACTIVEOFFSETY></PANEL>"));
-            float[,] cameras = { { 0, 0 }, { 300, 0 }, { 300, 200 }, { 0, 200 } };
-            for (int i = 0; i < 4; i++)
-            {
-                device.Add(XElement.Parse(string.Format("<CAM{0} Parent='{1}'><X Type='FLOAT' Child='336'><Value>{2}</Value></X><Y Type='FLOAT' Child='337'><Value>{3}</Value></Y>" +
-                    "<R Type='FLOAT' Child='335'><Value>0</Value></R></CAM{0}>", i, 200 + i, cameras[i, 0], cameras[i, 1])));
-            }
-            string app = TaskCommon.GetAppName().ToUpper();
-            model.Element("app").Add(XElement.Parse("<" + app + "><settings>" + settings + "</settings></" + app + ">"));
-            Model.Models["SIM4000"] = Model.Load(model);
-        }
-
-        /// <summary>
-        /// The R packets of the two top cameras seeing a puck at (x, y) mm on the 300 x 200 mm panel, one time stamp.
+        /// The R packets of the two top cameras seeing a puck at (x, y) on the shipped model's panel (its cameras 1000
+        /// apart across the top and 600 below), one time stamp.
         /// </summary>
         private static string Puck(double x, double y)
         {
-            int left = (int)(Math.Atan2(y, x) / (Math.PI / 2) * 32767), right = (int)(Math.Atan2(y, 300 - x) / (Math.PI / 2) * 32767);
+            int left = (int)(Math.Atan2(y, x) / (Math.PI / 2) * 32767), right = (int)(Math.Atan2(y, 1000 - x) / (Math.PI / 2) * 32767);
             return string.Format("r 0 {0} {1}\nr 1 {2} {3}\nwait 5\n", left - 100, left + 100, right - 100, right + 100);
         }
 
@@ -218,13 +191,12 @@ namespace BlackBox.Tests
                 {
                     for (int i = 0; i < 5; i++)
                     {
-                        cells.Append(Puck(37.5 + 75 * col + i, 25 + 50 * row + i));
+                        cells.Append(Puck(125 + 250 * col + i, 75 + 150 * row + i));
                     }
                 }
             }
             using (var run = new DeviceRun("<task type='PuckSetupTask' name='Puck Setup'/>", "", cells.ToString()))
             {
-                PanelDefaults("");
                 Join(run, "PuckSetupPanel");
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
                 Assert.Contains(run.Archive().Entries, e => e.FileName.StartsWith("original"));
@@ -233,7 +205,6 @@ namespace BlackBox.Tests
             using (var run = new DeviceRun("<task type='PuckSetupTask' name='Puck Setup'/>", "",
                 "wait 500\n" + string.Concat(Enumerable.Repeat("r 0 29900 30100\nr 1 29900 30100\nwait 5\n", 5))))
             {
-                PanelDefaults("");
                 Join(run, "PuckSetupPanel");
                 TaskEventArgs result = run.Run();
                 Assert.Equal(TaskResult.FAILED, result.Result);
