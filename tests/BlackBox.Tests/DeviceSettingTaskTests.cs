@@ -392,10 +392,14 @@ namespace BlackBox.Tests
         public void D12_TheHostTouchServiceIsStartedAndStopped()
         {
             using (var run = new DeviceRun(
-                "<task type='StopWin7TouchScreenServiceTask' name='Stop touch service' />" +
-                "<task type='StartWin7TouchScreenServiceTask' name='Start touch service' />"))
+                "<task type='StartWin7TouchScreenServiceTask' name='Start touch service' />" +
+                "<task type='StopWin7TouchScreenServiceTask' name='Stop touch service' />"))
             {
+                bool started = false;
+                run.Environment.Task.First().Completing += (sender, args) => started = TouchScreenInterop.Win7TouchScreenServiceRunning();
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
+                Assert.True(started);
+                Assert.False(TouchScreenInterop.Win7TouchScreenServiceRunning());
             }
         }
 
