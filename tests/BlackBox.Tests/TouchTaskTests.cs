@@ -19,15 +19,33 @@ namespace BlackBox.Tests
     /// in one unit against the simulated device with the strokes of its input. Where the panel decides, the panel
     /// the program shows for the task is joined to it as MainForm does.
     /// </summary>
-    public class TouchTaskTests
+    public class TouchTaskTests : IDisposable
     {
+        private Form joined;
+        private Thread loop;
+
+        /// <summary>
+        /// Closes the window of the last Join and waits for its message loop to end, so that no two loops wait on
+        /// the X display at once and none outlives its test.
+        /// </summary>
+        public void Dispose()
+        {
+            if (loop != null)
+            {
+                joined.Invoke((Action)joined.Close);
+                loop.Join();
+                loop = null;
+            }
+        }
+
         /// <summary>
         /// Joins the named panel of the program to each main task as it starts, as MainForm does: in a window with
-        /// a message loop of its own, before the task goes on. The operator presses the given keys on it, each so many
-        /// ms after the panel is shown.
+        /// a message loop of its own (the last one's ended first), before the task goes on. The operator presses the
+        /// given keys on it, each so many ms after the panel is shown.
         /// </summary>
-        private static void Join(DeviceRun run, string panel, params (int Ms, Keys Key)[] presses)
+        private void Join(DeviceRun run, string panel, params (int Ms, Keys Key)[] presses)
         {
+            Dispose();
             Form window = null;
             var ready = new ManualResetEvent(false);
             var thread = new Thread(() =>
@@ -39,6 +57,8 @@ namespace BlackBox.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             ready.WaitOne();
+            joined = window;
+            loop = thread;
             foreach (ITask task in run.Environment.Task)
             {
                 task.Update += (sender, type, args) =>
@@ -47,24 +67,25 @@ namespace BlackBox.Tests
                     {
                         return;
                     }
-                    Ui ui = null;
                     window.Invoke((Action)(() =>
                     {
-                        ui = (Ui)Activator.CreateInstance(Type.GetType("BlackBox.Gui." + panel + ", BlackBox", true), true);
+                        var ui = (Ui)Activator.CreateInstance(Type.GetType("BlackBox.Gui." + panel + ", BlackBox", true), true);
                         ((Control)ui).Bounds = window.ClientRectangle;
                         window.Controls.Add((Control)ui);
                         ui.Show();
                         ui.Task = sender;
-                    }));
-                    new Thread(() =>
-                    {
-                        int shown = Environment.TickCount;
+                        // Timed on the window's loop, so that no press comes after the window is closed.
                         foreach (var press in presses)
                         {
-                            Thread.Sleep(Math.Max(0, press.Ms - (Environment.TickCount - shown)));
-                            window.BeginInvoke((Action)(() => ui.HandleOnKeyUp(new KeyEventArgs(press.Key))));
+                            var timer = new System.Windows.Forms.Timer { Interval = press.Ms };
+                            timer.Tick += (o, e) =>
+                            {
+                                timer.Stop();
+                                ui.HandleOnKeyUp(new KeyEventArgs(press.Key));
+                            };
+                            timer.Start();
                         }
-                    }) { IsBackground = true }.Start();
+                    }));
                 };
             }
         }
