@@ -126,7 +126,11 @@ namespace BlackBox.Tests
             Assert.True(Task.Run(() => environment.Execute(false)).Wait(TimeSpan.FromSeconds(60)), "the unit did not finish");
 
             string archive = Assert.Single(Directory.GetFiles(output, "*.nwz"));
-            XElement report = XElement.Load(Assert.Single(Directory.GetFiles(output, "*.xml")));
+            string written = Assert.Single(Directory.GetFiles(output, "*.xml"));
+            // Without a byte order mark and without namespace declarations.
+            Assert.NotEqual(0xEF, File.ReadAllBytes(written)[0]);
+            XElement report = XElement.Load(written);
+            Assert.False(report.Attributes().Any(a => a.IsNamespaceDeclaration));
             Assert.Equal(@"C:\factory\attachments\" + Path.GetFileName(archive),
                          (string)report.Element("TestRun").Element("Property").Element("ValueAttachment").Attribute("fqn"));
         }
