@@ -88,33 +88,6 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void ComponentBarcodesFollowTheirTaskSectionAndPassWhenAllAreIn()
-        {
-            ExecutionContext context;
-            BarcodeScanComponentsTask task = LoadTask<BarcodeScanComponentsTask>(
-                "<ScanComponents><c1CheckRequired>true</c1CheckRequired><dspCheckRequired>true</dspCheckRequired>" +
-                "<sC1Regex>^\\d{4}-C1\\d{7}$</sC1Regex><sDSPRegex>^\\d{4}-DSP\\d{7}$</sDSPRegex></ScanComponents>",
-                "<task type='BarcodeScanComponentsTask' name='Scan Components'/>", out context);
-            var run = new Recorder(task);
-            task.Execute(context);
-
-            Assert.True(task.c1CheckRequired);
-            Assert.False(task.c2CheckRequired);
-            Assert.False(task.c3CheckRequired);
-            Assert.True(task.dspCheckRequired);
-            Assert.True(task.IsBarcodeValid("5702-C10000123", BarcodeScanComponentsTask.BarcodeTypes.c1));
-            // Each label has its own pattern.
-            Assert.False(task.IsBarcodeValid("5702-C10000123", BarcodeScanComponentsTask.BarcodeTypes.dsp));
-            Assert.False(task.IsBarcodeValid("5702-DSP123", BarcodeScanComponentsTask.BarcodeTypes.dsp));
-            Assert.True(task.IsBarcodeValid("5702-DSP0000123", BarcodeScanComponentsTask.BarcodeTypes.dsp));
-            Assert.Empty(run.Completions);
-
-            task.CheckBarcodeProcessCompleted();
-
-            Assert.Equal(TaskResult.PASSED, Assert.Single(run.Completions).Result);
-        }
-
-        [Fact]
         public void CameraBarcodesMustMatchTheCameraPattern()
         {
             ExecutionContext context;

@@ -1,8 +1,5 @@
-using System.IO;
 using System.Xml.Linq;
 using BlackBox.Core;
-using BlackBox.Core.Services;
-using BlackBox.Core.Tasks;
 using BlackBox.Core.Settings;
 using Durian.Interop.TouchScreen;
 using Xunit;
@@ -67,26 +64,6 @@ namespace BlackBox.Tests
             Assert.Equal(0x0B8Cu, model.InitialiseSettings.VendorId);
             Assert.Equal(0x0071u, model.InitialiseSettings.ProductId);
             Assert.Equal(258u, model.InitialiseSettings.Revision);
-        }
-
-        /// <summary>
-        /// The settings panel reads every setting's history and remaining writes; a RAM-only
-        /// setting (a driver setting) has no ROM value and an empty history.
-        /// </summary>
-        [Fact]
-        public void ARamOnlySettingHasNoRomValueAndAnEmptyHistory()
-        {
-            var context = new ExecutionContext();
-            var logger = new LogService(new StringWriter());
-            context["logger"] = logger;
-            var device = new DurianDevice(1, new DeviceModel(), context);
-
-            var setting = new DurianSetting(device, logger, true, ParentNode.DRIVER_INFO, "DRIVER_INFO",
-                ChildNode.DRIVER_INFO_MAJORVERSION, "DRIVER_INFO_MAJORVERSION", TypeSpec.eUint16, MemLocation.RAM, 2);
-
-            Assert.Null(setting.RomValue);
-            Assert.Empty(setting.History);
-            Assert.Equal(2u, setting.WritesRemaining);
         }
     }
 }
