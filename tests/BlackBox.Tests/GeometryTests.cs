@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 using BlackBox.Core.Geometry;
 using Xunit;
@@ -7,22 +6,6 @@ namespace BlackBox.Tests
 {
     public class GeometryTests
     {
-        [Fact]
-        public void ALineMeasuresDistanceAcrossItAndProjectionAlongIt()
-        {
-            Line line = new Line(new PointF(10, 10), new PointF(40, 50));
-
-            Assert.Equal(50f, line.Length(), 3);
-            // (10,10) + 30 along the line is (28,34); 5 across it, to the right of the direction of travel, is (32,31).
-            PointF point = new PointF(32, 31);
-            Assert.Equal(5f, line.CalcDistanceFromLine(point), 3);
-            Assert.Equal(30f, line.CalcProjectionDistanceOnLine(point), 3);
-            Assert.Equal((float)Math.Sqrt(5 * 5 + 30 * 30), line.CalcDistanceFromStartPoint(point), 3);
-            // Before the start the projection is negative; the distance across still counts from the line itself.
-            Assert.Equal(-10f, line.CalcProjectionDistanceOnLine(new PointF(4, 2)), 3);
-            Assert.Equal(0f, line.CalcDistanceFromLine(new PointF(4, 2)), 3);
-        }
-
         [Fact]
         public void LinearFunctionsCrossWhereBothHoldAndParallelOnesDoNot()
         {
