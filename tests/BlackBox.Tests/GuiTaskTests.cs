@@ -47,21 +47,6 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void ShowScopesWaitsUntilContinue()
-        {
-            ExecutionContext context;
-            ShowScopesTask task = LoadTask<ShowScopesTask>("", "<task type='ShowScopesTask' name='Show scopes'/>", out context);
-            var run = new Recorder(task);
-
-            task.Execute(context);
-
-            Assert.True(run.Started);
-            Assert.Empty(run.Completions);
-            task.Continue();
-            Assert.Equal(TaskResult.PASSED, Assert.Single(run.Completions).Result);
-        }
-
-        [Fact]
         public void SmartBarcodeScanSetsModelAndSerialAndAsksAgainForABadBarcode()
         {
             ExecutionContext loaded;

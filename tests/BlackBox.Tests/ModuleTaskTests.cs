@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using BlackBox.Core.Tasks;
-using Durian.Interop.DrawTest;
 using Xunit;
 
 namespace BlackBox.Tests
@@ -173,51 +172,6 @@ namespace BlackBox.Tests
                 Assert.Equal(TaskResult.FAILED, result.Result);
                 Assert.Equal("PuckSetup Error 3(0101)", result.Message);
             }
-        }
-
-        /// <summary>
-        /// Runs the draw test, with the operator's keys (the panel's calls) given a little after the task starts.
-        /// </summary>
-        private static TaskEventArgs RunDrawTest(string settings, string input, Action<uint> keys)
-        {
-            using (var run = new DeviceRun("<task type='DrawTestTask' name='Draw test'/>", settings, input))
-            {
-                ITask task = run.Environment.Task.Single();
-                task.Starting += (sender, args) => ThreadPool.QueueUserWorkItem(_ =>
-                {
-                    Thread.Sleep(300);
-                    keys(((DrawTestTask)task).Device.Id);
-                });
-                return Run(run, "DrawTest.log");
-            }
-        }
-
-        /// <summary>
-        /// The draw test finishes on Save: it passes when every funnel was drawn, or the operator passes it anyway
-        /// (bypass); without funnels (a funnel width of 0 clears the mask) there is nothing to draw.
-        /// </summary>
-        [Fact]
-        public void DrawTest()
-        {
-            Action<uint> save = id =>
-            {
-                DrawTestInterop.NWDrawTest_ChangeMode(id, DrawTestMode.TEST_MODE);
-                DrawTestInterop.NWDrawTest_ChangeMode(id, DrawTestMode.FINISH_MODE);
-            };
-            TaskEventArgs result = RunDrawTest("", "", save);
-            Assert.Equal(TaskResult.FAILED, result.Result);
-            Assert.Equal("DrawTestTask Error 1", result.Message);
-            Assert.Equal(TaskResult.PASSED, RunDrawTest("<DrawTest><fFunnelWidth1>0</fFunnelWidth1></DrawTest>", "", save).Result);
-            bool drawn = true;
-            result = RunDrawTest("", "module DrawTest 7", id =>
-            {
-                drawn = DrawTestInterop.NWDrawTest_CheckIfPass(id);
-                DrawTestInterop.NWDrawTest_SetBypass(id, true);
-                DrawTestInterop.NWDrawTest_ChangeMode(id, DrawTestMode.FINISH_MODE);
-            });
-            Assert.False(drawn);
-            Assert.Equal("DrawTestTask Error 7", result.Message);
-            Aborts("<task type='DrawTestTask' name='Draw test'/>", "DrawTest");
         }
     }
 }

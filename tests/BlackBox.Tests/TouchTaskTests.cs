@@ -170,6 +170,33 @@ namespace BlackBox.Tests
             }
         }
 
+        /// <summary>
+        /// The board's draw test judges the strokes against its 19 funnels; on the panel F3 ends the drawing and F4
+        /// saves the result. Strokes beside their funnels fail (the operator is not asked to pass it anyway).
+        /// </summary>
+        [Fact]
+        public void DrawTestPassesWhenEachFunnelIsDrawn()
+        {
+            foreach (int offset in new[] { 0, 600 })
+            {
+                string strokes = "wait 300\n" + string.Concat(Enumerable.Range(1, 19).Select(i => Stroke("y", i * 32767 / 20 + offset, 500, i * 32767 / 20 + offset, 20000)));
+                using (var run = new DeviceRun("<task type='DrawTestTask' name='Draw test'/>", "<DrawTest><bConfirm>false</bConfirm></DrawTest>", strokes))
+                {
+                    Join(run, "DrawTestPanel", (3000, Keys.F3), (3300, Keys.F4));
+                    TaskEventArgs result = run.Run();
+                    if (offset == 0)
+                    {
+                        Assert.Equal(TaskResult.PASSED, result.Result);
+                        Assert.Contains(run.Archive().Entries, e => e.FileName.StartsWith("DrawTest") && e.FileName.EndsWith(".jpg"));
+                    }
+                    else
+                    {
+                        Assert.Equal("DrawTestTask Error 1", result.Message);
+                    }
+                }
+            }
+        }
+
         [Fact]
         public void FreeHandDrawTestPassesWhenTheFourEdgesAreDrawnCornerToCorner()
         {
