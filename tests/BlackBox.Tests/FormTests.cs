@@ -108,7 +108,7 @@ namespace BlackBox.Tests
                 Assert.Null(Open<PassFailForm>());
                 Click(Panel<WaitForContinuePanel>(station), "Continue");
                 Pump(() => Open<PassFailForm>() != null);
-                Assert.Equal("PASS", Open<PassFailForm>().Controls.OfType<Button>().Single().Text);
+                Assert.Equal(Color.Green, Open<PassFailForm>().Controls.OfType<Button>().Single().BackColor);
                 Pump(() => Open<PassFailForm>() == null && Panel<WaitForContinuePanel>(station) != null);
                 Assert.Equal(new[] { "4000-1234567.nwz", "temp.nwz" }, Directory.GetFiles(output, "*.nwz").Select(Path.GetFileName).OrderBy(n => n));
             }
@@ -130,7 +130,7 @@ namespace BlackBox.Tests
             {
                 Pump(() => Open<PassFailForm>() != null);
                 PassFailForm fail = Open<PassFailForm>();
-                Assert.Equal("FAIL", fail.Controls.OfType<Button>().Single().Text);
+                Assert.Equal(Color.Red, fail.Controls.OfType<Button>().Single().BackColor);
                 DateTime later = DateTime.UtcNow.AddSeconds(3);
                 Pump(() => DateTime.UtcNow > later);
                 Assert.True(fail.Visible);
