@@ -168,11 +168,15 @@ namespace Durian.Simulation
 
         #region Building
 
+        // The tree names of the panel's and the cameras' geometry, as the models' defaults name them (DEVICE.PANEL.X,
+        // DEVICE.CAM0.X) and the puck setups read them.
         private static string NodeName(ParentNode p)
         {
             int n = (int)p - (int)SimulatedDevice.FirstCameraNode;
             if (n >= 0)
-                return "CAMERA_" + n;
+                return "CAM" + n;
+            if (p == ParentNode.NODE_VDPANEL)
+                return "PANEL";
             n = (int)p - (int)ParentNode.INFRARED_0;
             if (n > 0 && n < 8)
                 return "INFRARED_" + n;
@@ -181,6 +185,9 @@ namespace Durian.Simulation
 
         private static string NodeName(ChildNode c)
         {
+            string name = c.ToString();
+            if (name.StartsWith("VDPANEL_CD_") || name == "CAM_CD_X" || name == "CAM_CD_Y" || name == "CAM_CD_R")
+                return name.Substring(name.LastIndexOf('_') + 1);
             return Enum.IsDefined(typeof(ChildNode), c) ? c.ToString() : "CHILD_" + (int)c;
         }
 

@@ -140,8 +140,8 @@ namespace BlackBox.Tests
         {
             string defaults =
                 "<customerdefaultsettings>" +
-                Setting("CAMERA_2", 202, "SETTING_CAM_RETICULE_SELECT_FLAGS", 471, "UINT8", "0") +
-                Setting("CAMERA_3", 203, "SETTING_LINEARISE_COEFF_0", 474, "FLOAT", "0") +
+                Setting("CAM2", 202, "SETTING_CAM_RETICULE_SELECT_FLAGS", 471, "UINT8", "0") +
+                Setting("CAM3", 203, "SETTING_LINEARISE_COEFF_0", 474, "FLOAT", "0") +
                 "</customerdefaultsettings>";
             using (var run = new DeviceRun(
                 "<task type='CheckIsReticuleIDSetTask' name='Reticule' />" +

@@ -31,7 +31,8 @@ namespace BlackBox.Tests
         }
 
         /// <summary>
-        /// The simulated device is found and selected with the shipped SIM4000 model; the flow saves
+        /// The simulated device is found and selected with the shipped SIM4000 model; the flow loads
+        /// the model's defaults (their names match the device's, so no warning stops it), saves
         /// the device settings into the archive and then fails the firmware check, because this test
         /// host's app has no expected firmware version in the model.
         /// </summary>
@@ -42,6 +43,7 @@ namespace BlackBox.Tests
                 @"<flow>
                     <start />
                     <main>
+                      <task type='LoadDefaultSettingsTask' name='Load default settings' />
                       <saveSettingsTask name='Save settings' filename='settings' format='XML' />
                       <task type='CheckFirmwareVersionMatchTask' name='Check firmware version' />
                     </main>
