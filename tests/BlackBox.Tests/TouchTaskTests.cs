@@ -21,6 +21,7 @@ namespace BlackBox.Tests
     {
         private Form joined;
         private Thread loop;
+        private Func<bool> played = () => true;
 
         /// <summary>
         /// Closes the window of the last Join and waits for its message loop to end, so that no two loops wait on
@@ -39,7 +40,7 @@ namespace BlackBox.Tests
         /// <summary>
         /// Joins the named panel of the program to each main task as it starts, as MainForm does: in a window with
         /// a message loop of its own (the last one's ended first), before the task goes on. The operator presses the
-        /// given keys on it, each so many ms after the panel is shown.
+        /// given keys on it, each so many ms after the panel is shown and the strokes are played.
         /// </summary>
         private void Join(DeviceRun run, string panel, params (int Ms, Keys Key)[] presses)
         {
@@ -73,16 +74,26 @@ namespace BlackBox.Tests
                         ui.Show();
                         ui.Task = sender;
                         // Timed on the window's loop, so that no press comes after the window is closed.
-                        foreach (var press in presses)
+                        var wait = new System.Windows.Forms.Timer { Interval = 50 };
+                        wait.Tick += (w, a) =>
                         {
-                            var timer = new System.Windows.Forms.Timer { Interval = press.Ms };
-                            timer.Tick += (o, e) =>
+                            if (!played())
                             {
-                                timer.Stop();
-                                ui.HandleOnKeyUp(new KeyEventArgs(press.Key));
-                            };
-                            timer.Start();
-                        }
+                                return;
+                            }
+                            wait.Stop();
+                            foreach (var press in presses)
+                            {
+                                var timer = new System.Windows.Forms.Timer { Interval = press.Ms };
+                                timer.Tick += (o, e) =>
+                                {
+                                    timer.Stop();
+                                    ui.HandleOnKeyUp(new KeyEventArgs(press.Key));
+                                };
+                                timer.Start();
+                            }
+                        };
+                        wait.Start();
                     }));
                 };
             }
@@ -182,7 +193,10 @@ namespace BlackBox.Tests
                 string strokes = "wait 300\n" + string.Concat(Enumerable.Range(1, 19).Select(i => Stroke("y", i * 32767 / 20 + offset, 500, i * 32767 / 20 + offset, 20000)));
                 using (var run = new DeviceRun("<task type='DrawTestTask' name='Draw test'/>", "<DrawTest><bConfirm>false</bConfirm></DrawTest>", strokes))
                 {
-                    Join(run, "DrawTestPanel", (3000, Keys.F3), (3300, Keys.F4));
+                    int judged = 0;
+                    run.Environment.Task.OfType<DrawTestTask>().Single().OnFunnelStatusCallback += (id, funnel, state, count) => Interlocked.Increment(ref judged);
+                    played = () => judged == 19;
+                    Join(run, "DrawTestPanel", (300, Keys.F3), (600, Keys.F4));
                     TaskEventArgs result = run.Run();
                     if (offset == 0)
                     {

@@ -364,7 +364,7 @@ namespace BlackBox.Core.Tasks
 		private bool bIsNWZOpen;
 		/// <summary>
 		/// Reset when a unit's verdict is raised to a listener, set again by PassFailFormClicked
-		/// (or Terminate); Execute waits on it before the next cycle.
+		/// (or Terminate); WaitForDeviceToConnect waits on it before the unit is disconnected and its archive closed.
 		/// </summary>
 		private readonly ManualResetEvent verdictGiven = new ManualResetEvent(true);
 		public bool Completed
