@@ -42,9 +42,8 @@ namespace BlackBox.Utilities
             foreach (string argument in arguments)
             {
                 // If they've set a value for an argument then the format is: option=value.
-                string[] fields = argument.Split(new[] { '=' });
-                // An argument such as "a=b=c" splits into three fields, so its value becomes empty
-                // rather than "b=c".
+                string[] fields = argument.Split(new[] { '=' }, 2);
+                // An argument such as "a=b=c" splits at the first '=' only, so its value is "b=c".
                 string key = fields[0];
                 string value = fields.Length == 2 ? fields[1] : string.Empty;
 
@@ -54,11 +53,9 @@ namespace BlackBox.Utilities
                 {
                     string candidateOption = each.Parameter;
                     // A parameter may list aliases separated by '|', as in "h|help"; the key
-                    // matches when it appears next to a bar, so "el" also matches "h|help" because
-                    // "|h" is found, not only whole aliases.
+                    // matches only when it equals one whole alias.
                     if (candidateOption.Equals(key, StringComparison.OrdinalIgnoreCase) ||
-                        candidateOption.IndexOf(key.Substring(0) + "|", StringComparison.OrdinalIgnoreCase) > -1 ||
-                        candidateOption.IndexOf("|" + key.Substring(0), StringComparison.OrdinalIgnoreCase) > -1)
+                        Array.Exists(candidateOption.Split('|'), alias => alias.Equals(key, StringComparison.OrdinalIgnoreCase)))
                     {
                         option = each;
                         break;
