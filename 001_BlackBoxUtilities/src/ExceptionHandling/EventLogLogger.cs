@@ -24,8 +24,10 @@ namespace BlackBox.Utilities.ExceptionHandling
                 return;
             }
 
-            var eventLog = new EventLog {Source = source};
-            eventLog.WriteEntry(message, EventLogEntryType.Error, eventID: 1);
+            using (var eventLog = new EventLog {Source = source})
+            {
+                eventLog.WriteEntry(message, EventLogEntryType.Error, eventID: 1);
+            }
         }
     }
 }
