@@ -60,7 +60,7 @@ namespace BlackBox.Core.AppSettings
 
             set
             {
-                this.settingsDictionary[settingName.ToUpper()] = value;
+                this.settingsDictionary[settingName.ToUpperInvariant()] = value;
             }
         }
 
