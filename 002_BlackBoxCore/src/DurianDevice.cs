@@ -720,9 +720,14 @@ namespace BlackBox.Core
                 case SettingFileFormat.FORMAT_BINARY:
                     {
                         using(var br = new BinaryReader(stream))
+                        using(var ms = new MemoryStream())
                         {
-                            byte[] buffer = new byte[8 * 1024];
-                            uint size = (uint)br.Read(buffer, 0, 8 * 1024);
+                            byte[] chunk = new byte[8 * 1024];
+                            int read;
+                            while ((read = br.Read(chunk, 0, chunk.Length)) > 0)
+                                ms.Write(chunk, 0, read);
+                            byte[] buffer = ms.ToArray();
+                            uint size = (uint)buffer.Length;
                             TouchScreenInterop.NW_LoadSettingsBuffer(id, false, buffer, size);
                         }
                     }
@@ -804,6 +809,7 @@ namespace BlackBox.Core
                 Thread.Sleep(250);
                 DriverInterop.NWDriver_SetRasterSave(id, "");
                 DriverInterop.NWDriver_Disconnect();
+                driverConnected = false;
                 DriverInterop.NWDriver_Unload(true);
             }
             return true;
@@ -862,6 +868,7 @@ namespace BlackBox.Core
             {
                 Thread.Sleep(2000);
                 DriverInterop.NWDriver_Disconnect();
+                driverConnected = false;
                 Thread.Sleep(1000);
                 DriverInterop.NWDriver_Unload(true);
             }
