@@ -241,10 +241,10 @@ namespace BlackBox.Core
                 // Tries the full upper-cased name first; for an application "ab_cd" that is AB_CD,
                 // then the part after the first underscore, CD. With no underscore IndexOf gives
                 // -1, so the second lookup repeats the first.
-                XElement appElement2 = appElement.Element(appName.ToUpper());
+                XElement appElement2 = appElement.Element(appName.ToUpperInvariant());
                 if (appElement2 == null) {
                     appNameWithoutPrefix = appName.Substring(appName.IndexOf('_') + 1);
-                    appElement2 = appElement.Element(appNameWithoutPrefix.ToUpper());
+                    appElement2 = appElement.Element(appNameWithoutPrefix.ToUpperInvariant());
                 }
 
                 if (appElement2 != null) {
@@ -329,9 +329,10 @@ namespace BlackBox.Core
             string[] names = assemblyToLoadFrom.GetManifestResourceNames();
             foreach (string resource in names) {
                 if (resource.StartsWith("BlackBox.Core." + path) && resource.EndsWith(".xml")) {
-                    Stream stream = assemblyToLoadFrom.GetManifestResourceStream(resource);
-                    Model m = Load(stream);
-                    Models[m.Name] = m;
+                    using (Stream stream = assemblyToLoadFrom.GetManifestResourceStream(resource)) {
+                        Model m = Load(stream);
+                        Models[m.Name] = m;
+                    }
                 }
             }
         }
