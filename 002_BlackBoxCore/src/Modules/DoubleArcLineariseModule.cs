@@ -118,7 +118,10 @@ namespace BlackBox.Core.Modules
             this.OnCompleteCallback = (CompleteCallback)Delegate.Remove(this.OnCompleteCallback, new CompleteCallback(this.OnComplete));
             this.OnMessageCallback = (MessageCallback)Delegate.Remove(this.OnMessageCallback, new MessageCallback(this.OnMessage));
             this.OnFileCallback = (FileCallback)Delegate.Remove(this.OnFileCallback, new FileCallback(this.OnFile));
-            this.OnExceptionCallback = (ExceptionCallback)Delegate.Remove(this.OnExceptionCallback, new ExceptionCallback(this.errorHandler.OnDurianError));
+            if (this.errorHandler != null)
+            {
+                this.OnExceptionCallback = (ExceptionCallback)Delegate.Remove(this.OnExceptionCallback, new ExceptionCallback(this.errorHandler.OnDurianError));
+            }
         }
 
         public bool Start()
@@ -154,8 +157,8 @@ namespace BlackBox.Core.Modules
             else
             {
                 this.RaiseComplete(false, null);
+                this.ClearCallbacks();
             }
-            this.ClearCallbacks();
         }
 
         private void RaiseComplete(bool success, string msg)
