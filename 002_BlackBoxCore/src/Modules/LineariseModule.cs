@@ -24,7 +24,7 @@ namespace BlackBox.Core.Modules
             OnCompleteCallback -= OnComplete;
             OnMessageCallback -= OnMessage;
             OnFileCallback -= OnFile;
-            OnExceptionCallback -= errorHandler.OnDurianError;
+            if (errorHandler != null) { OnExceptionCallback -= errorHandler.OnDurianError; }
         }
 
         private IDevice device;
@@ -78,9 +78,7 @@ namespace BlackBox.Core.Modules
             logger.Log("LineariseModule - Aborted.");
 
             if (isRunning) { LineariseInterop.NWLinearise_End(device.Id); }
-            else { RaiseComplete(false, null); }
-
-            ClearCallbacks();
+            else { RaiseComplete(false, null); ClearCallbacks(); }
         }
         private void RaiseComplete(bool success, string msg)
         {
