@@ -168,7 +168,10 @@ namespace BlackBox.Core.Modules
             this.OnCompleteCallback -= this.OnComplete;
             this.OnMessageCallback -= this.OnMessage;
             this.OnFileCallback -= this.OnFile;
-            this.OnExceptionCallback -= this.errorHandler.OnDurianError;
+            if (this.errorHandler != null)
+            {
+                this.OnExceptionCallback -= this.errorHandler.OnDurianError;
+            }
         }
 
         /// <summary>
@@ -224,9 +227,8 @@ namespace BlackBox.Core.Modules
             else
             {
                 this.RaiseComplete(false, null);
+                this.ClearCallbacks();
             }
-
-            this.ClearCallbacks();
         }
 
         /// <summary>
