@@ -317,7 +317,7 @@ namespace BlackBox.Core
             }
 
             // Get the average and make sure that it can't be zero or negative
-            maxAverage = (short)(total / top5);
+            maxAverage = (short)(total / Math.Max(1, Math.Min((int)top5, (int)spikeCount)));
             if (maxAverage <= 0)
             {
                 maxAverage = maxRGBPixelValue;
@@ -402,6 +402,7 @@ namespace BlackBox.Core
                     }
                 }
             }
+            draw.Dispose();
             return image;
         }
         #endregion
