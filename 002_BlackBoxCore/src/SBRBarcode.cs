@@ -397,7 +397,7 @@ namespace BlackBox.Core
         private string ConvertSerial(string serial)
         {
             int intSerial = 0;
-            if (int.TryParse(serial, out intSerial) == false)
+            if (int.TryParse(serial, out intSerial) == false || intSerial < 0)
             {
                 this.LogMessage(string.Format("SmartBarcode - Invalid Serial Number {0}.", serial));
 
