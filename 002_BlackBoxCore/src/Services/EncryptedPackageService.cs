@@ -56,10 +56,10 @@ namespace BlackBox.Core.Services
             {
                 throw new ObjectDisposedException(this.GetType().FullName);
             }
-            // Get doubles as the existence test, because any failure, including a missing part,
-            // makes it return null. With replace false, an existing name goes on to CreatePart,
+            // Delete tests for the part itself and ignores a missing one. With replace false, an
+            // existing name goes on to CreatePart,
             // which rejects a duplicate part URI.
-            if(this.Get(name) != null && replace == true)
+            if(replace == true)
             {
                 this.Delete(name);
             }            
@@ -86,7 +86,7 @@ namespace BlackBox.Core.Services
             while(unique == false)
             {
                 final =  i > 0 ? String.Format("{0}_{2:D2}.{1}", name, extension, i) : String.Format("{0}.{1}", name, extension);
-                if(this.Get(final) == null)
+                if(this.package.PartExists(PackUriHelper.CreatePartUri(new Uri(final, UriKind.Relative))) == false)
                 {
                     unique = true;
                 }
