@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Durian.Interop.TouchScreen;
 
 namespace BlackBox.Core.SigmaSure
@@ -10,7 +11,7 @@ namespace BlackBox.Core.SigmaSure
 
         public static void AddToSigmaSureReport(string message, SigmaSureReport report)
         {
-            string[] strArray = message.Split(new char[] { '-' });
+            string[] strArray = Regex.Split(message, "-(?=[A-Za-z]+:)");
 
             string typeString;
             int type;
