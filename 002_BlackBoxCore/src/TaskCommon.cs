@@ -50,7 +50,7 @@ namespace BlackBox.Core
                             errorCode += Convert.ToString(BitConverter.ToUInt32(errorBuffer[index].aParam, 0));
                             break;
                         case DurianParamType.SBYTE:
-                            errorCode += Convert.ToString(errorBuffer[index].aParam[0]);
+                            errorCode += Convert.ToString(unchecked((sbyte)errorBuffer[index].aParam[0]));
                             break;
                         case DurianParamType.INT16:
                             errorCode += Convert.ToString(BitConverter.ToInt16(errorBuffer[index].aParam, 0));
@@ -190,18 +190,21 @@ namespace BlackBox.Core
         public static Bitmap AddInfoToImage(Bitmap bitmap, Tasks.ExecutionContext context)
         {
             Bitmap output = bitmap;
-            Graphics g = Graphics.FromImage(output);
-         
+            using (Graphics g = Graphics.FromImage(output))
+            {
             if (context["device"] != null && context["model"] != null)
             {
                 BlackBox.Core.IDevice device = context["device"] as Core.IDevice;
                 var model = context["model"] as Model;
                 string info = TaskCommon.GetInfo(device, model.InfoSettings);
 
-                Font font = new Font("Arial", 10);
-               
+                using (Font font = new Font("Arial", 10))
+                using (SolidBrush brush = new SolidBrush(Color.Black))
+                {
                 float x = output.Size.Width / 2 - g.MeasureString(info, font).Width / 2;
-                g.DrawString(info, font, new SolidBrush(Color.Black), x, output.Size.Height / 2 + 51);
+                g.DrawString(info, font, brush, x, output.Size.Height / 2 + 51);
+                }
+            }
             }
             return output;
         }
