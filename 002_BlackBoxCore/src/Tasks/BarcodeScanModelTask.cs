@@ -179,8 +179,10 @@ namespace BlackBox.Core.Tasks
                     this.RaiseCompletedEvent(TaskResult.FAILED, errmsg);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.Log("Task - {0}: {1}", Name, ex.Message);
+                this.RaiseCompletedEvent(TaskResult.FAILED, ex.Message);
             }
 
             if (!barcodeSet)
