@@ -188,7 +188,7 @@ namespace BlackBox.Core.Tasks
                 // E1-03225-00189
                 string[] words = barcode.ToUpper().Split('-');
                 // board
-                string boardStr = words[0].Substring(5, 1);
+                string boardStr = words[0].Length > 5 ? words[0].Substring(5, 1) : "";
                 uint board;
                 if (uint.TryParse(boardStr, out board))
                 {
@@ -249,8 +249,10 @@ namespace BlackBox.Core.Tasks
                     GetCameraTypeFromBarcode(barcode);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                result = false;
+                errmsg = ex.Message;
             }
         }
 
@@ -273,8 +275,10 @@ namespace BlackBox.Core.Tasks
                     Context["serialNumber"] = serial;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                result = false;
+                errmsg = ex.Message;
             }
         }
 
