@@ -543,11 +543,11 @@ namespace BlackBox.Core.Tasks
                             int oneCamLeft = 0;
                             while (used > 0)
                             {
-                                used &= used - 1; // clear the least significant bit set
                                 if (droppedOutCam == 0)
                                 {
-                                    droppedOutCam = (short)(1 << oneCamLeft);
+                                    droppedOutCam = (short)(used & -used);
                                 }
+                                used &= used - 1; // clear the least significant bit set
                                 oneCamLeft++;
                             }
 
@@ -857,7 +857,10 @@ namespace BlackBox.Core.Tasks
             {
                 lock (lockObject)
                 {
-                    SetComplete(true, OnScreenCapture());
+                    using (Bitmap capture = OnScreenCapture())
+                    {
+                        SetComplete(true, capture);
+                    }
                 }
             }
         }
@@ -913,6 +916,7 @@ namespace BlackBox.Core.Tasks
                     TouchScreenInterop.NW_SetCamera(this.Device.Id, i, ALL_ACTIVE_TOUCHES, (ScopeType)j, oldCamera[i][j]);
                 }
             }
+            TouchScreenInterop.NW_UpdateCameras(this.Device.Id);
         }
 
         public void SaveDrawScreen()
@@ -923,6 +927,7 @@ namespace BlackBox.Core.Tasks
                 if (bitmap != null)
                 {
                     SaveScreenCapture(bitmap);
+                    bitmap.Dispose();
                 }
             }
         }
@@ -934,6 +939,7 @@ namespace BlackBox.Core.Tasks
                 //Add supplementary info relative to this test to the screenshot...
                 Bitmap bmFinal = TaskCommon.AddInfoToImage(bitmap, Context);
 
+                using (bmFinal != bitmap ? bmFinal : null)
                 using (Stream imageOutputStream = PackageService.CreateAndIncrement(name, "jpg", "image/jpeg").GetStream())
                 {
                     bmFinal.Save(imageOutputStream, ImageFormat.Jpeg);
