@@ -20,7 +20,7 @@ namespace BlackBox.Core.Tasks
         private UInt32 nRetryCount;
 
         // timeout timer
-        private Timer timer;
+        private Timer timer = new Timer();
 
         private void ClearCallbacks()
         {
@@ -33,6 +33,7 @@ namespace BlackBox.Core.Tasks
         {
             this.boardI2CPortTestSettings.nTimeout = 5000;
             this.boardI2CPortTestSettings.nMaxRetries = 10;
+            this.timer.Elapsed += new ElapsedEventHandler(OnTimerElapsed);
         }
 
         protected override void Execute()
@@ -46,8 +47,7 @@ namespace BlackBox.Core.Tasks
             if (
                 this.boardI2CPortTestSettings.nTimeout > 0)
             {
-                this.timer = new Timer(this.boardI2CPortTestSettings.nTimeout);
-                this.timer.Elapsed += new ElapsedEventHandler(OnTimerElapsed);
+                this.timer.Interval = this.boardI2CPortTestSettings.nTimeout;
                 this.timer.Enabled = true;
             }
 
