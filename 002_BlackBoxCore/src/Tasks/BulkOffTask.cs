@@ -37,6 +37,11 @@ namespace BlackBox.Core.Tasks
                     Context["originalBulk"] = bulkOn;
                 }
             }
+            else
+            {
+                RaiseCompletedEvent(TaskResult.FAILED, "Unable to read bulk mode");
+                return;
+            }
 
             if (bulkOn)
             {
@@ -62,7 +67,7 @@ namespace BlackBox.Core.Tasks
             {
                 if (settings.nTimeout != 0)
                 {
-                    if (p_eError == 0 && p_pData[0]==0)
+                    if (p_eError == 0 && p_pData != null && p_pData.Length > 0 && p_pData[0]==0)
                     {
                         timer.Stop();
                         TouchScreenInterop.NW_RemoveParameterDataCallback(Device.Id, OnParameterDataCallback);
@@ -71,21 +76,21 @@ namespace BlackBox.Core.Tasks
                     }
                     else
                     {
-                        Logger.Log(String.Format("OnParameterData: Error {0}, Bulk mode {1}", p_eError, p_pData[0]));
+                        Logger.Log(String.Format("OnParameterData: Error {0}, Bulk mode {1}", p_eError, (p_pData != null && p_pData.Length > 0) ? p_pData[0].ToString() : "none"));
                     }
                 }
                 else
                 {
                     TouchScreenInterop.NW_RemoveParameterDataCallback(Device.Id, OnParameterDataCallback);
                     OnParameterDataCallback -= OnParameterData;
-                    if (p_eError == 0 && p_pData[0] == 0)
+                    if (p_eError == 0 && p_pData != null && p_pData.Length > 0 && p_pData[0] == 0)
                     {
                         RaiseCompletedEvent(TaskResult.PASSED, null);
                     }
                     else
                     {
                         RaiseCompletedEvent(TaskResult.FAILED, 
-                            String.Format("Error {0}, Bulk mode {1}", p_eError, p_pData[0]));
+                            String.Format("Error {0}, Bulk mode {1}", p_eError, (p_pData != null && p_pData.Length > 0) ? p_pData[0].ToString() : "none"));
                     }
                 }
             }
