@@ -54,7 +54,10 @@ namespace BlackBox.Core.Tasks
             var v = (byte)(settings.b25ptCalibration ? 0x4 : 0x0);
             if (!TouchScreenInterop.NW_StartCalibration(Device.Id, OnCalibrationUpdateCallback, v))
             {
+                TouchScreenInterop.NW_RemoveCalibrationCallback(Device.Id, OnCalibrationUpdateCallback);
+                OnCalibrationUpdateCallback -= OnCalibrationUpdate;
                 RaiseCompletedEvent(TaskResult.FAILED, "Calibration failed to start");
+                return;
             }
             TouchScreenInterop.NW_StartZPacketDataCapture(Device.Id, "calibration.zpacket");
         }
@@ -65,9 +68,9 @@ namespace BlackBox.Core.Tasks
             {
                 TouchScreenInterop.NW_StopCalibration(Device.Id, null);
                 TouchScreenInterop.NW_RemoveCalibrationCallback(Device.Id, OnCalibrationUpdateCallback);
+                TouchScreenInterop.NW_StopZPacketDataCapture(Device.Id);
             }
             OnCalibrationUpdateCallback -= OnCalibrationUpdate;
-            TouchScreenInterop.NW_StopZPacketDataCapture(Device.Id);
             RaiseCompletedEvent(TaskResult.ABORTED, null);
         }
         public void FinishTask(DurianError status)
@@ -151,8 +154,8 @@ namespace BlackBox.Core.Tasks
         }
         private void OnSettingsReceived(IDevice sender, bool driver, uint p_eError)
         {
-            // A zero error code means the settings arrived. Only then is the handler detached and
-            // the task passed.
+            // A zero error code means the settings arrived. Only then is the task passed; the
+            // handler is detached either way.
             if (p_eError == 0)
             {
                 Device.SettingsReceived -= OnSettingsReceived;
@@ -161,6 +164,7 @@ namespace BlackBox.Core.Tasks
             }
             else
             {
+                Device.SettingsReceived -= OnSettingsReceived;
                 RaiseCompletedEvent(TaskResult.FAILED, "Settings not correctly received");
             }
         }
