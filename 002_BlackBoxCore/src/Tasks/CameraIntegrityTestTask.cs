@@ -121,6 +121,11 @@ namespace BlackBox.Core.Tasks
             TouchScreenInterop.NW_StopScopeCapture(Device.Id);
             TouchScreenInterop.NW_RemoveScopeDataCallback(Device.Id, OnScopeDataCallback);
             OnScopeDataCallback -= OnScopeData;
+            if (OnCameraUpdateCallback != null)
+            {
+                TouchScreenInterop.NW_RemoveCameraUpdateCallback(Device.Id, OnCameraUpdateCallback);
+                OnCameraUpdateCallback -= OnCameraUpdate;
+            }
             TimeOut -= OnTimeOut;
         }
 
