@@ -150,7 +150,8 @@ namespace BlackBox.Tests
             {
                 Operate<CheckBarcodeTask>(run, "Check DSP label", task =>
                 {
-                    // Pattern, serial, model digits, board digit, label type; then the right label.
+                    // Pattern, serial, model digits, board digit wrong; a label of another type, which only the
+                    // pattern checks; then the right label.
                     foreach (string label in new[] { "XY40A3-S12345", "XY40A3-S7654321", "XYABA3-S1234567", "XY40AB-S1234567" })
                     {
                         valid.Add(task.IsBarcodeValid(label, "DSP"));
@@ -162,7 +163,7 @@ namespace BlackBox.Tests
                 });
                 Operate<CheckBarcodeTask>(run, "Check wrong label", task => task.CheckBarcodeProcessCompleted(task.IsBarcodeValid("XY40A3-S7654321", "DSP")));
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
-                Assert.Equal(new[] { false, false, false, false, false, true }, valid);
+                Assert.Equal(new[] { false, false, false, false, true, true }, valid);
                 Assert.Equal(new[] { "Check wrong label FAILED" }, Errors(run));
                 Assert.Equal(40u, model);
                 Assert.Equal(3u, run.Environment.Context["boardNumber"]);

@@ -115,8 +115,8 @@ namespace BlackBox.Core.Tasks
             {
                 return false;
             }
-            // Only "DSP" has type-specific checks. Any other type string returns false even when
-            // the pattern matched.
+            // Only "DSP" has type-specific checks. Any other type string is valid once the
+            // pattern matched.
             switch (strType)
             {
                 case "DSP":
@@ -163,7 +163,7 @@ namespace BlackBox.Core.Tasks
                     }
                 default:
                     {
-                        isBarcodeValid = false;
+                        isBarcodeValid = true;
                     }
                     break;
             }
