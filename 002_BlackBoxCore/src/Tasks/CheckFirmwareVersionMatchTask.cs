@@ -39,7 +39,7 @@ namespace BlackBox.Core.Tasks
 
             //Validate firmware version
             //Regular expression to check for 4 decimalised number
-            if (Regex.IsMatch(fwVersion, @"^\d+\.\d+\.\d+.\d+$"))
+            if (Regex.IsMatch(fwVersion, @"^\d+\.\d+\.\d+\.\d+$"))
             {
                 //Truncate at the last octet - we don't care about that (build number)
                 int lastIndex = fwVersion.LastIndexOf('.');
