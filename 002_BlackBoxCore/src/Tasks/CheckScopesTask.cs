@@ -93,6 +93,11 @@ namespace BlackBox.Core.Tasks
             if (!CheckScopesInterop.NWCheckScopes_Start(Device.Id, OnCompleteCallback))
             {
                 Logger.Log("CheckScopesTask - Module failed to start.");
+                if (checkScopesTaskSettings.numberOfCameras != 0)
+                {
+                    TouchScreenInterop.NW_SetSetting8(Device.Id, false,
+                        ParentNode.QA_TEST_BMARK, ChildNode.CAMERA_COUNT, orgNumberOfCameras);
+                }
                 ClearCallbacks();
                 RaiseCompletedEvent(TaskResult.FAILED, null);
             }
