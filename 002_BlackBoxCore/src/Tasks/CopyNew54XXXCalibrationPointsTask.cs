@@ -53,6 +53,11 @@ namespace BlackBox.Core.Tasks
                         }
                         else
                         {
+                             foreach (DurianSetting pending in responseList)
+                             {
+                                 pending.SettingUpdate -= OnSettingUpdate;
+                             }
+                             responseList.Clear();
                              RaiseCompletedEvent(TaskResult.FAILED, 
                                  String.Format("Bad default values"));
                              finish = true;
