@@ -328,12 +328,12 @@ namespace BlackBox.Tests
         [Fact]
         public void CornerTestPassesWhenEachCornerIsSlidAround()
         {
-            // The panel takes the screen as 1080 x 1920 mm (the LCD height, then its width); corners of 108 mm, 10 mm
+            // The panel takes the screen as 1920 x 1080 mm (the LCD width, then its height); corners of 192 mm, 10 mm
             // thick. Each slide starts beside its corner, runs along the edge into the corner and out along the other edge.
             const string settings = "<CornerTest><dCornerThickness>10</dCornerThickness><dCornerSizeMultiplier>0.1</dCornerSizeMultiplier></CornerTest>";
-            string topLeft = Path(1080, 1920, 5, 120, 5, 5, 120, 5);
-            string slides = "wait 300\n" + topLeft + Path(1080, 1920, 960, 5, 1075, 5, 1075, 120) +
-                Path(1080, 1920, 120, 1915, 5, 1915, 5, 1800) + Path(1080, 1920, 1075, 1800, 1075, 1915, 960, 1915);
+            string topLeft = Path(1920, 1080, 5, 205, 5, 5, 210, 5);
+            string slides = "wait 300\n" + topLeft + Path(1920, 1080, 1715, 5, 1915, 5, 1915, 210) +
+                Path(1920, 1080, 205, 1075, 5, 1075, 5, 870) + Path(1920, 1080, 1915, 875, 1915, 1075, 1710, 1075);
             using (var run = new DeviceRun("<task type='CornerTestTask' name='Corner Test'/>", settings, slides))
             {
                 Join(run, "CornerTestPanel", (4000, Keys.Escape));
@@ -341,7 +341,7 @@ namespace BlackBox.Tests
                 Assert.Contains(run.Archive().Entries, e => e.FileName.StartsWith("CornerTest"));
             }
             // The top left slide cuts across its corner; the operator fails the unit.
-            using (var run = new DeviceRun("<task type='CornerTestTask' name='Corner Test'/>", settings, slides.Replace(topLeft, Path(1080, 1920, 5, 120, 120, 5))))
+            using (var run = new DeviceRun("<task type='CornerTestTask' name='Corner Test'/>", settings, slides.Replace(topLeft, Path(1920, 1080, 5, 205, 210, 5))))
             {
                 Join(run, "CornerTestPanel", (4000, Keys.Escape));
                 Assert.Equal(TaskResult.FAILED, run.Run().Result);

@@ -148,8 +148,8 @@ namespace BlackBox.Core.Tasks
                 ushort dimensionX, dimensionY;
                 // Both values are read as unsigned 16-bit settings from the palm-rejection node
                 // and widened to int by the Size constructor, in the order they were read.
-                TouchScreenInterop.NW_GetSetting16(Device.Id, false, ParentNode.PALM_REJECTION, ChildNode.PRM_LCD_HEIGHT, out dimensionX);
-                TouchScreenInterop.NW_GetSetting16(Device.Id, false, ParentNode.PALM_REJECTION, ChildNode.PRM_LCD_WIDTH, out dimensionY);
+                TouchScreenInterop.NW_GetSetting16(Device.Id, false, ParentNode.PALM_REJECTION, ChildNode.PRM_LCD_WIDTH, out dimensionX);
+                TouchScreenInterop.NW_GetSetting16(Device.Id, false, ParentNode.PALM_REJECTION, ChildNode.PRM_LCD_HEIGHT, out dimensionY);
 
                 return new Size(dimensionX, dimensionY);
             }
