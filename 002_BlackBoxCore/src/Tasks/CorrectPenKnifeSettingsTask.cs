@@ -24,6 +24,7 @@ namespace BlackBox.Core.Tasks
         {
             base.RaiseStartEvent(-1);
             this.responseList.Clear();
+            finish = false;
 
             Dictionary<DurianSettingId, string> dic = new Dictionary<DurianSettingId, string>
             {
@@ -51,6 +52,10 @@ namespace BlackBox.Core.Tasks
             }
 
             finish = true;
+            if (this.responseList.Count == 0)
+            {
+                base.RaiseCompletedEvent(TaskResult.PASSED, null);
+            }
         }
 
         private void SetDurianSettings(KeyValuePair<DurianSettingId, string> setting)
