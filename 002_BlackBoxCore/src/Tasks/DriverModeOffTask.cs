@@ -99,7 +99,15 @@ namespace BlackBox.Core.Tasks
         public override void Abort()
         {
             timer.Stop();
-            connectionService.DeviceAdded -= new DeviceChangeHandler(OnDeviceAdded);
+            if (connectionService != null)
+            {
+                connectionService.DeviceAdded -= new DeviceChangeHandler(OnDeviceAdded);
+                connectionService.DeviceRemoved -= new DeviceChangeHandler(OnDeviceRemoved);
+                IDevice addedDevice = Context["device"] as IDevice;
+                if (addedDevice != null)
+                    addedDevice.Connected -= new ConnectionHandler(OnConnected);
+                (Context["ExecutionEnvironment"] as ExecutionEnvironment).IsReconnecting = false;
+            }
             base.RaiseCompletedEvent(TaskResult.ABORTED, null);
         }
 
