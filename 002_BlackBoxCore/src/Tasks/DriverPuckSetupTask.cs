@@ -356,7 +356,7 @@ namespace BlackBox.Core.Tasks
                 Bitmap bitmap = this.OnScreenCapture();
                 if (bitmap != null)
                 {
-                    this.SaveDrawScreen();
+                    this.SaveScreenCapture(bitmap);
                 }
             }
             if (this.TaskAborted != null)
@@ -547,7 +547,7 @@ namespace BlackBox.Core.Tasks
         {
             if (File.Exists(strOutputSettingsFile))
                 File.Delete(strOutputSettingsFile);
-            if (bCustomisedPanel && result == TaskResult.FAILED)
+            if (bCustomisedPanel && (result == TaskResult.FAILED || result == TaskResult.ABORTED))
             {
                 this.ResetOriginalCameraPosRot();
                 this.ResetOriginalPanelSize();
