@@ -81,6 +81,12 @@ namespace BlackBox.Core.Tasks
             }
 
             isFinish = true;
+
+            if (responseList.Count == 0)
+            {
+                TimeOut -= OnTimeOut;
+                RaiseCompletedEvent(TaskResult.PASSED);
+            }
         }
 
         private void OnSettingUpdate(DurianSetting setting)
