@@ -660,7 +660,7 @@ namespace BlackBox.Core.Tasks
 				EventHandler eventHandler = this.nwzClosedHandler;
 				if (eventHandler != null)
 				{
-					this.nwzClosedHandler(this, null);
+					eventHandler(this, null);
 				}
 				// Clears per-unit overrides so the next unit's name is not built from this unit's
 				// numbers or barcode.
