@@ -240,7 +240,7 @@ namespace BlackBox.Core.Tasks
         {
             string name = taskElement.Attribute("name").Value;
             string filename = taskElement.Attribute("filename").Value;
-            string settingFormat = taskElement.Attribute("format").Value.ToUpper();
+            string settingFormat = taskElement.Attribute("format").Value.ToUpperInvariant();
             switch (settingFormat)
             {
                 case "XML":
@@ -290,7 +290,7 @@ namespace BlackBox.Core.Tasks
             sequence.IgnoreFail = ignoreFail ?? defaultIgnoreFail;
             sequence.AdvancedTest = advancedFail ?? defaultAdvancedTest;
 
-            LoadChildTasks(taskElement, sequence, branchCondition, passCondition, failCondition, ignoreFail);
+            LoadChildTasks(taskElement, sequence, branchCondition, passCondition, failCondition, ignoreFail, advancedFail);
             return sequence;
         }
 
@@ -357,6 +357,11 @@ namespace BlackBox.Core.Tasks
                 case "sequence":
                     return LoadSequence(taskElement, 1);
                 case "conditionalSequence":
+                    branchCondition = BranchCondition(taskElement);
+                    passCondition = PassCondition(taskElement);
+                    failCondition = FailCondition(taskElement);
+                    ignoreFail = IgnoreFail(taskElement);
+                    advancedTest = AdvancedTest(taskElement);
                     return LoadConditionalSequence(taskElement, 1);
                 case "collection":
                     return LoadCollection(taskElement);
