@@ -30,14 +30,21 @@ namespace BlackBox.Core.Tasks
 
         public override void Abort()
         {
-            if (timer != null)
+            lock (syncRoot)
             {
-                timer.Change(Timeout.Infinite, Timeout.Infinite);
-                timer.Dispose();
-            }
+                if (bFinish)
+                    return;
+                bFinish = true;
 
-            Device.AllSettingsForced -= OnAllSettingsForced;
-            RaiseCompletedEvent(TaskResult.ABORTED, null);
+                if (timer != null)
+                {
+                    timer.Change(Timeout.Infinite, Timeout.Infinite);
+                    timer.Dispose();
+                }
+
+                Device.AllSettingsForced -= OnAllSettingsForced;
+                RaiseCompletedEvent(TaskResult.ABORTED, null);
+            }
         }
 
         private void OnAllSettingsForced(IDevice device, bool driver, UInt32 p_eError)
