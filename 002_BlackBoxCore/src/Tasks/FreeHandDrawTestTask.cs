@@ -263,7 +263,7 @@ namespace BlackBox.Core.Tasks
                 else if (yPacket[n].nStatus == StatusDrag ||
                             yPacket[n].nStatus == StatusRelease)
                 {
-                    if (prevTouch[contactId].X != 0.0f && prevTouch[contactId].Y != 0.0f)
+                    if (prevTouch[contactId] != UndefinedTouchPoint)
                     {
                         if (prevTouch[contactId].X != newPoint.X || prevTouch[contactId].Y != newPoint.Y)
                         {
@@ -441,7 +441,10 @@ namespace BlackBox.Core.Tasks
 
             if (IsComplete())
             {
-                SetComplete(true, OnScreenCapture());
+                using (Bitmap capture = OnScreenCapture())
+                {
+                    SetComplete(true, capture);
+                }
             }
         }
 
@@ -545,6 +548,7 @@ namespace BlackBox.Core.Tasks
                     TouchScreenInterop.NW_SetCamera(Device.Id, n, 0, (ScopeType)m, oldCamera[n][m]);
                 }
             }
+            TouchScreenInterop.NW_UpdateCameras(Device.Id);
         }
 
         public void SaveDrawScreen()
@@ -554,7 +558,10 @@ namespace BlackBox.Core.Tasks
                 var bitmap = OnScreenCapture();
 
                 if (bitmap != null)
+                {
                     SaveScreenCapture(bitmap);
+                    bitmap.Dispose();
+                }
             }
         }
 
