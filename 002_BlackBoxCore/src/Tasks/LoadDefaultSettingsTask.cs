@@ -82,11 +82,16 @@ namespace BlackBox.Core.Tasks
                         return;
                     }
                 }
-                if (responseList.Count == 0)
+                bool done;
+                lock (responseList)
+                {
+                    finish = true;
+                    done = responseList.Count == 0;
+                }
+                if (done)
                 {
                     this.RaiseCompletedEvent(TaskResult.PASSED, null);
                 }
-                finish = true;
             }
             catch (InvalidXmlDefaultSettingsException ex)
             {
@@ -114,9 +119,10 @@ namespace BlackBox.Core.Tasks
                             targetSetting.Name, setting.Name);
                         Logger.Log(message);
                         Form f = Form.ActiveForm;
+                        Form ownedForm = null;
                         if (f == null)
                         {
-                            f = new Form() { TopMost = true };
+                            f = ownedForm = new Form() { TopMost = true };
                         }
                         Func<DialogResult> x = () => MessageBox.Show(f, message, "Warning", MessageBoxButtons.OK,MessageBoxIcon.Warning);
                         if (f.InvokeRequired)
@@ -127,11 +133,18 @@ namespace BlackBox.Core.Tasks
                         {
                             dialogResult = x.Invoke();
                         }
+                        if (ownedForm != null)
+                        {
+                            ownedForm.Dispose();
+                        }
                     }
                     if (targetSetting != null)
                     {
                         targetSetting.SettingUpdate += this.OnSettingUpdate;
-                        responseList.Add(targetSetting);
+                        lock (responseList)
+                        {
+                            responseList.Add(targetSetting);
+                        }
                         targetSetting.Set(setting.Value.ToString());
                     }
                     else
@@ -146,12 +159,15 @@ namespace BlackBox.Core.Tasks
 
         private void OnSettingUpdate(DurianSetting setting)
         {
-            if (responseList.Contains(setting))
-                responseList.Remove(setting);
+            bool done;
+            lock (responseList)
+            {
+                done = responseList.Remove(setting) && finish && responseList.Count == 0;
+            }
 
             setting.SettingUpdate -= this.OnSettingUpdate;
 
-            if (finish && responseList.Count == 0)
+            if (done)
             {
                 this.RaiseCompletedEvent(TaskResult.PASSED,null);
             }
@@ -159,12 +175,15 @@ namespace BlackBox.Core.Tasks
 
         public override void Abort()
         {
-            foreach (DurianSetting setting in responseList)
+            lock (responseList)
             {
-                setting.SettingUpdate -= this.OnSettingUpdate;
-            }
+                foreach (DurianSetting setting in responseList)
+                {
+                    setting.SettingUpdate -= this.OnSettingUpdate;
+                }
 
-            responseList.Clear();
+                responseList.Clear();
+            }
             this.RaiseCompletedEvent(TaskResult.ABORTED, null);
         }
         #endregion
