@@ -77,6 +77,7 @@ namespace BlackBox.Core.Tasks
         protected override void Execute()
         {
             responseList.Clear();
+            isFinish = false;
             TimeOut += new EventHandler(OnTimeOut);
             UpdateSettings();
             RaiseStartEvent(settings.nTimeout);
@@ -92,8 +93,9 @@ namespace BlackBox.Core.Tasks
                 DurianSetting setting = Device.Settings[false, parent, child];
                 if (setting == null)
                 {
-                    TimeOut -= new EventHandler(OnTimeOut);
+                    ClearAndClear();
                     RaiseCompletedEvent(TaskResult.FAILED, string.Format("Invalid setting with parent {0} and child {1}", parent, child));
+                    return;
                 }
                 else
                 {
@@ -105,6 +107,12 @@ namespace BlackBox.Core.Tasks
                 }
             }
             isFinish = true;
+
+            if (responseList.Count == 0)
+            {
+                TimeOut -= new EventHandler(OnTimeOut);
+                RaiseCompletedEvent(TaskResult.PASSED);
+            }
         }
 
         private void OnSettingUpdate(DurianSetting setting)
