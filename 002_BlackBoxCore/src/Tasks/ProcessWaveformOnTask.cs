@@ -63,7 +63,7 @@ namespace BlackBox.Core.Tasks
             {
                 if (settings.nTimeout != 0)
                 {
-                    if( p_eError == 0 && p_pData[0] == 1)
+                    if( p_eError == 0 && p_pData != null && p_pData.Length > 0 && p_pData[0] == 1)
                     {
                         timer.Stop();
 
@@ -74,7 +74,7 @@ namespace BlackBox.Core.Tasks
                     }
                     else
                     {
-                        Logger.Log(String.Format("OnParameterData: Error {0}, ProcessWaveform mode {1}", p_eError, p_pData[0]));
+                        Logger.Log(String.Format("OnParameterData: Error {0}, ProcessWaveform mode {1}", p_eError, (p_pData != null && p_pData.Length > 0) ? p_pData[0].ToString() : "none"));
                     }
                 }
                 else
@@ -82,10 +82,10 @@ namespace BlackBox.Core.Tasks
                     TouchScreenInterop.NW_RemoveParameterDataCallback(Device.Id, OnParameterDataCallback);
                     OnParameterDataCallback -= new ParameterDataCallback(OnParameterData);
 
-                    if (p_eError == 0 && p_pData[0] == 1)
+                    if (p_eError == 0 && p_pData != null && p_pData.Length > 0 && p_pData[0] == 1)
                         base.RaiseCompletedEvent(TaskResult.PASSED, null);
                     else
-                        base.RaiseCompletedEvent(TaskResult.FAILED, String.Format("Error {0}, ProcessWaveform mode {1}", p_eError, p_pData[0]));
+                        base.RaiseCompletedEvent(TaskResult.FAILED, String.Format("Error {0}, ProcessWaveform mode {1}", p_eError, (p_pData != null && p_pData.Length > 0) ? p_pData[0].ToString() : "none"));
                 }
             }
         }
@@ -94,6 +94,7 @@ namespace BlackBox.Core.Tasks
 
         public override void Abort()
         {
+            timer.Stop();
             TouchScreenInterop.NW_RemoveParameterDataCallback(Device.Id, OnParameterDataCallback);
             OnParameterDataCallback -= new ParameterDataCallback(OnParameterData);
             base.RaiseCompletedEvent(TaskResult.ABORTED, null);
