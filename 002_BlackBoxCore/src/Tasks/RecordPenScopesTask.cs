@@ -54,10 +54,12 @@ namespace BlackBox.Core.Tasks {
 			for (uint i = 0; i < Device.NumCameras; i++) {
 				for (uint j = 0; j < nScopeTypes; j++) {
 					bOriginalScopeTypes[i, j] = Durian.Interop.TouchScreen.TouchScreenInterop.NW_GetCamera(Device.Id, i, 0, (Durian.Interop.TouchScreen.ScopeType)j);
-					// With j == 0, only scope type 0 stays enabled, and the other four types are
-					// turned off on all cameras.
-					Durian.Interop.TouchScreen.TouchScreenInterop.NW_SetAllCameras(Device.Id, (Durian.Interop.TouchScreen.ScopeType)j, j == 0);
 				}
+			}
+			for (uint j = 0; j < nScopeTypes; j++) {
+				// With j == 0, only scope type 0 stays enabled, and the other four types are
+				// turned off on all cameras.
+				Durian.Interop.TouchScreen.TouchScreenInterop.NW_SetAllCameras(Device.Id, (Durian.Interop.TouchScreen.ScopeType)j, j == 0);
 			}
 			bOriginalMode = Durian.Interop.TouchScreen.TouchScreenInterop.NW_IsReportModeOn(Device.Id, Durian.Interop.TouchScreen.ReportMode.HAPTRIBO_DATA_PACKETS);
 			Durian.Interop.TouchScreen.TouchScreenInterop.NW_SetReportMode(Device.Id, Durian.Interop.TouchScreen.ReportMode.HAPTRIBO_DATA_PACKETS, true);
