@@ -25,6 +25,7 @@ namespace BlackBox.Core.Tasks
             RaiseStartEvent(-1);
             List<DurianSettingId> list = new List<DurianSettingId>();
             responseList.Clear();
+            finish = false;
 
             // Make sure we use the right set of commands if camera channel support is available or not
             uint featuresAvailable;
@@ -140,7 +141,7 @@ namespace BlackBox.Core.Tasks
                         {
                             setting.SettingUpdate += OnSettingUpdate;
                             responseList.Add(setting);
-                            setting.Set((Convert.ToUInt32(setting.RomValue) | 0x80 & Convert.ToUInt32(setting.Value)).ToString());
+                            setting.Set(((Convert.ToUInt32(setting.RomValue) & ~0x80u) | (0x80u & Convert.ToUInt32(setting.Value))).ToString());
                         }
                     }
                     else
