@@ -89,6 +89,11 @@ namespace BlackBox.Core.Tasks
         public override void Abort()
         {
             connectionService.DeviceAdded -= new DeviceChangeHandler(OnDeviceAdded);
+            connectionService.DeviceRemoved -= new DeviceChangeHandler(OnDeviceRemoved);
+            IDevice device = Context["device"] as IDevice;
+            device.Connected -= OnConnected;
+            ExecutionEnvironment executionEnvironment = (Context["ExecutionEnvironment"] as ExecutionEnvironment);
+            executionEnvironment.IsRestarting = false;
             RaiseCompletedEvent(TaskResult.ABORTED, null);
         }
     }
