@@ -72,6 +72,7 @@ namespace BlackBox.Core.Tasks
         {
             TouchScreenInterop.NW_RemoveParameterDataCallback(Device.Id, OnParameterDataCallback);
             OnParameterDataCallback -= OnParameterData;
+            Device.Settings[false, ParentNode.ModeDisplay, ChildNode.PentrayEnabled].SettingUpdate -= OnSettingUpdate;
             TimeOut -= OnTimerOut;
         }
 
