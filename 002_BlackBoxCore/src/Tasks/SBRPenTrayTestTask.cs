@@ -90,6 +90,7 @@ namespace BlackBox.Core.Tasks
         /// even if the timeout and a reply both end the run.
         /// </summary>
         private bool testFinished;
+        private readonly object resultLock = new object();
 
         private i2cLedResult[] i2cLedResults;
         private int ledIdx;
@@ -223,8 +224,9 @@ namespace BlackBox.Core.Tasks
             testFinished = false;
             timeElapsed = 1;
 
-            // Adds another OnComplete handler each time this runs, so ClearCallbacks runs once for
-            // every handler added.
+            // Only one OnComplete handler is kept across runs, so ClearCallbacks runs once per
+            // completion.
+            this.Complete -= new TaskEventHandler(OnComplete);
             this.Complete += new TaskEventHandler(OnComplete);
 
         }
@@ -272,12 +274,20 @@ namespace BlackBox.Core.Tasks
 
             // AutoReset stays on, but each handler disables it on entry, so it only runs again
             // when a later step enables it.
+            if (requestTimer != null)
+            {
+                requestTimer.Dispose();
+            }
             requestTimer = new System.Timers.Timer();
             requestTimer.Interval = 200;
             requestTimer.Elapsed += OnRequestTimer_Elapsed;
             requestTimer.Enabled = true;
 
             // Created disabled; the first request tick enables it once a step has been sent.
+            if (timeOutTimer != null)
+            {
+                timeOutTimer.Dispose();
+            }
             timeOutTimer = new System.Timers.Timer();
             timeOutTimer.Interval = 1000;
             timeOutTimer.Elapsed += OnTimeOut_Elapsed;
@@ -517,9 +527,14 @@ namespace BlackBox.Core.Tasks
         private void VerifyTestResult(bool timedOut)
         {
             bool test = true;
-            if (!testFinished)
+            bool finishNow;
+            lock (resultLock)
             {
+                finishNow = !testFinished;
                 testFinished = true;
+            }
+            if (finishNow)
+            {
 
                 for (int i = 0; i < this.i2cLedResults.Length; i++)
                 {
