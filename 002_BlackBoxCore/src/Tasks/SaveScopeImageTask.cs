@@ -97,7 +97,10 @@ namespace BlackBox.Core.Tasks
 
             public Bitmap PlotData(ScopeType scopeType)
             {
-                graphics.FillRectangle(new SolidBrush(Color.FromArgb(240, 240, 240)), 0, 0, offScreenImg.Width, offScreenImg.Height);
+                using (SolidBrush background = new SolidBrush(Color.FromArgb(240, 240, 240)))
+                {
+                    graphics.FillRectangle(background, 0, 0, offScreenImg.Width, offScreenImg.Height);
+                }
 
                 PlotAxis();
 
@@ -109,6 +112,8 @@ namespace BlackBox.Core.Tasks
                     {
                         graphics.DrawLine(pen, cam.Value[pixel - 1], cam.Value[pixel]);
                     }
+
+                    pen.Dispose();
                 }
 
                 return offScreenImg;
@@ -128,7 +133,10 @@ namespace BlackBox.Core.Tasks
                     var text = pixel.ToString();
                     SizeF font_size = graphics.MeasureString(text, font);
 
-                    graphics.DrawString(text, font, new SolidBrush(Color.Black), new PointF(pixel_point - font_size.Width / 2, size.Height - offsetV + 5));
+                    using (SolidBrush brush = new SolidBrush(Color.Black))
+                    {
+                        graphics.DrawString(text, font, brush, new PointF(pixel_point - font_size.Width / 2, size.Height - offsetV + 5));
+                    }
 
                     graphics.DrawLine(pen, new PointF(pixel_point, size.Height - offsetV), new PointF(pixel_point, offsetV));
                 }
@@ -142,7 +150,10 @@ namespace BlackBox.Core.Tasks
                     var text = (i * range).ToString();
                     SizeF font_size = graphics.MeasureString(text, font);
 
-                    graphics.DrawString(text, font, new SolidBrush(Color.Black), new PointF(offsetH - font_size.Width - 5, yPoint - font_size.Height / 2));
+                    using (SolidBrush brush = new SolidBrush(Color.Black))
+                    {
+                        graphics.DrawString(text, font, brush, new PointF(offsetH - font_size.Width - 5, yPoint - font_size.Height / 2));
+                    }
 
                     graphics.DrawLine(pen, new PointF(offsetH, yPoint), new PointF(size.Width - offsetH, yPoint));
                 }
@@ -159,8 +170,22 @@ namespace BlackBox.Core.Tasks
                     SizeF font_size = graphics.MeasureString(text, font);
                     PointF point = new PointF(offsetH * 2, offsetV * 2 + cam * font_size.Height);
 
-                    graphics.DrawString(text, font, new SolidBrush(cameraColours[cam]), point);
+                    using (SolidBrush brush = new SolidBrush(cameraColours[cam]))
+                    {
+                        graphics.DrawString(text, font, brush, point);
+                    }
                 }
+
+                xAxis.Dispose();
+                yAxis.Dispose();
+                font.Dispose();
+                pen.Dispose();
+            }
+
+            public void Dispose()
+            {
+                graphics.Dispose();
+                offScreenImg.Dispose();
             }
         }
 
@@ -204,6 +229,11 @@ namespace BlackBox.Core.Tasks
             this.numLeds = TouchScreenInterop.NW_GetNumberOfLEDs(Device.Id);
 
             uint range = TouchScreenInterop.NW_Is10BitScope(Device.Id) ? (uint)1024 : (uint)4096;
+
+            if (scopeChart != null)
+            {
+                scopeChart.Dispose();
+            }
 
             scopeChart = new ScopeChart(numCams, Device.TotalPixels, range);
 
