@@ -73,9 +73,15 @@ namespace BlackBox.Core.Tasks
                         ftSetting.Set(Convert.ToString(fCurrentFactoryTemp));
                         cfSetting.Set(Convert.ToString(this.settings.fFactoryTemperature));
                     }
+                    else
+                    {
+                        RaiseCompletedEvent(TaskResult.FAILED, "Failed to read the current factory temperature.");
+                    }
                 }
                 else
                 {
+                    TouchScreenInterop.NW_RemoveDeviceInfoCallback(this.Device.Id, OnDeviceInfoCallback);
+                    OnDeviceInfoCallback -= OnDeviceInfo;
                     RaiseCompletedEvent(TaskResult.FAILED);
                 }
             }
@@ -98,6 +104,12 @@ namespace BlackBox.Core.Tasks
 
         public override void Abort()
         {
+            if (OnDeviceInfoCallback != null)
+            {
+                TouchScreenInterop.NW_RemoveDeviceInfoCallback(this.Device.Id, OnDeviceInfoCallback);
+                OnDeviceInfoCallback -= OnDeviceInfo;
+            }
+
             foreach (BlackBox.Core.Settings.DurianSetting response in this.responseList)
             {
                 response.SettingUpdate -= OnSettingUpdate;
