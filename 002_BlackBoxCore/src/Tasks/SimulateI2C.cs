@@ -45,13 +45,13 @@ namespace BlackBox.Core.Tasks
 
             if (address == 0x20)
             {
-                data.Data = BitConverter.GetBytes(~i2cButtonCommand);
+                data.Data = BitConverter.GetBytes((ushort)~i2cButtonCommand);
             }
             else if (address == 0x21)
             {
-                data.Data = BitConverter.GetBytes(i2cLedCommand);
+                data.Data = new byte[] { i2cLedCommand };
             }
-            queue.Add(data);
+            lock (queue) queue.Add(data);
 
             if (simTimer.Interval != executionTime)
             {
@@ -82,6 +82,7 @@ namespace BlackBox.Core.Tasks
         private void OnTimer(object sender, ElapsedEventArgs e)
         {
             simTimer.Enabled = false;
+            lock (queue)
             if (I2C_Callback != null && queue.Count > 0)
             {
                 I2CData i2cData = queue[0];
@@ -107,7 +108,7 @@ namespace BlackBox.Core.Tasks
             public I2CData(byte address)
             {
                 Address = address;
-                Data = null;
+                Data = new byte[0];
             }
         }
     }
