@@ -90,6 +90,7 @@ namespace BlackBox.Core.Tasks
                 }
                 else
                 {
+                    ClearCallbacks();
                     RaiseCompletedEvent(TaskResult.FAILED, string.Format("Error {0}", p_eError));
                 }
             }
