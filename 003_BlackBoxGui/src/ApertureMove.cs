@@ -73,6 +73,7 @@ namespace BlackBox.Gui
                 points[6].Y = points[5].Y - 25;
             }
             graphics.FillPolygon(brush, points);
+            brush.Dispose();
         }
     }
 
