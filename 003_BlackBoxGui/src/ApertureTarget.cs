@@ -42,8 +42,12 @@ namespace BlackBox.Gui
 
     public void Fill(Graphics graphics, Color backgroundColour, Color colour)
     {
-      graphics.FillEllipse(new SolidBrush(backgroundColour), new Rectangle(location, size));
-      graphics.FillPie(new SolidBrush(colour), new Rectangle(location, size), 270f, (int)(360.0 * completion));
+      using (var backgroundBrush = new SolidBrush(backgroundColour))
+      using (var brush = new SolidBrush(colour))
+      {
+        graphics.FillEllipse(backgroundBrush, new Rectangle(location, size));
+        graphics.FillPie(brush, new Rectangle(location, size), 270f, (int)(360.0 * completion));
+      }
     }
   }
 }
