@@ -186,6 +186,11 @@ namespace BlackBox.Gui
 
         public void Close()
         {
+            if (task != null)
+            {
+                task.Starting -= OnStart;
+                task.Completing -= OnComplete;
+            }
         }
 
         #endregion
@@ -237,23 +242,23 @@ namespace BlackBox.Gui
 
         private void UpdateDisplay()
         {
-            hasCamL1Passed = false;
+            hasCamL1Passed = camL1CheckState.Text == "PASS";
             
             camL1Label.Show();
             camL1Text.Show();
             camL1CheckState.Show();
 
-            hasCamL2Passed = false;
+            hasCamL2Passed = camL2CheckState.Text == "PASS";
             camL2Label.Show();
             camL2Text.Show();
             camL2CheckState.Show();
 
-            hasCamR1Passed = false;
+            hasCamR1Passed = camR1CheckState.Text == "PASS";
             camR1Label.Show();
             camR1Text.Show();
             camR1CheckState.Show();
 
-            hasCamR2Passed = false;
+            hasCamR2Passed = camR2CheckState.Text == "PASS";
             camR2Label.Show();
             camR2Text.Show();
             camR2CheckState.Show();
