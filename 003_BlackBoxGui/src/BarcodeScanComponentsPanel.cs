@@ -297,7 +297,7 @@ namespace BlackBox.Gui
         {
             if (c1CheckRequired)
             {
-                hasC1Passed = false;
+                hasC1Passed = c1CheckState.Text == "PASS";
                 c1Label.Show();
                 c1Text.Show();
                 c1CheckState.Show();
@@ -312,7 +312,7 @@ namespace BlackBox.Gui
 
             if (c2CheckRequired)
             {
-                hasC2Passed = false;
+                hasC2Passed = c2CheckState.Text == "PASS";
                 c2Label.Show();
                 c2Text.Show();
                 c2CheckState.Show();
@@ -327,7 +327,7 @@ namespace BlackBox.Gui
 
             if (c3CheckRequired)
             {
-                hasC3Passed = false;
+                hasC3Passed = c3CheckState.Text == "PASS";
                 c3Label.Show();
                 c3Text.Show();
                 c3CheckState.Show();
@@ -342,7 +342,7 @@ namespace BlackBox.Gui
 
             if (dspCheckRequired)
             {
-                hasDSPPassed = false;
+                hasDSPPassed = dspCheckState.Text == "PASS";
                 dspLabel.Show();
                 dspText.Show();
                 dspCheckState.Show();
