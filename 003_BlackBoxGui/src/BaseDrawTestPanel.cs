@@ -73,6 +73,8 @@ namespace BlackBox.Gui
                 {
                     lock (lockObject)
                     {
+                        if (gOff != null) gOff.Dispose();
+                        if (offScreenImg != null) offScreenImg.Dispose();
                         offScreenImg = new Bitmap(Width, Height);
                         gOff = Graphics.FromImage(offScreenImg);
                     }
@@ -153,10 +155,11 @@ namespace BlackBox.Gui
 
             lock (lockObject)
             {
-                funnels[e.Index].Fill(gOff, Pens.Black, new SolidBrush(c));
+                using (SolidBrush brush = new SolidBrush(c))
+                    funnels[e.Index].Fill(gOff, Pens.Black, brush);
 
                 RectangleF r = baseDrawTestTask.GetLineStartCircleSize((uint)e.Index, this.Size);
-                gOff.DrawEllipse(new Pen(Color.Black, 1), r);
+                gOff.DrawEllipse(Pens.Black, r);
 
                 System.Windows.Vector direction = funnels[e.Index].Direction();
                 float angleBetween = (float)System.Windows.Vector.AngleBetween(new System.Windows.Vector(1, 0), direction);
@@ -164,7 +167,8 @@ namespace BlackBox.Gui
                 int fixX = direction.X == 0 ? 0 : -1;
                 int fixY = direction.Y == 0 ? 0 : -1;
 
-                gOff.FillPie(new SolidBrush(c), r.Left + fixX, r.Top + fixY, r.Width, r.Height, angleBetween + 90, 180);
+                using (SolidBrush brush = new SolidBrush(c))
+                    gOff.FillPie(brush, r.Left + fixX, r.Top + fixY, r.Width, r.Height, angleBetween + 90, 180);
 
                 isDrawingFunnel = false;
             }
@@ -200,7 +204,7 @@ namespace BlackBox.Gui
                     e.Graphics.DrawImage(offScreenImg, 0, 0);
                     
                     BaseDrawTestTask baseDrawTestTask = Task as BaseDrawTestTask;
-                    if (baseDrawTestTask.ShouldTriangulate)
+                    if (baseDrawTestTask != null && baseDrawTestTask.ShouldTriangulate)
                     {
                         if (baseDrawTestTask.CSFTriangulation)
                         {
@@ -230,8 +234,15 @@ namespace BlackBox.Gui
         {
             base.OnResize(e);
 
+            if (Width <= 0 || Height <= 0)
+            {
+                return;
+            }
+
             lock (lockObject)
             {
+                if (gOff != null) gOff.Dispose();
+                if (offScreenImg != null) offScreenImg.Dispose();
                 offScreenImg = new Bitmap(Width, Height);
                 gOff = Graphics.FromImage(offScreenImg);
             }
@@ -290,7 +301,10 @@ namespace BlackBox.Gui
                                 pathColor = Color.Black;
                             }
                             
-                            gOff.DrawLine(new Pen(pathColor, touchLineWidth), prevTouch[touchIndex], ptfScreenTouchPoint);
+                            using (Pen pathPen = new Pen(pathColor, touchLineWidth))
+                            {
+                                gOff.DrawLine(pathPen, prevTouch[touchIndex], ptfScreenTouchPoint);
+                            }
                         }
                     }
                 }
@@ -323,7 +337,8 @@ namespace BlackBox.Gui
                     ClearFunnel((uint)iCurrentLine);
                     isDrawingFunnel = true;
                 }
-                graphics.DrawEllipse(new Pen(Color.Green, 3), baseDrawTestTask.GetLineStartCircleSize((uint)iCurrentLine, this.Size));
+                using (Pen pen = new Pen(Color.Green, 3))
+                    graphics.DrawEllipse(pen, baseDrawTestTask.GetLineStartCircleSize((uint)iCurrentLine, this.Size));
             }
         }
 
@@ -399,11 +414,13 @@ namespace BlackBox.Gui
                     (topLeft.Y + errPlot_Size.Height - errPlot_ptDiameter.Height) : drawPoint.Y;
 
                 RectangleF relPtE = new RectangleF(drawPoint, errPlot_ptDiameter);
-                graphics.FillEllipse(Brushes(relPtI, 255), relPtE);
+                using (Brush brush = Brushes(relPtI, 255))
+                    graphics.FillEllipse(brush, relPtE);
             }
 
             // Draw the border around the error plot
-            graphics.DrawRectangle(new Pen(errorBrush), area);
+            using (Pen pen = new Pen(errorBrush))
+                graphics.DrawRectangle(pen, area);
 
             // Draw the error strings and a line below them showing the max error color
             Point textPoint = Point.Add(topLeft, new Size(2, 2)); // for text, darw 2 pixels to the right and down from upper left corner
@@ -412,38 +429,39 @@ namespace BlackBox.Gui
             SizeF textSize = graphics.MeasureString(mErrorText, errorFont);
             graphics.DrawString(mErrorText, errorFont, errorBrush, textPoint);
 
-            Brush errorColorBrush = new SolidBrush(GetErrorColor());
-            graphics.FillRectangle(errorColorBrush, textPoint.X, textPoint.Y + textSize.Height, textSize.Width, 2);
+            using (Brush errorColorBrush = new SolidBrush(GetErrorColor()))
+                graphics.FillRectangle(errorColorBrush, textPoint.X, textPoint.Y + textSize.Height, textSize.Width, 2);
 
             // Draw the error lines at the bottom of the error graph
-            graphics.FillRectangle(new SolidBrush(Color.Yellow), new Rectangle(topLeft.X, topLeft.Y - 50, area.Width, 45));
+            graphics.FillRectangle(System.Drawing.Brushes.Yellow, new Rectangle(topLeft.X, topLeft.Y - 50, area.Width, 45));
 
             int width = (int)((maxCurrentError / errorThreshold) * area.Width);
             width = width <= area.Width ? width : area.Width;
             int pwidth = (int)((overallMaxError / errorThreshold) * area.Width);
             pwidth = pwidth <= area.Width ? pwidth : area.Width;
 
-            graphics.FillRectangle(new SolidBrush(Color.LightPink), new Rectangle(topLeft.X, topLeft.Y - 50, pwidth, 45));
-            graphics.FillRectangle(new SolidBrush(Color.Red), new Rectangle(topLeft.X, topLeft.Y - 50, width, 45));
+            graphics.FillRectangle(System.Drawing.Brushes.LightPink, new Rectangle(topLeft.X, topLeft.Y - 50, pwidth, 45));
+            graphics.FillRectangle(System.Drawing.Brushes.Red, new Rectangle(topLeft.X, topLeft.Y - 50, width, 45));
         }
 
         private void FillPolygon(Graphics graphics, Int16 maxErrorCam, Boolean triangPass, Int16 maxErrorCamPair, Boolean triangPairPass, Int16 droppedOutCam, Int16 cam, Point[] polygon)
         {
             if (((droppedOutCam >> cam) & 1) == 1)
             {
-                graphics.FillPolygon(new SolidBrush(Color.Magenta), polygon);
+                graphics.FillPolygon(System.Drawing.Brushes.Magenta, polygon);
             }
             else if (((maxErrorCam >> cam) & 1) == 1 && !triangPass)
             {
-                graphics.FillPolygon(new SolidBrush(Color.Orange), polygon);
+                graphics.FillPolygon(System.Drawing.Brushes.Orange, polygon);
             }
             else if (((maxErrorCamPair >> cam) & 1) == 1 && !triangPairPass)
             {
-                graphics.FillPolygon(new SolidBrush(Color.Red), polygon);
+                graphics.FillPolygon(System.Drawing.Brushes.Red, polygon);
             }
             else
             {
-                graphics.FillPolygon(new SolidBrush(frmColor), polygon);
+                using (SolidBrush brush = new SolidBrush(frmColor))
+                    graphics.FillPolygon(brush, polygon);
             }
         }
 
@@ -501,8 +519,8 @@ namespace BlackBox.Gui
             }
 
 
-            Brush errorColorBrush = new SolidBrush(GetErrorColor());
-            graphics.FillRectangle(errorColorBrush, textPoint.X, textPoint.Y, textSize.Width, 2);
+            using (Brush errorColorBrush = new SolidBrush(GetErrorColor()))
+                graphics.FillRectangle(errorColorBrush, textPoint.X, textPoint.Y, textSize.Width, 2);
 
             if (task.CSFTriangulation)
             {
@@ -521,15 +539,15 @@ namespace BlackBox.Gui
             {
                 // Draw the error lines at the bottom of the error graph
                 int error_height = (area.Y + area.Height) - textPoint.Y;
-                graphics.FillRectangle(new SolidBrush(Color.Yellow), new Rectangle(center.X - errPlot_HalfDimension, textPoint.Y, errPlot_HalfDimension * 2, error_height));
+                graphics.FillRectangle(System.Drawing.Brushes.Yellow, new Rectangle(center.X - errPlot_HalfDimension, textPoint.Y, errPlot_HalfDimension * 2, error_height));
 
                 int width = (int)(((task.UseAvgError ? task.AvgErrorForCurrentTriangulation : task.MaxErrorForCurrentTriangulation) / errorThreshold) * area.Width);
                 width = width <= area.Width ? width : area.Width;
                 int pwidth = (int)((task.MaxErrorForCurrentDraw / errorThreshold) * area.Width);
                 pwidth = pwidth <= area.Width ? pwidth : area.Width;
 
-                graphics.FillRectangle(new SolidBrush(Color.LightPink), new Rectangle(center.X - errPlot_HalfDimension, textPoint.Y, pwidth, error_height));
-                graphics.FillRectangle(new SolidBrush(Color.Red), new Rectangle(center.X - errPlot_HalfDimension, textPoint.Y, width, error_height));
+                graphics.FillRectangle(System.Drawing.Brushes.LightPink, new Rectangle(center.X - errPlot_HalfDimension, textPoint.Y, pwidth, error_height));
+                graphics.FillRectangle(System.Drawing.Brushes.Red, new Rectangle(center.X - errPlot_HalfDimension, textPoint.Y, width, error_height));
             }
         }
         #endregion
@@ -679,8 +697,9 @@ namespace BlackBox.Gui
                 {
                     funnels[uiLineNumber].Clear(gOff);
                     RectangleF r = baseDrawTestTask.GetLineStartCircleSize(uiLineNumber, this.Size);
-                    gOff.FillEllipse(new SolidBrush(frmColor), r);
-                    gOff.DrawEllipse(new Pen(Color.Black, 1), r);
+                    using (SolidBrush brush = new SolidBrush(frmColor))
+                        gOff.FillEllipse(brush, r);
+                    gOff.DrawEllipse(Pens.Black, r);
                 }
             }
         }
