@@ -115,7 +115,14 @@ namespace BlackBox.Gui
 			// Without an attached task the click does nothing, and the typed values are not saved.
 			if (task != null)
 			{
-				UpdateSettings();
+				try
+				{
+					UpdateSettings();
+				}
+				catch (FormatException)
+				{
+					return;
+				}
 				task.VerifySerialPort(ComPort, BaudRate);
 			}
 		}
