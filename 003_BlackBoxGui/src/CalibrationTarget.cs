@@ -32,15 +32,21 @@ namespace BlackBox.Gui
 
     public void Fill(Graphics graphics, Color colour)
     {
-      graphics.FillEllipse( new SolidBrush(colour), new Rectangle(location, size));
+      using (var brush = new SolidBrush(colour))
+      {
+        graphics.FillEllipse( brush, new Rectangle(location, size));
+      }
     }
 
     public void Draw(Graphics graphics, Color colour)
     {
-      graphics.DrawEllipse(new Pen(colour), new RectangleF(location, size));
+      using (var pen = new Pen(colour))
+      {
+      graphics.DrawEllipse(pen, new RectangleF(location, size));
       
-      graphics.DrawLine(new Pen(colour), new PointF(Centre.X - 3, Centre.Y), new PointF(Centre.X + 3, Centre.Y));
-      graphics.DrawLine(new Pen(colour), new PointF(Centre.X, Centre.Y - 3), new PointF(Centre.X, Centre.Y + 3));
+      graphics.DrawLine(pen, new PointF(Centre.X - 3, Centre.Y), new PointF(Centre.X + 3, Centre.Y));
+      graphics.DrawLine(pen, new PointF(Centre.X, Centre.Y - 3), new PointF(Centre.X, Centre.Y + 3));
+      }
     }
   }
 }
