@@ -163,7 +163,7 @@ namespace BlackBox.Gui
             string barcode = txtBarcode.Text.ToUpper();
 
             // Only the DSP barcode is checked
-            if (bCheckDSPBarcode && TestAndUpdateBarcode(barcode, "DSP", txtDSP, labelDSPCheckState))
+            if (!bCheckDSPBarcode || TestAndUpdateBarcode(barcode, "DSP", txtDSP, labelDSPCheckState))
             {
                 bIsDSPBarcodePass = true;
             }
@@ -313,7 +313,7 @@ namespace BlackBox.Gui
 
             if (bCheckDSPBarcode)
             {
-                this.bIsDSPBarcodePass = false;
+                this.bIsDSPBarcodePass = labelDSPCheckState.Text == "PASS";
                 this.labelDSP.Show();
                 this.txtDSP.Show();
                 this.labelDSPCheckState.Show();
