@@ -15,12 +15,14 @@ namespace BlackBox.Gui
 
         public void Fill(Graphics graphics, Color colour)
         {
-            graphics.FillRectangle(new SolidBrush(colour), new Rectangle(corner.X, corner.Y, size.Width, size.Height));
+            using (var brush = new SolidBrush(colour))
+                graphics.FillRectangle(brush, new Rectangle(corner.X, corner.Y, size.Width, size.Height));
         }
 
         public void Draw(Graphics graphics, Color colour)
         {
-            graphics.DrawRectangle(new Pen(colour), new Rectangle(corner.X, corner.Y, size.Width, size.Height));
+            using (var pen = new Pen(colour))
+                graphics.DrawRectangle(pen, new Rectangle(corner.X, corner.Y, size.Width, size.Height));
         }
     }
 }
