@@ -10,6 +10,7 @@ namespace BlackBox.Gui {
         }
 
         public void Fill(Graphics graphics, Color colour) {
+            using(SolidBrush brush = new SolidBrush(colour)) {
             Rectangle topRect;
             if(size.Width < 0)
                 topRect = thickness.Height < 0 ? new Rectangle(corner.X + size.Width, corner.Y + thickness.Height,
@@ -19,7 +20,7 @@ namespace BlackBox.Gui {
             else topRect = thickness.Height < 0 ? new Rectangle(corner.X, corner.Y + thickness.Height,
                                                                 size.Width, -thickness.Height) :
                                                   new Rectangle(corner.X, corner.Y, size.Width, thickness.Height);
-            graphics.FillRectangle(new SolidBrush(colour), topRect);
+            graphics.FillRectangle(brush, topRect);
 
             Rectangle heightRect;
             if(thickness.Width < 0)
@@ -30,22 +31,25 @@ namespace BlackBox.Gui {
             else heightRect = size.Height < 0 ? new Rectangle(corner.X, corner.Y + size.Height,
                                                               thickness.Width, -size.Height) :
                                                 new Rectangle(corner.X, corner.Y, thickness.Width, size.Height);
-            graphics.FillRectangle(new SolidBrush(colour), heightRect);
+            graphics.FillRectangle(brush, heightRect);
+            }
         }
 
         public void Draw(Graphics graphics, Color colour) {
-            graphics.DrawLine(new Pen(colour), new PointF(corner.X, corner.Y),
+            using(Pen pen = new Pen(colour)) {
+            graphics.DrawLine(pen, new PointF(corner.X, corner.Y),
                               new PointF(corner.X + size.Width, corner.Y));
-            graphics.DrawLine(new Pen(colour), new PointF(corner.X + size.Width, corner.Y),
+            graphics.DrawLine(pen, new PointF(corner.X + size.Width, corner.Y),
                               new PointF(corner.X + size.Width, corner.Y + thickness.Height));
-            graphics.DrawLine(new Pen(colour), new PointF(corner.X + size.Width, corner.Y + thickness.Height),
+            graphics.DrawLine(pen, new PointF(corner.X + size.Width, corner.Y + thickness.Height),
                               new PointF(corner.X + thickness.Width, corner.Y + thickness.Height));
-            graphics.DrawLine(new Pen(colour), new PointF(corner.X + thickness.Width, corner.Y + thickness.Height),
+            graphics.DrawLine(pen, new PointF(corner.X + thickness.Width, corner.Y + thickness.Height),
                               new PointF(corner.X + thickness.Width, corner.Y + size.Height));
-            graphics.DrawLine(new Pen(colour), new PointF(corner.X + thickness.Width, corner.Y + size.Height),
+            graphics.DrawLine(pen, new PointF(corner.X + thickness.Width, corner.Y + size.Height),
                               new PointF(corner.X, corner.Y + size.Height));
-            graphics.DrawLine(new Pen(colour), new PointF(corner.X, corner.Y + size.Height),
+            graphics.DrawLine(pen, new PointF(corner.X, corner.Y + size.Height),
                               new PointF(corner.X, corner.Y));
+            }
         }
     }
 }
