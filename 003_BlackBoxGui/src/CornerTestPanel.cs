@@ -112,6 +112,8 @@ namespace BlackBox.Gui {
 
                     bComplete = false;
 
+                    if (gOff != null) gOff.Dispose();
+                    if (offScreenImg != null) offScreenImg.Dispose();
                     offScreenImg = new Bitmap(Width, Height);
 
                     gOff = Graphics.FromImage(offScreenImg);
@@ -204,6 +206,8 @@ namespace BlackBox.Gui {
 
                 DrawCorners();
 
+                e.Graphics.DrawImage(offScreenImg, 0, 0);
+
                 return;
             }
 
@@ -235,11 +239,18 @@ namespace BlackBox.Gui {
         protected override void OnResize(EventArgs e) {
             base.OnResize(e);
 
+            if (Width <= 0 || Height <= 0) return;
+
+            if (gOff != null) gOff.Dispose();
+            if (offScreenImg != null) offScreenImg.Dispose();
+
             offScreenImg = new Bitmap(Width, Height);
 
             gOff = Graphics.FromImage(offScreenImg);
 
-            gOff.FillRectangle(new SolidBrush(frmColor), 0, 0, offScreenImg.Width, offScreenImg.Height);
+            using (SolidBrush brush = new SolidBrush(frmColor)) {
+                gOff.FillRectangle(brush, 0, 0, offScreenImg.Width, offScreenImg.Height);
+            }
 
             //-- Reposition labels
             labelInstructions.Location = new Point(Size.Width / 2 - labelInstructions.Size.Width / 2, Size.Height / 5);
@@ -311,11 +322,14 @@ namespace BlackBox.Gui {
                             if (touchPacket[k].nStatus == 2 || touchPacket[k].nStatus == 3) {
                                 if (prevTouch[id].X != 0 && prevTouch[id].Y != 0) {
                                     if (prevTouch[id].X != point2.X || prevTouch[id].Y != point2.Y) {
-                                        CreateGraphics().DrawLine(new Pen(id == 0 ? Color.Black : Color.Magenta), prevTouch[id], point2);
+                                        using (Graphics g = CreateGraphics())
+                                        using (Pen pen = new Pen(id == 0 ? Color.Black : Color.Magenta)) {
+                                            g.DrawLine(pen, prevTouch[id], point2);
 
-                                        if (offScreenImg != null) {
-                                            lock (offScreenImg) {
-                                                gOff.DrawLine(new Pen(id == 0 ? Color.Black : Color.Magenta), prevTouch[id], point2);
+                                            if (offScreenImg != null) {
+                                                lock (offScreenImg) {
+                                                    gOff.DrawLine(pen, prevTouch[id], point2);
+                                                }
                                             }
                                         }
                                     }
@@ -389,11 +403,14 @@ namespace BlackBox.Gui {
                             } else if (prevTouch[id].X != 0 && prevTouch[id].Y != 0) {
                                 if (prevTouch[id].X != point2.X || prevTouch[id].Y != point2.Y) {
                                     try {
-                                        CreateGraphics().DrawLine(new Pen(id == 0 ? Color.Black : Color.Magenta), prevTouch[id], point2);
+                                        using (Graphics g = CreateGraphics())
+                                        using (Pen pen = new Pen(id == 0 ? Color.Black : Color.Magenta)) {
+                                            g.DrawLine(pen, prevTouch[id], point2);
 
-                                        if (offScreenImg != null) {
-                                            lock (offScreenImg) {
-                                                gOff.DrawLine(new Pen(id == 0 ? Color.Black : Color.Magenta), prevTouch[id], point2);
+                                            if (offScreenImg != null) {
+                                                lock (offScreenImg) {
+                                                    gOff.DrawLine(pen, prevTouch[id], point2);
+                                                }
                                             }
                                         }
                                     } catch (OverflowException ex) {
@@ -499,7 +516,7 @@ namespace BlackBox.Gui {
                 //-- Stop Recording
                 if (bTopRightCornerRecording) {
                     //-- Corner detected
-                    if (pointInMM.Y > cornerSizeInMM.Width && pointInMM.X > screenSizeInMM.Width - cornerThicknessInMM.Width) {
+                    if (pointInMM.Y > cornerSizeInMM.Height && pointInMM.X > screenSizeInMM.Width - cornerThicknessInMM.Width) {
                         if (currentTask.AllowOffscreenTouches || (pointInMM.X >= 0 && pointInMM.X <= screenSizeInMM.Width && pointInMM.Y >= 0 && pointInMM.Y <= screenSizeInMM.Height)) {
                             bTopRightCornerPass = true;
                             bTopRightCornerFail = false;
