@@ -72,6 +72,13 @@ namespace BlackBox.Gui
 
                 if (task != null)
 				task.Completing -= OnComplete;
+                if (calTask != null)
+                {
+                    calTask.OnCalibrationUpdate -= this.OnStatusUpdate;
+                    calTask.OnTouchAccuracyUpdate -= this.OnTouchAccuracyUpdate;
+                    calTask.OnCyclopsModeChanged -= this.OnCyclopsModeChanged;
+                    calTask.OnCyclopsPositionChanged -= this.OnCyclopsPositionChanged;
+                }
 
                 task = value;
 
@@ -81,6 +88,8 @@ namespace BlackBox.Gui
                     task.Completing += OnComplete;
                     lock (lockobject)
                     {
+                        if (graphics != null) graphics.Dispose();
+                        if (image != null) image.Dispose();
                         image = new Bitmap(Width, Height);
                         graphics = Graphics.FromImage(image);
                         graphics.FillRectangle(formBrush, 0, 0, image.Width, image.Height);
@@ -125,7 +134,7 @@ namespace BlackBox.Gui
                         gp.AddEllipse(p.X - calTask.TargetSize, p.Y - calTask.TargetSize, calTask.TargetSize * 2, calTask.TargetSize * 2);
                     }
                     r.Exclude(gp);
-                    graphics.FillRegion(new SolidBrush(frmColor), r);
+                    graphics.FillRegion(formBrush, r);
                 }
             }
         }
@@ -192,28 +201,39 @@ namespace BlackBox.Gui
 
         private void OnTouchAccuracyUpdate(PointF point, double error, double limit)
         {
+            if (InvokeRequired)
+            {
+                Invoke(new Action<PointF, double, double>(OnTouchAccuracyUpdate), new object[] { point, error, limit });
+                return;
+            }
             string str = string.Format("Touch accuracy in mm:{0:0.000}", error);
             SizeF size = graphics.MeasureString(str, errorFont);
             Point p = ToScreenGeometry(point.X, point.Y);
             if (error <= limit)
             {
-                graphics.FillEllipse(new SolidBrush(Color.Green), p.X - calTask.TargetSize, p.Y - calTask.TargetSize, calTask.TargetSize * 2, calTask.TargetSize * 2);
-                graphics.FillRectangle(new SolidBrush(frmColor), p.X - size.Width / 2, p.Y + calTask.TargetSize + size.Height / 2 + penWidth, size.Width + 5, size.Height + 5);
-                graphics.DrawString(str, errorFont, new SolidBrush(Color.Black), p.X - size.Width / 2, p.Y + calTask.TargetSize + size.Height / 2 + penWidth);
+                graphics.FillEllipse(Brushes.Green, p.X - calTask.TargetSize, p.Y - calTask.TargetSize, calTask.TargetSize * 2, calTask.TargetSize * 2);
+                graphics.FillRectangle(formBrush, p.X - size.Width / 2, p.Y + calTask.TargetSize + size.Height / 2 + penWidth, size.Width + 5, size.Height + 5);
+                graphics.DrawString(str, errorFont, blackBrush, p.X - size.Width / 2, p.Y + calTask.TargetSize + size.Height / 2 + penWidth);
             }
             else
             {
-                graphics.DrawEllipse(new Pen(Color.Red, 10), p.X - calTask.TargetSize - 10, p.Y - calTask.TargetSize - 10, calTask.TargetSize * 2 + penWidth, calTask.TargetSize * 2 + penWidth);
-                graphics.FillRectangle(new SolidBrush(frmColor), p.X - size.Width / 2, p.Y + calTask.TargetSize + size.Height / 2 + penWidth, size.Width + 5, size.Height + 5);
-                graphics.DrawString(str, errorFont, new SolidBrush(Color.Black), p.X - size.Width / 2, p.Y + calTask.TargetSize + size.Height / 2 + penWidth);
+                using (var redPen = new Pen(Color.Red, 10))
+                    graphics.DrawEllipse(redPen, p.X - calTask.TargetSize - 10, p.Y - calTask.TargetSize - 10, calTask.TargetSize * 2 + penWidth, calTask.TargetSize * 2 + penWidth);
+                graphics.FillRectangle(formBrush, p.X - size.Width / 2, p.Y + calTask.TargetSize + size.Height / 2 + penWidth, size.Width + 5, size.Height + 5);
+                graphics.DrawString(str, errorFont, blackBrush, p.X - size.Width / 2, p.Y + calTask.TargetSize + size.Height / 2 + penWidth);
             }
             Invalidate();
         }
 
         private void OnStatusUpdate(object sender, PointEventArgs arg)
         {
+            if (InvokeRequired)
+            {
+                Invoke(new Action<object, PointEventArgs>(OnStatusUpdate), new object[] { sender, arg });
+                return;
+            }
             Point p = ToScreenGeometry(arg.Point.X, arg.Point.Y);
-                graphics.FillEllipse(new SolidBrush(Color.White), p.X - calTask.TargetSize, p.Y - calTask.TargetSize, calTask.TargetSize * 2, calTask.TargetSize * 2);
+                graphics.FillEllipse(whiteBrush, p.X - calTask.TargetSize, p.Y - calTask.TargetSize, calTask.TargetSize * 2, calTask.TargetSize * 2);
             Invalidate();
         }
 
@@ -264,15 +284,20 @@ namespace BlackBox.Gui
 		{
 			base.OnResize(e);
 
+            if (Width <= 0 || Height <= 0)
+                return;
+
             lock (lockobject)
             {
+                if (graphics != null) graphics.Dispose();
+                if (image != null) image.Dispose();
                 image = new Bitmap(Width, Height);
                 graphics = Graphics.FromImage(image);
                 graphics.FillRectangle(formBrush, 0, 0, image.Width, image.Height);
 
                 if (calTask != null)
                 {                   
-                    if (string.Compare(stageLabel.Text, "Four-points Calibration") == 0)
+                    if (string.Compare(stageLabel.Text, "Four-points Calibration") == 0 || string.Compare(stageLabel.Text, "Measure Accuracy") == 0)
                     {
                         DrawCalibrationPatterns(true);
                     }
