@@ -48,6 +48,10 @@ namespace BlackBox.Gui
 				{
 					_task.Completing += OnComplete;
 
+					if (gOff != null)
+						gOff.Dispose();
+					if (offScreenImg != null)
+						offScreenImg.Dispose();
 					offScreenImg = new Bitmap(Width, Height);
 					gOff = Graphics.FromImage(offScreenImg);
 
@@ -67,12 +71,12 @@ namespace BlackBox.Gui
 					cornerCheckSize = t.GetCornerCheckSize;
 					cornerSlideSizeInMM = t.GetCornerSlideSizeInMM;
 					cornerSlideThicknessInMM = t.GetCornerSlideThicknessInMM;
+					if (activeAreaInMM.Width != 0 && activeAreaInMM.Height != 0)
+					{
 					Size cornerSlideThicknessTemp = new Size(Convert.ToInt32(Size.Width * cornerSlideThicknessInMM.Width / activeAreaInMM.Width),
 															 Convert.ToInt32(Size.Height * cornerSlideThicknessInMM.Height / activeAreaInMM.Height));
 					Size cornerSlideSizeTemp = new Size(Convert.ToInt32((float)Size.Width * (float)cornerSlideSizeInMM.Width / activeAreaInMM.Width),
 														Convert.ToInt32((float)Size.Height * (float)cornerSlideSizeInMM.Height / activeAreaInMM.Height));
-					if (activeAreaInMM.Width != 0 && activeAreaInMM.Height != 0)
-					{
 						topLeftCorner = new CornerCheck(new Point(0, 0), cornerCheckSize);
 						topRightCorner = new CornerCheck(new Point(Size.Width - cornerCheckSize.Width, 0), cornerCheckSize);
 						bottomLeftCorner = new CornerSlide(new Point(0, Size.Height), new Size(cornerSlideSizeTemp.Width, -cornerSlideSizeTemp.Height), new Size(cornerSlideThicknessTemp.Width, -cornerSlideThicknessTemp.Height));
@@ -145,6 +149,7 @@ namespace BlackBox.Gui
 				offScreenImg = new Bitmap(Width, Height);
 				gOff = Graphics.FromImage(offScreenImg);
 				DrawScreen(true);
+				e.Graphics.DrawImage(offScreenImg, 0, 0);
 				return;
 			}
 			e.Graphics.DrawImage(offScreenImg, 0, 0);
@@ -183,6 +188,13 @@ namespace BlackBox.Gui
 		{
 			base.OnResize(e);
 
+			if (Width <= 0 || Height <= 0)
+				return;
+
+			if (gOff != null)
+				gOff.Dispose();
+			if (offScreenImg != null)
+				offScreenImg.Dispose();
 			offScreenImg = new Bitmap(Width, Height);
 			gOff = Graphics.FromImage(offScreenImg);
 
@@ -225,10 +237,14 @@ namespace BlackBox.Gui
 								if (prevTouch[touchID].X != 0 && prevTouch[touchID].Y != 0)
 									if (prevTouch[touchID].X != curPoint.X || prevTouch[touchID].Y != curPoint.Y)
 									{
-										CreateGraphics().DrawLine(new Pen(touchID == 0 ? Color.Black : Color.Magenta), prevTouch[touchID], curPoint);
-										if (offScreenImg != null)
-											lock (offScreenImg)
-												gOff.DrawLine(new Pen(touchID == 0 ? Color.Black : Color.Magenta), prevTouch[touchID], curPoint);
+										using (Graphics g = CreateGraphics())
+										using (Pen linePen = new Pen(touchID == 0 ? Color.Black : Color.Magenta))
+										{
+											g.DrawLine(linePen, prevTouch[touchID], curPoint);
+											if (offScreenImg != null)
+												lock (offScreenImg)
+													gOff.DrawLine(linePen, prevTouch[touchID], curPoint);
+										}
 									}
 
 							if (touchPacket[i].nStatus != 3)
@@ -281,7 +297,7 @@ namespace BlackBox.Gui
 					   gOff.FillRectangle(new SolidBrush(Color.FromArgb(192,192,192)), Size.Width * (float)(32767 / 2 + t.settings.nCentreFilter) / 32767, Size.Height * (float)t.settings.nMinRegressionY / 32767, Size.Width, Size.Height * (float)(t.settings.nMaxRegressionY - t.settings.nMinRegressionY) / 32767);
 				}
 
-				int yPos = Convert.ToInt32(Size.Height * t.settings.fBottomSpec / activeAreaInMM.Height), xPos = Convert.ToInt32(Size.Height * t.settings.fSideSpec / activeAreaInMM.Height);
+				int yPos = Convert.ToInt32(Size.Height * t.settings.fBottomSpec / activeAreaInMM.Height), xPos = Convert.ToInt32(Size.Width * t.settings.fSideSpec / activeAreaInMM.Width);
 				gOff.DrawRectangle(new Pen(Color.FromArgb(255, 150, 150)), xPos, yPos, Size.Width - 2 * xPos - 1, Size.Height - 2 * yPos - 1);
 			}
 		}
