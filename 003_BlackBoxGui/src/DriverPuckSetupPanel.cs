@@ -104,6 +104,7 @@ namespace BlackBox.Gui
                     // Unregister callback
                     ClearCallbacks(recordTask);
                     recordTask.OnScreenCapture = null;
+                    recordTask.TaskAborted -= OnTaskAborted;
                     task.Completing -= OnComplete;
                 }
 
@@ -143,6 +144,8 @@ namespace BlackBox.Gui
                     }
                     
 #if true   // We need an share image to copy about puck-position information to DriverPuckSetupTask
+                    if (gOff != null) gOff.Dispose();
+                    if (offScreenImg != null) offScreenImg.Dispose();
                     offScreenImg = new Bitmap(this.Width, this.Height);
                     gOff = Graphics.FromImage(offScreenImg);
                     gOff.FillRectangle(new SolidBrush(formColor), 0, 0, offScreenImg.Width, offScreenImg.Height);
@@ -306,7 +309,8 @@ namespace BlackBox.Gui
                             angle = usApert[c, 0] + (angleDif * (j + 1));
                             float angle2 = (float)(ConvertRawMeasToAngles(recordTask, angle, c) * 180 / Math.PI);
                             gOff.DrawPie(pen, rect, angle1, angle2 - angle1);
-                            gOff.FillPie(new SolidBrush(Color.FromArgb((int)(pfMask[j] * 255), EdgesColourMap(c))), rect, angle1, angle2 - angle1);
+                            using (SolidBrush fanBrush = new SolidBrush(Color.FromArgb((int)(pfMask[j] * 255), EdgesColourMap(c))))
+                                gOff.FillPie(fanBrush, rect, angle1, angle2 - angle1);
                         }
                     }
                     else
@@ -362,12 +366,14 @@ namespace BlackBox.Gui
                                 if (j != 0) startAngle += angleDif;
 
                             gOff.DrawPie(pen, rect, startAngle, angleDif);
-                            gOff.FillPie(new SolidBrush(Color.FromArgb((int)(pfMask[j] * 255), EdgesColourMap(c))), rect, startAngle, angleDif);
+                            using (SolidBrush fanBrush = new SolidBrush(Color.FromArgb((int)(pfMask[j] * 255), EdgesColourMap(c))))
+                                gOff.FillPie(fanBrush, rect, startAngle, angleDif);
 
                         }
                     }
                 }
             }
+            pen.Dispose();
         }
         /// <summary>
         /// Draw back buffer controller's position
@@ -411,6 +417,7 @@ namespace BlackBox.Gui
                                                                 new Point(Width - iWidth/2, Height)});
                     break;
             }   
+            pen.Dispose();
         }
         
         /// <summary>
@@ -443,13 +450,19 @@ namespace BlackBox.Gui
                     for (byte c = 0; c < nCols; c++)
                     {
                         g = (byte)(r * 10 + c);
-                        gOff.DrawRectangle(new Pen(Color.Black), (c * GridWid), (r * GridHgt), GridWid, GridHgt);
-                        gOff.FillRectangle(new SolidBrush(Color.FromArgb((int)(pfMask[g] * 255), Color.Green)), (c * GridWid), (r * GridHgt), GridWid, GridHgt);
+                        using (Pen cellPen = new Pen(Color.Black))
+                            gOff.DrawRectangle(cellPen, (c * GridWid), (r * GridHgt), GridWid, GridHgt);
+                        using (SolidBrush cellBrush = new SolidBrush(Color.FromArgb((int)(pfMask[g] * 255), Color.Green)))
+                            gOff.FillRectangle(cellBrush, (c * GridWid), (r * GridHgt), GridWid, GridHgt);
 
                         if (!((r == 0 || r == recordTask.settings.uNumOfRowBin - 1) && (c == 0 || c == recordTask.settings.uNumOfColBin - 1)))
                         {
                             if (recordTask.settings.bAdvancedMode == 2)
-                                gOff.DrawString(psMeasType[g].ToString(), new Font("Arial", 20), new SolidBrush(Color.Black), (c + 0.5f) * GridWid, (r + 0.5f) * GridHgt);
+                            {
+                                using (Font cellFont = new Font("Arial", 20))
+                                using (SolidBrush textBrush = new SolidBrush(Color.Black))
+                                    gOff.DrawString(psMeasType[g].ToString(), cellFont, textBrush, (c + 0.5f) * GridWid, (r + 0.5f) * GridHgt);
+                            }
                         }
                     }
                 }
@@ -514,7 +527,7 @@ namespace BlackBox.Gui
                     float dimX = (float)(Width * minErr / (fXMax - fXMin));
                     float dimY = (float)(Height * minErr / (fYMax - fYMin));
 
-                    gOff.DrawEllipse(new Pen(Color.Black), X, Y, dimX * 2, dimY * 2);
+                    gOff.DrawEllipse(Pens.Black, X, Y, dimX * 2, dimY * 2);
 
                 }
             }
@@ -564,6 +577,7 @@ namespace BlackBox.Gui
                                 }
                                 
                                 gOff.DrawLine(pen, ptCenter, ptIntersect);
+                                pen.Dispose();
 
                                 fDrawingEdges[cam, e, k] = 0;
                             }
@@ -653,8 +667,13 @@ namespace BlackBox.Gui
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
+            if (Width <= 0 || Height <= 0) return;
+            Bitmap oldImg = offScreenImg;
+            Graphics oldG = gOff;
             offScreenImg = new Bitmap(Width, Height);
             gOff = Graphics.FromImage(offScreenImg);
+            if (oldG != null) oldG.Dispose();
+            if (oldImg != null) oldImg.Dispose();
             gOff.FillRectangle(new SolidBrush(formColor), 0, 0, offScreenImg.Width, offScreenImg.Height);
             if (task != null)
             {
