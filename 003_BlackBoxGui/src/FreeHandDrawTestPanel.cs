@@ -75,6 +75,8 @@ namespace BlackBox.Gui
 				{
 					lock(lockObject)
 					{
+						if (gOff != null) gOff.Dispose();
+						if (offScreenImg != null) offScreenImg.Dispose();
 						offScreenImg = new Bitmap(this.Width, this.Height);
 						gOff = Graphics.FromImage(offScreenImg);
 						gOff.FillRectangle(formBrush, 0, 0, offScreenImg.Width, offScreenImg.Height);
@@ -118,11 +120,15 @@ namespace BlackBox.Gui
 
 			if (status == 1)
 			{   // Draw dot... on touch down
-				this.CreateGraphics().FillRectangle(new SolidBrush(color), new RectangleF(curPoint.X *this.Width, curPoint.Y *this.Height, touchLineWidth, touchLineWidth));
-				lock(lockObject)
+				using (var brush = new SolidBrush(color))
+				using (var screen = this.CreateGraphics())
 				{
-					if (offScreenImg != null)
-						gOff.FillRectangle(new SolidBrush(color), new RectangleF(curPoint.X *this.Width, curPoint.Y *this.Height, touchLineWidth, touchLineWidth));
+					screen.FillRectangle(brush, new RectangleF(curPoint.X *this.Width, curPoint.Y *this.Height, touchLineWidth, touchLineWidth));
+					lock(lockObject)
+					{
+						if (offScreenImg != null)
+							gOff.FillRectangle(brush, new RectangleF(curPoint.X *this.Width, curPoint.Y *this.Height, touchLineWidth, touchLineWidth));
+					}
 				}
 			}
 			else
@@ -139,11 +145,15 @@ namespace BlackBox.Gui
 					{
 						if (!((prevPoint.X == curPoint.X && prevPoint.Y == curPoint.Y) && (status != 3)))
 						{
-							this.CreateGraphics().DrawLine(new Pen(color, touchLineWidth), p1to, p2to);
-							lock(lockObject)
+							using (var pen = new Pen(color, touchLineWidth))
+							using (var screen = this.CreateGraphics())
 							{
-								if (offScreenImg != null)
-									gOff.DrawLine(new Pen(color, touchLineWidth), p1to, p2to);
+								screen.DrawLine(pen, p1to, p2to);
+								lock(lockObject)
+								{
+									if (offScreenImg != null)
+										gOff.DrawLine(pen, p1to, p2to);
+								}
 							}
 						}
 					}
@@ -184,8 +194,13 @@ namespace BlackBox.Gui
 		{
 			base.OnResize(e);
 
+			if (this.Width <= 0 || this.Height <= 0)
+				return;
+
 			lock(lockObject)
 			{
+				if (gOff != null) gOff.Dispose();
+				if (offScreenImg != null) offScreenImg.Dispose();
 				offScreenImg = new Bitmap(this.Width, this.Height);
 				gOff = Graphics.FromImage(offScreenImg);
 				gOff.FillRectangle(formBrush, 0, 0, offScreenImg.Width, offScreenImg.Height);
@@ -218,19 +233,23 @@ namespace BlackBox.Gui
 
 			data += string.Format(CultureInfo.InvariantCulture, "Historic max error: {0:0.00000000}", historicMaxError);
 
-			var txtSize    = graphics.MeasureString(data, errorFont);
+			SizeF txtSize;
+			lock(lockObject) txtSize = gOff.MeasureString(data, errorFont);
 			var height     = (int)txtSize.Height;
 			// Clear the old one
-			                 CreateGraphics().FillRectangle(backgroundBrush, new Rectangle(textPos, new Size(errPlot_Size.Width, height)));
-			                 CreateGraphics().DrawString(data, errorFont, errorBrush, textPos);
+			using (var screen = CreateGraphics())
+			{
+				screen.FillRectangle(backgroundBrush, new Rectangle(textPos, new Size(errPlot_Size.Width, height)));
+				screen.DrawString(data, errorFont, errorBrush, textPos);
+			}
 
 			lock(lockObject)
 			{
 				if (offScreenImg != null)
 				{
 					// Clear the old one
-					graphics.FillRectangle(backgroundBrush, new Rectangle(textPos, new Size(errPlot_Size.Width, height)));
-					graphics.DrawString(data, errorFont, errorBrush, textPos);
+					gOff.FillRectangle(backgroundBrush, new Rectangle(textPos, new Size(errPlot_Size.Width, height)));
+					gOff.DrawString(data, errorFont, errorBrush, textPos);
 				}
 			}
 		}
@@ -262,6 +281,8 @@ namespace BlackBox.Gui
 
 		private void DrawLayout()
 		{
+			lock(lockObject)
+			{
 			// Draw standard demonstration layout
 			float w = drawTestTask.PieToScreenWidthRatio  * Width;
 			float h = drawTestTask.PieToScreenHeightRatio * Height;
@@ -311,6 +332,7 @@ namespace BlackBox.Gui
 						gOff.DrawLine(goldPen,  w/2,             h/2,             Width-w/2,      Height-h/2);
 						gOff.DrawLine(goldPen,  Width-w/2,       h/2,             w/2,            Height-h/2);
 					}
+					goldPen.Dispose();
 				}
 
 				if(drawTestTask.DrawCornerLines && drawTestTask.BoundCorners)
@@ -320,7 +342,8 @@ namespace BlackBox.Gui
 					goldPen.StartCap        = LineCap.RoundAnchor;
 					goldPen.DashStyle       = DashStyle.Dash;
 					goldPen.EndCap          = LineCap.ArrowAnchor;
-					goldPen.CustomEndCap    = new AdjustableArrowCap(8, 8);
+					using (var arrowCap = new AdjustableArrowCap(8, 8))
+						goldPen.CustomEndCap    = arrowCap;
 
 					gOff.DrawPie(blackPen, 0-w/3, 0-h/3, w/3*2, h/3*2, 0,   90);
 					gOff.DrawPie(blackPen, Width-w/3, 0-h/3, w/3*2, h/3*2, 90,  90);
@@ -341,6 +364,7 @@ namespace BlackBox.Gui
 					gOff.DrawArc(goldPen,  Width-(w*5)/6,   0-(h*5)/6,  (w*5)/3,      (h*5)/3,  180,    -90);
 					gOff.DrawArc(goldPen,  Width-(w*5)/6,   Height-(h*5)/6,  (w*5)/3,      (h*5)/3,  180,   90);
 					gOff.DrawArc(goldPen,  0-(w*5)/6,   Height-(h*5)/6,  (w*5)/3,      (h*5)/3,  0,    -90);
+					goldPen.Dispose();
 				}
 			}
 
@@ -352,10 +376,13 @@ namespace BlackBox.Gui
 			LineStatusUpdate(drawTestTask.LineStatus);
 
 			Invalidate();
+			}
 		}
 
 		private void LineStatusUpdate(Dictionary<int, bool> lineStatus)
 		{
+			lock(lockObject)
+			{
 			var r       = new Rectangle(Width/6, (Height*5)/12, Width/6, Height/6);
 			var border  = new Rectangle(Width/6-2, (Height*5)/12-2, Width/6+4, Height/6+4);
 			var d       = (r.Width/10)*2;
@@ -429,6 +456,7 @@ namespace BlackBox.Gui
 				gOff.DrawLines(lineStatus[400] ? greenPen : burlyWoodPen, new Point[] { new Point(r.X+d*2/3, r.Y+r.Height), new Point(r.X, r.Y+r.Height-d*2/3), new Point(r.X+d/5, r.Y+r.Height-d*2/3) });
 
 			Invalidate(r);
+			}
 		}
 
 		private void ResetLineStatus()
@@ -443,7 +471,8 @@ namespace BlackBox.Gui
 
 		private void ClearScreen()
 		{
-			gOff.FillRectangle(formBrush, 0, 0, offScreenImg.Width, offScreenImg.Height);
+			lock(lockObject)
+				gOff.FillRectangle(formBrush, 0, 0, offScreenImg.Width, offScreenImg.Height);
 			ResetLineStatus();
 			DrawLayout();
 		}
