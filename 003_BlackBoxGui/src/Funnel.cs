@@ -144,7 +144,10 @@ namespace BlackBox.Gui
         /// </summary>
         public void Clear(Graphics graphics)
         {
-            Fill(graphics, Pens.Black, new SolidBrush(Color.FromArgb(240, 240, 240)));
+            using (SolidBrush brush = new SolidBrush(Color.FromArgb(240, 240, 240)))
+            {
+                Fill(graphics, Pens.Black, brush);
+            }
         }
         /// <summary>
         /// Clear the funnel.
