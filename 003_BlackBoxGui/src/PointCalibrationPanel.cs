@@ -42,7 +42,7 @@ namespace BlackBox.Gui
             this.Controls.Add(this.selectLayoutCombobox);
 
             this.instructionLabel = new Label();
-            this.instructionLabel.Font = new Font("Ariel", 20, FontStyle.Bold);
+            this.instructionLabel.Font = new Font("Arial", 20, FontStyle.Bold);
             this.instructionLabel.TextAlign = ContentAlignment.MiddleCenter;
             this.instructionLabel.AutoSize = true;
             this.Controls.Add(this.instructionLabel);
@@ -255,6 +255,10 @@ namespace BlackBox.Gui
 
             if (this.bitmap == null || force)
             {
+                if (this.graphics != null)
+                    this.graphics.Dispose();
+                if (this.bitmap != null)
+                    this.bitmap.Dispose();
                 this.bitmap = new Bitmap(this.Width, this.Height);
                 this.graphics = Graphics.FromImage(this.bitmap);
                 this.graphics.FillRectangle(Brushes.White, 0, 0, this.Width, this.Height);
@@ -263,7 +267,7 @@ namespace BlackBox.Gui
 
         private void DrawLayout()
         {
-            if (this.pinLayout == null || this.pinLayout.Length == 0 || this.graphics == null)
+            if (this.pinLayout == null || this.pinLayout.Length == 0 || this.graphics == null || this.activeAreaX <= 0 || this.activeAreaY <= 0)
                 return;
 
             foreach (var layout in this.pinLayout)
@@ -278,8 +282,8 @@ namespace BlackBox.Gui
 
                 var x = (int)Math.Round(this.Width * (layout.X - this.jigRadius) / (float)this.activeAreaX);
                 var y = (int)Math.Round(this.Height * (layout.Y - this.jigRadius) / (float)this.activeAreaY);
-                var width = (int)Math.Round(this.Width * this.jigRadius * 2) / this.activeAreaX;
-                var height = (int)Math.Round(this.Height * this.jigRadius * 2) / this.activeAreaY;
+                var width = (int)Math.Round(this.Width * this.jigRadius * 2 / this.activeAreaX);
+                var height = (int)Math.Round(this.Height * this.jigRadius * 2 / this.activeAreaY);
                 this.graphics.FillEllipse(brush, x, y, width, height);
             }
 
