@@ -162,6 +162,8 @@ namespace BlackBox.Gui
                     cStatus = PuckSetupInterop.NWPuckSetup_Restart(recordTask.Device.Id);
 
                     // Setup offScreenImg
+                    if (gOff != null) gOff.Dispose();
+                    if (offScreenImg != null) offScreenImg.Dispose();
                     offScreenImg = new Bitmap(Width, Height);
                     gOff = Graphics.FromImage(offScreenImg);
                     gOff.FillRectangle(new SolidBrush(formColor), 0, 0, offScreenImg.Width, offScreenImg.Height);
@@ -354,11 +356,12 @@ namespace BlackBox.Gui
 
                         float fNext = (float)(handler.ConvertRawMeasToAngles(i, rawSignal) * 180.0 / Math.PI);
 
-                        gOff.DrawPie(new Pen(Color.Black), pieBound, fCurrent, fNext - fCurrent);
+                        gOff.DrawPie(Pens.Black, pieBound, fCurrent, fNext - fCurrent);
                         
                         if (PuckSetupInterop.NWPuckSetup_GetCameraSampleCount(i, j) >= recordTask.settings.uMinEdgesPerBin)
                         {
-                            gOff.FillPie(new SolidBrush(Color.FromArgb(80, EdgesColourMap(i))), pieBound, fCurrent, fNext - fCurrent);
+                            using (SolidBrush fill = new SolidBrush(Color.FromArgb(80, EdgesColourMap(i))))
+                                gOff.FillPie(fill, pieBound, fCurrent, fNext - fCurrent);
                         }
                     }
                 }
@@ -405,11 +408,12 @@ namespace BlackBox.Gui
 
                         }
 
-                        gOff.DrawPie(new Pen(Color.Black), pieBound, startAngle, angleWidth);
+                        gOff.DrawPie(Pens.Black, pieBound, startAngle, angleWidth);
 
                         if (PuckSetupInterop.NWPuckSetup_GetCameraSampleCount(i, j) >= recordTask.settings.uMinEdgesPerBin)
                         {
-                            gOff.FillPie(new SolidBrush(Color.FromArgb(80, EdgesColourMap(i))), pieBound, startAngle, angleWidth);
+                            using (SolidBrush fill = new SolidBrush(Color.FromArgb(80, EdgesColourMap(i))))
+                                gOff.FillPie(fill, pieBound, startAngle, angleWidth);
                         }
                     }
                 }
@@ -439,7 +443,8 @@ namespace BlackBox.Gui
             {
                 for (byte j = 0; j < recordTask.settings.uNumOfColBin; j++)
                 {
-                    gOff.DrawRectangle(new Pen(Color.Black), new Rectangle(j * stepX, i * stepY, stepX, stepY));
+                    using (var gridPen = new Pen(Color.Black))
+                        gOff.DrawRectangle(gridPen, new Rectangle(j * stepX, i * stepY, stepX, stepY));
 
                     usSamplesInGrids = PuckSetupInterop.NWPuckSetup_GetScreenSampleCount(i, j);
 
@@ -447,7 +452,8 @@ namespace BlackBox.Gui
                     if (usSamplesInGrids >= recordTask.settings.uMinSamplesPerGrid ||
                         ((i == 0 || i == recordTask.settings.uNumOfRowBin - 1) && (j == 0 || j == recordTask.settings.uNumOfColBin - 1)))
                     {
-                        gOff.FillRectangle(new SolidBrush(Color.FromArgb(100, Color.Green)), new Rectangle(j * stepX, i * stepY, stepX, stepY));
+                        using (var gridBrush = new SolidBrush(Color.FromArgb(100, Color.Green)))
+                            gOff.FillRectangle(gridBrush, new Rectangle(j * stepX, i * stepY, stepX, stepY));
                     }
 
                     if (!(i == 0 || i == recordTask.settings.uNumOfRowBin - 1) || !(j == 0 || j == recordTask.settings.uNumOfColBin - 1))
@@ -455,7 +461,9 @@ namespace BlackBox.Gui
                         if (recordTask.settings.bAdvancedMode == (int)PuckSetupMode.Advanced)
                         {
                             // Grid labeling
-                            gOff.DrawString(usSamplesInGrids.ToString(), new Font("Arial", 20), new SolidBrush(Color.Black), (j + .5f) * stepX, (i + .5f) * stepY);
+                            using (var labelFont = new Font("Arial", 20))
+                            using (var labelBrush = new SolidBrush(Color.Black))
+                                gOff.DrawString(usSamplesInGrids.ToString(), labelFont, labelBrush, (j + .5f) * stepX, (i + .5f) * stepY);
                         }
                     }
                 }
@@ -513,6 +521,7 @@ namespace BlackBox.Gui
                                 }
                                 
                                 gOff.DrawLine(currentEdgePen, pt1, pt2);
+                                currentEdgePen.Dispose();
                                 handler.RawEdges[i, j, k] = 0;
                             }
                         }
@@ -538,7 +547,7 @@ namespace BlackBox.Gui
                     float height = (float)(Height * touchRadius / (fYMax - fYMin));
 
                     // Estimated touch
-                    gOff.DrawEllipse(new Pen(Color.Black), xPos, yPos, width * 2, height * 2);
+                    gOff.DrawEllipse(Pens.Black, xPos, yPos, width * 2, height * 2);
                 }
             }
         }
@@ -599,6 +608,7 @@ namespace BlackBox.Gui
                 // Point indicator for setup
                 gOff.DrawEllipse(thickRedPen, start.X - 25, start.Y - 25, 50, 50);
                 gOff.DrawEllipse(thickRedPen, end.X - 25, end.Y - 25, 50, 50);
+                thickRedPen.Dispose();
                 
                 labelDirectionStartPoint.Text = LanguageManager.Instance.GetText("PuckSetupDirectionStartPoint");
                 labelDirectionStartPoint.Location = new Point(start.X - 30, start.Y + 30);
@@ -661,6 +671,13 @@ namespace BlackBox.Gui
         {
             base.OnResize(e);
 
+            if (Width <= 0 || Height <= 0)
+                return;
+
+            if (gOff != null)
+                gOff.Dispose();
+            if (offScreenImg != null)
+                offScreenImg.Dispose();
             offScreenImg = new Bitmap(Width, Height);
             gOff = Graphics.FromImage(offScreenImg);
             gOff.FillRectangle(new SolidBrush(formColor), 0, 0, offScreenImg.Width, offScreenImg.Height);
@@ -777,8 +794,8 @@ namespace BlackBox.Gui
             progressBar.Value = progress;
 
             statusInstructions.Text = msg;
-            statusInstructions.Location = new Point((int)((Size.Width - statusInstructions.Size.Width) * 0.5), (int)((Size.Height - statusInstructions.Size.Height) * 0.5));
             statusInstructions.Size = statusInstructions.PreferredSize;
+            statusInstructions.Location = new Point((int)((Size.Width - statusInstructions.Size.Width) * 0.5), (int)((Size.Height - statusInstructions.Size.Height) * 0.5));
             statusInstructions.BackColor = Color.Transparent;
         }
 
