@@ -116,7 +116,7 @@ namespace BlackBox.Gui
 
             // Only backlit frames are stored; the complete flag is checked separately, so a frame
             // can end a set without being backlit.
-            if (backlit)
+            if (backlit && camera < rasterImage.GetLength(0))
             {
                 var imageArray = new short[width * height];
                 // Copies width*height 16-bit values out of native memory, one row after another.
@@ -161,7 +161,7 @@ namespace BlackBox.Gui
                 // The visual pixel range is queried for camera 0 only and applied to every camera;
                 // xend is then limited to width.
                 Durian.Interop.TouchScreen.TouchScreenInterop.NW_GetCameraVisualPixelRange(device.Id, 0, out xstart, out xend);
-                xend = xend < width ? xend : (uint)width;
+                xend = xend < width ? xend : (uint)(width - 1);
                 // The range is inclusive: xstart 10 and xend 500 give 491 visible columns.
                 visualWidth = (int)(xend - xstart + 1);
 
@@ -308,6 +308,7 @@ namespace BlackBox.Gui
                     {
                         e.Graphics.DrawString(rasterText, font, Brushes.Green, new PointF(3, yoffset));
                     }
+                    font.Dispose();
                 }
             }
         }
