@@ -79,6 +79,8 @@ namespace BlackBox.Gui
                     task.Completing += OnComplete;
                     bComplete = false;
 
+                    if (gOff != null) gOff.Dispose();
+                    if (offScreenImg != null) offScreenImg.Dispose();
                     offScreenImg = new Bitmap(this.Width, this.Height);
                     gOff = Graphics.FromImage(offScreenImg);
                     gOff.FillRectangle(new SolidBrush(Color.LightGray), 0, 0, offScreenImg.Width, offScreenImg.Height);
@@ -163,9 +165,14 @@ namespace BlackBox.Gui
         {
             base.OnResize(e);
 
-            offScreenImg = new Bitmap(this.Width, this.Height);
-            gOff = Graphics.FromImage(offScreenImg);
-            gOff.FillRectangle(new SolidBrush(Color.LightGray), 0, 0, offScreenImg.Width, offScreenImg.Height);
+            if (this.Width > 0 && this.Height > 0)
+            {
+                if (gOff != null) gOff.Dispose();
+                if (offScreenImg != null) offScreenImg.Dispose();
+                offScreenImg = new Bitmap(this.Width, this.Height);
+                gOff = Graphics.FromImage(offScreenImg);
+                gOff.FillRectangle(new SolidBrush(Color.LightGray), 0, 0, offScreenImg.Width, offScreenImg.Height);
+            }
 
             labelInstructions.Location = new Point(this.Size.Width/2 - labelInstructions.Size.Width/2, this.Size.Height/5);
 
@@ -200,12 +207,16 @@ namespace BlackBox.Gui
                                     if (prevTouch[contactID].X != currTouch.X || prevTouch[contactID].Y != currTouch.Y)
                                     {
                                         // Draw the line
-                                        this.CreateGraphics().DrawLine(new Pen(contactID == 0 ? Color.Black : Color.Magenta), prevTouch[contactID], currTouch);
-                                        if (offScreenImg != null)
+                                        using (Graphics g = this.CreateGraphics())
+                                        using (Pen pen = new Pen(contactID == 0 ? Color.Black : Color.Magenta))
                                         {
-                                            lock (offScreenImg)
+                                            g.DrawLine(pen, prevTouch[contactID], currTouch);
+                                            if (offScreenImg != null)
                                             {
-                                                gOff.DrawLine(new Pen(contactID == 0 ? Color.Black : Color.Magenta), prevTouch[contactID], currTouch);
+                                                lock (offScreenImg)
+                                                {
+                                                    gOff.DrawLine(pen, prevTouch[contactID], currTouch);
+                                                }
                                             }
                                         }
                                     }
@@ -257,12 +268,16 @@ namespace BlackBox.Gui
                                 try
                                 {
                                     // Draw the line
-                                    this.CreateGraphics().DrawLine(new Pen(contactID == 0 ? Color.Black : Color.Magenta), prevTouch[contactID], currTouch);
-                                    if (offScreenImg != null)
+                                    using (Graphics g = this.CreateGraphics())
+                                    using (Pen pen = new Pen(contactID == 0 ? Color.Black : Color.Magenta))
                                     {
-                                        lock (offScreenImg)
+                                        g.DrawLine(pen, prevTouch[contactID], currTouch);
+                                        if (offScreenImg != null)
                                         {
-                                            gOff.DrawLine(new Pen(contactID == 0 ? Color.Black : Color.Magenta), prevTouch[contactID], currTouch);
+                                            lock (offScreenImg)
+                                            {
+                                                gOff.DrawLine(pen, prevTouch[contactID], currTouch);
+                                            }
                                         }
                                     }
                                 }
@@ -296,7 +311,10 @@ namespace BlackBox.Gui
                 case Keys.D0:
                 case Keys.NumPad0:
                     bComplete = false;
-                    gOff.FillRectangle(new SolidBrush(Color.LightGray), 0, 0, offScreenImg.Width, offScreenImg.Height);
+                    using (SolidBrush brush = new SolidBrush(Color.LightGray))
+                    {
+                        gOff.FillRectangle(brush, 0, 0, offScreenImg.Width, offScreenImg.Height);
+                    }
                     this.Invalidate();
                     break;
 
