@@ -207,7 +207,9 @@ namespace BlackBox.Gui {
 				float completion = p_nScopeCount / (float)p_nScopesToWait;
 				target.Completion = completion > 1.0f ? 1.0f : completion;
 			}
-			target.Fill(CreateGraphics(), Color.Yellow, Color.Green);
+			using (Graphics g = CreateGraphics()) {
+				target.Fill(g, Color.Yellow, Color.Green);
+			}
 		}
 
 		public bool HandleOnKeyUp(KeyEventArgs e) {
