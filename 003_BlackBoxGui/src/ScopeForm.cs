@@ -118,9 +118,9 @@ namespace BlackBox.Gui
 
 		private void ScopeForm_FormClosing(object sender, FormClosingEventArgs e)
 		{
-			// Every other close reason is cancelled and the window hidden, so the instance and its
-			// panel state can be shown again. Only the owner closing lets it really close.
-			if (e.CloseReason != CloseReason.FormOwnerClosing)
+			// A user close is cancelled and the window hidden, so the instance and its
+			// panel state can be shown again. Every other close reason lets it really close.
+			if (e.CloseReason == CloseReason.UserClosing)
 			{
 				this.Hide();
 				e.Cancel = true;
