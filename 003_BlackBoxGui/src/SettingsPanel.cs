@@ -163,7 +163,10 @@ namespace BlackBox.Gui
 
         private void undoMenu_Click(object sender, EventArgs e)
         {
-            Undo(currentSelectedTreeNode);
+            if (currentSelectedTreeNode != null)
+            {
+                Undo(currentSelectedTreeNode);
+            }
         }
 
         //
