@@ -153,23 +153,29 @@ namespace BlackBox.Gui {
                     this.task.Completing -= this.OnComplete;
                 }
 
+                if (this.drawTimer != null) {
+                    this.drawTimer.Stop();
+                    this.drawTimer.Dispose();
+                    this.drawTimer = null;
+                }
+
                 this.task = value;
 
-                this.task.Completing += this.OnComplete;
-
                 if (this.task != null) {
+                    this.task.Completing += this.OnComplete;
                     var recordTask = (ZAxisTestTask)this.task;
 
                     this.UpdateInstructionsText((ZAxisTestTask)this.task, "Collecting touch data...");
 
                     lock (this.lockObject) {
+                        if (this.gOff != null) this.gOff.Dispose();
+                        if (this.offScreenImg != null) this.offScreenImg.Dispose();
                         this.offScreenImg = new Bitmap(this.Width, this.Height);
                         this.gOff = Graphics.FromImage(this.offScreenImg);
                         this.gOff.FillRectangle(new SolidBrush(this.formColor), 0, 0, this.offScreenImg.Width, this.offScreenImg.Height);
                         recordTask.OnScreenCapture = () => this.offScreenImg;
+                        this.InitialiseScreenData(recordTask);
                     }
-
-                    this.InitialiseScreenData(recordTask);
 
                     Array.Clear(this.touches, 0, this.touches.Length);
 
@@ -201,6 +207,12 @@ namespace BlackBox.Gui {
                     this.task.Completing -= this.OnComplete;
                 }
 
+                if (this.drawTimer != null) {
+                    this.drawTimer.Stop();
+                    this.drawTimer.Dispose();
+                    this.drawTimer = null;
+                }
+
                 this.Hide();
             });
         }
@@ -209,7 +221,9 @@ namespace BlackBox.Gui {
             if (this.task != null) {
                 var recordTask = (ZAxisTestTask)this.task;
 
-                this.InitialiseScreenData(recordTask);
+                lock (this.lockObject) {
+                    this.InitialiseScreenData(recordTask);
+                }
 
                 this.DrawGrids(recordTask);
             }
@@ -224,17 +238,21 @@ namespace BlackBox.Gui {
 
                 for (byte row = 0; row < recordTask.settings.uNumOfRowBin; row++) {
                     for (byte col = 0; col < recordTask.settings.uNumOfColBin; col++) {
-                        this.gOff.DrawRectangle(new Pen(Color.Black), new Rectangle(col * rectWidth, row * rectHeight, rectWidth, rectHeight));
+                        this.gOff.DrawRectangle(Pens.Black, new Rectangle(col * rectWidth, row * rectHeight, rectWidth, rectHeight));
 
                         if (this.tchCountBuckets[col, row] == -1) {
-                            this.gOff.FillRectangle(
-                                new SolidBrush(Color.FromArgb(100, Color.Red)),
-                                new Rectangle(col * rectWidth, row * rectHeight, rectWidth, rectHeight));
+                            using (var brush = new SolidBrush(Color.FromArgb(100, Color.Red))) {
+                                this.gOff.FillRectangle(
+                                    brush,
+                                    new Rectangle(col * rectWidth, row * rectHeight, rectWidth, rectHeight));
+                            }
                         }
                         else if (this.tchCountBuckets[col, row] >= recordTask.settings.uMinSamplesPerGrid) {
-                            this.gOff.FillRectangle(
-                                new SolidBrush(Color.FromArgb(100, Color.Green)),
-                                new Rectangle(col * rectWidth, row * rectHeight, rectWidth, rectHeight));
+                            using (var brush = new SolidBrush(Color.FromArgb(100, Color.Green))) {
+                                this.gOff.FillRectangle(
+                                    brush,
+                                    new Rectangle(col * rectWidth, row * rectHeight, rectWidth, rectHeight));
+                            }
                         }
                     }
                 }
@@ -305,7 +323,11 @@ namespace BlackBox.Gui {
         protected override void OnResize(EventArgs e) {
             base.OnResize(e);
 
+            if (this.Width <= 0 || this.Height <= 0) return;
+
             lock (this.lockObject) {
+                if (this.gOff != null) this.gOff.Dispose();
+                if (this.offScreenImg != null) this.offScreenImg.Dispose();
                 this.offScreenImg = new Bitmap(this.Width, this.Height);
                 this.gOff = Graphics.FromImage(this.offScreenImg);
                 this.gOff.FillRectangle(new SolidBrush(this.formColor), 0, 0, this.offScreenImg.Width, this.offScreenImg.Height);
@@ -404,17 +426,19 @@ namespace BlackBox.Gui {
                     int uCol = Convert.ToInt32(Math.Truncate((double)(pos.X / (32767f / recordTask.settings.uNumOfColBin))));
                     int uRow = Convert.ToInt32(Math.Truncate((double)(pos.Y / (32767f / recordTask.settings.uNumOfRowBin))));
 
-                    if (uCol >= 0 && uCol < recordTask.settings.uNumOfColBin && uRow >= 0 && uRow < recordTask.settings.uNumOfRowBin
-                        && this.tchCountBuckets[uCol, uRow] < recordTask.settings.uMinSamplesPerGrid) {
-                        ++this.tchCountBuckets[uCol, uRow];
-                    }
-
                     bool result = true;
 
-                    for (byte row = 0; row < recordTask.settings.uNumOfRowBin; row++) {
-                        for (byte col = 0; col < recordTask.settings.uNumOfColBin; col++) {
-                            result = result && (this.tchCountBuckets[col, row] >= recordTask.settings.uMinSamplesPerGrid ||
-                                    ((recordTask.settings.bIgnoreFail) && this.tchCountBuckets[col, row] == -1));
+                    lock (this.lockObject) {
+                        if (uCol >= 0 && uCol < recordTask.settings.uNumOfColBin && uRow >= 0 && uRow < recordTask.settings.uNumOfRowBin
+                            && this.tchCountBuckets[uCol, uRow] < recordTask.settings.uMinSamplesPerGrid) {
+                            ++this.tchCountBuckets[uCol, uRow];
+                        }
+
+                        for (byte row = 0; row < recordTask.settings.uNumOfRowBin; row++) {
+                            for (byte col = 0; col < recordTask.settings.uNumOfColBin; col++) {
+                                result = result && (this.tchCountBuckets[col, row] >= recordTask.settings.uMinSamplesPerGrid ||
+                                        ((recordTask.settings.bIgnoreFail) && this.tchCountBuckets[col, row] == -1));
+                            }
                         }
                     }
 
@@ -427,9 +451,11 @@ namespace BlackBox.Gui {
                     int uCol = Convert.ToInt32(Math.Truncate((double)(pos.X / (32767f / recordTask.settings.uNumOfColBin))));
                     int uRow = Convert.ToInt32(Math.Truncate((double)(pos.Y / (32767f / recordTask.settings.uNumOfRowBin))));
 
-                    if (uCol >= 0 && uCol < recordTask.settings.uNumOfColBin && uRow >= 0 && uRow < recordTask.settings.uNumOfRowBin
-                        && this.tchCountBuckets[uCol, uRow] < recordTask.settings.uMinSamplesPerGrid) {
-                        this.tchCountBuckets[uCol, uRow] = -1;
+                    lock (this.lockObject) {
+                        if (uCol >= 0 && uCol < recordTask.settings.uNumOfColBin && uRow >= 0 && uRow < recordTask.settings.uNumOfRowBin
+                            && this.tchCountBuckets[uCol, uRow] < recordTask.settings.uMinSamplesPerGrid) {
+                            this.tchCountBuckets[uCol, uRow] = -1;
+                        }
                     }
 
                     if (!this.failStatus) {
