@@ -158,7 +158,10 @@ namespace BlackBox.Core.Modules
             this.OnProgressCallback = (HedgehogProgressCallback)Delegate.Remove(this.OnProgressCallback, new HedgehogProgressCallback(this.OnProgress));
             this.OnMessageCallback = (MessageCallback)Delegate.Remove(this.OnMessageCallback, new MessageCallback(this.OnMessage));
             this.OnFileCallback = (FileCallback)Delegate.Remove(this.OnFileCallback, new FileCallback(this.OnFile));
-            this.OnExceptionCallback = (ExceptionCallback)Delegate.Remove(this.OnExceptionCallback, new ExceptionCallback(this.errorHandler.OnDurianError));
+            if (this.errorHandler != null)
+            {
+                this.OnExceptionCallback = (ExceptionCallback)Delegate.Remove(this.OnExceptionCallback, new ExceptionCallback(this.errorHandler.OnDurianError));
+            }
         }
 
         public bool Start()
