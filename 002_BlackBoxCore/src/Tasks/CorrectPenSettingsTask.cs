@@ -24,6 +24,7 @@ namespace BlackBox.Core.Tasks
         {
             base.RaiseStartEvent(-1);
             this.responseList.Clear();
+            finish = false;
 
             String sFirmware = this.Device.GetFirmwareVersion();
             // GetFirmwareVersion gives major.minor.patch.build: the build number plays no part.
@@ -54,6 +55,11 @@ namespace BlackBox.Core.Tasks
                 setting2.Set("60");     //Should be '30' - For ET running WhiteBox test, '60' need to be used
 
                 finish = true;
+
+                if (this.responseList.Count == 0)
+                {
+                    base.RaiseCompletedEvent(TaskResult.PASSED, null);
+                }
             }
             else
             {
