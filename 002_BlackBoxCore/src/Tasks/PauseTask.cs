@@ -9,6 +9,8 @@ namespace BlackBox.Core.Tasks
 {
     public class PauseTask : AbstractTask
     {
+        private Timer timer;
+
         public PauseTask(string name, int runLimit) : base(name, runLimit)
 		{
         }
@@ -21,7 +23,7 @@ namespace BlackBox.Core.Tasks
 
         private void StartTimer(int duetime)
         {
-            Timer timer = new Timer(TimerProc);
+            timer = new Timer(TimerProc);
             timer.Change(duetime, Timeout.Infinite);
         }
 
@@ -32,6 +34,15 @@ namespace BlackBox.Core.Tasks
             Timer timer = (Timer)state;
             timer.Dispose();
             RaiseCompletedEvent(TaskResult.PASSED, null);                       
+        }
+
+        public override void Abort()
+        {
+            if (timer != null)
+            {
+                timer.Dispose();
+            }
+            base.Abort();
         }
     }
 }
