@@ -54,10 +54,9 @@ namespace BlackBox.Gui
 
         task = value;
 
-        task.Completing += OnComplete;
-
         if(task != null)
         {
+          task.Completing += OnComplete;
           var calibTask = task as CalibrationTask;
           CalibrationPoint[] points = calibTask.ToPoints;
           
@@ -126,7 +125,7 @@ namespace BlackBox.Gui
           }
 
           var calTask = task as CalibrationTask;
-          if (calTask.Fake25ptCalibration)
+          if (calTask != null && calTask.Fake25ptCalibration)
           {
             BringToFront();
           }
