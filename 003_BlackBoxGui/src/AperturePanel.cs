@@ -80,11 +80,11 @@ namespace BlackBox.Gui
           }
         }
         task = value;
-        task.Starting += OnStart;
-        task.Update += OnUpdate;
-        task.Completing += OnComplete;
         if (task != null)
         {
+          task.Starting += OnStart;
+          task.Update += OnUpdate;
+          task.Completing += OnComplete;
           var apTask = task as ApertureTask;
           apTask.OnProgressCallback += OnProgress;
           apTask.OnSlidingDirectionCallback += OnSlidingDirection;
