@@ -104,7 +104,8 @@ namespace BlackBox.Tests
         public void BoardI2CPortChecksTheBitsOfPort27()
         {
             const string task = "<task type='BoardI2CPortTestTask' name='I2C port' />";
-            using (var run = new DeviceRun(task))
+            // Without a time-out the task waits for the port's answer alone.
+            using (var run = new DeviceRun(task, "<BoardI2CPortTest><nTimeout>0</nTimeout></BoardI2CPortTest>"))
             {
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
             }

@@ -115,9 +115,11 @@ namespace BlackBox.Tests
             string regex = "<sRegex>^\\d+-\\d+-\\d+$</sRegex>";
             using (var run = new DeviceRun(
                 "<task type='BarcodeScanModelTask' name='Scan bad label' ignoreFail='true' />" +
+                "<task type='BarcodeScanModelTask' name='Scan long label' ignoreFail='true' />" +
                 "<task type='BarcodeScanModelTask' name='Scan board label' />" +
                 "<task type='BarcodeScanModelTask' name='Scan model label' />",
                 "<Scanbadlabel>" + regex + "</Scanbadlabel>" +
+                "<Scanlonglabel>" + regex + "<bSetModelAndSerial>true</bSetModelAndSerial></Scanlonglabel>" +
                 "<Scanboardlabel>" + regex + "<bSetModelAndSerial>true</bSetModelAndSerial></Scanboardlabel>" +
                 "<Scanmodellabel>" + regex + "<bSetModelAndSerial>true</bSetModelAndSerial><bBarcodeOnce>true</bBarcodeOnce>" +
                 "<bWriteBarcodeToFile>true</bWriteBarcodeToFile></Scanmodellabel>"))
@@ -125,12 +127,17 @@ namespace BlackBox.Tests
                 List<object> models = Models(run);
                 List<string> progress = Progress(run, "Scan bad label");
                 Operate<BarcodeScanModelTask>(run, "Scan bad label", task => task.SetBarcode("5-3"));
+                // Its model number is too long for 32 bits: the label fails.
+                Operate<BarcodeScanModelTask>(run, "Scan long label", task => task.SetBarcode("5-3-99999"));
                 Operate<BarcodeScanModelTask>(run, "Scan board label", task => task.SetBarcode("5-0-0"));
                 Operate<BarcodeScanModelTask>(run, "Scan model label", task => task.SetBarcode("5-3-4"));
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
                 Assert.Equal(new[] { "ResetPartBarcode" }, progress);
-                Assert.Equal(new[] { "Invalid barcode 5-3" }, Errors(run));
-                Assert.Equal(new object[] { 40005u, 400050304u }, models);
+                List<string> errors = Errors(run);
+                Assert.Equal(2, errors.Count);
+                Assert.Equal("Invalid barcode 5-3", errors[0]);
+                // The long label is recorded before its model number fails.
+                Assert.Equal(new object[] { null, 40005u, 400050304u }, models);
                 using (ZipFile zip = run.Archive())
                 {
                     Assert.Equal("5-3-4", DeviceRun.Read(zip["ScannedBarcode.txt"]).Trim());

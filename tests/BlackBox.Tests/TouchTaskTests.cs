@@ -73,6 +73,9 @@ namespace BlackBox.Tests
                         window.Controls.Add((Control)ui);
                         ui.Show();
                         ui.Task = sender;
+                        // Minimised and restored, as the operator may do.
+                        ((Control)ui).Size = Size.Empty;
+                        ((Control)ui).Bounds = window.ClientRectangle;
                         // Timed on the window's loop, so that no press comes after the window is closed.
                         var wait = new System.Windows.Forms.Timer { Interval = 50 };
                         wait.Tick += (w, a) =>
@@ -355,10 +358,15 @@ namespace BlackBox.Tests
             string held = "wait 300\ny 16384 16384 1\n" + string.Concat(Enumerable.Repeat("wait 50\ny 16384 16384 2\n", 100)) + "y 16384 16384 3\n";
             using (var run = new DeviceRun("<task type='RecordPenScopesTask' name='Record Pen Scopes'/>", "", held))
             {
+                BlackBox.Core.IDevice device = null;
+                run.Environment.DeviceSelected += selected => device = selected;
                 Join(run, "RecordPenScopesPanel");
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
                 string scopes = DeviceRun.Read(run.Archive().Entries.Single(e => e.FileName.StartsWith("RecordPenScopes.penscopes")));
                 Assert.Equal(4 * 5, scopes.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length);
+                // The cameras' scopes are back as they were: all off.
+                Assert.DoesNotContain(Enumerable.Range(0, 4), camera =>
+                    Durian.Interop.TouchScreen.TouchScreenInterop.NW_GetCamera(device.Id, (uint)camera, 0, Durian.Interop.TouchScreen.ScopeType.SCOPE_NORMAL));
             }
         }
 

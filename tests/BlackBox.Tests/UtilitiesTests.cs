@@ -16,9 +16,9 @@ namespace BlackBox.Tests
                 new CommandLineOptions.Option { Parameter = "o|output", Action = v => seen.Add("output:" + v) },
                 new CommandLineOptions.Option { Parameter = "once", Action = v => seen.Add("once:" + v) });
 
-            options.Process(new[] { "output=C:\\results", "o=x", "ONCE" });
+            options.Process(new[] { "output=C:\\results", "o=x", "ONCE", "output=a=b" });
 
-            Assert.Equal(new[] { "output:C:\\results", "output:x", "once:" }, seen);
+            Assert.Equal(new[] { "output:C:\\results", "output:x", "once:", "output:a=b" }, seen);
         }
 
         [Fact]
@@ -31,6 +31,9 @@ namespace BlackBox.Tests
             var e = Assert.Throws<UnknownCommandLineOptionException>(() => options.Process(new[] { "flow=x.xml", "once" }));
 
             Assert.Contains("flow", e.Message);
+            // A piece of an alias is no alias.
+            Assert.Throws<UnknownCommandLineOptionException>(() => new CommandLineOptions(
+                new CommandLineOptions.Option { Parameter = "o|output", Action = v => seen.Add("output") }).Process(new[] { "ou" }));
             Assert.Empty(seen);
         }
     }
