@@ -7,7 +7,7 @@ using Xunit;
 namespace BlackBox.Tests
 {
     /// <summary>
-    /// The read-only device checks (jobs C1, C2 and C4 of the job list), each group in one unit against the
+    /// The read-only device checks, each group in one unit against the
     /// simulated device. A value the device must hold wrongly is written by a LoadDefaultSettingsTask from a
     /// default-setting section of the model; the checks that fail are marked ignoreFail, so the sequence goes
     /// on and their messages collect in error.log; an UndoSettingsTask at the end puts RAM back to ROM.
@@ -58,7 +58,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void C1_TheUnitsIdentityIsChecked()
+        public void TheUnitsIdentityIsChecked()
         {
             // Each load breaks one more USB value, from the last one checked to the first, so every check
             // reports the next message; the first load also gives the unit serial 0 and firmware 6.5.13.
@@ -110,7 +110,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void C1_TheProductionDatesAreCheckedByTheControllersGeneration()
+        public void TheProductionDatesAreCheckedByTheControllersGeneration()
         {
             // The device's SORAKA value (a date) picks the CXCCH dates; below 6 the FPGA date counts.
             string defaults =
@@ -136,7 +136,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void C2_EveryCameraMustHoldItsCalibrationData()
+        public void EveryCameraMustHoldItsCalibrationData()
         {
             string defaults =
                 "<customerdefaultsettings>" +
@@ -159,7 +159,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void C4_TheDeviceMustHoldTheModelsDefaults()
+        public void TheDeviceMustHoldTheModelsDefaults()
         {
             // Only the Variable default differs from the device until it is loaded; the fixed one must match.
             string defaults =

@@ -14,8 +14,8 @@ using static BlackBox.Tests.DeviceCheckTests;
 namespace BlackBox.Tests
 {
     /// <summary>
-    /// The tasks that write device settings or control the device (jobs D1-D9, D11, D12 of the job list), each
-    /// job in one unit against the simulated device. What a task wrote is read from a saveSettingsTask entry of
+    /// The tasks that write device settings or control the device, each job in one unit against the
+    /// simulated device. What a task wrote is read from a saveSettingsTask entry of
     /// the archive; values the device must hold first are written by a LoadDefaultSettingsTask, and an
     /// UndoSettingsTask at the end puts RAM back to ROM (see DeviceCheckTests).
     /// </summary>
@@ -71,7 +71,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void D1_TheModelsDefaultsAreLoadedByKind()
+        public void TheModelsDefaultsAreLoadedByKind()
         {
             string defaults =
                 "<defaultsettings>" + Setting("PANEL", 37, "PANEL_WIDTH", 429, "UINT16", "1000") + "</defaultsettings>" +
@@ -99,13 +99,12 @@ namespace BlackBox.Tests
         }
 
         /// <summary>
-        /// The pen settings are written from firmware 6.5.14 on (issue 11: the task reads the firmware version
-        /// in another form than GetFirmwareVersion gives, and writes nothing on 6.5.14.0; this fails until
-        /// that is mended). The unit is model 4308 here, whose cutoff the task knows: a custom model beside the
+        /// The pen settings are written from firmware 6.5.14 on, whose version GetFirmwareVersion gives as
+        /// 6.5.14.0. The unit is model 4308 here, whose cutoff the task knows: a custom model beside the
         /// program connects it as 4308.
         /// </summary>
         [Fact]
-        public void D2_FixedSettingRecipesAreWritten()
+        public void FixedSettingRecipesAreWritten()
         {
             string connections = "<connections><usb model='4308' vid='0x1234' pid='0x0001' rev='0x0100' protocol='3' bootloader='1' /></connections>";
             string defaults = connections +
@@ -121,7 +120,7 @@ namespace BlackBox.Tests
             model.Save(custom);
             try
             {
-                D2_Run(defaults);
+                RunFixedSettingRecipes(defaults);
             }
             finally
             {
@@ -130,7 +129,7 @@ namespace BlackBox.Tests
             }
         }
 
-        private static void D2_Run(string defaults)
+        private static void RunFixedSettingRecipes(string defaults)
         {
             using (var run = new DeviceRun(
                 Load("Firmware 6.5.13") + "<task type='CorrectPenSettingsTask' name='Pen settings on 6.5.13' />" + Save("old") + Undo +
@@ -165,7 +164,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void D3_TodaysDateIsStamped()
+        public void TodaysDateIsStamped()
         {
             using (var run = new DeviceRun(
                 "<task type='SystemDateTask' name='System date' />" +
@@ -182,11 +181,10 @@ namespace BlackBox.Tests
 
         /// <summary>
         /// Each switch keeps the old mode in the unit's context for its restore task. The ambient subtraction
-        /// restore must put back the driver-side value that the off task changed (issue 11: it reads and
-        /// writes the device side; this fails until that is mended).
+        /// restore must put back the driver-side value that the off task changed.
         /// </summary>
         [Fact]
-        public void D4_ModesAreSwitchedAndTheOldOnesRestored()
+        public void ModesAreSwitchedAndTheOldOnesRestored()
         {
             IDevice device = null;
             string defaults = "<customerdefaultsettings>" + Setting("TUCH_CTRL_PNODE_ARM_TYPES", 55, "TUCH_CTRL_CNODE_REP_TYPE", 487, "UINT32", "8193") + "</customerdefaultsettings>";
@@ -232,7 +230,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void D5_SettingsAreRevertedOrForced()
+        public void SettingsAreRevertedOrForced()
         {
             // Supported-features level 5 (the device's own) resets the ADCC sensor settings and keeps bit 0x80
             // of onboard processing; level 6 with four cameras resets the camera brightness settings.
@@ -272,7 +270,7 @@ namespace BlackBox.Tests
         /// unit in driver mode is switched off and passes once it has restarted and is connected again.
         /// </summary>
         [Fact]
-        public void D6_DriverModeIsLeftOnceTheUnitIsBack()
+        public void DriverModeIsLeftOnceTheUnitIsBack()
         {
             using (var run = new DeviceRun("<task type='DriverModeOffTask' name='Driver mode off' />"))
             {
@@ -299,7 +297,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void D7_TheUnitRestartsAndIsConnectedAgain()
+        public void TheUnitRestartsAndIsConnectedAgain()
         {
             using (var run = new DeviceRun(
                 Load("Change") + "<task type='RestartTask' name='Restart' />" +
@@ -314,7 +312,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void D8_ThePanelDimensionsTypedAreChecked()
+        public void ThePanelDimensionsTypedAreChecked()
         {
             using (var run = new DeviceRun("<task type='SetDimensionsTask' name='Set dimensions' />" + Save("dimensions") + Undo))
             {
@@ -335,7 +333,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void D9_TheFactoryTemperatureIsSetAgainstTheDSPsOwn()
+        public void TheFactoryTemperatureIsSetAgainstTheDSPsOwn()
         {
             using (var run = new DeviceRun("<task type='SetFactoryTemperatureTask' name='Factory temperature' />"))
             {
@@ -359,7 +357,7 @@ namespace BlackBox.Tests
         /// (or at once from dspsettings.xml); the file is then deleted.
         /// </summary>
         [Fact]
-        public void D11_SettingsAreHandedOnThroughAFile()
+        public void SettingsAreHandedOnThroughAFile()
         {
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "JalreFen", "Settings");
             using (var run = new DeviceRun(
@@ -389,7 +387,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void D12_TheHostTouchServiceIsStartedAndStopped()
+        public void TheHostTouchServiceIsStartedAndStopped()
         {
             using (var run = new DeviceRun(
                 "<task type='StartWin7TouchScreenServiceTask' name='Start touch service' />" +
@@ -404,7 +402,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void D13_APauseWaitsTwoSeconds()
+        public void APauseWaitsTwoSeconds()
         {
             using (var run = new DeviceRun("<task type='PauseTask' name='Remove the unit' />"))
             {

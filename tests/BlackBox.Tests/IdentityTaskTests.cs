@@ -12,7 +12,7 @@ using static BlackBox.Tests.DeviceSettingTaskTests;
 namespace BlackBox.Tests
 {
     /// <summary>
-    /// The identity and barcode tasks (jobs B1-B6 of the job list), each job in one unit against the simulated
+    /// The identity and barcode tasks, each job in one unit against the simulated
     /// device; the operator's scans are handed to the running task as its panel hands them.
     /// </summary>
     public class IdentityTaskTests
@@ -39,7 +39,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void B1_AModelSerialLabelIsAskedForOnlyWithoutAUsableSerial()
+        public void AModelSerialLabelIsAskedForOnlyWithoutAUsableSerial()
         {
             using (var run = new DeviceRun(
                 "<task type='BarcodeScanTask' name='Scan label' />" + Load("Serial 0") +
@@ -60,7 +60,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void B2_APartLabelIsValidatedAndItsNumbersTaken()
+        public void APartLabelIsValidatedAndItsNumbersTaken()
         {
             // Label E140A3-S1234567: model 40, board 3, serial 1234567; E1 is a camera mask of 0x9. The device's
             // MODEL_1 is the serial the label is checked against.
@@ -109,7 +109,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void B3_AModelLabelGivesTheEncodedModelNumber()
+        public void AModelLabelGivesTheEncodedModelNumber()
         {
             // The device's MODEL_0 (4000) gives the first two digits, then the label's parts a-b-c as a:d3 b:d2 c:d2.
             string regex = "<sRegex>^\\d+-\\d+-\\d+$</sRegex>";
@@ -146,7 +146,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void B4_TheDSPLabelMustMatchTheDevice()
+        public void TheDSPLabelMustMatchTheDevice()
         {
             var valid = new List<bool>();
             object model = null;
@@ -178,7 +178,7 @@ namespace BlackBox.Tests
         }
 
         [Fact]
-        public void B5_AnyLabelOrASmartLabelOfItsLengthIsRecorded()
+        public void AnyLabelOrASmartLabelOfItsLengthIsRecorded()
         {
             using (var run = new DeviceRun(
                 "<task type='GeneralBarcodeScanTask' name='Scan any label' />" +
@@ -209,7 +209,7 @@ namespace BlackBox.Tests
         /// documents for the next units; a factory without a station list is not supported.
         /// </summary>
         [Fact]
-        public void B6_TheStationIsChosenOnceAndRemembered()
+        public void TheStationIsChosenOnceAndRemembered()
         {
             string file = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "JalreFen", "SigmaSure", "StationID.txt");
             string before = File.Exists(file) ? File.ReadAllText(file) : null;

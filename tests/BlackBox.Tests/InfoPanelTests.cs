@@ -9,7 +9,7 @@ namespace BlackBox.Tests
     public class InfoPanelTests
     {
         /// <summary>
-        /// The info corner (job G2) as the window joins it to the selected unit, here while the unit carries
+        /// The info corner as the window joins it to the selected unit, here while the unit carries
         /// serial 632046802 and the station shows serials as smart barcodes.
         /// </summary>
         [Fact]
