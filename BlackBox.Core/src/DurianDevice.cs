@@ -560,12 +560,12 @@ namespace BlackBox.Core
             {
                 bool bHasOTP = false;
                 bool bHasMultipleOTP = false;
-                uint nFWBuildVersion;
-                if (TouchScreenInterop.NW_GetSetting32(Id, false, ParentNode.FIRMWARE_INFO, ChildNode.FIRMWARE_INFO_MAJORVERSION, out nFWBuildVersion))
+                uint nFWMajorVersion;
+                if (TouchScreenInterop.NW_GetSetting32(Id, false, ParentNode.FIRMWARE_INFO, ChildNode.FIRMWARE_INFO_MAJORVERSION, out nFWMajorVersion))
                 {
-                    if (nFWBuildVersion >= 6)
+                    if (nFWMajorVersion >= 6)
                         bHasMultipleOTP = true;
-                    if (nFWBuildVersion >= 5)
+                    if (nFWMajorVersion >= 5)
                         bHasOTP = true;
                 }
                 return bHasOTP && !bHasMultipleOTP;
@@ -789,8 +789,8 @@ namespace BlackBox.Core
                     return false;
                 if (!DriverInterop.NWDriver_Connect(id))
                     return false;
-                string DLLLocation = TaskCommon.FileOutputPath;
-                string RasterSavePath = System.IO.Path.Combine(DLLLocation, "raster.csv");
+                string outputPath = TaskCommon.FileOutputPath;
+                string RasterSavePath = System.IO.Path.Combine(outputPath, "raster.csv");
                 if (!DriverInterop.NWDriver_SetRasterSave(id, RasterSavePath))
                 {
                     DriverInterop.NWDriver_Disconnect();

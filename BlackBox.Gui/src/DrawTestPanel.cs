@@ -347,16 +347,16 @@ namespace BlackBox.Gui
 			{
 				DrawTestTask t = _task as DrawTestTask;
 
-				float c1 = (float)DrawTestInterop.NWDrawTest_GetRotation(t.Device.Id, 0);
-				float c2 = (float)DrawTestInterop.NWDrawTest_GetRotation(t.Device.Id, 1);
-				string _c1 = c1.ToString("N5");
-				string _c2 = c2.ToString("N5");
+				float rotation0 = (float)DrawTestInterop.NWDrawTest_GetRotation(t.Device.Id, 0);
+				float rotation1 = (float)DrawTestInterop.NWDrawTest_GetRotation(t.Device.Id, 1);
+				string rotation0Text = rotation0.ToString("N5");
+				string rotation1Text = rotation1.ToString("N5");
 				if (!t.Device.IsOTP)
 				{
-					_c1 += string.Format(" ({0})", (c1 / Math.PI * 180).ToString("N5"));
-					_c2 += string.Format(" ({0})", (90 - c2 / Math.PI * 180).ToString("N5"));
+					rotation0Text += string.Format(" ({0})", (rotation0 / Math.PI * 180).ToString("N5"));
+					rotation1Text += string.Format(" ({0})", (90 - rotation1 / Math.PI * 180).ToString("N5"));
 				}
-				temp = string.Format("{0}\t\t\t{1}", _c1, _c2);
+				temp = string.Format("{0}\t\t\t{1}", rotation0Text, rotation1Text);
 				SizeF stringSize = gOff.MeasureString(temp, f, Size.Width - Convert.ToInt32(xPos));
 				yPos += (float)(stringSize.Height * 1.5);
 				RectangleF stringRegion = new RectangleF(xPos, yPos, stringSize.Width, (float)(stringSize.Height * 1.5));
@@ -830,14 +830,14 @@ namespace BlackBox.Gui
 				Font deltaFont = new Font("Terminal", 16);
 				SolidBrush deltaBrush = new SolidBrush(Color.Black);
 				float xPos = Size.Width * 10000 / 32767, yPos = Size.Height * 15200 / 32767;
-				float func2 = Size.Width * 22767 / 32767;
+				float rightX = Size.Width * 22767 / 32767;
 
 				gOff.FillRectangle(new SolidBrush(_frmColor), xPos, yPos, lastLeftDeltaTextSize.Width, lastLeftDeltaTextSize.Height);
-				lastLeftDeltaTextSize = gOff.MeasureString(p_afDelta[0].ToString(), deltaFont, Convert.ToInt32(func2 - xPos));
+				lastLeftDeltaTextSize = gOff.MeasureString(p_afDelta[0].ToString(), deltaFont, Convert.ToInt32(rightX - xPos));
 				gOff.DrawString(p_afDelta[0].ToString(), deltaFont, deltaBrush, xPos, yPos);
-				gOff.FillRectangle(new SolidBrush(_frmColor), func2, yPos, lastRightDeltaTextSize.Width, lastRightDeltaTextSize.Height);
-				lastRightDeltaTextSize = gOff.MeasureString(p_afDelta[1].ToString(), deltaFont, Size.Width - Convert.ToInt32(func2));
-				gOff.DrawString(p_afDelta[1].ToString(), deltaFont, deltaBrush, func2, yPos);
+				gOff.FillRectangle(new SolidBrush(_frmColor), rightX, yPos, lastRightDeltaTextSize.Width, lastRightDeltaTextSize.Height);
+				lastRightDeltaTextSize = gOff.MeasureString(p_afDelta[1].ToString(), deltaFont, Size.Width - Convert.ToInt32(rightX));
+				gOff.DrawString(p_afDelta[1].ToString(), deltaFont, deltaBrush, rightX, yPos);
 
 				this.Invalidate();
 				this.Update();

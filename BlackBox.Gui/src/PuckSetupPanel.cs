@@ -344,15 +344,15 @@ namespace BlackBox.Gui
                 
                 if (recordTask.settings.bAdvancedMode == (int)PuckSetupMode.Advanced)
                 {
-                    float startAngle = (float)(usApert[i, 1] - usApert[i, 0]) / recordTask.settings.uNumOfAngleBin;
+                    float rawStepPerBin = (float)(usApert[i, 1] - usApert[i, 0]) / recordTask.settings.uNumOfAngleBin;
 
                     for (byte j = 0; j < recordTask.settings.uNumOfAngleBin; j++)
                     {
-                        var rawSignal = usApert[i, 0] + startAngle * j;
+                        var rawSignal = usApert[i, 0] + rawStepPerBin * j;
 
                         float fCurrent = (float)(handler.ConvertRawMeasToAngles(i, rawSignal) * 180.0 / Math.PI);
 
-                        rawSignal = usApert[i, 0] + startAngle * (j + 1);
+                        rawSignal = usApert[i, 0] + rawStepPerBin * (j + 1);
 
                         float fNext = (float)(handler.ConvertRawMeasToAngles(i, rawSignal) * 180.0 / Math.PI);
 

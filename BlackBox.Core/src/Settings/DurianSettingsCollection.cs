@@ -214,10 +214,10 @@ namespace BlackBox.Core.Settings
         public void CheckFlashChecksum()
         {
             logger.Log("DurianSettingsCollection - checking flash checksum.");
-            bool bReqUpdate = false;
+            bool bChecksumsMatch = false;
             Checksum result = new Checksum();
-            TouchScreenInterop.NW_CheckFlashChecksum(device.Id, ref bReqUpdate, ref result);
-            if (bReqUpdate)
+            TouchScreenInterop.NW_CheckFlashChecksum(device.Id, ref bChecksumsMatch, ref result);
+            if (bChecksumsMatch)
             {
                 logger.Log("DurianSettingsCollection - Checksums match RAM {0} ROM {1}.", result.nRAMChecksum, result.nROMChecksum);
             }

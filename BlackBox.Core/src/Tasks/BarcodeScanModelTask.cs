@@ -139,11 +139,11 @@ namespace BlackBox.Core.Tasks
                         uint.TryParse(words[1], out model);
                         uint serial;
                         uint.TryParse(words[2], out serial);
-                        uint cyteraTime = 0;
-                        TouchScreenInterop.NW_GetSetting32(Device.Id, false, ParentNode.MODEL, ChildNode.MODEL_0, out cyteraTime);
-                        var firstTitleat = cyteraTime.ToString().Substring(0, 2);
+                        uint deviceModel = 0;
+                        TouchScreenInterop.NW_GetSetting32(Device.Id, false, ParentNode.MODEL, ChildNode.MODEL_0, out deviceModel);
+                        var modelPrefix = deviceModel.ToString().Substring(0, 2);
 
-                        string encodeModel = string.Format("{0}{1:d3}", firstTitleat, board);
+                        string encodeModel = string.Format("{0}{1:d3}", modelPrefix, board);
                         if (model != 0 || serial != 0)
                         {
                             encodeModel += string.Format("{0:d2}{1:d2}", model, serial);

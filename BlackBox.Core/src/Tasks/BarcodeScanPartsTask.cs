@@ -221,9 +221,9 @@ namespace BlackBox.Core.Tasks
 
                     // barcode must match device EDID otherwise fail
                     uint modelNumber = 0;
-                    uint cyteraTime = 0;
+                    uint deviceSerial = 0;
                     TouchScreenInterop.NW_GetSetting32(Device.Id, false, ParentNode.MODEL, ChildNode.MODEL_0, out modelNumber);
-                    TouchScreenInterop.NW_GetSetting32(Device.Id, false, ParentNode.MODEL, ChildNode.MODEL_1, out cyteraTime);
+                    TouchScreenInterop.NW_GetSetting32(Device.Id, false, ParentNode.MODEL, ChildNode.MODEL_1, out deviceSerial);
                     if (modelNumber != 0)
                     {
                         var deviceModelStr = modelNumber.ToString().Substring(0, 2);
@@ -235,13 +235,13 @@ namespace BlackBox.Core.Tasks
                                                    deviceModelStr, modelStr);
                         }
                     }
-                    uint deviceSerial = 0;
-                    uint.TryParse(serialStr, out deviceSerial);
-                    if (deviceSerial != cyteraTime)
+                    uint barcodeSerial = 0;
+                    uint.TryParse(serialStr, out barcodeSerial);
+                    if (barcodeSerial != deviceSerial)
                     {
                         result = false;
                         errmsg = string.Format("Serial numbers {0} (device) and {1} (expected) do not match",
-                            cyteraTime, deviceSerial);
+                            deviceSerial, barcodeSerial);
                     }
                 }
                 if (this.settings.bSetCamMask)

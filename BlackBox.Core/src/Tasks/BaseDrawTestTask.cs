@@ -410,20 +410,20 @@ namespace BlackBox.Core.Tasks
 
             for (uint icam = 0; icam < numberOfCameras; ++icam)
             {
-                float al, be, ce, de, ee, fe, ge, he;
+                float alpha, beta, gamma, delta, epsilon, phi, omega, sigma;
 
                 float aperture90Angle = 0.0f;
 
                 ParentNode cameraParentNode = TouchScreenInterop.NW_GetCameraParentNode(icam);
 
-                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_AlphaCoefficient, out al);
-                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_BetaCoefficient, out be);
-                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_GammaCoefficient, out ce);
-                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_DeltaCoefficient, out de);
-                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_EpsilonCoefficient, out ee);
-                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_PhiCoefficient, out fe);
-                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_OmegaCoefficient, out ge);
-                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_SigmaCoefficient, out he);
+                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_AlphaCoefficient, out alpha);
+                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_BetaCoefficient, out beta);
+                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_GammaCoefficient, out gamma);
+                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_DeltaCoefficient, out delta);
+                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_EpsilonCoefficient, out epsilon);
+                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_PhiCoefficient, out phi);
+                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_OmegaCoefficient, out omega);
+                TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_SigmaCoefficient, out sigma);
 
                 // 90 degree conversion to normalisze the angles. (range from 0 - 90 rather than [-45] - [45]
                 TouchScreenInterop.NW_GetSettingF(this.Device.Id, false, cameraParentNode, ChildNode.PNIC_OAR, out aperture90Angle);
@@ -431,8 +431,8 @@ namespace BlackBox.Core.Tasks
                 uint dwAperture, dwAperture90;
                 Device.GetApertures(icam, out dwAperture, out dwAperture90);
 
-                double leadingAngle = aperture90Angle + AngleFromPixelValue(dwAperture + settings.nApertureOffset, al, be, ce, de, ee, fe, ge, he);
-                double trailingAngle = aperture90Angle + AngleFromPixelValue(dwAperture90 - settings.nApertureOffset, al, be, ce, de, ee, fe, ge, he);
+                double leadingAngle = aperture90Angle + AngleFromPixelValue(dwAperture + settings.nApertureOffset, alpha, beta, gamma, delta, epsilon, phi, omega, sigma);
+                double trailingAngle = aperture90Angle + AngleFromPixelValue(dwAperture90 - settings.nApertureOffset, alpha, beta, gamma, delta, epsilon, phi, omega, sigma);
 
                 apertureAngles[icam] = new double[] {leadingAngle, trailingAngle};
                 if (settings.bIngoreDeadzoneEdges)
@@ -443,8 +443,8 @@ namespace BlackBox.Core.Tasks
                         ushort usDz00, usDz01;
                         Device.GetDeadZone(icam, (ushort)idz, out usDz00, out usDz01);
 
-                        double leftDzAngle = (usDz00 == 0) ? 0.0 : (aperture90Angle + AngleFromPixelValue((uint)(usDz00 - settings.nApertureOffset), al, be, ce, de, ee, fe, ge, he));
-                        double rightDzAngle = (usDz01 == 0) ? 0.0 : (aperture90Angle + AngleFromPixelValue((uint)(usDz01 + settings.nApertureOffset), al, be, ce, de, ee, fe, ge, he));
+                        double leftDzAngle = (usDz00 == 0) ? 0.0 : (aperture90Angle + AngleFromPixelValue((uint)(usDz00 - settings.nApertureOffset), alpha, beta, gamma, delta, epsilon, phi, omega, sigma));
+                        double rightDzAngle = (usDz01 == 0) ? 0.0 : (aperture90Angle + AngleFromPixelValue((uint)(usDz01 + settings.nApertureOffset), alpha, beta, gamma, delta, epsilon, phi, omega, sigma));
                         deadzoneAngles[icam][idz] = new double[] {leftDzAngle, rightDzAngle};
                     }
                 }

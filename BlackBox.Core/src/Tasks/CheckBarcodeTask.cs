@@ -183,9 +183,9 @@ namespace BlackBox.Core.Tasks
 
             settings.uiBarcodeLength = 12;
 
-            var myBox = (Context["model"] as Model).AppSettings;
+            var appSettings = (Context["model"] as Model).AppSettings;
 
-            settings = (CheckBarcodeSettings)TaskCommon.UpdateSettingsFromFile(settings, myBox, Logger, "CheckBarcode");
+            settings = (CheckBarcodeSettings)TaskCommon.UpdateSettingsFromFile(settings, appSettings, Logger, "CheckBarcode");
         }
 
         /// <summary>

@@ -107,8 +107,8 @@ namespace BlackBox.Core.Tasks
 
         private void UpdateSettings()
         {
-            var settings = Context["model"] as Model;
-            ApplicationSetting appSetting = settings.AppSettings;
+            var model = Context["model"] as Model;
+            ApplicationSetting appSetting = model.AppSettings;
             this.settings = default(EnableJITCorrectionSettings);
             this.settings.nTimeout = 10000;
             this.settings = (EnableJITCorrectionSettings)TaskCommon.UpdateSettingsFromFile(this.settings, appSetting, Logger, this.name);

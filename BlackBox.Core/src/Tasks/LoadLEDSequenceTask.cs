@@ -93,7 +93,7 @@ namespace BlackBox.Core.Tasks
                 DurianSetting setting = Device.Settings[false, parent, child];
                 if (setting == null)
                 {
-                    ClearAndClear();
+                    ClearCallbacks();
                     RaiseCompletedEvent(TaskResult.FAILED, string.Format("Invalid setting with parent {0} and child {1}", parent, child));
                     return;
                 }
@@ -129,7 +129,7 @@ namespace BlackBox.Core.Tasks
 
         public override void Abort()
         {
-            ClearAndClear();
+            ClearCallbacks();
             RaiseCompletedEvent(TaskResult.ABORTED);
         }
 
@@ -144,11 +144,11 @@ namespace BlackBox.Core.Tasks
 
         private void OnTimeOut(Object sender, EventArgs e)
         {
-            ClearAndClear();
+            ClearCallbacks();
             RaiseCompletedEvent(TaskResult.FAILED, String.Format("{0}ms times out", settings.nTimeout));
         }
 
-        private void ClearAndClear()
+        private void ClearCallbacks()
         {
             foreach (DurianSetting setting in responseList)
                 setting.SettingUpdate -= new SettingUpdate(OnSettingUpdate);

@@ -69,11 +69,11 @@ namespace BlackBox.Core.Tasks {
 			settings=new RecordPenScopesTask.RecordPenScopesSettings {
 				nScopeCount = 5
 			};
-			var  settingsRef = Context["model"] as Model;
-			var setting = settingsRef.AppSettings;
+			var  model = Context["model"] as Model;
+			var appSettings = model.AppSettings;
 			// Values from the "RecordPenScopes" settings section replace the default scope count
 			// of 5.
-			settings = (RecordPenScopesTask.RecordPenScopesSettings)TaskCommon.UpdateSettingsFromFile(settings, setting, Logger, "RecordPenScopes");
+			settings = (RecordPenScopesTask.RecordPenScopesSettings)TaskCommon.UpdateSettingsFromFile(settings, appSettings, Logger, "RecordPenScopes");
 		}
 
 		public override void Abort() {

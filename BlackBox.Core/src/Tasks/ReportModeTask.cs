@@ -19,8 +19,8 @@ namespace BlackBox.Core.Tasks
         {
             RaiseStartEvent(-1);
 
-            uint min = 0;
-            TouchScreenInterop.NW_GetSetting32(Device.Id, false, ParentNode.TUCH_CTRL_PNODE_ARM_TYPES, ChildNode.TUCH_CTRL_CNODE_REP_TYPE, out min);
+            uint reportType = 0;
+            TouchScreenInterop.NW_GetSetting32(Device.Id, false, ParentNode.TUCH_CTRL_PNODE_ARM_TYPES, ChildNode.TUCH_CTRL_CNODE_REP_TYPE, out reportType);
 
             // Subscribed before the write, so a confirmation raised by it is caught; the callback
             // and Abort both unsubscribe.
@@ -28,9 +28,9 @@ namespace BlackBox.Core.Tasks
 
             // & binds tighter than |, so this keeps only bit 0x2000 and sets 0x40: 0x2041 becomes
             // 0x2040, 0x0005 becomes 0x0040.
-            min = min & 0x2000 | 0x40;
+            reportType = reportType & 0x2000 | 0x40;
 
-            TouchScreenInterop.NW_SetSetting32(Device.Id, false, ParentNode.TUCH_CTRL_PNODE_ARM_TYPES, ChildNode.TUCH_CTRL_CNODE_REP_TYPE, min);
+            TouchScreenInterop.NW_SetSetting32(Device.Id, false, ParentNode.TUCH_CTRL_PNODE_ARM_TYPES, ChildNode.TUCH_CTRL_CNODE_REP_TYPE, reportType);
         }
 
         void OnSettingsReceived(IDevice sender, bool driver, uint p_eError)

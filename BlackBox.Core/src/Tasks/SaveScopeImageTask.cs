@@ -74,14 +74,14 @@ namespace BlackBox.Core.Tasks
                 offsetV = size.Height / 20f;
             }
 
-            public void AddScopeData(ScopeType scopeType, uint numCamsera, uint[] data, uint totalPixels)
+            public void AddScopeData(ScopeType scopeType, uint cameraNumber, uint[] data, uint totalPixels)
             {
                 if (!coordinates.ContainsKey(scopeType))
                 {
                     coordinates.Add(scopeType, new Dictionary<uint, PointF[]>());
                 }
 
-                if (!coordinates[scopeType].ContainsKey(numCamsera))
+                if (!coordinates[scopeType].ContainsKey(cameraNumber))
                 {
                     PointF[] scopeCoordinates = new PointF[totalPixels];
 
@@ -91,7 +91,7 @@ namespace BlackBox.Core.Tasks
                                                               size.Height - data[pixel] / (float)yRange * (size.Height - offsetV * 2) - offsetV);
                     }
 
-                    coordinates[scopeType].Add(numCamsera, scopeCoordinates);
+                    coordinates[scopeType].Add(cameraNumber, scopeCoordinates);
                 }
             }
 

@@ -13,15 +13,15 @@ namespace BlackBox.Core.Tasks
         /// Saved values per camera: index 0 holds gain and index 1 holds shutter time. Null until
         /// Execute has backed them up.
         /// </summary>
-        private ushort[][] apertures;
+        private ushort[][] savedExposures;
 
         public TwoCamAutoCamTask(string name, int runLimit) : base(name, runLimit) { }
 
         protected override void Execute()
         {
             // Must run before the loop, which takes its camera count from the array this fills.
-            BackupApertures();
-            for (int a = 0; a < apertures.Length; a++)
+            BackupExposures();
+            for (int a = 0; a < savedExposures.Length; a++)
             {
                 // Camera a is addressed as the node a steps past INFRARED_0.
                 TouchScreenInterop.NW_SetSetting16(Device.Id, false, ParentNode.INFRARED_0 + a, ChildNode.INFRARED_isp_gain, 50);
@@ -32,38 +32,38 @@ namespace BlackBox.Core.Tasks
 
         public override void Abort()
         {
-            RevertApertures();
+            RevertExposures();
 
             base.Abort();
         }
 
         protected override void OnComplete(uint deviceId, uint eError, DurianParam[] errorBuffer, uint errorBufferSize)
         {
-            RevertApertures();
+            RevertExposures();
 
             base.OnComplete(deviceId, eError, errorBuffer, errorBufferSize);
         }
 
-        private void BackupApertures()
+        private void BackupExposures()
         {
-            apertures = new ushort[Device.NumCameras][];
-            for (int a = 0; a < apertures.Length; a++)
+            savedExposures = new ushort[Device.NumCameras][];
+            for (int a = 0; a < savedExposures.Length; a++)
             {
-                apertures[a] = new ushort[2];
-                TouchScreenInterop.NW_GetSetting16(Device.Id, false, ParentNode.INFRARED_0 + a, ChildNode.INFRARED_isp_gain, out apertures[a][0]);
-                TouchScreenInterop.NW_GetSetting16(Device.Id, false, ParentNode.INFRARED_0 + a, ChildNode.INFRARED_isp_shutterTime, out apertures[a][1]);
+                savedExposures[a] = new ushort[2];
+                TouchScreenInterop.NW_GetSetting16(Device.Id, false, ParentNode.INFRARED_0 + a, ChildNode.INFRARED_isp_gain, out savedExposures[a][0]);
+                TouchScreenInterop.NW_GetSetting16(Device.Id, false, ParentNode.INFRARED_0 + a, ChildNode.INFRARED_isp_shutterTime, out savedExposures[a][1]);
             }
         }
 
-        private void RevertApertures()
+        private void RevertExposures()
         {
             // Null when Abort comes before Execute, so there is nothing to restore.
-            if (apertures != null)
+            if (savedExposures != null)
             {
-                for (int a = 0; a < apertures.Length; a++)
+                for (int a = 0; a < savedExposures.Length; a++)
                 {
-                    TouchScreenInterop.NW_SetSetting16(Device.Id, false, ParentNode.INFRARED_0 + a, ChildNode.INFRARED_isp_gain, apertures[a][0]);
-                    TouchScreenInterop.NW_SetSetting16(Device.Id, false, ParentNode.INFRARED_0 + a, ChildNode.INFRARED_isp_shutterTime, apertures[a][1]);
+                    TouchScreenInterop.NW_SetSetting16(Device.Id, false, ParentNode.INFRARED_0 + a, ChildNode.INFRARED_isp_gain, savedExposures[a][0]);
+                    TouchScreenInterop.NW_SetSetting16(Device.Id, false, ParentNode.INFRARED_0 + a, ChildNode.INFRARED_isp_shutterTime, savedExposures[a][1]);
                 }
             }
         }
