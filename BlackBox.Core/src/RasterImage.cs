@@ -337,7 +337,7 @@ namespace BlackBox.Core
             Graphics draw = Graphics.FromImage(image);
 
             // Scale the drawing to accommodate image size (the factor of 0.93 left-aligns the image with some space for the scale)
-            draw.ScaleTransform(((float)0.93f * width) / image_width, (float)height / image_height);
+            draw.ScaleTransform((0.93f * width) / image_width, (float)height / image_height);
 
             // Loop through the image array and create a bitmap
             for (int i = 0; i < image_height; i++)

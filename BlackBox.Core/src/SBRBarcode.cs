@@ -108,12 +108,7 @@ namespace BlackBox.Core
         /// <param name="barcode">Out String of the traditional SBR format</param>
         public bool ConvertToBarcode(uint serialNumber, out string barcode)
         {
-            bool retCode = false;
-            barcode = String.Empty;
-
-            retCode = this.ConvertNWSerialToSBRBarcode(serialNumber, out barcode);
-
-            return retCode;
+            return this.ConvertNWSerialToSBRBarcode(serialNumber, out barcode);
         }
         /// <summary>
         /// Convert a SNM/SBR Format to a Long Format in Integer or UInt32

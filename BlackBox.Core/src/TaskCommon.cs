@@ -105,8 +105,7 @@ namespace BlackBox.Core
 
         public static String GetAppDir()
         {
-            string appDir = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
-            return appDir;
+            return Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
         }
 
         public static String FileOutputPath
@@ -153,15 +152,13 @@ namespace BlackBox.Core
             if (appDrive != null && appDrive.DriveType == DriveType.Removable)
             {
                 String pxiPath = Path.Combine(appDrive.RootDirectory.FullName, "PXI");
-                String outputPath = Path.Combine(pxiPath, appName);
-                return outputPath;
+                return Path.Combine(pxiPath, appName);
             }
             else 
             {
                 String myDocPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                 String pxiPath = Path.Combine(myDocPath, "PXI");
-                String outputPath = Path.Combine(pxiPath, appName);
-                return outputPath;
+                return Path.Combine(pxiPath, appName);
                 
             }
         }

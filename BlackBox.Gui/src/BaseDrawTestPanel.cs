@@ -362,7 +362,7 @@ namespace BlackBox.Gui
         private readonly Size errPlot_ptRad = new Size(errorPlot_Radius, errorPlot_Radius);
         private readonly Size errPlot_ptDiameter = new Size(2*errorPlot_Radius, 2*errorPlot_Radius);
         private const int errPlot_HalfDimension = 125;
-        private readonly Size errPlot_HalfSize = new Size(125, 125);
+        private readonly Size errPlot_HalfSize = new Size(errPlot_HalfDimension, errPlot_HalfDimension);
         private readonly Size errPlot_Size = new Size(2*errPlot_HalfDimension, 2*errPlot_HalfDimension);
 
         private void DrawTriangulationPoints(Graphics graphics, PointF[] missingEdgesPoints, PointF allEdgesPoint, double maxCurrentError, double overallMaxError)

@@ -114,7 +114,7 @@ namespace BlackBox.Gui
         {
             if (deviceId == this.deviceId)
             {
-                TouchScreenInterop.NW_CaptureScope(deviceId, (UInt32)camera, (UInt32)led, scopeType);
+                TouchScreenInterop.NW_CaptureScope(deviceId, camera, led, scopeType);
             }
         }
 

@@ -423,8 +423,8 @@ namespace BlackBox.Gui {
 
                 if (!this.failStatus && numTouches == 3) {
                     PointF pos = this.GetAvgTouchPos(zPacketData, numTouches);
-                    int uCol = Convert.ToInt32(Math.Truncate((double)(pos.X / (32767f / recordTask.settings.uNumOfColBin))));
-                    int uRow = Convert.ToInt32(Math.Truncate((double)(pos.Y / (32767f / recordTask.settings.uNumOfRowBin))));
+                    int uCol = Convert.ToInt32(Math.Truncate(pos.X / (32767f / recordTask.settings.uNumOfColBin)));
+                    int uRow = Convert.ToInt32(Math.Truncate(pos.Y / (32767f / recordTask.settings.uNumOfRowBin)));
 
                     bool result = true;
 
@@ -448,8 +448,8 @@ namespace BlackBox.Gui {
                 }
                 else if (numTouches > 3) {
                     PointF pos = this.GetAvgTouchPos(zPacketData, numTouches);
-                    int uCol = Convert.ToInt32(Math.Truncate((double)(pos.X / (32767f / recordTask.settings.uNumOfColBin))));
-                    int uRow = Convert.ToInt32(Math.Truncate((double)(pos.Y / (32767f / recordTask.settings.uNumOfRowBin))));
+                    int uCol = Convert.ToInt32(Math.Truncate(pos.X / (32767f / recordTask.settings.uNumOfColBin)));
+                    int uRow = Convert.ToInt32(Math.Truncate(pos.Y / (32767f / recordTask.settings.uNumOfRowBin)));
 
                     lock (this.lockObject) {
                         if (uCol >= 0 && uCol < recordTask.settings.uNumOfColBin && uRow >= 0 && uRow < recordTask.settings.uNumOfRowBin

@@ -139,7 +139,7 @@ namespace BlackBox.Core.Modules
             settings.aPeakLimit = new PeakLimit[2];
 
             // Copy from the DLL.
-            uint size = (uint)Marshal.SizeOf((object)settings);
+            uint size = (uint)Marshal.SizeOf(settings);
             LineariseInterop.NWLinearise_GetSettings(ref settings, ref size);
 
             // Update local settings objects from file.

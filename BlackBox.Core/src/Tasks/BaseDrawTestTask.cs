@@ -216,7 +216,7 @@ namespace BlackBox.Core.Tasks
                 }
                 else
                 {
-                    double maxError = 0.0f;
+                    double maxError = 0.0;
                     if (triagulationErrors == null)
                     {
                         return 0;
@@ -224,8 +224,7 @@ namespace BlackBox.Core.Tasks
 
                     foreach (double err in triagulationErrors)
                     {
-                        double fError = (Double)err;
-                        maxError = Math.Max(maxError, fError);
+                        maxError = Math.Max(maxError, err);
                     }
                     return maxError;
                 }

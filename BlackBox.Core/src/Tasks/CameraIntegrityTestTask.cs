@@ -225,7 +225,7 @@ namespace BlackBox.Core.Tasks
                     startPixel[iCam] = visibleStart;
                 }
                 // A stop aperture equal to 566 is replaced by the visible stop.
-                if ((uint)566 == stopPixel[iCam])
+                if (566 == stopPixel[iCam])
                 {
                     stopPixel[iCam] = visibleStop;
                 }

@@ -172,8 +172,7 @@ namespace BlackBox.Core.Tasks
             get
             {
                 // One thickness value is used for both axes.
-                SizeF retval = new SizeF((float)settings.dCornerThickness, (float)settings.dCornerThickness);
-                return retval;
+                return new SizeF((float)settings.dCornerThickness, (float)settings.dCornerThickness);
             }
         }
 

@@ -73,10 +73,10 @@ namespace BlackBox.Core.Tasks
         private PointF[] fromPoint  = new PointF[NumCalPts];
         private PointF[] toPoint = new PointF[NumCalPts];
 
-        private float[] originalFromX = new float[4];
-        private float[] originalFromY = new float[4];
-        private float[] originalToX = new float[4];
-        private float[] originalToY = new float[4];
+        private float[] originalFromX = new float[NumCalPts];
+        private float[] originalFromY = new float[NumCalPts];
+        private float[] originalToX = new float[NumCalPts];
+        private float[] originalToY = new float[NumCalPts];
 
         private double centreOffset;
 
@@ -242,7 +242,7 @@ namespace BlackBox.Core.Tasks
 
             if (calibrationCalculated == false)
             {
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < NumCalPts; i++)
                 {
                     fromPoint[i] = new PointF();
                     toPoint[i] = new PointF();
@@ -413,12 +413,12 @@ namespace BlackBox.Core.Tasks
                         // last points to be calibrated, and now all points have been completed
                         if (calibrationCalculated == false)
                         {
-                            fpoint_t[] from = new fpoint_t[4];
-                            fpoint_t[] to = new fpoint_t[4];
-                            fpoint_t[] fix = new fpoint_t[4];
-                            fpoint_t[] outfrom = new fpoint_t[4];
+                            fpoint_t[] from = new fpoint_t[NumCalPts];
+                            fpoint_t[] to = new fpoint_t[NumCalPts];
+                            fpoint_t[] fix = new fpoint_t[NumCalPts];
+                            fpoint_t[] outfrom = new fpoint_t[NumCalPts];
 
-                            for (sbyte idx = 0; idx < 4; idx++)
+                            for (sbyte idx = 0; idx < NumCalPts; idx++)
                             {
                                 from[idx].x = fromPoint[idx].X;
                                 from[idx].y = fromPoint[idx].Y;
@@ -433,10 +433,10 @@ namespace BlackBox.Core.Tasks
                             TLFindFPCPoints(from,
                                             to,
                                             fix,
-                                            4,
+                                            NumCalPts,
                                             outfrom);
 
-                            for (int idx = 0; idx < 4; idx++)
+                            for (int idx = 0; idx < NumCalPts; idx++)
                             {
                                 TouchScreenInterop.NW_SetSettingF(Device.Id, false, ParentNode.NW_TOUCH_PARAM, ChildNode.NW_PARAM_FROMX1 + (idx*2),outfrom[idx].x);
                                 TouchScreenInterop.NW_SetSettingF(Device.Id, false, ParentNode.NW_TOUCH_PARAM, ChildNode.NW_PARAM_FROMX1 + (idx*2) + 1, outfrom[idx].y);
@@ -663,7 +663,7 @@ namespace BlackBox.Core.Tasks
             TouchScreenInterop.NW_GetSetting16(Device.Id, false, ParentNode.NW_MAX, ChildNode.NW_MAX_MAXDEVX, out maxX);
             TouchScreenInterop.NW_GetSetting16(Device.Id, false, ParentNode.NW_MAX, ChildNode.NW_MAX_MAXDEVY, out maxY);
 
-            double err = Math.Sqrt(Math.Pow(((observedPoint.X - (actualPoint.X)) / (float)0x7FFF) * maxX, 2) + Math.Pow(((observedPoint.Y - (actualPoint.Y)) / (float)0x7FFF) * maxY, 2));
+            double err = Math.Sqrt(Math.Pow(((observedPoint.X - (actualPoint.X)) / 0x7FFF) * maxX, 2) + Math.Pow(((observedPoint.Y - (actualPoint.Y)) / 0x7FFF) * maxY, 2));
 
             Logger.Log("Observed touch[{0},{1}], Actual touch[{2},{3}], Error - {4}mm", observedPoint.X, observedPoint.Y, actualPoint.X, actualPoint.Y, err);
 
@@ -697,7 +697,7 @@ namespace BlackBox.Core.Tasks
 
         private void RestoreCalibrationSettings()
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < NumCalPts; i++)
             {
                 TouchScreenInterop.NW_SetSettingF(Device.Id, false, ParentNode.NW_TOUCH_PARAM, ChildNode.NW_PARAM_FROMX1 + (i*2), originalFromX[i]);
                 TouchScreenInterop.NW_SetSettingF(Device.Id, false, ParentNode.NW_TOUCH_PARAM, ChildNode.NW_PARAM_FROMX1 + ((i*2) + 1), originalFromY[i]);
@@ -710,7 +710,7 @@ namespace BlackBox.Core.Tasks
         private void UpdateCalibrationSettings()
         {
             //Backup Original Calibration Settings
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < NumCalPts; i++)
             {
                 TouchScreenInterop.NW_GetSettingF(Device.Id, false, ParentNode.NW_TOUCH_PARAM, ChildNode.NW_PARAM_FROMX1 + (i*2), out originalFromX[i]);
                 TouchScreenInterop.NW_GetSettingF(Device.Id, false, ParentNode.NW_TOUCH_PARAM, ChildNode.NW_PARAM_FROMX1 + ((i * 2) + 1), out originalFromY[i]);
@@ -746,7 +746,7 @@ namespace BlackBox.Core.Tasks
             settings.bFourPointsMode = true;
             settings.bCheckAccuracyOnly = false;
 
-            settings.aFourPoints = new PointF[4];
+            settings.aFourPoints = new PointF[NumCalPts];
             settings.aFourPoints[0] = new PointF(3300.0f, 6100.0f);
             settings.aFourPoints[1] = new PointF(29467.0f, 6100.0f);
             settings.aFourPoints[2] = new PointF(29467.0f, 26667.0f);

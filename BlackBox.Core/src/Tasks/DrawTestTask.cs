@@ -513,8 +513,7 @@ namespace BlackBox.Core.Tasks
             get
             {
                 // Both dimensions use nTopCornerCheckSize, so the check area is always square.
-                System.Drawing.Size checkSize = new System.Drawing.Size((int)settings.nTopCornerCheckSize, (int)settings.nTopCornerCheckSize);
-                return checkSize;
+                return new System.Drawing.Size((int)settings.nTopCornerCheckSize, (int)settings.nTopCornerCheckSize);
             }
         }
 
@@ -558,8 +557,7 @@ namespace BlackBox.Core.Tasks
             get
             {
                 // fSideSpec is used for both the width and the height.
-                System.Drawing.SizeF slideThickness = new SizeF(settings.fSideSpec, settings.fSideSpec);
-                return slideThickness;
+                return new SizeF(settings.fSideSpec, settings.fSideSpec);
             }
         }
 

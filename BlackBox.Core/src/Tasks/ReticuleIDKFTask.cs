@@ -95,7 +95,7 @@ namespace BlackBox.Core.Tasks
             ReticuleIdKFSettings settings = new ReticuleIdKFSettings();
             // nSize sends in the marshalled size of the managed struct, and the same variable is
             // then passed to SetSettings.
-            uint nSize = (uint)Marshal.SizeOf((object)settings);
+            uint nSize = (uint)Marshal.SizeOf(settings);
             ReticuleIdKFInterop.NWReticuleIDKF_GetSettings(ref settings, ref nSize);
 
             // Values from the model's settings under the "ReticuleIDKF" name replace those read

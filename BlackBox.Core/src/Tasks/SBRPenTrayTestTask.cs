@@ -424,7 +424,7 @@ namespace BlackBox.Core.Tasks
                                     this.requestSent = false;
                                     this.timeOutTimer.Enabled = false;
                                 }
-                                else if ((this.buttonIdx < this.i2cButtonResults.Length) && ((UInt16)status == this.i2cButtonResults[this.buttonIdx].buttonCommand))
+                                else if ((this.buttonIdx < this.i2cButtonResults.Length) && (status == this.i2cButtonResults[this.buttonIdx].buttonCommand))
                                 {
                                     // A matching status while waiting for a press marks the press,
                                     // then clears requestSent so the next tick prompts for the

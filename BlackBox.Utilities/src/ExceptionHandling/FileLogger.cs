@@ -98,8 +98,7 @@ namespace BlackBox.Utilities.ExceptionHandling
                 return default(T);
             }
 
-            T result = attributes[0] as T;
-            return result;
+            return attributes[0] as T;
         }
 
         /// <summary>
