@@ -162,12 +162,33 @@ namespace BlackBox.Gui
             labelErr.Text = string.Empty;
             string barcode = txtBarcode.Text.ToUpper();
 
-            // Only the DSP barcode is checked
-            if (!bCheckDSPBarcode || TestAndUpdateBarcode(barcode, "DSP", txtDSP, labelDSPCheckState))
+            // Each scan is checked as the first barcode still to pass: on glass, DSP, then C1 to C4
+            bool bValid = true;
+            if (!bIsOnGlassPass)
             {
-                bIsDSPBarcodePass = true;
+                bValid = bIsOnGlassPass = TestAndUpdateBarcode(barcode, "OnGlass", txtOnGlass, labelOnGlassCheckState);
             }
-            else
+            else if (!bIsDSPBarcodePass)
+            {
+                bValid = bIsDSPBarcodePass = TestAndUpdateBarcode(barcode, "DSP", txtDSP, labelDSPCheckState);
+            }
+            else if (!bIsC1BarcodePass)
+            {
+                bValid = bIsC1BarcodePass = TestAndUpdateBarcode(barcode, "C1", txtC1, labelC1CheckState);
+            }
+            else if (!bIsC2BarcodePass)
+            {
+                bValid = bIsC2BarcodePass = TestAndUpdateBarcode(barcode, "C2", txtC2, labelC2CheckState);
+            }
+            else if (!bIsC3BarcodePass)
+            {
+                bValid = bIsC3BarcodePass = TestAndUpdateBarcode(barcode, "C3", txtC3, labelC3CheckState);
+            }
+            else if (!bIsC4BarcodePass)
+            {
+                bValid = bIsC4BarcodePass = TestAndUpdateBarcode(barcode, "C4", txtC4, labelC4CheckState);
+            }
+            if (!bValid)
             {
                 labelErr.Text = barcode + " is not a valid barcode value";
             }
@@ -298,7 +319,7 @@ namespace BlackBox.Gui
             // New UI
             if (bCheckOnGlassBarcode)
             {
-                this.bIsOnGlassPass = false;
+                this.bIsOnGlassPass = labelOnGlassCheckState.Text == "PASS";
                 this.labelOnGlass.Show();
                 this.txtOnGlass.Show();
                 this.labelOnGlassCheckState.Show();
@@ -328,7 +349,7 @@ namespace BlackBox.Gui
 
             if (uiNumOfCameraBarcode >= 1)
             {
-                this.bIsC1BarcodePass = false;
+                this.bIsC1BarcodePass = labelC1CheckState.Text == "PASS";
                 this.labelC1.Show();
                 this.txtC1.Show();
                 this.labelC1CheckState.Show();
@@ -343,7 +364,7 @@ namespace BlackBox.Gui
 
             if (uiNumOfCameraBarcode >= 2)
             {
-                this.bIsC2BarcodePass = false;
+                this.bIsC2BarcodePass = labelC2CheckState.Text == "PASS";
                 this.labelC2.Show();
                 this.txtC2.Show();
                 this.labelC2CheckState.Show();
@@ -358,7 +379,7 @@ namespace BlackBox.Gui
 
             if (uiNumOfCameras >= 3 && uiNumOfCameraBarcode >= 3)
             {
-                this.bIsC3BarcodePass = false;
+                this.bIsC3BarcodePass = labelC3CheckState.Text == "PASS";
                 this.labelC3.Show();
                 this.txtC3.Show();
                 this.labelC3CheckState.Show();
@@ -373,7 +394,7 @@ namespace BlackBox.Gui
 
             if (uiNumOfCameras >= 4 && uiNumOfCameraBarcode >= 4)
             {
-                this.bIsC4BarcodePass = false;
+                this.bIsC4BarcodePass = labelC4CheckState.Text == "PASS";
                 this.labelC4.Show();
                 this.txtC4.Show();
                 this.labelC4CheckState.Show();

@@ -1,9 +1,13 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using BlackBox.Core;
 using BlackBox.Core.Tasks;
+using BlackBox.Gui;
 using Ionic.Zip;
 using Xunit;
 using static BlackBox.Tests.DeviceCheckTests;
@@ -174,6 +178,29 @@ namespace BlackBox.Tests
                 Assert.Equal(new[] { "Check wrong label FAILED" }, Errors(run));
                 Assert.Equal(40u, model);
                 Assert.Equal(3u, run.Environment.Context["boardNumber"]);
+            }
+            // Scanned on the operator's panel: the DSP label, then the two camera labels that the settings ask for.
+            using (var run = new DeviceRun("<task type='CheckBarcodeTask' name='Check labels' />",
+                "<CheckBarcode><sRegex>^\\w{6}-S\\w{7}$</sRegex><bCheckDSPBarcode>true</bCheckDSPBarcode><uiNumOfCameraBarcode>2</uiNumOfCameraBarcode></CheckBarcode>"))
+            {
+                var panel = (Control)Activator.CreateInstance(Type.GetType("BlackBox.Gui.CheckBarcodeScanPanel, BlackBox", true), true);
+                MethodInfo enter = panel.GetType().GetMethod("btnEnter_Click", BindingFlags.NonPublic | BindingFlags.Instance);
+                run.Environment.Task.Single().Update += (sender, type, args) =>
+                {
+                    if (type == TaskUpdateType.ShowTaskUiForm)
+                    {
+                        ((Ui)panel).Task = sender;
+                    }
+                };
+                Operate<CheckBarcodeTask>(run, "Check labels", task =>
+                {
+                    foreach (string label in new[] { "XY40A3-S1234567", "XY40A3-SCAMERA1", "XY40A3-SCAMERA2" })
+                    {
+                        panel.Controls.OfType<TextBox>().First().Text = label;
+                        enter.Invoke(panel, new object[] { null, null });
+                    }
+                });
+                Assert.Equal(TaskResult.PASSED, run.Run(10).Result);
             }
         }
 

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using BlackBox.Core.Tasks;
 using BlackBox.Gui;
+using Durian.Interop.TouchScreen;
 using Xunit;
 
 namespace BlackBox.Tests
@@ -266,14 +267,18 @@ namespace BlackBox.Tests
                 Assert.Equal(TaskResult.PASSED, run.Run().Result);
                 Assert.Contains(run.Archive().Entries, e => e.FileName.StartsWith("original"));
             }
-            // The edges cross below the panel.
-            using (var run = new DeviceRun("<task type='PuckSetupTask' name='Puck Setup'/>", "",
+            // The edges cross below the panel; the panel's size and active area are given, and the device has fewer
+            // cameras than the puck setup's sensors.
+            using (var run = new DeviceRun("<task type='PuckSetupTask' name='Puck Setup'/>",
+                "<PuckSetup><uPanelWidth>1920</uPanelWidth><uPanelHeight>1080</uPanelHeight><uActiveAreaWidth>1918</uActiveAreaWidth>" +
+                "<uActiveAreaHeight>1078</uActiveAreaHeight><uActiveAreaOffsetX>1</uActiveAreaOffsetX><uActiveAreaOffsetY>1</uActiveAreaOffsetY></PuckSetup>",
                 "wait 500\n" + string.Concat(Enumerable.Repeat("r 0 29900 30100\nr 1 29900 30100\nwait 5\n", 5))))
             {
                 Join(run, "PuckSetupPanel");
                 TaskEventArgs result = run.Run();
                 Assert.Equal(TaskResult.FAILED, result.Result);
                 Assert.Equal("Too many outliers found.", result.Message);
+                Assert.DoesNotContain("Use screen dimension from easytree", DeviceRun.Read(run.Archive()["logger.log"]));
             }
         }
 
@@ -422,6 +427,27 @@ namespace BlackBox.Tests
                 Assert.Equal(TaskResult.FAILED, result.Result);
                 Assert.Equal("Cyclops camera not found!", result.Message);
             }
+            // Aborted while it waits for the camera: the unit's calibration was not yet saved, so it is left as it is.
+            float fromX1 = 0;
+            using (var run = new DeviceRun("<task type='CyclopsCalibrationTask' name='Cyclops Calibration'/>", ""))
+            {
+                ITask task = run.Environment.Task.Single();
+                uint id = 0;
+                task.Starting += (sender, args) =>
+                {
+                    id = ((BlackBox.Core.IDevice)run.Environment.Context["device"]).Id;
+                    TouchScreenInterop.NW_SetSettingF(id, false, ParentNode.NW_TOUCH_PARAM, ChildNode.NW_PARAM_FROMX1, 1300);
+                    ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(300); run.Environment.Abort(); });
+                };
+                task.Completing += (sender, args) =>
+                {
+                    TouchScreenInterop.NW_GetSettingF(id, false, ParentNode.NW_TOUCH_PARAM, ChildNode.NW_PARAM_FROMX1, out fromX1);
+                    TouchScreenInterop.NW_SetSettingF(id, false, ParentNode.NW_TOUCH_PARAM, ChildNode.NW_PARAM_FROMX1, 0);
+                };
+                Join(run, "CyclopsCalibrationPanel");
+                Assert.Equal(TaskResult.ABORTED, run.Run().Result);
+            }
+            Assert.Equal(1300, fromX1);
         }
     }
 }

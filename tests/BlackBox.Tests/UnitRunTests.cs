@@ -113,14 +113,23 @@ namespace BlackBox.Tests
         }
 
         /// <summary>
-        /// Lines logged while the archive's copy thread reads the shared stream are all copied, whole.
+        /// Lines logged while the archive's copy thread reads the shared stream are all copied, whole. A start while
+        /// the copy thread sleeps, and a close without a start, go through.
         /// </summary>
         [Fact]
         public void TheArchiveLogKeepsEveryLineLoggedWhileItIsCopied()
         {
+            var unstarted = new MultiWriter();
+            var closed = new StringWriter();
+            unstarted.Add(closed);
+            unstarted.Close();
+            Assert.Throws<ObjectDisposedException>(() => closed.Write("after close"));
+
             var writer = new MultiWriter();
             var copy = new StringWriter();
             writer.Add(copy);
+            writer.Start();
+            System.Threading.Thread.Sleep(50);
             writer.Start();
             var logger = new LogService(writer);
             Parallel.For(0, 4, thread => { for (int i = 0; i < 500; i++) logger.Log("line {0} {1}", thread, i); });

@@ -27,7 +27,7 @@ namespace BlackBox.Core.Services
         {
             this.closed = false;
 
-            if (this.copyThread.ThreadState != ThreadState.Running)
+            if (!this.copyThread.IsAlive)
             {
                 if (this.copyThread.ThreadState == ThreadState.Stopped)
                 {
@@ -54,7 +54,10 @@ namespace BlackBox.Core.Services
         public override void Close()
         {
             this.closed = true;
-            this.copyThread.Join();
+            if (this.copyThread.IsAlive)
+            {
+                this.copyThread.Join();
+            }
 
             lock(Writers)
             {

@@ -288,11 +288,11 @@ namespace BlackBox.Core.Settings
         }
 
         /// <summary>
-        /// Restores a setting to its ROM value if it has changed.
+        /// Restores a setting to its ROM value if it has changed. A RAM setting has no ROM value to restore.
         /// </summary>
         public void Undo()
         {
-            if (Value.ToString() != RomValue.ToString())
+            if (RomValue != null && Value.ToString() != RomValue.ToString())
                 TouchScreenInterop.NW_UndoSetting(device.Id, Driver, parentId, childId);
         }
         #endregion

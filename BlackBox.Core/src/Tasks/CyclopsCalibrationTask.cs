@@ -69,6 +69,7 @@ namespace BlackBox.Core.Tasks
         private bool originalYPacketMode = false;
         private bool originalPosFilter = false;
         private bool calibrationCalculated = false;
+        private bool originalCalibrationSaved = false;
 
         private PointF[] fromPoint  = new PointF[NumCalPts];
         private PointF[] toPoint = new PointF[NumCalPts];
@@ -196,6 +197,7 @@ namespace BlackBox.Core.Tasks
 
         protected override void Execute()
         {
+            originalCalibrationSaved = false;
             UpdateSettings();
             pattern = new CyclopsPattern(settings.nPixelPitch);
 
@@ -284,7 +286,7 @@ namespace BlackBox.Core.Tasks
             // Remove the delegate callback refererence to this, as the controller is no longer valid
             OnCyclopsModeChanged = null;
 
-             if (settings.bCheckAccuracyOnly == false)
+             if (settings.bCheckAccuracyOnly == false && originalCalibrationSaved)
              {
                  RestoreCalibrationSettings();
              }
@@ -577,7 +579,10 @@ namespace BlackBox.Core.Tasks
         private void ResetCollectedPoints()
         {
             screenPos.Clear();
-            cyclopsPos.Clear();
+            lock (positionObject)
+            {
+                cyclopsPos.Clear();
+            }
             ignoredSampleCount=0;
         }
 
@@ -724,6 +729,7 @@ namespace BlackBox.Core.Tasks
                 TouchScreenInterop.NW_SetSettingF(Device.Id, false, ParentNode.NW_TOUCH_PARAM, ChildNode.NW_PARAM_TOX1 + (i * 2), FixPoints[i].X);
                 TouchScreenInterop.NW_SetSettingF(Device.Id, false, ParentNode.NW_TOUCH_PARAM, ChildNode.NW_PARAM_TOX1 + ((i * 2) + 1), FixPoints[i].Y);
             }
+            originalCalibrationSaved = true;
         }
 
         private void UpdateSettings()

@@ -369,7 +369,7 @@ namespace BlackBox.Core.Tasks
                 }
                 if (settings.fCamX != null)
                 {
-                    if(settings.fCamX.Length != settings.nNumOfCameras)
+                    if(settings.fCamX.Length < settings.nNumOfCameras)
                     {
                         valid = false;
                     }
@@ -380,7 +380,7 @@ namespace BlackBox.Core.Tasks
                 }
                 if (settings.fCamY != null)
                 {
-                    if(settings.fCamY.Length != settings.nNumOfCameras)
+                    if(settings.fCamY.Length < settings.nNumOfCameras)
                     {
                         valid = false;
                     }
@@ -391,7 +391,7 @@ namespace BlackBox.Core.Tasks
                 }
                 if (settings.fCamR != null)
                 {
-                    if(settings.fCamR.Length != settings.nNumOfCameras)
+                    if(settings.fCamR.Length < settings.nNumOfCameras)
                     {
                         valid = false;
                     }
